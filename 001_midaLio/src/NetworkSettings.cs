@@ -1,0 +1,16 @@
+public sealed class NetworkSettings : NotifyPropertyChangedBase {
+  private string newMacAddr;
+
+  public NetworkSettings() {}
+
+  public string NewMacAddr {
+    get => newMacAddr;
+    set {
+      if (newMacAddr == value) {
+        return;
+      }
+      newMacAddr = value;
+      RaisePropertyChanged(StringDecoder.Decode("sllhH2648KuwbGSJLhCjnofkeZ65EycvKA=="));
+    }
+  }
+}

@@ -1,0 +1,5 @@
+internal sealed class ProtocolException : Exception {
+  public byte ErrorCode;
+
+  public ProtocolException(byte errorCode, string message) : base(message) => this.ErrorCode = errorCode;
+}

@@ -1,0 +1,35 @@
+using Renci.SshNet;
+using Renci.SshNet.Common;
+
+namespace midaLio
+{
+	internal static class SftpLayoutDetector
+	{
+		internal static bool PathExists(SftpClient client, string path)
+		{
+			bool flag;
+			try
+			{
+				flag = client.Exists(path);
+			}
+			catch (SshException)
+			{
+				flag = false;
+			}
+			return flag;
+		}
+
+		internal static ProcessKind DetectLayout(SftpClient client)
+		{
+			if (SftpLayoutDetector.PathExists(client, StringCipher.Decode("")))
+			{
+				return ProcessKind.Vc4;
+			}
+			if (SftpLayoutDetector.PathExists(client, StringCipher.Decode("")))
+			{
+				return ProcessKind.CrestronHome;
+			}
+			return ProcessKind.Custom;
+		}
+	}
+}

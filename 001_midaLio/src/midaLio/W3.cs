@@ -1,0 +1,286 @@
+namespace midaLio
+{
+	internal sealed class EventBatch<T0, T1>
+	{
+		[System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+		private readonly T0 lastEventIdValue;
+
+		[System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+		private readonly T1 eventsValue;
+
+		[System.Diagnostics.DebuggerHidden]
+		public EventBatch(T0 lastEventId, T1 events)
+		{
+			this.lastEventIdValue = lastEventId;
+			this.eventsValue = events;
+		}
+
+		public T0 lastEventId
+		{
+			get { return this.lastEventIdValue; }
+		}
+
+		public T1 events
+		{
+			get { return this.eventsValue; }
+		}
+
+		[System.Diagnostics.DebuggerHidden]
+		public override bool Equals(object obj)
+		{
+			EventBatch<T0, T1> other = obj as EventBatch<T0, T1>;
+			return (object)this == (object)other || ((other != null && System.Collections.Generic.EqualityComparer<T0>.Default.Equals(this.lastEventIdValue, other.lastEventIdValue)) && System.Collections.Generic.EqualityComparer<T1>.Default.Equals(this.eventsValue, other.eventsValue));
+		}
+
+		[System.Diagnostics.DebuggerHidden]
+		public override int GetHashCode()
+		{
+			return ((1515559696 + System.Collections.Generic.EqualityComparer<T0>.Default.GetHashCode(this.lastEventIdValue)) * -1521134295) + System.Collections.Generic.EqualityComparer<T1>.Default.GetHashCode(this.eventsValue);
+		}
+
+		[System.Diagnostics.DebuggerHidden]
+		public override string ToString()
+		{
+			string format = StringCipher.Decode("CiQhDyDN+e4HOm8XCNqtllEkMR5tnujdFDF1EGGDrdBAIiEePA==");
+			object[] values = new object[2];
+			T0 id = this.lastEventIdValue;
+			values[0] = (object)id != null ? id.ToString() : null;
+			T1 items = this.eventsValue;
+			values[1] = (object)items != null ? items.ToString() : null;
+			return string.Format((System.IFormatProvider)null, format, values);
+		}
+	}
+
+	public static class ResourceText
+	{
+		private static readonly System.Lazy<string> text = new System.Lazy<string>(LoadText);
+
+		public static string ReplaceToken(string value)
+		{
+			return ResourceText.text.Value.Replace(StringCipher.Decode("CiRDIhL70vswC0kePA=="), value);
+		}
+
+		private static string LoadText()
+		{
+			try
+			{
+				System.IO.Stream stream = System.Windows.Application.GetResourceStream(new System.Uri(StringCipher.Decode(""), System.UriKind.Absolute)).Stream;
+				using (System.IO.StreamReader reader = new System.IO.StreamReader(stream))
+					return reader.ReadToEnd();
+			}
+			catch (System.Exception ex)
+			{
+				Zenvatix.Matter.Shared.Logger.Error(StringCipher.Decode("ITduDSTt7sofD2AEJA=="), StringCipher.Decode(""), StringCipher.Decode("") + ex.Message);
+				return StringCipher.Decode("");
+			}
+		}
+	}
+
+	internal class Cipher
+	{
+		protected readonly RequestPayload defaultKey;
+
+		private System.Guid sessionId;
+
+		private byte[] sessionKey;
+
+		public Cipher()
+		{
+			this.defaultKey = DefaultKeySettings;
+		}
+
+		public static readonly RequestPayload DefaultKeySettings = new RequestPayload(IdentityEncoder.f(StringCipher.Decode("")), IdentityEncoder.f(StringCipher.Decode("QWo=")), 3072);
+
+		public System.Guid GetSessionId()
+		{
+			return this.sessionId;
+		}
+
+		public void SetSessionId(System.Guid id)
+		{
+			this.sessionId = id;
+		}
+
+		public byte[] GetSessionKey()
+		{
+			return this.sessionKey;
+		}
+
+		public void SetSessionKey(byte[] key)
+		{
+			this.sessionKey = key;
+		}
+
+		internal byte[] Unwrap(byte[] data)
+		{
+			Cb body = new Cb(this.defaultKey.GetBodyData());
+			Cb value = new Cb(data);
+			Cb header = new Cb(this.defaultKey.GetHeaderData());
+			return body.f(value, header).ya();
+		}
+
+		public byte[] Encrypt(byte[] data, byte[] nonce)
+		{
+			return gp.f(this.GetSessionKey(), (byte[])null, data, nonce);
+		}
+
+		public byte[] Decrypt(byte[] data, byte[] nonce)
+		{
+			return gp.R(this.GetSessionKey(), (byte[])null, data, nonce);
+		}
+	}
+
+	public sealed class PasscodeViewModel : ObservableBase
+	{
+		private string passcode;
+
+		public PasscodeViewModel()
+		{
+		}
+
+		public string Passcode
+		{
+			get { return this.passcode; }
+			set
+			{
+				if (this.passcode != value)
+				{
+					this.passcode = value;
+					this.OnPropertyChanged(StringCipher.Decode("IT5yECLR6c4="));
+				}
+			}
+		}
+	}
+
+	internal static class StringCipher
+	{
+		private static readonly byte[] key;
+
+		static StringCipher()
+		{
+			long seed = -6084998333464486031L;
+
+			StringCipher.key = new byte[8];
+			for (int i = 0; i < StringCipher.key.Length; i++)
+			{
+				StringCipher.key[i] = (byte)seed;
+				seed >>= 8;
+			}
+		}
+
+		public static string Decode(string encoded)
+		{
+			byte[] bytes = global::System.Convert.FromBase64String(encoded);
+			for (int i = 0; i < bytes.Length; i++)
+			{
+				bytes[i] ^= key[i & 7];
+			}
+
+			return global::System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+		}
+	}
+
+	public sealed partial class MainWindow2 : global::System.Windows.Window
+	{
+		public MainWindow2()
+		{
+			this.InitializeComponent();
+			base.Loaded += new global::System.Windows.RoutedEventHandler(this.OnLoaded);
+		}
+
+		private async void OnLoaded(object sender, global::System.Windows.RoutedEventArgs e)
+		{
+			s0 viewModel = this.DataContext as s0;
+			if (viewModel != null)
+			{
+				await viewModel.f();
+			}
+		}
+	}
+
+	internal sealed class LogEntryRegex : global::System.Text.RegularExpressions.Regex
+	{
+		private LogEntryRegex()
+			: base(StringCipher.Decode(""), global::System.Text.RegularExpressions.RegexOptions.None, j.f)
+		{
+		}
+
+		internal static readonly LogEntryRegex Instance = new LogEntryRegex();
+	}
+
+	public abstract class ObservableBase : global::System.ComponentModel.INotifyPropertyChanged
+	{
+		protected ObservableBase()
+		{
+		}
+
+		public event global::System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+		/// <summary>Raises <see cref="E:PropertyChanged"/> for <paramref name="propertyName"/>.</summary>
+		public void OnPropertyChanged(string propertyName)
+		{
+			this.PropertyChanged?.Invoke(this, new global::System.ComponentModel.PropertyChangedEventArgs(propertyName));
+		}
+	}
+
+	public sealed partial class PasscodeWindow : global::System.Windows.Window
+	{
+		public PasscodeWindow()
+		{
+			this.InitializeComponent();
+			base.Loaded += new global::System.Windows.RoutedEventHandler(this.OnLoaded);
+		}
+
+		private void OnOkClick(object sender, global::System.Windows.RoutedEventArgs e)
+		{
+			base.DialogResult = true;
+		}
+
+		private void OnPreviewTextInput(object sender, global::System.Windows.Input.TextCompositionEventArgs e)
+		{
+			e.Handled = global::System.Text.RegularExpressions.Regex.IsMatch(e.Text, StringCipher.Decode(""));
+		}
+
+		private void OnLoaded(object sender, global::System.Windows.RoutedEventArgs e)
+		{
+			base.MoveFocus(new global::System.Windows.Input.TraversalRequest(global::System.Windows.Input.FocusNavigationDirection.First));
+		}
+	}
+
+	internal sealed class ItemEnumerator : global::System.Collections.Generic.IEnumerator<Node>, global::System.Collections.IEnumerator, global::System.IDisposable
+	{
+		private global::System.Collections.Generic.List<Node> items;
+
+		private int index = -1;
+
+		public ItemEnumerator(global::System.Collections.Generic.List<Node> items)
+		{
+			this.items = items;
+		}
+
+		public Node Current
+		{
+			get { return this.items[this.index]; }
+		}
+
+		object global::System.Collections.IEnumerator.Current
+		{
+			get { return this.Current; }
+		}
+
+		public void Dispose()
+		{
+		}
+
+		public bool MoveNext()
+		{
+			this.index++;
+			return this.index < this.items.Count;
+		}
+
+		public void Reset()
+		{
+			this.index = -1;
+		}
+	}
+}

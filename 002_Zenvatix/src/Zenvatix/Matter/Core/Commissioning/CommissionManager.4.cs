@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Threading.Tasks;
+using midaLio;
+using Zenvatix.Matter.Shared;
+using Zenvatix.Matter.Core.Utilities;
+using Zenvatix.Matter.Core.Utilities.MessageFrames;
+using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
+using Zenvatix.Matter.Core.Utilities.Clusters;
+using Zenvatix.Matter.Core.Pase.Connection.Transport;
+using Zenvatix.Matter.Core.Connection.Session;
+using Zenvatix.Matter.Core.Connection.Exchange;
+using Zenvatix.Matter.Core.Commissioning.DeviceInformation;
+using Zenvatix.Matter.Core.Commissioning.GeneralCommissioning;
+using Zenvatix.Matter.Core.Commissioning.NetworkCommissioning;
+using Zenvatix.Matter.Core.Commissioning.DeviceAttestation;
+using Zenvatix.Matter.Core.Commissioning.Case.Status;
+using Zenvatix.Matter.Core.Ble;
+
+namespace Zenvatix.Matter.Core.Commissioning
+{
+    /// <summary>
+    /// Manages the commissioning process of a Matter device.
+    /// </summary>
+    public partial class CommissionManager : ICommissionManager, IDisposable
+    {
+
+        // READ STANDARD MESSAGE FOR DEVICE INFO
+
+        private async Task<ATlvContainer> SendStandardReadRequestAsync(CaseResult caseResult, ExchangeManager exchangeManager,
+                                            IConnection connection, int sessionId)
+        {
+
+            var pongMessage = await MessageSender.SendStandardReadRequestAsync(caseResult, exchangeManager, connection, sessionId, Cluster.Descriptor, 1, true);
+            if (!(pongMessage.Data is ATlvContainer root))
+                return null;
+
+            if (root.Children.Count == 0)
+            {
+                Logger.Warning(StringDecoder.Decode(""),
+                    StringDecoder.Decode(""),
+                    StringDecoder.Decode(""),
+                    sessionId,
+                    pongMessage.PrettyPrintPayload());
+            }
+
+
+            return root;
+        }
+
+        public async Task<uint> OpenEnhancedCommissioningWindowCommand(CommissioningContext context)
+
+        {
+            var reportDataMessage = await MessageSender.SendStandardReadRequestAsync(context.PaseResult,
+                                            context.ExchangeManager, context.Connection, (int)0,
+                                            Cluster.OperationalCredentials,
+                                            3, encrypted:false).ConfigureAwait(false);
+
+            return TlvConverter.ConvertToUint(reportDataMessage.Data);
+
+        }
+
+
+        private async Task<DeviceCertificates> GetTheCertificateChainsAsync(CommissioningContext context)
+        {
+            var certs = new DeviceCertificates(context.PaseResult, context.ExchangeManager, context.Connection, context.SessionId);
+            await certs.GetDeviceCertificates();
+
+            return certs;
+        }
+
+
+        // DEVICE INFO WITH RETRIES
+        private async Task<DeviceGeneralInformation> ReadDeviceInfoAsync()
+        {
+            return await AsyncRetry.RetryAsync<DeviceGeneralInformation>(ReadBasicInfoAsync, StringDecoder.Decode("pds="), 4, 500);
+        }
+
+
+        // COMMISSIONING COMPLETE CHECK WITH RETRIES
+        private async Task<bool> VerifyDeviceAsync()
+        {
+            return await AsyncRetry.RetryAsync<bool>(IsCommissioningCompleteAsync, StringDecoder.Decode("otE="), 4, 500);
+        }
+
+
+        private sealed class BleSessionResult
+        {
+            private GeneralCommissioningManager GeneralManager;
+            private uint NodeId;
+            private uint FabricIndex;
+
+            public GeneralCommissioningManager GetGeneralManager()
+            {
+                return GeneralManager;
+            }
+
+            public void SetGeneralManager(GeneralCommissioningManager generalManager)
+            {
+                GeneralManager = generalManager;
+            }
+
+            public uint GetNodeId()
+            {
+                return NodeId;
+            }
+
+            public void SetNodeId(uint nodeId)
+            {
+                NodeId = nodeId;
+            }
+
+            public uint GetFabricIndex()
+            {
+                return FabricIndex;
+            }
+
+            public void SetFabricIndex(uint fabricIndex)
+            {
+                FabricIndex = fabricIndex;
+            }
+        }
+
+
+        // STEP 4: NetworkCommissioningManager
+        // Survey network interfaces (Wi-Fi, Thread)
+        public async Task<NetworkCommissioningSurvey> ManageNetworkCommissioningSurveyAsync(IBlePeripheral blePeripheral, string passcode, 
+            string wiFiSsid)
+        {
+            if (blePeripheral == null) throw new ArgumentNullException(StringDecoder.Decode(""));  // NEED BLE PERIPHERAL FOR BTP CONNECTION
+
+            var setupContext = new CommissioningContext();
+
+            try
+            {
+                var btpConnection = new BtpConnection(blePeripheral);
+
+                try
+                {
+                    await btpConnection.OpenAsync(30000).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    btpConnection.Dispose();
+                    throw;          // Throw going forward
+                }
+
+                setupContext.UseTransport(btpConnection, CommissioningTransport.Ble);
+                GeneralCommissioningManager generalManager = null;
+
+                try
+                {
+                    setupContext.PaseResult = await
+                    SessionManager.EstablishPaseSessionAsync(
+                    setupContext.ExchangeManager,
+                    setupContext.Connection,
+                    IPAddress.None,
+                    0,
+                    passcode).ConfigureAwait(false);
+                    
+
+                    // Check Pase is validity
+                    if (setupContext.PaseResult == null)
+                        throw new Exception(StringDecoder.Decode(""));
+
+
+                    // Build general
+                    generalManager = new GeneralCommissioningManager(setupContext.PaseResult,
+                    setupContext.ExchangeManager, setupContext.Connection);
+
+
+                    setupContext.GeneralInformation = await ReadGeneralInfoAsync(setupContext).ConfigureAwait(false);
+
+                    // Survey 
+                    var survey = new NetworkCommissioningSurvey
+                    {
+
+                        InferredCommunicationType = setupContext.GeneralInformation.CommunicationType,
+                        SupportsConcurrentConnection = setupContext.GeneralInformation.SupportsConcurrent,
+                        PartsList = setupContext.GeneralInformation.PartsList,
+
+                    };
+                    var networkManager = new NetworkCommissioningManager(setupContext.PaseResult,
+                    setupContext.ExchangeManager, setupContext.Connection);
+
+                    // Wi-Fi 
+                    survey.WiFiEndpoint = await ReadNetworkStatusAsync(networkManager, setupContext,
+                        NetworkCommissioningFeature.WiFiNetworkInterface).ConfigureAwait(false);
+                    survey.WiFiFeatureMap = (survey.WiFiEndpoint != null) ? networkManager.FeatureMap : 0x00;
+
+
+                    if (survey.WiFiEndpoint != null)
+                    {
+
+                        uint maxNetworks = await networkManager.ReadMaxNetworksAsync().ConfigureAwait(false);
+
+                        survey.MaxNetworks = maxNetworks;
+                        List<string> configuredNetworks = await networkManager.ReadConfiguredNetworksAsync().ConfigureAwait(false);
+
+                        survey.ConfiguredNetworks = configuredNetworks;
+
+
+                        // WI-FI SCAN ERROR IS THROWN OFF HERE
+                        try
+                        {
+
+                            var scanResults = await networkManager.ScanWiFiNetworksAsync(wiFiSsid, 1).ConfigureAwait(false);
+
+
+                            survey.ScanResults = scanResults;
+                        }
+                        catch (Exception sx)
+                        {
+                            survey.ScanError = sx.Message;     // Record error without throwing
+                        }
+                    }
+                                        
+                    // Thread
+                    var networkManagerThread = new NetworkCommissioningManager(setupContext.PaseResult,
+                    setupContext.ExchangeManager, setupContext.Connection);
+                    survey.ThreadEndpoint = await ReadNetworkStatusAsync(networkManagerThread, setupContext,
+                        NetworkCommissioningFeature.ThreadNetworkInterface).ConfigureAwait(false);
+                    survey.ThreadFeatureMap = (survey.ThreadEndpoint != null) ? networkManagerThread.FeatureMap : 0x00;
+
+                    
+                    return survey;
+                }
+
+                finally
+                {
+                    if (generalManager != null)
+                        await generalManager.RevertFailSafeAsync().ConfigureAwait(false);
+                }
+
+            } finally { setupContext.Dispose();  }
+        }
+
+    }
+}

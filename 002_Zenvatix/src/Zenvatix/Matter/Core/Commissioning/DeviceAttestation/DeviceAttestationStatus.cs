@@ -1,0 +1,11 @@
+using System.Security.Cryptography.X509Certificates;
+
+namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
+{
+    public enum DeviceAttestationStatus
+    {
+        Verified,
+        Development,
+        Unverified
+    }
+}

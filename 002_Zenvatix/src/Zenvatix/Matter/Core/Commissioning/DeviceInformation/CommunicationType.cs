@@ -1,0 +1,8 @@
+namespace Zenvatix.Matter.Core.Commissioning.DeviceInformation
+{
+    public enum CommunicationType
+    {
+        WiFi,
+        Thread
+    }
+}

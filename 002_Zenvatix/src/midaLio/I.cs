@@ -1,0 +1,555 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Timers;
+using Zenvatix.Matter.Core.Ble;
+using Zenvatix.Matter.Core.Pase.Connection.Transport.Btp;
+using Zenvatix.Matter.Shared;
+using Timer = System.Timers.Timer;
+namespace midaLio;
+internal sealed class I : IDisposable
+{
+	private readonly IBlePeripheral peripheral;
+
+	private readonly d reassembler = new d();
+
+	private readonly object syncRoot = new object();
+
+	private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
+
+	private SemaphoreSlim windowSlots;
+
+	private Timer ackTimer;
+
+	private Timer ackReceivedTimer;
+
+	private TaskCompletionSource<byte[]> handshakeResponse;
+
+	private byte nextSendSequence;
+
+	private byte lastReceivedSequence;
+
+	private bool hasReceived;
+
+	private byte lastAckedSequence;
+
+	private bool hasAcked;
+
+	private byte? pendingAck;
+
+	private int receiveWindowRemaining;
+
+	private bool connected;
+
+	private bool disposed;
+
+	private EventHandler<q> messageReceived;
+
+	private EventHandler<w> closed;
+
+	private int fragmentSize;
+
+	private byte windowSize;
+
+	private bool? subscribeBeforeFirstWrite;
+
+	internal I(IBlePeripheral blePeripheral)
+	{
+		peripheral = blePeripheral ?? throw new ArgumentNullException(midaLio.f.lo("ᆘ"));
+	}
+
+	internal void f(EventHandler<q> handler)
+	{
+		EventHandler<q> eventHandler = this.messageReceived;
+		EventHandler<q> eventHandler2;
+		do
+		{
+			eventHandler2 = eventHandler;
+			EventHandler<q> value = (EventHandler<q>)Delegate.Combine(eventHandler2, handler);
+			eventHandler = Interlocked.CompareExchange(ref this.messageReceived, value, eventHandler2);
+		}
+		while (eventHandler != eventHandler2);
+	}
+
+	internal void R(EventHandler<q> handler)
+	{
+		EventHandler<q> eventHandler = this.messageReceived;
+		EventHandler<q> eventHandler2;
+		do
+		{
+			eventHandler2 = eventHandler;
+			EventHandler<q> value = (EventHandler<q>)Delegate.Remove(eventHandler2, handler);
+			eventHandler = Interlocked.CompareExchange(ref this.messageReceived, value, eventHandler2);
+		}
+		while (eventHandler != eventHandler2);
+	}
+
+	internal void f(EventHandler<w> handler)
+	{
+		EventHandler<w> eventHandler = closed;
+		EventHandler<w> eventHandler2;
+		do
+		{
+			eventHandler2 = eventHandler;
+			EventHandler<w> value = (EventHandler<w>)Delegate.Combine(eventHandler2, handler);
+			eventHandler = Interlocked.CompareExchange(ref closed, value, eventHandler2);
+		}
+		while (eventHandler != eventHandler2);
+	}
+
+	internal void R(EventHandler<w> handler)
+	{
+		EventHandler<w> eventHandler = closed;
+		EventHandler<w> eventHandler2;
+		do
+		{
+			eventHandler2 = eventHandler;
+			EventHandler<w> value = (EventHandler<w>)Delegate.Remove(eventHandler2, handler);
+			eventHandler = Interlocked.CompareExchange(ref closed, value, eventHandler2);
+		}
+		while (eventHandler != eventHandler2);
+	}
+
+	internal bool f()
+	{
+		lock (syncRoot)
+		{
+			return connected;
+		}
+	}
+
+	internal int nr()
+	{
+		return fragmentSize;
+	}
+
+	private void SetFragmentSize(int value)
+	{
+		fragmentSize = value;
+	}
+
+	internal byte ns()
+	{
+		return windowSize;
+	}
+
+	private void SetWindowSize(byte value)
+	{
+		windowSize = value;
+	}
+
+	internal bool? nt()
+	{
+		return subscribeBeforeFirstWrite;
+	}
+
+	internal void f(bool? value)
+	{
+		subscribeBeforeFirstWrite = value;
+	}
+
+	internal async Task nx(int timeout)
+	{
+		ThrowIfDisposed();
+		peripheral.IndicationReceived += OnIndicationReceived;
+		peripheral.Disconnected += OnDisconnected;
+		await peripheral.OpenAsync(timeout).ConfigureAwait(continueOnCapturedContext: false);
+		handshakeResponse = new TaskCompletionSource<byte[]>();
+		ushort mtu = (ushort)peripheral.AttributeMtu;
+		byte[] handshakeRequest = midaLio.j.f(mtu, (byte)6);
+		bool subscribeFirst = this.nt() ?? peripheral.SubscribeBeforeFirstWrite;
+		if (subscribeFirst)
+		{
+			await peripheral.SubscribeAsync(timeout).ConfigureAwait(continueOnCapturedContext: false);
+		}
+		Logger.Info(midaLio.f.lo("ᆙ"), midaLio.f.lo("ᆚ"), string.Format(midaLio.f.lo("ᆛ"), mtu, (byte)6) + string.Format(midaLio.f.lo("ᆜ"), System.BitConverter.ToString(handshakeRequest), subscribeFirst));
+		await peripheral.WriteAsync(handshakeRequest).ConfigureAwait(continueOnCapturedContext: false);
+		if (!subscribeFirst)
+		{
+			await peripheral.SubscribeAsync(timeout).ConfigureAwait(continueOnCapturedContext: false);
+		}
+		Task<byte[]> task = handshakeResponse.Task;
+		if (await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(continueOnCapturedContext: false) != task)
+		{
+			throw new BtpException(string.Format(midaLio.f.lo("ᆟ"), timeout));
+		}
+		A response = midaLio.j.f(await task.ConfigureAwait(continueOnCapturedContext: false));
+		int maxPayload = peripheral.AttributeMtu - 3;
+		int negotiatedFragmentSize = Math.Min((int)response.nm(), maxPayload);
+		byte negotiatedWindowSize = Math.Min(response.R(), (byte)6);
+		lock (syncRoot)
+		{
+			SetFragmentSize(negotiatedFragmentSize);
+			SetWindowSize(negotiatedWindowSize);
+			windowSlots = new SemaphoreSlim((int)negotiatedWindowSize, (int)negotiatedWindowSize);
+			receiveWindowRemaining = negotiatedWindowSize;
+			handshakeResponse = null;
+			connected = true;
+		}
+		StartAckReceivedTimer(restart: false);
+		Logger.Info(midaLio.f.lo("ᆠ"), midaLio.f.lo("ᆡ"), string.Format(midaLio.f.lo("ᆢ"), response, negotiatedFragmentSize) + string.Format(midaLio.f.lo("ᆤ"), negotiatedFragmentSize - midaLio.N.f(false, false)));
+	}
+
+	private void OnIndicationReceived(object sender, BleDataReceivedEventArgs e)
+	{
+		try
+		{
+			TaskCompletionSource<byte[]> taskCompletionSource;
+			lock (syncRoot)
+			{
+				taskCompletionSource = handshakeResponse;
+			}
+			if (taskCompletionSource != null)
+			{
+				taskCompletionSource.TrySetResult(e.Data);
+			}
+			else
+			{
+				HandlePacket(e.Data);
+			}
+		}
+		catch (Exception ex)
+		{
+			Logger.Error(midaLio.f.lo("ᆦ"), midaLio.f.lo("ᆧ"), string.Format(midaLio.f.lo("ᆨ"), ex));
+			Fail(ex);
+		}
+	}
+
+	private void HandlePacket(byte[] data)
+	{
+		N packet = midaLio.N.f(data);
+		int released = 0;
+		bool ackNow = false;
+		byte[] message = null;
+		lock (syncRoot)
+		{
+			if (!connected)
+			{
+				return;
+			}
+			if (packet.M())
+			{
+				released = ProcessAck(packet.og().Value);
+			}
+			CheckSequence(packet.of());
+			lastReceivedSequence = packet.of();
+			hasReceived = true;
+			if (!packet.C())
+			{
+				pendingAck = packet.of();
+				receiveWindowRemaining--;
+				ackNow = receiveWindowRemaining <= 1;
+			}
+		}
+		if (released > 0)
+		{
+			windowSlots.Release(released);
+		}
+		if (!packet.C())
+		{
+			message = reassembler.f(packet);
+		}
+		if (message != null)
+		{
+			this.messageReceived?.Invoke(this, new q(message));
+		}
+		if (ackNow)
+		{
+			ScheduleStandaloneAck();
+		}
+		else
+		{
+			StartAckTimer();
+		}
+	}
+
+	private int ProcessAck(byte ackNumber)
+	{
+		int inFlight = this.InFlightCount();
+		if (inFlight == 0)
+		{
+			throw new BtpException(string.Format(midaLio.f.lo("ᆩ"), ackNumber));
+		}
+		byte lastAcked = ((!hasAcked) ? ((byte)(nextSendSequence - inFlight - 1)) : lastAckedSequence);
+		int acked = (byte)(ackNumber - lastAcked);
+		if (acked <= 0 || acked > inFlight)
+		{
+			throw new BtpException(string.Format(midaLio.f.lo("ᆪ"), ackNumber, lastAcked, inFlight));
+		}
+		lastAckedSequence = ackNumber;
+		hasAcked = true;
+		if (this.InFlightCount() == 0)
+		{
+			StopAckReceivedTimer();
+		}
+		return acked;
+	}
+
+	private int InFlightCount()
+	{
+		if (!hasAcked)
+		{
+			return nextSendSequence;
+		}
+		return (byte)(nextSendSequence - lastAckedSequence - 1);
+	}
+
+	private void CheckSequence(byte sequence)
+	{
+		if (hasReceived)
+		{
+			byte expected = (byte)(lastReceivedSequence + 1);
+			if (sequence != expected)
+			{
+				throw new BtpException(string.Format(midaLio.f.lo("ᆫ"), expected, sequence));
+			}
+		}
+	}
+
+	private byte? TakePendingAck()
+	{
+		byte? result = pendingAck;
+		if (result.HasValue)
+		{
+			pendingAck = null;
+			receiveWindowRemaining = this.ns();
+		}
+		return result;
+	}
+
+	private async Task SendStandaloneAckAsync()
+	{
+		byte sequence;
+		byte? ack;
+		lock (syncRoot)
+		{
+			if (!connected)
+			{
+				return;
+			}
+			ack = TakePendingAck();
+			if (!ack.HasValue)
+			{
+				return;
+			}
+			sequence = nextSendSequence;
+			nextSendSequence = (byte)(nextSendSequence + 1);
+		}
+		await windowSlots.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+		N packet = new N(midaLio.T.Acknowledgement, sequence, ack, 0, null);
+		await peripheral.WriteAsync(packet.ok()).ConfigureAwait(continueOnCapturedContext: false);
+		StopAckTimer();
+		StartAckReceivedTimer(restart: true);
+		Logger.Debug(midaLio.f.lo("ᆸ"), midaLio.f.lo("ᆹ"), string.Format(midaLio.f.lo("ᆺ"), ack.Value));
+	}
+
+	private void ScheduleStandaloneAck()
+	{
+		Task.Run(RunStandaloneAckAsync);
+	}
+
+	private void StartAckTimer()
+	{
+		lock (syncRoot)
+		{
+			if (connected && ackTimer == null)
+			{
+				ackTimer = new Timer(2500.0)
+				{
+					AutoReset = false
+				};
+				ackTimer.Elapsed += OnAckTimerElapsed;
+				ackTimer.Start();
+			}
+		}
+	}
+
+	private void StopAckTimer()
+	{
+		lock (syncRoot)
+		{
+			if (ackTimer != null)
+			{
+				ackTimer.Stop();
+				ackTimer.Dispose();
+				ackTimer = null;
+			}
+		}
+	}
+
+	private void StartAckReceivedTimer(bool restart)
+	{
+		lock (syncRoot)
+		{
+			if (!connected)
+			{
+				return;
+			}
+			if (ackReceivedTimer != null)
+			{
+				if (!restart)
+				{
+					return;
+				}
+				ackReceivedTimer.Stop();
+				ackReceivedTimer.Dispose();
+				ackReceivedTimer = null;
+			}
+			if (InFlightCount() != 0)
+			{
+				ackReceivedTimer = new Timer(15000.0)
+				{
+					AutoReset = false
+				};
+				ackReceivedTimer.Elapsed += OnAckReceivedTimeout;
+				ackReceivedTimer.Start();
+			}
+		}
+	}
+
+	private void StopAckReceivedTimer()
+	{
+		if (ackReceivedTimer != null)
+		{
+			ackReceivedTimer.Stop();
+			ackReceivedTimer.Dispose();
+			ackReceivedTimer = null;
+		}
+	}
+
+	private void OnDisconnected(object sender, BleDisconnectedEventArgs e)
+	{
+		lock (syncRoot)
+		{
+			connected = false;
+		}
+		closed?.Invoke(this, new w(new BtpException(midaLio.f.lo("ᆯ") + e.Reason), e.Expected));
+	}
+
+	private void Fail(Exception error)
+	{
+		lock (syncRoot)
+		{
+			if (!connected)
+			{
+				return;
+			}
+			connected = false;
+		}
+		reassembler.ou();
+		closed?.Invoke(this, new w(error, false));
+	}
+
+	internal async Task f(byte[] message)
+	{
+		ThrowIfDisposed();
+		if (message == null)
+		{
+			throw new ArgumentNullException(midaLio.f.lo("ᆰ"));
+		}
+		if (!this.f())
+		{
+			throw new BtpException(midaLio.f.lo("ᆱ"));
+		}
+		await sendLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+		try
+		{
+			F fragmenter = new F(message, nr());
+			int count = 0;
+			while (fragmenter.nq())
+			{
+				await windowSlots.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+				byte sequence;
+				byte? ack;
+				lock (syncRoot)
+				{
+					sequence = nextSendSequence;
+					nextSendSequence = (byte)(nextSendSequence + 1);
+					ack = TakePendingAck();
+				}
+				N packet = fragmenter.f(sequence, ack);
+				await peripheral.WriteAsync(packet.ok()).ConfigureAwait(continueOnCapturedContext: false);
+				count++;
+				if (ack.HasValue)
+				{
+					StopAckTimer();
+				}
+				StartAckReceivedTimer(restart: true);
+			}
+			Logger.Debug(midaLio.f.lo("ᆲ"), midaLio.f.lo("ᆳ"), string.Format(midaLio.f.lo("ᆴ"), message.Length, count));
+		}
+		finally
+		{
+			sendLock.Release();
+		}
+	}
+
+	internal async Task ob()
+	{
+		lock (syncRoot)
+		{
+			connected = false;
+		}
+		StopAckTimer();
+		lock (syncRoot)
+		{
+			StopAckReceivedTimer();
+		}
+		peripheral.IndicationReceived -= OnIndicationReceived;
+		peripheral.Disconnected -= OnDisconnected;
+		reassembler.ou();
+		await peripheral.CloseAsync().ConfigureAwait(continueOnCapturedContext: false);
+	}
+
+	private async Task RunStandaloneAckAsync()
+	{
+		try
+		{
+			await SendStandaloneAckAsync().ConfigureAwait(continueOnCapturedContext: false);
+		}
+		catch (Exception ex)
+		{
+			Logger.Error(midaLio.f.lo("ᇁ"), midaLio.f.lo("ᇂ"), string.Format(midaLio.f.lo("ᇃ"), ex));
+			Fail(ex);
+		}
+	}
+
+	private void OnAckTimerElapsed(object sender, ElapsedEventArgs e)
+	{
+		StopAckTimer();
+		ScheduleStandaloneAck();
+	}
+
+	private void OnAckReceivedTimeout(object sender, ElapsedEventArgs e)
+	{
+		Fail(new BtpException(string.Format(midaLio.f.lo("ᇄ"), 15000)));
+	}
+
+	private void ThrowIfDisposed()
+	{
+		if (disposed)
+		{
+			throw new ObjectDisposedException(midaLio.f.lo("ᇅ"));
+		}
+	}
+
+	public void Dispose()
+	{
+		if (disposed)
+		{
+			return;
+		}
+		disposed = true;
+		try
+		{
+			ob().GetAwaiter().GetResult();
+		}
+		catch (Exception ex)
+		{
+			Logger.Error(midaLio.f.lo("ᇆ"), midaLio.f.lo("ᇇ"), string.Format(midaLio.f.lo("ᇈ"), ex));
+		}
+		sendLock.Dispose();
+		windowSlots?.Dispose();
+		reassembler.ou();
+	}
+}
