@@ -39,7 +39,7 @@ using Timer = System.Timers.Timer;
 
 namespace midaLio;
 
-public sealed partial class MainViewModel : ObservableBase, IDisposable, IWifiProvider
+public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifiProvider
 {
     private readonly ObservableCollection<NetworkInterface> _networkInterfaces;
 
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel : ObservableBase, IDisposable, IWifiPr
     private static readonly HttpClient SharedHttpClient = new();
     private static DateTime UnixEpoch = new(1970, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc);
 
-    public MainViewModel()
+    public MatterViewModel()
     {
         var version = Assembly.GetExecutingAssembly().GetName().Version;
         AppVersion = StringCipher.Decode("Bw==") + version!.ToString();

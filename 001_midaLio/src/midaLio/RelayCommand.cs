@@ -29,6 +29,8 @@ namespace midaLio
             _execute(parameter);
         }
 
+        public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
+
         public event EventHandler? CanExecuteChanged
         {
             add => CommandManager.RequerySuggested += value;

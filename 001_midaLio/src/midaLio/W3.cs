@@ -76,60 +76,6 @@ namespace midaLio
 		}
 	}
 
-	internal class Cipher
-	{
-		protected readonly RequestPayload defaultKey;
-
-		private System.Guid sessionId;
-
-		private byte[] sessionKey;
-
-		public Cipher()
-		{
-			this.defaultKey = DefaultKeySettings;
-		}
-
-		public static readonly RequestPayload DefaultKeySettings = new RequestPayload(IdentityEncoder.f(StringCipher.Decode("")), IdentityEncoder.f(StringCipher.Decode("QWo=")), 3072);
-
-		public System.Guid GetSessionId()
-		{
-			return this.sessionId;
-		}
-
-		public void SetSessionId(System.Guid id)
-		{
-			this.sessionId = id;
-		}
-
-		public byte[] GetSessionKey()
-		{
-			return this.sessionKey;
-		}
-
-		public void SetSessionKey(byte[] key)
-		{
-			this.sessionKey = key;
-		}
-
-		internal byte[] Unwrap(byte[] data)
-		{
-			Cb body = new Cb(this.defaultKey.GetBodyData());
-			Cb value = new Cb(data);
-			Cb header = new Cb(this.defaultKey.GetHeaderData());
-			return body.f(value, header).ya();
-		}
-
-		public byte[] Encrypt(byte[] data, byte[] nonce)
-		{
-			return gp.f(this.GetSessionKey(), (byte[])null, data, nonce);
-		}
-
-		public byte[] Decrypt(byte[] data, byte[] nonce)
-		{
-			return gp.R(this.GetSessionKey(), (byte[])null, data, nonce);
-		}
-	}
-
 	public sealed class PasscodeViewModel : ObservableBase
 	{
 		private string passcode;
@@ -188,20 +134,16 @@ namespace midaLio
 			base.Loaded += new global::System.Windows.RoutedEventHandler(this.OnLoaded);
 		}
 
-		private async void OnLoaded(object sender, global::System.Windows.RoutedEventArgs e)
+		private void OnLoaded(object sender, global::System.Windows.RoutedEventArgs e)
 		{
-			s0 viewModel = this.DataContext as s0;
-			if (viewModel != null)
-			{
-				await viewModel.f();
-			}
+			ShutdownHelper.adv();
 		}
 	}
 
 	internal sealed class LogEntryRegex : global::System.Text.RegularExpressions.Regex
 	{
 		private LogEntryRegex()
-			: base(StringCipher.Decode(""), global::System.Text.RegularExpressions.RegexOptions.None, j.f)
+			: base(StringCipher.Decode(""), global::System.Text.RegularExpressions.RegexOptions.None, global::System.Text.RegularExpressions.Regex.InfiniteMatchTimeout)
 		{
 		}
 
@@ -221,6 +163,8 @@ namespace midaLio
 		{
 			this.PropertyChanged?.Invoke(this, new global::System.ComponentModel.PropertyChangedEventArgs(propertyName));
 		}
+
+		public void RaisePropertyChanged(string propertyName) => this.OnPropertyChanged(propertyName);
 	}
 
 	public sealed partial class PasscodeWindow : global::System.Windows.Window

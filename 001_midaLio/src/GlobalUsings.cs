@@ -1,0 +1,7 @@
+// Names that the files use for classes that stand under another name.
+global using DelegateCommand = midaLio.RelayCommand;
+global using RelayCommand2 = midaLio.RelayCommand;
+global using NotifyPropertyChangedBase = midaLio.ObservableBase;
+global using ViewModelBase = midaLio.ObservableBase;
+global using SiteMode = midaLio.AppMode;
+global using FieldScratch = midaLio.IntBlock;

@@ -1,0 +1,7 @@
+// INTERIM: placeholders until the Matter page, the Apple TV page and the updater come into the build.
+namespace midaLio
+{
+    public sealed class MatterViewModel : IDisposable { public void Dispose() { } }
+    public sealed class AppleTvViewModel : IDisposable { public void Dispose() { } }
+    internal static class ShutdownHelper { public static void R() { } public static void adv() { } }
+}
