@@ -67,7 +67,7 @@ namespace Zenvatix.Matter.Core.Utilities.Serialisation.Tlv
             {
                 if (tag.StartsWith("0b8="))
                 {
-                    tag = tag.Substring(2);
+                    tag = tag.Substring(4);
                 }
 
                 var firstPath = tag.IndexOf("/");
