@@ -12,7 +12,7 @@ namespace Zenvatix.Data.TLV
         /// Returns 0x00 both when the tag is absent and when offset is past the value, so a real
         /// zero byte cannot be told apart from a missing one.
         /// </summary>
-        public static byte GetByte(List<TlvItem> col, int key, int offset)
+        public static byte GetByte(List<TlvItem> col, int key, int offset = 0)
         {
             var itm = col.Find(i => i.Type == key);
             if (itm != null && offset < itm.Length)
@@ -78,6 +78,10 @@ namespace Zenvatix.Data.TLV
                         break;
                 }
             }
+
+            // a zero-length item at the very end has no value byte to reach the Value state
+            if (state == DecodeState.Value && length == 0 && output.Find(ii => ii.Type == type) == null)
+                output.Add(new TlvItem { Type = type, Length = 0, Value = new byte[0] });
 
             return output;
         }

@@ -56,6 +56,16 @@ namespace Zenvatix.Protocol.CompanionLink
                 switch (_rcvState)
                 {
                     case PacketReceiveState.NewMessage:
+                        // a header split across reads is kept until its 4 bytes are in
+                        if (bytesIn - pos < 4)
+                        {
+                            _packetBuffer = new byte[4];
+                            _packetPos = bytesIn - pos;
+                            System.Array.Copy(data, pos, _packetBuffer, 0, _packetPos);
+                            _rcvState = PacketReceiveState.Continuation;
+                            return;
+                        }
+
                         // check the length for the message
                         int messageLength = GetMessageLength(data, pos);
 
@@ -81,10 +91,19 @@ namespace Zenvatix.Protocol.CompanionLink
                     case PacketReceiveState.Continuation:
                         {
                             int getlen = _packetBuffer.Length - _packetPos;
-                            if (bytesIn >= getlen)
+                            if (bytesIn - pos >= getlen)
                             {
                                 System.Array.Copy(data, pos, _packetBuffer, _packetPos, getlen);
                                 pos += getlen;
+                                if (_packetBuffer.Length == 4 && GetMessageLength(_packetBuffer, 0) > 0)
+                                {
+                                    // the header is whole: go on for its payload
+                                    var header = _packetBuffer;
+                                    _packetBuffer = new byte[GetMessageLength(header, 0) + 4];
+                                    System.Array.Copy(header, _packetBuffer, 4);
+                                    _packetPos = 4;
+                                    break;
+                                }
                                 MessageHandler(_packetBuffer);
                                 _rcvState = PacketReceiveState.NewMessage;
                             }
@@ -237,7 +256,7 @@ namespace Zenvatix.Protocol.CompanionLink
         public TlvResult LastResult;
         private string _clientName;
 
-        public CLinkPair(Licensing.LicenceManifest manifest = null)
+        public CLinkPair(midaLio.SystemConfig manifest = null)
         {
             _clientName = "Zenvatix Module";
 
@@ -250,7 +269,7 @@ namespace Zenvatix.Protocol.CompanionLink
                     _clientName = manifest.Client.ClientName;
                 }
 
-                _srp.Initialise(Guid.Parse(manifest.Client.GUID),
+                _srp.Initialise(Guid.Parse(manifest.Client.Guid),
                     ByteUtils.StringToByteArray(manifest.Client.PrivateKey),
                     Guid.Empty);
             }
