@@ -3,5 +3,4 @@ namespace midaLio
 {
     public sealed class MatterViewModel : IDisposable { public void Dispose() { } }
     public sealed class AppleTvViewModel : IDisposable { public void Dispose() { } }
-    internal static class ShutdownHelper { public static void R() { } public static void adv() { } }
 }

@@ -49,7 +49,7 @@ namespace midaLio
 
                     Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog
                     {
-                        FileName = $"{System.DateTime.Now:u}",
+                        FileName = $"{System.DateTime.Now:yyyy-MM-dd HH-mm-ss}",
                         DefaultExt = StringDecoder.Decode(".ctl"),
                         Filter = StringDecoder.Decode("PFVpUrapo\u0016!9@{.n\u0010%"),
                     };
