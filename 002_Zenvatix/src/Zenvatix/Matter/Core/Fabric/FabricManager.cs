@@ -10,6 +10,7 @@ using Org.BouncyCastle.X509;
 using Zenvatix.Matter.Core.Commissioning;
 using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Shared;
+using midaLio;
 
 namespace Zenvatix.Matter.Core.Fabric
 {
@@ -137,7 +138,7 @@ namespace Zenvatix.Matter.Core.Fabric
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error("FabricManager", "SetDataDirectory", "Invalid data directory '{0}'. Using default. Error: {1}", dataDirectory, _dataDirectory, ex.Message);
+                    Logger.Error("FabricManager", "SetDataDirectory", "Invalid data directory '{0}'. Using default. Error: {1}", dataDirectory, ex.Message);
                 }
             }
         }
