@@ -11,9 +11,9 @@ internal sealed class AesCtrKeyStream : IDisposable
     public AesCtrKeyStream(byte[] key, byte[] iv)
     {
         if (key == null)
-            throw new ArgumentNullException(StringDecoder.Decode("ivd3"));
+            throw new ArgumentNullException(midaLio.StringDecoder.Decode("ivd3"));
         if (iv == null)
-            throw new ArgumentNullException(StringDecoder.Decode("j/1gbEc="));
+            throw new ArgumentNullException(midaLio.StringDecoder.Decode("j/1gbEc="));
 
         this.aes = Aes.Create();
         this.aes.Key = key;

@@ -29,9 +29,9 @@ internal static class BtpFrame
     internal static void SetNibble(byte[] buffer, int index, byte value)
     {
         if (buffer == null)
-            throw new ArgumentNullException(StringDecoder.Decode(""));
+            throw new ArgumentNullException(midaLio.StringDecoder.Decode(""));
         if (index < 0 || index >= 8)
-            throw new ArgumentOutOfRangeException(StringDecoder.Decode("iPxqalo="));
+            throw new ArgumentOutOfRangeException(midaLio.StringDecoder.Decode("iPxqalo="));
 
         int position = index / 2;
         if (index % 2 == 0)
@@ -59,22 +59,22 @@ internal static class BtpFrame
     internal static BtpHeader ParseHeader(byte[] data)
     {
         if (data == null)
-            throw new ArgumentNullException(StringDecoder.Decode(""));
+            throw new ArgumentNullException(midaLio.StringDecoder.Decode(""));
         if (data.Length < 6)
-            throw new BtpException(string.Format(StringDecoder.Decode(""), data.Length, 6));
+            throw new BtpException(string.Format(midaLio.StringDecoder.Decode(""), data.Length, 6));
         if (data[0] != 0x65 || data[1] != 0x6C)
-            throw new BtpException(string.Format(StringDecoder.Decode(""), data[0], data[1], (byte)0x65, (byte)0x6C));
+            throw new BtpException(string.Format(midaLio.StringDecoder.Decode(""), data[0], data[1], (byte)0x65, (byte)0x6C));
 
         var opcode = data[2];
         ushort segmentSize = (ushort)(data[3] | data[4] << 8);
         byte windowSize = data[5];
 
         if (opcode != 0x04)
-            throw new BtpException(string.Format(StringDecoder.Decode(""), opcode, (byte)0x04));
+            throw new BtpException(string.Format(midaLio.StringDecoder.Decode(""), opcode, (byte)0x04));
         if (segmentSize < 6)
-            throw new BtpException(string.Format(StringDecoder.Decode(""), segmentSize));
+            throw new BtpException(string.Format(midaLio.StringDecoder.Decode(""), segmentSize));
         if (windowSize == 0x00)
-            throw new BtpException(StringDecoder.Decode(""));
+            throw new BtpException(midaLio.StringDecoder.Decode(""));
 
         return new BtpHeader(opcode, segmentSize, windowSize);
     }

@@ -9,9 +9,9 @@ internal static class CcmCipher
     internal static byte[] SealWithHeader(byte[] payload, byte[] key, uint messageCounter, ushort sessionId, ulong destinationNodeId, ulong sourceNodeId, byte messageFlags)
     {
         if (payload == null)
-            throw new ArgumentNullException(StringDecoder.Decode(""));
+            throw new ArgumentNullException(midaLio.StringDecoder.Decode(""));
         if (key == null)
-            throw new ArgumentNullException(StringDecoder.Decode("iKB8REcg"));
+            throw new ArgumentNullException(midaLio.StringDecoder.Decode("iKB8REcg"));
         byte[] counterBytes, sourceBytes;
         byte[] securityFlags = new byte[1];
         counterBytes = BitConverter.GetBytes(messageCounter);
@@ -19,7 +19,7 @@ internal static class CcmCipher
             Array.Reverse(counterBytes);
         sourceBytes = new byte[8];
         if (sourceNodeId != 0UL)
-            sourceBytes = BitConverter.GetBytes(sourceNodeId).Reverse().ToArray();
+            sourceBytes = BitConverter.GetBytes(sourceNodeId);
         byte[] sessionBytes, destinationBytes;
         byte[] nonce = new byte[1].Concat(counterBytes).Concat(sourceBytes).ToArray();
         sessionBytes = BitConverter.GetBytes(sessionId);
@@ -27,7 +27,7 @@ internal static class CcmCipher
             Array.Reverse(sessionBytes);
         destinationBytes = new byte[8];
         if (destinationNodeId != 0UL)
-            destinationBytes = BitConverter.GetBytes(destinationNodeId).Reverse().ToArray();
+            destinationBytes = BitConverter.GetBytes(destinationNodeId);
         byte[] additionalData = new byte[] { messageFlags }.Concat(sessionBytes).Concat(securityFlags).Concat(counterBytes).Concat(sourceBytes).Concat(destinationBytes).ToArray();
         return CcmCipher.Encrypt(key, payload, nonce, additionalData);
     }

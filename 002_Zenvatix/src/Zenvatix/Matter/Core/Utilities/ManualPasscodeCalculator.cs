@@ -3,6 +3,7 @@ using System.Globalization;
 using Zenvatix.Matter.Core.Utilities.Onboarding;
 
 namespace Zenvatix.Matter.Core.Utilities;
+using StringDecoder = midaLio.StringDecoder;
 
 public class ManualPasscodeCalculator
 {

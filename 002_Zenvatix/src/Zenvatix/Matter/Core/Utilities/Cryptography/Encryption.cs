@@ -37,9 +37,8 @@ namespace Zenvatix.Matter.Core.Utilities.Cryptography
             byte[] nodeId = new byte[8];
             if (sourceNodeId != 0)
             {
-                // The bytes are reversed from host order, which gives most significant first on a
-                // little-endian host. A zero ID leaves 8 zero bytes.
-                nodeId = BitConverter.GetBytes(sourceNodeId).Reverse().ToArray();
+                // Little-endian, as in the message header. A zero ID leaves 8 zero bytes.
+                nodeId = BitConverter.GetBytes(sourceNodeId);
             }
 
             // The nonce is 1 + 4 + 8 = 13 bytes, within the 7 to 13 bytes that CCM allows.
@@ -54,7 +53,7 @@ namespace Zenvatix.Matter.Core.Utilities.Cryptography
             byte[] destinationNode = new byte[8];
             if (destinationNodeId != 0)
             {
-                destinationNode = BitConverter.GetBytes(destinationNodeId).Reverse().ToArray();
+                destinationNode = BitConverter.GetBytes(destinationNodeId);
             }
 
             // The header is 24 bytes: flags 1, session 2, security 1, counter 4, source 8 and

@@ -1,6 +1,7 @@
 using System.Linq;
 using Zenvatix.Matter.Core.Connection.Protocol;
 using Zenvatix.Matter.Core.Utilities.Clusters;
+using Zenvatix.Matter.Core.Utilities.Cryptography;
 using Zenvatix.Matter.Core.Utilities.MessageFrames.InformationBlocks;
 using Zenvatix.Matter.Core.Utilities.Serialisation;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
@@ -83,7 +84,7 @@ public class InvokeRequestMessage
                                 }
                             }
                         },
-                        new TlvUnsignedInteger(255uL, new TlvTag(TagControl.ContextSpecific, 12uL))
+                        new TlvUnsignedInteger(12uL, new TlvTag(TagControl.ContextSpecific, 255uL))
                     }
         };
         return TlvSerialiser.Serialise(obj);
@@ -92,7 +93,7 @@ public class InvokeRequestMessage
     public byte[] GetEncryptedPayloadBytes()
     {
         PayloadHeader payloadHeader = new PayloadHeader(ExchangeFlags.I | _ack, OpCodes.InvokeRequestMessage, _exchangeId, 1, _ackedMessageCounter, null);
-        return CcmCipher.SealWithHeader(payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray(), _key, _packetCounter, _sessionId, _destNodeId, _sourceNodeId, 5);
+        return Encryption.EncryptPayload(payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray(), _key, _packetCounter, _sessionId, _destNodeId, _sourceNodeId, 5);
     }
 
     private byte[] GetPacketHeaderBytes()

@@ -69,7 +69,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
             if ((SecurityFlag & SecurityFlags.MX) == SecurityFlags.MX)//mask to only check for the single bit and compare for equality
             {
                 //2 byte length of the message extensions
-                var mxLength = span.Slice(cursor, 2).ToArray().Reverse().ToArray();
+                var mxLength = span.Slice(cursor, 2).ToArray();
                 cursor += 2;
 
                 var extLength = BitConverter.ToUInt16(mxLength, 0);

@@ -105,7 +105,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
             if ((ExchangeFlag & ExchangeFlags.SX) == ExchangeFlags.SX)
             {
                 //2 byte length of the message extensions
-                var mxLength = s.Slice(cursor, 2).ToArray().Reverse().ToArray();
+                var mxLength = s.Slice(cursor, 2).ToArray();
                 cursor += 2;
 
                 var extLength=BitConverter.ToUInt16(mxLength, 0);

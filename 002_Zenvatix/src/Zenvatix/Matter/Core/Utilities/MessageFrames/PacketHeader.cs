@@ -57,12 +57,12 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
             messageBytes.AddRange(counterBytes);
             if ((MessageFlag & MessageFlags.S) == MessageFlags.S)
             {
-                var sourceNodeId = BitConverter.GetBytes(SourceNodeId).Reverse().ToArray();
+                var sourceNodeId = BitConverter.GetBytes(SourceNodeId);
                 messageBytes.AddRange(sourceNodeId);
             }
             if ((MessageFlag & MessageFlags.DSIZ8) == MessageFlags.DSIZ8)
             {
-                var destNodeId = BitConverter.GetBytes(DestNodeId).Reverse().ToArray();
+                var destNodeId = BitConverter.GetBytes(DestNodeId);
                 messageBytes.AddRange(destNodeId);
             }
             return messageBytes.ToArray();

@@ -1,6 +1,8 @@
 using Zenvatix.Matter.Core.Utilities.Cryptography;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Zenvatix.Matter.Core.Utilities.MessageFrames
 {
@@ -13,6 +15,11 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
         public bool ChunkedMessage { get; set; }
 
         public MessageFrame DeserialisedMessageFrame { get; private set; }
+
+        /// <summary>
+        /// The attribute reports of this message, or of all the chunks once merged.
+        /// </summary>
+        public List<AttributeReport> AttributeReports { get; private set; } = new List<AttributeReport>();
         /// <summary>
         /// parse the bytes back to MessageFrame classes...
         /// </summary>
@@ -25,6 +32,20 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
             Parse(decryptedPayload, response);
         }
 
+        /// <summary>
+        /// Takes the attribute reports of all the chunks, list items appended to their list, and the
+        /// value of the first attribute as Data.
+        /// </summary>
+        public void MergeAttributeReports(List<AttributeReport> reports)
+        {
+            AttributeReports = AttributeReport.Merge(reports);
+            var first = AttributeReports.FirstOrDefault(report => !report.IsStatus);
+            if (first != null)
+            {
+                Data = first.Value;
+            }
+        }
+
         #region Private Methods
 
         private void Parse(byte[] message, MessageFrame messageFrame)
@@ -34,6 +55,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
                 messageFrame.Payload.DecodePayload(message);
                 DeserialisedMessageFrame = messageFrame;
                 var payloadStructure = messageFrame.Payload.PayloadStructure;
+                AttributeReports = AttributeReport.ReadAll(payloadStructure);
                 if (payloadStructure.TryGetTlvElement(3, out var tlvElement))//check if chunked message
                 {
                     ChunkedMessage = TlvConverter.ConvertToBool(tlvElement);

@@ -24,9 +24,9 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
 
         public StatusReport(GeneralCode code, byte protocolId = 0, byte protocolCode = 1)
         {
-            GeneralCodeBytes = BitConverter.GetBytes((int)code);
+            GeneralCodeBytes = BitConverter.GetBytes((short)code);
             GeneralCodeEnum = code;
-            ProtocolIdBytes = BitConverter.GetBytes((short)protocolId);
+            ProtocolIdBytes = BitConverter.GetBytes((int)protocolId);
             ProtocolCodeBytes = BitConverter.GetBytes((short)protocolCode);
             AdditionalInformation = Array.Empty<byte>();
             PrintStatusInfo();

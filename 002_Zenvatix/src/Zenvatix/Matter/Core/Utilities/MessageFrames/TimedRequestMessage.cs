@@ -121,7 +121,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
 		public byte[] GetFullBytes()
 		{
 			PayloadHeader payloadHeader = new PayloadHeader(
-				ExchangeFlags.I | ack, OpCodes.InvokeRequestMessage, exchangeId, 1, 0, null);
+				ExchangeFlags.I | ack, OpCodes.TimedRequest, exchangeId, 1, 0, null);
 
 			byte[] encryptedPayload = payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray();
 

@@ -1,4 +1,5 @@
 namespace Zenvatix.Matter.Core.Utilities.MessageFrames.InformationBlocks;
+using StringDecoder = midaLio.StringDecoder;
 
 public class StatusIb
 {
