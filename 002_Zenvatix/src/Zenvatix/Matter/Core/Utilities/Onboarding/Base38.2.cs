@@ -13,6 +13,11 @@ namespace Zenvatix.Matter.Core.Utilities.Onboarding
 	public static partial class Base38
 	{
 		/// <summary>
+		/// The 38 characters of the Matter onboarding alphabet, in the order of their values.
+		/// </summary>
+		private const string BASE38_CHARS = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-.";
+
+		/// <summary>
 		/// Number of characters required to encode each group of bytes.
 		/// </summary>
 		private static readonly int[] CHARS_PER_GROUP = new int[] { 2, 4, 5 };
