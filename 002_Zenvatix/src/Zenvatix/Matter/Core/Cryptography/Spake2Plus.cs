@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using Zenvatix.Matter.Core.Pase.Messages;
 using Org.BouncyCastle.Math.EC;
+using ECPoint = Org.BouncyCastle.Math.EC.ECPoint;
 using Zenvatix.Matter.Core.Commissioning.Pase.Messages;
 using System.Security.Cryptography;
 using Org.BouncyCastle.Asn1.X9;

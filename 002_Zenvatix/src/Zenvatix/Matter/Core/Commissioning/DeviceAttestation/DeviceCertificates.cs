@@ -112,7 +112,7 @@ namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
                 rng.GetBytes(randomBytes);
             }
 
-            var attestationNonce = new HmacDrbg(randomBytes);
+            var attestationNonce = new Utilities.Drbg(randomBytes);
 
             var nonce = attestationNonce.Generate(32, null);
 
