@@ -2,5 +2,4 @@
 namespace midaLio
 {
     public sealed class MatterViewModel : IDisposable { public void Dispose() { } }
-    public sealed class AppleTvViewModel : IDisposable { public void Dispose() { } }
 }

@@ -10,7 +10,7 @@ internal sealed class Packet {
   public override string ToString() {
     var stringBuilder = new StringBuilder(string.Format("\r\n[{0}:{1}]", (object)this.Kind, (object)this.Sequence));
     foreach (var value in this.Payload) {
-      stringBuilder.Append(string.Format(StringDecoder.Decode("itNsIUrzmLLX"), (object)value));
+      stringBuilder.Append(string.Format(midaLio.StringDecoder.Decode("itNsIUrzmLLX"), (object)value));
     }
     return stringBuilder.ToString();
   }

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows;
+using Zenvatix.Protocol.CompanionLink;
 
 namespace midaLio
 {
@@ -31,9 +32,9 @@ namespace midaLio
                 {
                     name = value;
                     RaisePropertyChanged(StringDecoder.Decode("5IJ5Pw=="));
-                    RaisePropertyChanged(nameof(IpAddressString));
                     ipAddress = null;
                     port = 0;
+                    RaisePropertyChanged(nameof(IpAddressString));
                     RaisePropertyChanged(nameof(Port));
                     RaisePropertyChanged(StringDecoder.Decode("+oxmLg=="));
                 }
@@ -374,9 +375,9 @@ namespace midaLio
         private static TcpClient client;
         private bool isBusy;
 
-        private MessageFramer framer;
-        private PairingSession pairingSession;
-        private PairingSession2 verifySession;
+        private CLinkPacket framer;
+        private CLinkPair pairingSession;
+        private CLinkVerify verifySession;
 
         private void SetBusy(bool busy)
         {
@@ -412,8 +413,7 @@ namespace midaLio
             {
                 try
                 {
-                    framer = new MessageFramer();
-                    framer.SetFrameHandler(OnMessage);
+                    framer = new CLinkPacket { MessageHandler = OnMessage };
                     byte[] message = BuildFirstMessage(action);
 
                     tcpClient = new TcpClient();
@@ -449,12 +449,12 @@ namespace midaLio
             if (action == PairingAction.Pair)
             {
                 verifySession = null;
-                pairingSession = new PairingSession(AppState.Current.Manifest);
+                pairingSession = new CLinkPair(AppState.Current.Manifest);
                 return pairingSession.BuildNextMessage();
             }
 
             pairingSession = null;
-            verifySession = new PairingSession2(AppState.Current.Manifest.Controller.Identifier, ByteUtils.HexToBytes(AppState.Current.Manifest.Controller.PrivateKey), AppleTvUniqueIdentifier);
+            verifySession = new CLinkVerify(AppState.Current.Manifest.Client.Guid, Zenvatix.Utility.ByteUtils.StringToByteArray(AppState.Current.Manifest.Client.PrivateKey), AppleTvUniqueIdentifier);
             return verifySession.BuildNextMessage();
         }
 
@@ -494,7 +494,7 @@ namespace midaLio
                 }
                 else
                 {
-                    framer.Feed(receiveBuffer, count);
+                    framer.ConsumePacketData(receiveBuffer, count);
                 }
             }
             catch (KeyNotFoundException e)
@@ -546,18 +546,18 @@ namespace midaLio
             }
         }
 
-        private void OnPairingFailed(PairingSession.PairingStatus status)
+        private void OnPairingFailed(CLinkPair.TlvResult status)
         {
             CloseClient();
             Logger.Error(StringDecoder.Decode(""), Name, status);
             string text = status switch
             {
-                PairingSession.PairingStatus.Authentication => Name + StringDecoder.Decode(""),
-                PairingSession.PairingStatus.MaxTries => Name + StringDecoder.Decode(""),
-                PairingSession.PairingStatus.Backoff => Name + StringDecoder.Decode(""),
-                PairingSession.PairingStatus.MaxPeers => Name + StringDecoder.Decode(""),
-                PairingSession.PairingStatus.Busy => Name + StringDecoder.Decode(""),
-                PairingSession.PairingStatus.Unavailable => Name + StringDecoder.Decode(""),
+                CLinkPair.TlvResult.Authentication => Name + StringDecoder.Decode(""),
+                CLinkPair.TlvResult.MaxTries => Name + StringDecoder.Decode(""),
+                CLinkPair.TlvResult.Backoff => Name + StringDecoder.Decode(""),
+                CLinkPair.TlvResult.MaxPeers => Name + StringDecoder.Decode(""),
+                CLinkPair.TlvResult.Busy => Name + StringDecoder.Decode(""),
+                CLinkPair.TlvResult.Unavailable => Name + StringDecoder.Decode(""),
                 _ => $"{Name}{StringDecoder.Decode("")}{status}"
             };
             ShowError(text, StringDecoder.Decode("+IZgKAM="), RetryPair);
@@ -580,11 +580,11 @@ namespace midaLio
             string message = string.Empty;
             MessageBoxImage icon = MessageBoxImage.Error;
 
-            MessageFramer.MessageType type = MessageFramer.GetMessageType(frame);
+            CLinkPacket.FrameType type = CLinkPacket.GetFrameType(frame);
 
             switch (type)
             {
-                case MessageFramer.MessageType.PS_Next:
+                case CLinkPacket.FrameType.PS_Next:
                     if (pairingSession == null)
                     {
                         Logger.Error(StringDecoder.Decode(""), Name);
@@ -593,15 +593,15 @@ namespace midaLio
                         return;
                     }
 
-                    pairingSession.ProcessMessage(MessageFramer.Unframe(frame));
+                    pairingSession.ProcessMessage(CLinkPacket.GetPayload(frame));
 
-                    if (pairingSession.LastStatus != PairingSession.PairingStatus.Successful)
+                    if (pairingSession.LastResult != CLinkPair.TlvResult.Success)
                     {
-                        OnPairingFailed(pairingSession.LastStatus);
+                        OnPairingFailed(pairingSession.LastResult);
                     }
-                    else switch (pairingSession.State)
+                    else switch (pairingSession.PairingState)
                     {
-                        case PairingSession.PairingStep.Response:
+                        case CLinkPair.PairState.M3:
 
                             bool? confirmed = false;
                             string passcode = StringDecoder.Decode("mtMkag==");
@@ -619,7 +619,7 @@ namespace midaLio
 
                             if (confirmed == true)
                             {
-                                pairingSession.Passcode = passcode;
+                                pairingSession.Pin = passcode;
                                 SendPairMessage();
                             }
                             else
@@ -629,12 +629,12 @@ namespace midaLio
                             }
 
                             break;
-                        case PairingSession.PairingStep.Proof:
+                        case CLinkPair.PairState.M5:
                             SendPairMessage();
                             break;
-                        case PairingSession.PairingStep.Success:
-                            AppleTvUniqueIdentifier = pairingSession.GetPeerId();
-                            AppleTvPublicKey = pairingSession.GetPeerPublicKey();
+                        case CLinkPair.PairState.Success:
+                            AppleTvUniqueIdentifier = pairingSession.DeviceId;
+                            AppleTvPublicKey = pairingSession.RemotePublicKey;
                             message = StringDecoder.Decode("");
                             icon = MessageBoxImage.Information;
                             AppState.Current.Save();
@@ -642,12 +642,12 @@ namespace midaLio
                             break;
                         default:
                             ClearCredentials();
-                            message = StringDecoder.Decode("") + pairingSession.State;
+                            message = StringDecoder.Decode("") + pairingSession.PairingState;
                             break;
                     }
 
                     break;
-                case MessageFramer.MessageType.PV_Next:
+                case CLinkPacket.FrameType.PV_Next:
                     if (verifySession == null)
                     {
                         Logger.Error(StringDecoder.Decode(""), Name);
@@ -656,30 +656,30 @@ namespace midaLio
                         return;
                     }
 
-                    verifySession.HandleMessage(MessageFramer.Unframe(frame));
+                    verifySession.ProcessMessage(CLinkPacket.GetPayload(frame));
 
-                    switch (verifySession.State)
+                    switch (verifySession.VerifyingState)
                     {
-                        case PairingSession2.SessionState.ProofSent:
+                        case CLinkVerify.VerifyState.M3:
                             SendVerifyMessage();
                             break;
-                        case PairingSession2.SessionState.Success:
+                        case CLinkVerify.VerifyState.Success:
                             message = StringDecoder.Decode("");
                             icon = MessageBoxImage.Information;
                             AppState.Current.Save();
                             CloseClient();
                             break;
-                        case PairingSession2.SessionState.BadIdentifier:
+                        case CLinkVerify.VerifyState.BadIdentifier:
                             message = StringDecoder.Decode("");
                             break;
                         default:
-                            message = StringDecoder.Decode("") + verifySession.State;
+                            message = StringDecoder.Decode("") + verifySession.VerifyingState;
                             break;
                     }
 
                     break;
                 default:
-                    message = StringDecoder.Decode("") + MessageFramer.GetMessageType(frame);
+                    message = StringDecoder.Decode("") + CLinkPacket.GetFrameType(frame);
                     break;
             }
 
@@ -704,6 +704,8 @@ namespace midaLio
                 }
             }
         }
+
+        private enum PairingAction { Pair, Verify }
 
         private void RetryPair()
         {

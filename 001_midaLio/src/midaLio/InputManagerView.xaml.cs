@@ -8,6 +8,8 @@ namespace midaLio
     {
         private string _originalName;
 
+        public static readonly string NameColumnHeader = StringCipher.Decode("MC9xDySe2f1REWAOJA==");
+
         public NameEditorPanel()
         {
             InitializeComponent();
@@ -16,7 +18,7 @@ namespace midaLio
         private bool IsNameColumn(DataGridColumn column)
         {
             DataGridTextColumn textColumn = column as DataGridTextColumn;
-            return textColumn != null && textColumn.Header as string == StringCipher.Decode("MC9xDySe2f1REWAOJA==");
+            return textColumn != null && textColumn.Header as string == NameColumnHeader;
         }
 
         private void OnBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
@@ -66,7 +68,7 @@ namespace midaLio
 
             internal void NotifyRenamed()
             {
-                LicenceService.Instance?.OnDeviceRenamed(Row);
+                AppState.Current?.OnDeviceRenamed(Row);
             }
         }
     }

@@ -9,22 +9,22 @@ namespace midaLio
     {
         public ICommand ShowAppleTvCommand => new RelayCommand( static _ =>
         {
-            AppState.Current.MatterVM?.Dispose();
-            AppState.Current.MatterVM = null;
-            AppState.Current.AppleTvVM ??= new ProcessState();
+            DeviceRegistry.Current.MatterVM?.Dispose();
+            DeviceRegistry.Current.MatterVM = null;
+            DeviceRegistry.Current.AppleTvVM ??= new ProcessState();
 
-            AppState.Current.CurrentView = AppState.Current.AppleTvVM;
-            AppState.Current.CurrentMode = SiteMode.AppleTv;
+            DeviceRegistry.Current.CurrentView = DeviceRegistry.Current.AppleTvVM;
+            DeviceRegistry.Current.CurrentMode = SiteMode.AppleTv;
         });
 
         public ICommand ShowMatterCommand => new RelayCommand( static _ =>
         {
-            AppState.Current.AppleTvVM?.Dispose();
-            AppState.Current.AppleTvVM = null;
-            AppState.Current.MatterVM ??= new MatterViewModel();
+            DeviceRegistry.Current.AppleTvVM?.Dispose();
+            DeviceRegistry.Current.AppleTvVM = null;
+            DeviceRegistry.Current.MatterVM ??= new MatterViewModel();
 
-            AppState.Current.CurrentView = AppState.Current.MatterVM;
-            AppState.Current.CurrentMode = SiteMode.Matter;
+            DeviceRegistry.Current.CurrentView = DeviceRegistry.Current.MatterVM;
+            DeviceRegistry.Current.CurrentMode = SiteMode.Matter;
         });
 
     }

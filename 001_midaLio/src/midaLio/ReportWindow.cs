@@ -15,13 +15,13 @@ namespace midaLio {
             ReportState state = new ReportState();
             state.Order = DataContext as WorkOrder;
             state.OrderNumber = state.Order.OrderNumber;
-            ProcessState process = ProcessContext.f;
+            ProcessState process = AppState.Current;
             state.PreviousMacAddr = process.ProcMacAddr;
             process.ProcMacAddr = state.Order.MacAddr;
             process.ProcIpAddr = state.Order.IpAddr;
             state.PreviousProcType = process.ProcType;
             process.ProcType = state.Order.ProcType;
-            process.L();
+            process.RemoveAllOfflineKeys();
             process.FinishStepCommand.Execute(process);
             Close();
             Application.Current.Dispatcher.Invoke(new Action(state.ConfirmAndSend));
