@@ -6,12 +6,14 @@ using Zenvatix.Matter.Core.Ble;
 using Zenvatix.Matter.Core.Pase.Connection.Transport.Btp;
 using Zenvatix.Matter.Shared;
 using Timer = System.Timers.Timer;
+using q = BytesEventArgs;
+using w = FailureEventArgs;
 namespace midaLio;
 internal sealed class I : IDisposable
 {
 	private readonly IBlePeripheral peripheral;
 
-	private readonly d reassembler = new d();
+	private readonly BtpReassembler reassembler = new BtpReassembler();
 
 	private readonly object syncRoot = new object();
 
@@ -156,7 +158,7 @@ internal sealed class I : IDisposable
 		await peripheral.OpenAsync(timeout).ConfigureAwait(continueOnCapturedContext: false);
 		handshakeResponse = new TaskCompletionSource<byte[]>();
 		ushort mtu = (ushort)peripheral.AttributeMtu;
-		byte[] handshakeRequest = midaLio.j.f(mtu, (byte)6);
+		byte[] handshakeRequest = BtpFrame.BuildHandshakeRequest(mtu, (byte)6);
 		bool subscribeFirst = this.nt() ?? peripheral.SubscribeBeforeFirstWrite;
 		if (subscribeFirst)
 		{
@@ -173,7 +175,7 @@ internal sealed class I : IDisposable
 		{
 			throw new BtpException(string.Format(midaLio.f.lo("ᆟ"), timeout));
 		}
-		A response = midaLio.j.f(await task.ConfigureAwait(continueOnCapturedContext: false));
+		BtpHeader response = BtpFrame.ParseHeader(await task.ConfigureAwait(continueOnCapturedContext: false));
 		int maxPayload = peripheral.AttributeMtu - 3;
 		int negotiatedFragmentSize = Math.Min((int)response.nm(), maxPayload);
 		byte negotiatedWindowSize = Math.Min(response.R(), (byte)6);
@@ -187,7 +189,7 @@ internal sealed class I : IDisposable
 			connected = true;
 		}
 		StartAckReceivedTimer(restart: false);
-		Logger.Info(midaLio.f.lo("ᆠ"), midaLio.f.lo("ᆡ"), string.Format(midaLio.f.lo("ᆢ"), response, negotiatedFragmentSize) + string.Format(midaLio.f.lo("ᆤ"), negotiatedFragmentSize - midaLio.N.f(false, false)));
+		Logger.Info(midaLio.f.lo("ᆠ"), midaLio.f.lo("ᆡ"), string.Format(midaLio.f.lo("ᆢ"), response, negotiatedFragmentSize) + string.Format(midaLio.f.lo("ᆤ"), negotiatedFragmentSize - BtpFrameHeader.ComputeHeaderLength(false, false)));
 	}
 
 	private void OnIndicationReceived(object sender, BleDataReceivedEventArgs e)
@@ -217,7 +219,7 @@ internal sealed class I : IDisposable
 
 	private void HandlePacket(byte[] data)
 	{
-		N packet = midaLio.N.f(data);
+		BtpFrameHeader packet = BtpFrameHeader.Parse(data);
 		int released = 0;
 		bool ackNow = false;
 		byte[] message = null;
@@ -227,16 +229,16 @@ internal sealed class I : IDisposable
 			{
 				return;
 			}
-			if (packet.M())
+			if (packet.IsAcknowledgement())
 			{
-				released = ProcessAck(packet.og().Value);
+				released = ProcessAck(packet.GetAckNumber().Value);
 			}
-			CheckSequence(packet.of());
-			lastReceivedSequence = packet.of();
+			CheckSequence(packet.GetSequenceNumber());
+			lastReceivedSequence = packet.GetSequenceNumber();
 			hasReceived = true;
-			if (!packet.C())
+			if (!packet.IsStandaloneAck())
 			{
-				pendingAck = packet.of();
+				pendingAck = packet.GetSequenceNumber();
 				receiveWindowRemaining--;
 				ackNow = receiveWindowRemaining <= 1;
 			}
@@ -245,9 +247,9 @@ internal sealed class I : IDisposable
 		{
 			windowSlots.Release(released);
 		}
-		if (!packet.C())
+		if (!packet.IsStandaloneAck())
 		{
-			message = reassembler.f(packet);
+			message = reassembler.ProcessSegment(packet);
 		}
 		if (message != null)
 		{
@@ -336,8 +338,8 @@ internal sealed class I : IDisposable
 			nextSendSequence = (byte)(nextSendSequence + 1);
 		}
 		await windowSlots.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
-		N packet = new N(midaLio.T.Acknowledgement, sequence, ack, 0, null);
-		await peripheral.WriteAsync(packet.ok()).ConfigureAwait(continueOnCapturedContext: false);
+		BtpFrameHeader packet = new BtpFrameHeader(midaLio.T.Acknowledgement, sequence, ack, 0, null);
+		await peripheral.WriteAsync(packet.ToBytes()).ConfigureAwait(continueOnCapturedContext: false);
 		StopAckTimer();
 		StartAckReceivedTimer(restart: true);
 		Logger.Debug(midaLio.f.lo("ᆸ"), midaLio.f.lo("ᆹ"), string.Format(midaLio.f.lo("ᆺ"), ack.Value));
@@ -423,7 +425,7 @@ internal sealed class I : IDisposable
 		{
 			connected = false;
 		}
-		closed?.Invoke(this, new w(new BtpException(midaLio.f.lo("ᆯ") + e.Reason), e.Expected));
+		closed?.Invoke(this, new w(new BtpException(midaLio.f.lo("ᆯ") + e.Reason), !e.Expected));
 	}
 
 	private void Fail(Exception error)
@@ -436,8 +438,8 @@ internal sealed class I : IDisposable
 			}
 			connected = false;
 		}
-		reassembler.ou();
-		closed?.Invoke(this, new w(error, false));
+		reassembler.Reset();
+		closed?.Invoke(this, new w(error, true));
 	}
 
 	internal async Task f(byte[] message)
@@ -454,9 +456,9 @@ internal sealed class I : IDisposable
 		await sendLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
-			F fragmenter = new F(message, nr());
+			BtpSegmenter fragmenter = new BtpSegmenter(message, nr());
 			int count = 0;
-			while (fragmenter.nq())
+			while (fragmenter.HasMore())
 			{
 				await windowSlots.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 				byte sequence;
@@ -467,8 +469,8 @@ internal sealed class I : IDisposable
 					nextSendSequence = (byte)(nextSendSequence + 1);
 					ack = TakePendingAck();
 				}
-				N packet = fragmenter.f(sequence, ack);
-				await peripheral.WriteAsync(packet.ok()).ConfigureAwait(continueOnCapturedContext: false);
+				BtpFrameHeader packet = fragmenter.NextSegment(sequence, ack);
+				await peripheral.WriteAsync(packet.ToBytes()).ConfigureAwait(continueOnCapturedContext: false);
 				count++;
 				if (ack.HasValue)
 				{
@@ -497,7 +499,7 @@ internal sealed class I : IDisposable
 		}
 		peripheral.IndicationReceived -= OnIndicationReceived;
 		peripheral.Disconnected -= OnDisconnected;
-		reassembler.ou();
+		reassembler.Reset();
 		await peripheral.CloseAsync().ConfigureAwait(continueOnCapturedContext: false);
 	}
 
@@ -550,6 +552,6 @@ internal sealed class I : IDisposable
 		}
 		sendLock.Dispose();
 		windowSlots?.Dispose();
-		reassembler.ou();
+		reassembler.Reset();
 	}
 }

@@ -25,6 +25,7 @@ namespace Zenvatix.Matter.Core.Connection.Protocol
 
         // Secure Channel messages
         AckNoData = 0x10,
+        ACK = AckNoData,
         /// <summary>
         /// PASE handshake opcodes come in order, from 0x20 to 0x24.
         /// </summary>

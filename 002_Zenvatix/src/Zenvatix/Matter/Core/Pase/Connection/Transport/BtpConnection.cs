@@ -147,8 +147,8 @@ public class BtpConnection : IConnection, IDisposable
         }
         _remoteEndPoint = new BleEndPoint(peripheral.DeviceAddress);
         _transport = new midaLio.I(peripheral);
-        _transport.f(new EventHandler<midaLio.q>(OnTransportDataReceived));
-        _transport.f(new EventHandler<midaLio.w>(OnTransportDisconnected));
+        _transport.f(new EventHandler<BytesEventArgs>(OnTransportDataReceived));
+        _transport.f(new EventHandler<FailureEventArgs>(OnTransportDisconnected));
     }
 
     public async Task OpenAsync(int timeoutMs)
@@ -223,22 +223,22 @@ public class BtpConnection : IConnection, IDisposable
     {
     }
 
-    private void OnTransportDataReceived(object? sender, midaLio.q e)
+    private void OnTransportDataReceived(object? sender, BytesEventArgs e)
     {
-        _dataReceived?.Invoke(this, new DataReceivedEventArgs(e.f(), this, e.f()));
+        _dataReceived?.Invoke(this, new DataReceivedEventArgs(e.GetPayload(), this, e.GetPayload()));
     }
 
-    private void OnTransportDisconnected(object? sender, midaLio.w e)
+    private void OnTransportDisconnected(object? sender, FailureEventArgs e)
     {
-        if (e.oz() || ExpectDisconnect)
+        if (!e.IsFatal() || ExpectDisconnect)
         {
-            Logger.Info(midaLio.f.lo("AqMXZUKq7tY7siB+Sbak9zurDH8="), midaLio.f.lo(""), string.Format(midaLio.f.lo(""), _remoteEndPoint, e.f().Message));
+            Logger.Info(midaLio.f.lo("AqMXZUKq7tY7siB+Sbak9zurDH8="), midaLio.f.lo(""), string.Format(midaLio.f.lo(""), _remoteEndPoint, e.GetException().Message));
             SetState(ConnectionState.Disconnected);
         }
         else
         {
             SetState(ConnectionState.Error);
-            RaiseConnectionError(e.f(), silent: false);
+            RaiseConnectionError(e.GetException(), silent: false);
         }
     }
 
@@ -276,8 +276,8 @@ public class BtpConnection : IConnection, IDisposable
         if (!_disposed)
         {
             _disposed = true;
-            _transport.R(new EventHandler<midaLio.q>(OnTransportDataReceived));
-            _transport.R(new EventHandler<midaLio.w>(OnTransportDisconnected));
+            _transport.R(new EventHandler<BytesEventArgs>(OnTransportDataReceived));
+            _transport.R(new EventHandler<FailureEventArgs>(OnTransportDisconnected));
             _transport.Dispose();
         }
     }

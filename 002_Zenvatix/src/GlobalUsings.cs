@@ -1,0 +1,3 @@
+// Names that the files use for classes that stand under another name.
+global using AsyncRetry = midaLio.AsyncRetry;
+global using BtpControlFlags = midaLio.T;
