@@ -177,8 +177,8 @@ internal sealed class I : IDisposable
 		}
 		BtpHeader response = BtpFrame.ParseHeader(await task.ConfigureAwait(continueOnCapturedContext: false));
 		int maxPayload = peripheral.AttributeMtu - 3;
-		int negotiatedFragmentSize = Math.Min((int)response.nm(), maxPayload);
-		byte negotiatedWindowSize = Math.Min(response.R(), (byte)6);
+		int negotiatedFragmentSize = Math.Min((int)response.GetSegmentSize(), maxPayload);
+		byte negotiatedWindowSize = Math.Min(response.GetWindowSize(), (byte)6);
 		lock (syncRoot)
 		{
 			SetFragmentSize(negotiatedFragmentSize);
