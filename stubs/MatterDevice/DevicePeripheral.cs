@@ -9,7 +9,7 @@ public sealed class DevicePeripheral : IBlePeripheral
 {
     private const byte Beginning = 0x01, Continuing = 0x02, Ending = 0x04, Ack = 0x08;
 
-    private readonly MatterDevice device;
+    private readonly StandInDevice device;
     private readonly object sync = new object();
     private readonly Channel<byte[]> indications = Channel.CreateUnbounded<byte[]>();
     private readonly Queue<byte> unacked = new Queue<byte>();
@@ -23,8 +23,9 @@ public sealed class DevicePeripheral : IBlePeripheral
     private byte window;
     private byte nextSequence;
     private byte? pendingAck;
+    private Task answering = Task.CompletedTask;
 
-    internal DevicePeripheral(MatterDevice device)
+    internal DevicePeripheral(StandInDevice device)
     {
         this.device = device;
         _ = IndicateAsync();
@@ -137,7 +138,7 @@ public sealed class DevicePeripheral : IBlePeripheral
         {
             throw new InvalidOperationException($"BTP message of {message.Length} bytes, {incomingLength} announced");
         }
-        _ = Task.Run(() => AnswerAsync(message));
+        answering = answering.ContinueWith(_ => AnswerAsync(message)).Unwrap();
     }
 
     private async Task AnswerAsync(byte[] message)

@@ -1,6 +1,7 @@
 namespace Zenvatix.Matter.Core.Connection.Exchange;
 using System;
 using System.Collections.Concurrent;
+using Zenvatix.Matter.Core.Pase.Connection.Events;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
 using Zenvatix.Matter.Core.Utilities.MessageFrames;
 using Zenvatix.Matter.Shared;
@@ -11,6 +12,7 @@ public class ExchangeManager : IDisposable {
     private readonly ConcurrentDictionary<ulong, int> IncomingFrames = new ConcurrentDictionary<ulong, int>();
     private readonly ConcurrentQueue<ulong> IncomingFrameOrder = new ConcurrentQueue<ulong>();
     private readonly ConcurrentDictionary<ulong, Action> PendingAcknowledgements = new ConcurrentDictionary<ulong, Action>();
+    private readonly ConcurrentDictionary<IConnection, bool> Connections = new ConcurrentDictionary<IConnection, bool>();
     private ushort ExchangeIdCounter;
     private bool Disposed;
     private int MessageCounter;
@@ -87,6 +89,7 @@ public class ExchangeManager : IDisposable {
     public Exchange CreateExchange(IConnection connection) {
         var exchangeId = GetNextExchangeId();
         var exchange = new Exchange(connection, exchangeId, this, isInitiator: true);
+        Listen(connection);
         exchange.OnTimeoutOccurred += NotifyTimeout;
         exchange.MessageCounter = MessageCounter;
         ExchangeList.TryAdd(exchangeId, exchange);
@@ -96,6 +99,7 @@ public class ExchangeManager : IDisposable {
     public Exchange RestartExchange(IConnection connection) {
         var exchangeId = ExchangeIdCounter;
         var exchange = new Exchange(connection, exchangeId, this, isInitiator: false);
+        Listen(connection);
         exchange.MessageCounter = MessageCounter;
         ExchangeList.TryAdd(exchangeId, exchange);
         return exchange;
@@ -106,9 +110,25 @@ public class ExchangeManager : IDisposable {
     /// </summary>
     public Exchange JoinExchange(IConnection connection, ushort exchangeId) {
         var exchange = new Exchange(connection, exchangeId, this, isInitiator: false);
+        Listen(connection);
         exchange.MessageCounter = MessageCounter;
         ExchangeList.TryAdd(exchangeId, exchange);
         return exchange;
+    }
+
+    /// <summary>
+    /// Hands each message that the connection receives to HandleIncomingFrame.
+    /// </summary>
+    private void Listen(IConnection connection) {
+        if (Connections.TryAdd(connection, true)) connection.DataReceived += OnDataReceived;
+    }
+
+    private void OnDataReceived(object sender, DataReceivedEventArgs e) {
+        try {
+            HandleIncomingFrame(e.Data);
+        } catch (Exception ex) {
+            Logger.Warning("ExchangeManager", "OnDataReceived", "Received message not handled: {0}", ex.Message);
+        }
     }
 
     public void RemoveExchange(ushort exchangeId) {
@@ -214,6 +234,8 @@ public class ExchangeManager : IDisposable {
         if (Disposed) return;
 
         foreach (var exchange in ExchangeList.Values) exchange.Dispose();
+        foreach (var connection in Connections.Keys) connection.DataReceived -= OnDataReceived;
+        Connections.Clear();
         ExchangeList.Clear();
         IncomingFrames.Clear();
         PendingAcknowledgements.Clear();

@@ -6,11 +6,11 @@ using System.Net.Sockets;
 
 namespace MatterDevice;
 
-public partial class MatterDevice : IDisposable
+public partial class StandInDevice : IDisposable
 {
     private UdpClient udp;
 
-    public MatterDevice()
+    public StandInDevice()
     {
         Peripheral = new DevicePeripheral(this);
         Answer = AnswerMatter;
