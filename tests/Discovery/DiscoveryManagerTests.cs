@@ -1,11 +1,14 @@
 using System.Net;
 using Makaretu.Dns;
+using Zenvatix.Matter.Core.Commissioning.Identity;
+using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Discovery;
 using Zenvatix.Matter.Core.Discovery.Clients;
 using Zenvatix.Matter.Core.Discovery.Models;
 
 namespace Midalio.Tests.Discovery
 {
+    [Collection("Fabric")]
     public class DiscoveryManagerTests
     {
         // Each run advertises names of its own, so runs on the same network don't meet.
@@ -46,7 +49,9 @@ namespace Midalio.Tests.Discovery
         [Fact]
         public async Task OperationalInstanceNameResolvesToItsAddress()
         {
-            var instance = RandomHex() + "-" + RandomHex();
+            RootCertificate.CreateCertificate();
+            CoreNodeCertificate.CreateCertificate();
+            var instance = OperationalIdentity.ExpectedInstanceName(0x1234);
             var profile = new ServiceProfile(instance, "_matter._tcp", 5542, new[] { IPAddress.Loopback });
             using var advertiser = new ServiceDiscovery();
             advertiser.Advertise(profile);
