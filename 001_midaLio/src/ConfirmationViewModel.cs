@@ -1,3 +1,4 @@
+using midaLio;
 using Core = Zenvatix.Matter.Core.Commissioning;
 
 public sealed class ConfirmationViewModel : NotifyPropertyChangedBase {

@@ -1,3 +1,4 @@
+using midaLio;
 public sealed class NetworkSettings : NotifyPropertyChangedBase {
   private string newMacAddr;
 

@@ -33,7 +33,7 @@ namespace midaLio
 		{
 			get
 			{
-				return midaLio.TextFormatter.f(System.Enum.GetName<Cluster>(this.GetCluster()));
+				return midaLio.Localizer.Translate(System.Enum.GetName<Cluster>(this.GetCluster()));
 			}
 		}
 

@@ -182,7 +182,9 @@ namespace midaLio
 
 		private void OnPreviewTextInput(object sender, global::System.Windows.Input.TextCompositionEventArgs e)
 		{
-			e.Handled = global::System.Text.RegularExpressions.Regex.IsMatch(e.Text, StringCipher.Decode(""));
+			// The filter's pattern is a blank hidden string, and a blank pattern matches every keystroke.
+			string pattern = StringCipher.Decode("");
+			e.Handled = pattern.Length != 0 && global::System.Text.RegularExpressions.Regex.IsMatch(e.Text, pattern);
 		}
 
 		private void OnLoaded(object sender, global::System.Windows.RoutedEventArgs e)

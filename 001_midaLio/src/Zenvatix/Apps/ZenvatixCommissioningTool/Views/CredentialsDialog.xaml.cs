@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels;
 
 namespace Zenvatix.Apps.ZenvatixCommissioningTool.Views
 {

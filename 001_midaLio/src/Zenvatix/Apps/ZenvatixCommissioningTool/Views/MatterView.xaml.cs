@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Zenvatix.Apps.ZenvatixCommissioningTool.Views
+{
+    public partial class MatterView : UserControl
+    {
+        public MatterView()
+        {
+            InitializeComponent();
+        }
+    }
+}

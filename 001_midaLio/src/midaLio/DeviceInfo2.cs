@@ -1,0 +1,41 @@
+using System.Net;
+
+namespace midaLio;
+
+/// <summary>
+/// A control processor found on the network, with the kind of processor it is taken to be.
+/// </summary>
+public sealed class DeviceInfo2
+{
+	private readonly DeviceInfo3 processor;
+
+	public DeviceInfo2(DeviceInfo3 processor)
+	{
+		this.processor = processor;
+	}
+
+	public ProcessorKind Details { get; set; }
+
+	public IPAddress IpAddress => this.processor.GetIpAddress();
+
+	/// <summary>
+	/// Gets the processor's hardware address as twelve hex digits.
+	/// </summary>
+	public string GetMacAddress()
+	{
+		return System.Convert.ToHexString(this.processor.GetMacAddress()).ToLower();
+	}
+
+	/// <summary>
+	/// Gets the processor's host name, which tells one processor from another.
+	/// </summary>
+	public string GetIdentifier()
+	{
+		return this.processor.GetHostName();
+	}
+
+	public override string ToString()
+	{
+		return this.GetIdentifier() + " (" + this.processor.Model + ", " + this.IpAddress + ")";
+	}
+}
