@@ -11,13 +11,10 @@ using Zenvatix.Matter.Core.Ble;
 using Zenvatix.Matter.Core.Commissioning.DeviceInformation;
 using Zenvatix.Matter.Core.Commissioning.NetworkCommissioning;
 using Zenvatix.Matter.Core.Commissioning.Pase;
-using Zenvatix.Matter.Core.Commissioning.Pase.Connection.Session;
 using Zenvatix.Matter.Core.Discovery;
 using Zenvatix.Matter.Core.Pase.Connection.Transport.Btp;
-using Zenvatix.Matter.Core.Persistence.Stores;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 using Zenvatix.Matter.Shared;
-using Zenvatix.Matter.Shared.Enums;
 
 namespace Zenvatix.Matter.Core.Commissioning
 {
@@ -35,7 +32,25 @@ namespace Zenvatix.Matter.Core.Commissioning
         ReadingEndpoints = 8,
         AttestationWarning = 9,
         Complete = 100,
-        Failed = 101
+        Failed = 101,
+
+        // The IP path's names for the same steps, so that CommissioningSteps counts them alike.
+        PaseHandshake = SecureSession,
+        DeviceInfo = DeviceInformation,
+        OperationalCredentials = Credentials,
+        AssigningAddress = Credentials,
+        ComplyingPolicy = Credentials,
+        OperationalCsrRequest = Credentials,
+        InstallRoot = Credentials,
+        PopulateAttestationSignerCertificate = Credentials,
+        InstallNOC = Credentials,
+        CaseHandshake = OperationalSession,
+        CompletingCommissioning = Finalising,
+        ApprovingSessionKeys = Finalising,
+        Finalizing = Finalising,
+        EnumeratingEndpoints = ReadingEndpoints,
+        Done = Complete,
+        Completed = Complete
     }
 
     public enum CommissioningTransport

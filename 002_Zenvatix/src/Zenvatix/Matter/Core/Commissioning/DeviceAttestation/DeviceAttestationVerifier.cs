@@ -11,9 +11,11 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using midaLio;
 
 namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
 {
+    using StringDecoder = midaLio.StringDecoder;
     /// <summary>
     /// Verifies a device's attestation and produces an <see cref="AttestationVerdict"/>.
     /// </summary>

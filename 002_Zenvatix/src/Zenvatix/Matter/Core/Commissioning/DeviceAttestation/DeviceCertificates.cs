@@ -57,7 +57,7 @@ namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
             {
                 Children =
                 {
-                    new TlvUnsignedInteger(2, new TlvTag(TagControl.ContextSpecific, 0)) // 2 for DAC, 1 for PAI
+                    new TlvUnsignedInteger(1, new TlvTag(TagControl.ContextSpecific, 0)) // 1 for DAC, 2 for PAI
                 }
             };
 
@@ -83,7 +83,7 @@ namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
             {
                 Children =
                 {
-                    new TlvUnsignedInteger(1, new TlvTag(TagControl.ContextSpecific, 0))
+                    new TlvUnsignedInteger(2, new TlvTag(TagControl.ContextSpecific, 0))
                 }
             };
 

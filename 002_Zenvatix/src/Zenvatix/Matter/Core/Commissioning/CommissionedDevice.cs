@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Net;
+using Newtonsoft.Json;
+
+namespace Zenvatix.Matter.Core.Commissioning
+{
+    /// <summary>
+    /// A device on this tool's fabric, as commissioning leaves it and as the devices file and the
+    /// processor's config file keep it.
+    /// </summary>
+    public class CommissionedDevice
+    {
+        public CommissionedDevice()
+        {
+        }
+
+        public ulong NodeId { get; set; }
+
+        /// <summary>The node's operational mDNS instance name: compressed fabric id, a dash, the node id.</summary>
+        public string NodeMdnsIdentifier { get; set; }
+
+        [JsonConverter(typeof(UshortConverter))]
+        public ushort CrestronDeviceId { get; set; }
+
+        public string FriendlyName { get; set; }
+
+        /// <summary>The network the device is on (WiFi or Thread).</summary>
+        public string CommunicationType { get; set; }
+
+        [JsonIgnore]
+        public IPAddress IpAddress { get; set; }
+
+        [JsonProperty(nameof(IpAddress))]
+        private string IpAddressText
+        {
+            get => IpAddress?.ToString();
+            set => IpAddress = string.IsNullOrEmpty(value) ? null : IPAddress.Parse(value);
+        }
+
+        public ushort VendorId { get; set; }
+
+        public ushort ProductId { get; set; }
+
+        public List<EndpointInfo> EndpointClusters { get; set; } = new List<EndpointInfo>();
+
+        /// <summary>The routers between this machine and the device.</summary>
+        public List<string> JumpsRequired { get; set; }
+
+        /// <summary>Whether the device was reported to the licence portal.</summary>
+        public bool InfoReported { get; set; }
+
+        /// <summary>The CASE session's shared secret, which identifies the device on resumption.</summary>
+        public byte[] SharedSecret { get; set; }
+
+        public byte[] ResumptionId { get; set; }
+
+        /// <summary>Whether the commissioning run that made this device succeeded, and why not.</summary>
+        public bool Success { get; set; }
+
+        public string Error { get; set; }
+    }
+}
