@@ -3,10 +3,10 @@ using System.Windows.Input;
 namespace midaLio
 {
     /// <summary>
-    /// One notification of ToastNotifier: a message with its severity, a busy flag while work runs,
-    /// and an optional action button.
+    /// One notification that ToastNotifier shows on the Matter page: a message, its severity, a busy
+    /// state while the work runs, and an optional action (such as retrying a failed commissioning).
     /// </summary>
-    public sealed class ProgressController : ObservableBase
+    public sealed class NotificationViewModel : ObservableBase
     {
         private string title;
         private string message;
