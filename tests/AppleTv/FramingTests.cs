@@ -1,3 +1,4 @@
+using Zenvatix.Data.Opack;
 using Zenvatix.Data.TLV;
 using Zenvatix.Protocol.CompanionLink;
 
@@ -34,6 +35,16 @@ namespace Midalio.Tests.AppleTv
 
             Assert.Equal(2, items.Count);
             Assert.Empty(Tlv8.GetByteArray(items, 0x07));
+        }
+
+        [Fact]
+        public void AnOpackBackReferenceReadsTheEarlierValue()
+        {
+            // {"_pd": AA, "_x": <reference 1, the second value read>}
+            var dict = (Dictionary<string, object>)Opack.Decode(new byte[] { 0xE2, 0x43, 0x5F, 0x70, 0x64, 0x71, 0xAA, 0x42, 0x5F, 0x78, 0xA1 });
+
+            Assert.Equal(new byte[] { 0xAA }, dict["_pd"]);
+            Assert.Equal(new byte[] { 0xAA }, dict["_x"]);
         }
     }
 }
