@@ -1,6 +1,7 @@
 using MatterDevice;
 using Zenvatix.Matter.Core.Commissioning.Pase.Status;
 using Zenvatix.Matter.Core.Connection.Exchange;
+using Zenvatix.Matter.Core.Pase.Connection.Management;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
 using Zenvatix.Matter.Core.Utilities;
 using Zenvatix.Matter.Core.Utilities.Clusters;
@@ -14,14 +15,13 @@ namespace Midalio.Tests.Exchange
         private static readonly EncryptionKeys Keys = new EncryptionKeys(Enumerable.Range(1, 48).Select(i => (byte)i).ToArray());
 
         /// <summary>A device on UDP at 127.0.0.1 in a secure session (ids 0x1234 / 0x4321) with the given keys.</summary>
-        private static (StandInDevice, UdpConnection) Device()
+        private static (StandInDevice, IConnection) Device()
         {
             var device = new StandInDevice();
             device.AddSession(new StandInDevice.Session(0x1234, 0x4321, Keys));
             device.Attributes[(0, (uint)Cluster.BasicInformation, 1)] = "Zenvatix";
-            var connection = new UdpConnection(device.ListenUdp());
-            connection.ConnectAsync();
-            return (device, connection);
+            var endpoint = device.ListenUdp();
+            return (device, ConnectionManager.CreateConnection(endpoint.Address, endpoint.Port));
         }
 
         [Fact]
