@@ -11,13 +11,13 @@ using Zenvatix.Matter.Core.Commissioning.GeneralCommissioning;
 using Zenvatix.Matter.Core.Commissioning.NetworkCommissioning;
 using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Commissioning.Pase.Status;
-using Zenvatix.Matter.Core.Configuration;
 using Zenvatix.Matter.Core.Connection.Exchange;
-using Zenvatix.Matter.Core.Connection.Session;
+using Zenvatix.Matter.Core.Pase.Connection.Management;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
 using Zenvatix.Matter.Core.Utilities;
 using Zenvatix.Matter.Core.Utilities.Clusters;
 using Zenvatix.Matter.Shared;
+using midaLio;
 
 namespace Zenvatix.Matter.Core.Commissioning
 {
@@ -87,7 +87,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             this.RaiseProgress(CommissioningStep.DeviceInformation, "Device information received");
 
             await generalCommissioningManager.SetRegulatoryConfigAsync(
-                resourceLabel,
+                "XX",
                 (ulong)RegulatoryLocationType.IndoorOutdoor)
                 .ConfigureAwait(false);
 
@@ -110,7 +110,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             context.FabricId = operationalCredentials.FabricId;
 
             // 7. Fabric count after adding the NOC
-            sessionResult.SetFabricIndex(await this.ReadCounterAsync(context).ConfigureAwait(false));
+            sessionResult.SetFabricIndex(await this.OpenEnhancedCommissioningWindowCommand(context).ConfigureAwait(false));
 
             // Verify fabric count increased
             if (sessionResult.GetFabricIndex() <= sessionResult.GetNodeId())
@@ -123,7 +123,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             return sessionResult;
         }
 
-        private async Task<DeviceGeneralInformation> ReadDeviceInfoAsync()
+        private async Task<DeviceGeneralInformation> ReadBasicInfoAsync()
         {
             var generalInformationManager = new DeviceGeneralInformation(
                 this.paseResult,
@@ -152,6 +152,26 @@ namespace Zenvatix.Matter.Core.Commissioning
             return Utilities.Serialisation.Tlv.TlvConverter.ConvertToString(reportData.Data);
         }
 
+        /// <summary>
+        /// Requests the device's CSR, installs this fabric's root and gives the device its NOC.
+        /// </summary>
+        private async Task<(NodeOperationalCertificate Noc, ulong FabricId)> CreateOperationalCredentialsAsync(CommissioningContext context)
+        {
+            var operationalCredentialsManager = new OperationalCredentialsManager(context.PaseResult, context.Certificates);
+            try
+            {
+                var csr = await operationalCredentialsManager.GetCsrAsync().ConfigureAwait(false);
+                await operationalCredentialsManager.AddTrustedRootAsync().ConfigureAwait(false);
+                var noc = await operationalCredentialsManager.GenerateNocAsync(csr).ConfigureAwait(false);
+                await operationalCredentialsManager.SetNetworkConfigAsync().ConfigureAwait(false);
+                return (noc, BitConverter.ToUInt64(CoreNodeCertificate.FabricIdBytes));
+            }
+            finally
+            {
+                operationalCredentialsManager.Dispose();
+            }
+        }
+
         private async Task<List<EndpointInfo>> ReadEndpointsAsync(CommissioningContext context)
         {
             try
@@ -164,24 +184,20 @@ namespace Zenvatix.Matter.Core.Commissioning
                         context.Connection,
                         0,
                         Cluster.Descriptor,
-                        (uint)Utilities.Clusters.List.ServerList).ConfigureAwait(false);
+                        (uint)DescriptorAttributes.ServerList).ConfigureAwait(false);
 
                     var tlvElements = ((Utilities.MessageFrames.ReportDataMessage)deviceServerClustersMessageSender).Data;
 
                     // Decode the TLV array of cluster IDs
-                    var vResult = (Utilities.Serialisation.Tlv.TlvStructure)Utilities.Serialisation.Tlv.TlvConverter.ConvertBytes(tlvElements);
-                    var tlvArray = (vResult.Value[0] as Utilities.Serialisation.Tlv.TlvStructure).Value[0] as Utilities.Serialisation.Tlv.TlvArray;
-
-                    // Skip last entry — it's the tag marker, not a cluster ID
-                    var clusters = tlvArray.Value
-                                     .Take(tlvArray.Value.Count - 1)
+                    var tlvArray = (Utilities.Serialisation.Tlv.ATlvContainer)tlvElements;
+                    var clusters = tlvArray.Children
                                      .Select(element => (Cluster)(int)Utilities.Serialisation.Tlv.TlvConverter.ConvertToUint(element))
                                      .ToList();
 
                     var deviceServerSideClusterIDsString = clusters
                         .Select(cluster => string.Format("{0:X4}", (uint)(int)cluster)).ToList();
 
-                    var endpoints = this.ConnectedEndpoints.ParallelGetSupportedEndpointIds(deviceServerClustersMessageSender, this);
+                    var endpoints = await CollectEndpointsAsync(context.GeneralInformation, context.CaseResult, context.ExchangeManager, context.Connection).ConfigureAwait(false);
                     return endpoints;
                 }, "GetSupportDeviceEndpoints", 2, 500).ConfigureAwait(false);
             }

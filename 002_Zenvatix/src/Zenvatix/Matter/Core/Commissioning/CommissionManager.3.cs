@@ -7,7 +7,6 @@ using Zenvatix.Matter.Core.Commissioning.NetworkCommissioning;
 using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Commissioning.Pase.Status;
 using Zenvatix.Matter.Core.Connection.Exchange;
-using Zenvatix.Matter.Core.Connection.Session;
 using Zenvatix.Matter.Core.Pase.Connection.Management;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
 using Zenvatix.Matter.Core.Utilities;
@@ -19,6 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
+using midaLio;
 
 namespace Zenvatix.Matter.Core.Commissioning
 {
@@ -37,7 +37,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             );
         }
 
-        public async Task<CommissionedDevice> CommissionAsync(IBlePeripheral peripheral, ANetworkCredentials networkCredentials, OperationalNodeResolver operationalNodeResolver, string expectedVendorName = null)
+        public async Task<CommissionedDevice> CommissionOverBleAsync(IBlePeripheral peripheral, string passcode, ANetworkCredentials networkCredentials, OperationalNodeResolver operationalNodeResolver)
         {
             if(peripheral == null)
             {
@@ -62,7 +62,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             try
             {
                 // Step 1: BLE PASE Handshake
-                BleSessionResult bleContext = await ProcessBleSessionAsync(session, peripheral, expectedVendorName).ConfigureAwait(false);
+                BleSessionResult bleContext = await ProcessBleSessionAsync(session, peripheral, passcode).ConfigureAwait(false);
                 commissioningManager = bleContext.GetGeneralManager();
 
             // Step 1.5: Find the right endpoint
@@ -71,7 +71,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             if (!await networkCommissioningManager.LocateAsync(session.GeneralInformation, networkCredentials.RequiredFeature).ConfigureAwait(false))
             {
                 NetworkCommissioningFeature expectedFeature = networkCredentials.RequiredFeature;
-                NetworkCommissioningFeature actualFeature = await CommissionManager.ReadNetworkFeatureAsync(session).ConfigureAwait(false);
+                NetworkCommissioningFeature actualFeature = await NetworkRoutineAsync(session).ConfigureAwait(false);
 
                 throw new UnsupportedNetworkTypeException(expectedFeature, actualFeature);
             }
@@ -174,6 +174,24 @@ namespace Zenvatix.Matter.Core.Commissioning
             }
         }
 
+        /// <summary>
+        /// Opens BTP and PASE and gives the device this fabric's operational credentials, without
+        /// its network credentials.
+        /// </summary>
+        public async Task<BleCommissioningResult> InstallNocOverBleAsync(IBlePeripheral peripheral, string passcode)
+        {
+            var context = new CommissioningContext();
+            try
+            {
+                await ProcessBleSessionAsync(context, peripheral, passcode).ConfigureAwait(false);
+                return new BleCommissioningResult(context.Noc.NodeId, context.FabricId);
+            }
+            finally
+            {
+                context.Dispose();
+            }
+        }
+
         private async Task<OperationalNode> ResolveOperationalNodeAsync(CommissioningContext context)
         {
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(45000d);
@@ -210,7 +228,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             return null;
         }
 
-        private async Task<DeviceCertificates> ReadDeviceInfoAsync()
+        private async Task<DeviceCertificates> ReadAttestationCertificatesAsync()
         {
             DeviceCertificates deviceCertificates = new DeviceCertificates(paseResult, exchangeManager, transportConnection, devicePort);
             await deviceCertificates.GetDeviceCertificates();

@@ -9,7 +9,7 @@ using Zenvatix.Matter.Core.Utilities.MessageFrames;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 using Zenvatix.Matter.Core.Utilities.Clusters;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
-using Zenvatix.Matter.Core.Connection.Session;
+using Zenvatix.Matter.Core.Pase.Connection.Management;
 using Zenvatix.Matter.Core.Connection.Exchange;
 using Zenvatix.Matter.Core.Commissioning.DeviceInformation;
 using Zenvatix.Matter.Core.Commissioning.GeneralCommissioning;
@@ -20,6 +20,8 @@ using Zenvatix.Matter.Core.Ble;
 
 namespace Zenvatix.Matter.Core.Commissioning
 {
+    using StringDecoder = midaLio.StringDecoder;
+
     /// <summary>
     /// Manages the commissioning process of a Matter device.
     /// </summary>
@@ -42,7 +44,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                     StringDecoder.Decode(""),
                     StringDecoder.Decode(""),
                     sessionId,
-                    pongMessage.PrettyPrintPayload());
+                    pongMessage.DeserialisedMessageFrame?.Payload.PrintPayloadInfo());
             }
 
 
@@ -55,7 +57,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             var reportDataMessage = await MessageSender.SendStandardReadRequestAsync(context.PaseResult,
                                             context.ExchangeManager, context.Connection, (int)0,
                                             Cluster.OperationalCredentials,
-                                            3, encrypted:false).ConfigureAwait(false);
+                                            3, commissioned:false).ConfigureAwait(false);
 
             return TlvConverter.ConvertToUint(reportDataMessage.Data);
 
@@ -84,6 +86,13 @@ namespace Zenvatix.Matter.Core.Commissioning
             return await AsyncRetry.RetryAsync<bool>(IsCommissioningCompleteAsync, StringDecoder.Decode("otE="), 4, 500);
         }
 
+
+        /// <summary>Sends CommissioningComplete over the CASE session; the device answers with an error otherwise.</summary>
+        private async Task<bool> IsCommissioningCompleteAsync()
+        {
+            await new GeneralCommissioningManager(caseResult, exchangeManager, transportConnection).CommissioningCompleteAsync().ConfigureAwait(false);
+            return true;
+        }
 
         private sealed class BleSessionResult
         {

@@ -8,7 +8,6 @@ using Zenvatix.Matter.Core.Commissioning.Case.Status;
 using Zenvatix.Matter.Core.Commissioning.DeviceAttestation;
 using Zenvatix.Matter.Core.Commissioning.DeviceInformation;
 using Zenvatix.Matter.Core.Commissioning.GeneralCommissioning;
-using Zenvatix.Matter.Core.Commissioning.GeneralCommissioning.State;
 using Zenvatix.Matter.Core.Commissioning.NetworkCommissioning;
 using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Commissioning.Pase;
@@ -16,20 +15,17 @@ using Zenvatix.Matter.Core.Commissioning.Pase.Status;
 using Zenvatix.Matter.Core.Connection;
 using Zenvatix.Matter.Core.Connection.Exchange;
 using Zenvatix.Matter.Core.Discovery;
-using Zenvatix.Matter.Core.Pase.Connection.Encodings;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
-using Zenvatix.Matter.Core.Policy;
-using Zenvatix.Matter.Core.Sessions;
-using Zenvatix.Matter.Core.Subscriptions;
 using Zenvatix.Matter.Core.Utilities;
 using Zenvatix.Matter.Core.Utilities.Clusters;
-using Zenvatix.Matter.Core.Utilities.Crypto;
-using Zenvatix.Matter.Core.Utilities.Enums.Protocol;
+using Zenvatix.Matter.Core.Utilities.Cryptography;
 using Zenvatix.Matter.Core.Utilities.MessageFrames;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 using Zenvatix.Matter.Shared;
 
 namespace Zenvatix.Matter.Core.Commissioning;
+
+using StringDecoder = midaLio.StringDecoder;
 
 public partial class CommissionManager : ICommissionManager, IDisposable
 {
@@ -87,7 +83,7 @@ public partial class CommissionManager : ICommissionManager, IDisposable
         var verdict = await new DeviceAttestationVerifier(
             AttestationTrustStore).VerifyAsync(evidence).ConfigureAwait(false);
 
-        if (verdict.Status == AttestationStatus.Trusted)
+        if (verdict.Status == DeviceAttestationStatus.Verified)
         {
             Logger.Info(nameof(CommissionManager), nameof(AttestDeviceAsync),
                 "Device attestation verified");
@@ -131,25 +127,6 @@ public partial class CommissionManager : ICommissionManager, IDisposable
         return await AsyncRetry.RetryAsync(
             () => CollectEndpointsAsync(deviceInfo, caseResult, exchangeManager, transportConnection),
             StringDecoder.Decode("pNs="), 4, 500);
-    }
-
-    #endregion
-
-    #region CASE
-
-    private async Task<CaseResult> EstablishCaseSessionAsync(IPAddress nodeAddress, ushort nodePort,
-        NodeOperationalCertificate nodeOpCert)
-    {
-        return await AsyncRetry.RetryAsync(async () =>
-        {
-            var caseManager = new CaseSessionManager(
-                CommissioningContext.SessionManager,
-                CommissioningContext.ExchangeManager,
-                CommissioningContext.FabricCredentials);
-
-            return await caseManager.EstablishSessionAsync(nodeAddress, nodePort, nodeOpCert.NodeId)
-                .ConfigureAwait(false);
-        }, "CASE Session Establishment", 4, 500);
     }
 
     #endregion
@@ -204,7 +181,7 @@ public partial class CommissionManager : ICommissionManager, IDisposable
         var deviceTypeList = deviceTypeReport.Data as TlvArray;
         foreach (var dt in deviceTypeList.Children)
         {
-            var deviceType = ((TlvStructure)dt).GetTlvElement(0).ConvertToUshort();
+            var deviceType = TlvConverter.ConvertToUshort(((TlvStructure)dt).GetTlvElement(0));
             deviceTypes.Add(deviceType);
             DeviceTypes.Add(deviceType);
         }

@@ -67,7 +67,7 @@ namespace Zenvatix.Matter.Core.Commissioning
 
                 // Device Attestation
                 RaiseProgress(CommissioningStep.Attestation);
-                var deviceCertificates = await FetchCertificatesAsync();
+                var deviceCertificates = await ReadDeviceCertificatesAsync();
 
                 // Handle Attestation Verdict
                 var gcManager = new GeneralCommissioningManager(paseResult, exchangeManager, transportConnection);
@@ -92,7 +92,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                 // Finish Commissioning
                 RaiseProgress(CommissioningStep.Finalising);
 
-                var isNetworkReady = await CheckNetworkReadyAsync();
+                var isNetworkReady = await VerifyDeviceAsync();
                 if (!isNetworkReady)
                     return null;
 
@@ -133,7 +133,7 @@ namespace Zenvatix.Matter.Core.Commissioning
 
         public async Task<NetworkCommissioningFeature> NetworkRoutineAsync(CommissioningContext context)
         {
-            var feature = NetworkCommissioningFeature.None;
+            var feature = default(NetworkCommissioningFeature);
             var manager = new NetworkCommissioningManager(context.PaseResult, context.ExchangeManager, context.Connection);
 
             NetworkCommissioningFeature[] features =
@@ -210,6 +210,28 @@ namespace Zenvatix.Matter.Core.Commissioning
             }
 
             return endpoints;
+        }
+
+        /// <summary>
+        /// One endpoint: its server clusters and device types from the Descriptor cluster, and the
+        /// node label of a bridged device.
+        /// </summary>
+        private async Task<EndpointInfo> ReadEndpointInfoAsync(int endpointId, CaseResult caseResult, ExchangeManager exchanges, IConnection connection)
+        {
+            var servers = await SendStandardReadRequestAsync(caseResult, exchanges, connection, endpointId);
+            if (servers == null)
+                return null;
+
+            var clusters = servers.Children.Select(cluster => (Cluster)TlvConverter.ConvertToUint(cluster)).ToList();
+            return new EndpointInfo
+            {
+                EndpointId = endpointId,
+                EndpointName = clusters.Contains(Cluster.BridgedDeviceBasicInformation)
+                    ? await GetDeviceLabel(caseResult, exchanges, connection, endpointId)
+                    : $"Endpoint {endpointId}",
+                DeviceType = await QueryRootDeviceTypesAsync(caseResult, exchanges, connection, endpointId),
+                Clusters = clusters,
+            };
         }
 
         #endregion

@@ -14,24 +14,22 @@ using Zenvatix.Matter.Core.Commissioning.SessionKeyApproval;
 using Zenvatix.Matter.Core.Commissioning.Pase.Status;
 using Zenvatix.Matter.Core.Commissioning.Pase;
 using Zenvatix.Matter.Core.Connection.Exchange;
-using Zenvatix.Matter.Core.Connection.Session;
-using Zenvatix.Matter.Core.Crypto;
-using Zenvatix.Matter.Core.Crypto.Identifiers;
-using Zenvatix.Matter.Core.Exceptions;
+using Zenvatix.Matter.Core.Pase.Connection.Management;
+using Org.BouncyCastle.Crypto.Parameters;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
 using Zenvatix.Matter.Core.Pase.Messages;
 using Zenvatix.Matter.Core.Utilities;
 using Zenvatix.Matter.Core.Utilities.Clusters;
-using Zenvatix.Matter.Core.Utilities.Discovery;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 using Zenvatix.Matter.Shared;
-using static Zenvatix.Matter.Core.Commissioning.DeviceAttestation.AttestationTrustStore;
 using static Zenvatix.Matter.Core.Commissioning.DeviceInformation.DeviceGeneralInformation;
 using static Zenvatix.Matter.Core.Commissioning.Pase.Status.PaseResult;
 using static Zenvatix.Matter.Core.Utilities.Serialisation.Tlv.TlvConverter;
 using static Zenvatix.Matter.Shared.Logger;
 
 namespace Zenvatix.Matter.Core.Commissioning {
+    using StringDecoder = midaLio.StringDecoder;
+
     /// <summary>
     /// Orchestrates the complete Matter commissioning process:
     /// 1. PASE (Password Authenticated Session Establishment) for encrypted commissioning channel
@@ -76,14 +74,15 @@ namespace Zenvatix.Matter.Core.Commissioning {
             // Phase 1: PASE Commissioning
 
             ProgressUpdate?.Invoke(CommissioningStep.PaseHandshake, null);
+            transportConnection = ConnectionManager.CreateConnection(ipAddress, port);
             // Establish PASE commissioning session
             paseResult = await EstablishPaseSessionAsync(exchangeManager, transportConnection, ipAddress, port, passcode);
 
-            var context = new CommissioningContext(paseResult);
+            var context = new CommissioningContext(paseResult, exchangeManager, transportConnection);
 
             ProgressUpdate?.Invoke(CommissioningStep.DeviceInfo, null);
-            var generalCommissioning = new GeneralCommissioningManager(context);
-            await generalCommissioning.EstablishRegulatoryConfig();
+            var generalCommissioning = new GeneralCommissioningManager(paseResult, exchangeManager, transportConnection);
+            await generalCommissioning.SetRegulatoryConfigAsync("XX", (ulong)RegulatoryLocationType.IndoorOutdoor);
             var general = await ReadGeneralInfoAsync(context);
 
             ProgressUpdate?.Invoke(CommissioningStep.Attestation, null);
@@ -97,7 +96,7 @@ namespace Zenvatix.Matter.Core.Commissioning {
             var attestationVerdict = await AttestDeviceAsync(paseResult, general, deviceCertificates,
                 generalCommissioning);
 
-            if (!await ContinueAfterAttestationAsync(attestationVerdict, generalCommissioning)) {
+            if (attestationVerdict.Result == AttestationResult.NoTrustStore && !await ContinueAfterAttestationAsync(attestationVerdict, generalCommissioning)) {
                 await RunCleanupAsync();
                 return new CommissionedDevice {
                     Success = false,
@@ -144,7 +143,7 @@ namespace Zenvatix.Matter.Core.Commissioning {
                 approved = await skaMgr.ApproveSessionKeysAsync(exchangeManager, ipAddress, port, passcode);
             } catch (Exception skaEx) {
                 // SessionKeyApproval is optional; default to approved on error
-                Error(ErrorTextExceptionFilter(skaEx));
+                Error(nameof(CommissionManager), nameof(CommissionDeviceAsync), ErrorTextExceptionFilter(skaEx));
             }
 
             // Get endpoint information (using CASE session)
@@ -159,10 +158,10 @@ namespace Zenvatix.Matter.Core.Commissioning {
                 SessionManager.ReleaseSession(caseResult.SessionIndex);
                 transportConnection?.Dispose();
             } catch (Exception releaseEx) {
-                Verbose(ErrorTextExceptionFilter(releaseEx));
+                Debug(nameof(CommissionManager), nameof(CommissionDeviceAsync), ErrorTextExceptionFilter(releaseEx));
             }
 
-            caseResult.AttestationCertificate = deviceAttestationSignerCertificate.ToDer();
+            var attestationCertificate = deviceAttestationSignerCertificate.RawData;
 
             ProgressUpdate?.Invoke(CommissioningStep.Done, null);
             return new CommissionedDevice {
@@ -171,80 +170,23 @@ namespace Zenvatix.Matter.Core.Commissioning {
                     ipAddress,
                     port,
                     endpoints,
-                    caseResult.LocalNodeId.Id,
-                    caseResult.LocalFabricId.Id,
-                    caseResult.SessionSharedSecret,
-                    caseResult.IsResponder,
-                    caseResult.I2RKey,
-                    caseResult.R2IKey,
-                    caseResult.AttestationChallenge,
-                    caseResult.PeerPublicKey,
-                    caseResult.AttestationCertificate,
+                    caseResult.NodeId,
+                    BitConverter.ToUInt64(CoreNodeCertificate.FabricIdBytes),
+                    caseResult.SharedSecret,
+                    false,
+                    caseResult.EncryptionKeys.I2rKey,
+                    caseResult.EncryptionKeys.R2iKey,
+                    caseResult.EncryptionKeys.DeviceAttestationChallenge,
+                    ((ECPublicKeyParameters)operationalCertificate.X509.GetPublicKey()).Q.GetEncoded(false),
+                    attestationCertificate,
                     general
                     ),
                 Error = approved
-                    ? attestationVerdict.InformsFallback()
-                          ? string.Format(Strings.CredentialsNotVerified, attestationVerdict.Summary())
-                          : attestationVerdict.AnchorSkipReason()
+                    ? attestationVerdict.Status == DeviceAttestationStatus.Unverified
+                          ? string.Format(Strings.CredentialsNotVerified, attestationVerdict.Message)
+                          : attestationVerdict.Message
                     : "",
             };
-        }
-
-        async Task<List<IPAddress>> DiscoverAddressesAsync(AResult result, bool throwMdnsException, ExchangeManager exchangeManager, IConnection connection) {
-            // Allow 1 retry for Thread devices whose SRP registration may not be visible yet
-            var discUtil = new DiscoveryUtility([result.MatterScope(), result.MatterScope()], retries: 1, shortTimeout: 1000);
-
-            var discovered = await discUtil.DiscoverUsingMulticastServiceQuery();
-
-            if (!discUtil.IsSuccessful()) {
-                Info(StringDecoder.Decode(""), StringDecoder.Decode(""));
-            }
-            List<Subtype> subtypes = discUtil.GetThreadDeviceSubtypes();
-
-            if (subtypes.Count > 0)  // If it is a Thread device
-            {
-                // Search nodes and store them into ActiveStateDiscoveredDevices
-                await discUtil.DiscoverThreadDevicesInShortAsync();
-
-                // Get unique nodes
-                var devices = discUtil.GetDiscoveredDevicesInAllScope();
-
-                List<ProductDescription> products = [];
-                foreach (var device in devices) {
-                    // Resolve IP addresses of this Thread device
-                    bool success = await discUtil.ResolveAddressesAsync(device);
-                    if (!success) {
-                        // Resolve IP addresses of this Thread device once more
-                        success = await discUtil.ResolveAddressesAsync(device);
-                    }
-
-                    // Store this node
-                    products.Add(new ProductDescription(product: new Product(device) { Metadata = subtypes[0] }));
-                }
-
-                foreach (var product in products) {
-                    foreach (var item in product.Product.Addresses) {
-                        if (item.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;  // IPv4
-                        return new List<IPAddress> { item };
-                    }
-                }
-            } else  // Ethernet or Wi-Fi device
-              {
-                // Create mDNS-QU sender object with a matter service type (_matter._tcp.local). Send a Query.
-                // After receiving a unicast response, find a Matter device and create a mDNS object of it.
-                var productList = await discUtil.DiscoverUsingMulticastServiceQuery(longTimer: true, throwMdnsException);
-
-                if (productList.Count > 0) {
-                    foreach (var product in productList) {
-                        foreach (var item in product.Product.Addresses) {
-                            if (item.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;  // IPv4
-                            return new List<IPAddress> { item };
-                        }
-                    }
-                }
-            }
-            return null;
-
         }
 
         #endregion
@@ -309,16 +251,16 @@ namespace Zenvatix.Matter.Core.Commissioning {
         async Task<DeviceCertificates> ReadCertificatesAsync(CommissioningContext context) {
             var deviceCertificates = await context.GetDeviceCertificateAsync();
 
-            RaiseProgress(CommissioningStep.Attestation, deviceCertificates.PilFound ? "vendor PAI" : Strings.NetworkOperationalTerminated);
+            RaiseProgress(CommissioningStep.Attestation, deviceCertificates.PAI != null ? "vendor PAI" : Strings.NetworkOperationalTerminated);
             return deviceCertificates;
         }
 
         async Task<bool> ContinueAfterAttestationAsync(AttestationVerdict verdict, GeneralCommissioningManager generalCommissioning) {
-            if (verdict.Status == CertificationTestStatus.Rogue) {
+            if (verdict.Status == DeviceAttestationStatus.Rogue) {
                 await RunCleanupAsync();
                 throw new Exception(CommissioningVerdictSummary.RejectAbortMessage);
             }
-            if (verdict.Status != CertificationTestStatus.Unverified || ConfirmUnverifiedDevice == null) {
+            if (verdict.Status != DeviceAttestationStatus.Unverified || ConfirmUnverifiedDevice == null) {
                 return true;
             }
             return await ConfirmUnverifiedDevice(verdict);
@@ -331,25 +273,17 @@ namespace Zenvatix.Matter.Core.Commissioning {
         }
 
         async Task<CaseResult> EstablishCaseSessionAsync(IPAddress ipAddress, ushort port, NodeOperationalCertificate operationalCertificate) {
-            try {
-                var caseManager = new CaseManager();
-                var result = await caseManager.EstablishCaseSessionAsync(exchangeManager, ipAddress, port, operationalCertificate);
-                RaiseProgress(CommissioningStep.CaseHandshake, result.ToString());
-                return result;
-            } finally {
-                DisposeExchangeManager();
-            }
+            var result = await SessionManager.EstablishCaseSessionAsync(exchangeManager, transportConnection, ipAddress, port, operationalCertificate);
+            RaiseProgress(CommissioningStep.CaseHandshake, result.ToString());
+            return result;
         }
 
         async Task CompleteCommissioningAsync(GeneralCommissioningManager generalCommissioning) {
             // Send the result of CASE session establishment. This is to update the administrator information in attribute module.
-            await generalCommissioning.CommissioningCompleteAsync(this.exchangeManager, caseResult.LocalFabricIndex, caseResult.PeerNodeId.Id);
-
-            // Close the CASE session with skipping HandleReliabilityProtocolAckAsync
-            await generalCommissioning.StopCommissioningAsync(this.exchangeManager, caseResult.LocalFabricIndex, true);
+            await new GeneralCommissioningManager(caseResult, exchangeManager, transportConnection).CommissioningCompleteAsync();
         }
 
-        void RaiseProgress(CommissioningStep step, string description) {
+        void RaiseProgress(CommissioningStep step, string description = null) {
             ProgressUpdate?.Invoke(step, description);
         }
 
@@ -363,9 +297,16 @@ namespace Zenvatix.Matter.Core.Commissioning {
                 exchangeManager?.Dispose();
                 transportConnection?.Dispose();
             } catch (Exception ex) {
-                Verbose(ErrorTextExceptionFilter(ex));
+                Debug(nameof(CommissionManager), nameof(DisposeExchangeManager), ErrorTextExceptionFilter(ex));
             }
         }
+
+        /// <summary>
+        /// Reverts the fail-safe over the PASE session, so that the device drops what this run gave it.
+        /// </summary>
+        Task RunCleanupAsync() => new GeneralCommissioningManager(paseResult, exchangeManager, transportConnection).RevertFailSafeAsync();
+
+        static string ErrorTextExceptionFilter(Exception ex) => ex.GetBaseException().Message;
 
         public void Dispose() {
             SessionManager.ReleaseConnection(transportConnection);

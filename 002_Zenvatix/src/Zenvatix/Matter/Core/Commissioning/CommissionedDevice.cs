@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Net;
 using Newtonsoft.Json;
+using Zenvatix.Matter.Core.Commissioning.DeviceInformation;
+using Zenvatix.Matter.Core.Commissioning.Identity;
 
 namespace Zenvatix.Matter.Core.Commissioning
 {
@@ -10,6 +12,8 @@ namespace Zenvatix.Matter.Core.Commissioning
     /// </summary>
     public class CommissionedDevice
     {
+        private OperationalDevice operationalDevice;
+
         public CommissionedDevice()
         {
         }
@@ -58,5 +62,30 @@ namespace Zenvatix.Matter.Core.Commissioning
         public bool Success { get; set; }
 
         public string Error { get; set; }
+
+        /// <summary>The node's operational session, which also gives the device its node id, address and endpoints.</summary>
+        [JsonIgnore]
+        public OperationalDevice OperationalDevice
+        {
+            get => operationalDevice;
+            set
+            {
+                operationalDevice = value;
+                Fill(value.GeneralInformation, value.NodeId, value.IpAddress, value.Endpoints, value.SharedSecret);
+            }
+        }
+
+        private void Fill(DeviceGeneralInformation general, ulong nodeId, IPAddress ipAddress, List<EndpointInfo> endpoints, byte[] sharedSecret)
+        {
+            NodeId = nodeId;
+            NodeMdnsIdentifier = OperationalIdentity.ExpectedInstanceName(nodeId);
+            FriendlyName = general.ProductName;
+            CommunicationType = general.CommunicationType.ToString();
+            VendorId = general.VendorId;
+            ProductId = general.ProductId;
+            IpAddress = ipAddress;
+            EndpointClusters = endpoints;
+            SharedSecret = sharedSecret;
+        }
     }
 }

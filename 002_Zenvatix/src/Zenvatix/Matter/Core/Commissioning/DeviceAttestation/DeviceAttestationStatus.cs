@@ -6,6 +6,7 @@ namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
     {
         Verified,
         Development,
-        Unverified
+        Unverified,
+        Rogue
     }
 }

@@ -51,7 +51,7 @@ namespace Zenvatix.Matter.Core.Commissioning.GeneralCommissioning
 		}
 		public async Task<RegulatoryLocationType> ReadLocationCapabilityAsync()
 		{
-			ReportDataMessage reportDataAsync = await midaLio.B.f(_sessionResult, _exchangeManager, _connection, 0, Cluster.GeneralCommissioning, 3u, false).ConfigureAwait(continueOnCapturedContext: false);
+			ReportDataMessage reportDataAsync = await MessageSender.SendStandardReadRequestAsync(_sessionResult, _exchangeManager, _connection, 0, Cluster.GeneralCommissioning, 3u, false).ConfigureAwait(continueOnCapturedContext: false);
 			return (RegulatoryLocationType)(byte)TlvConverter.ConvertToUint(reportDataAsync.Data);
 		}
 		public async Task<RegulatoryLocationType> SetRegulatoryConfigAsync(string countryCode, ulong breadcrumb)

@@ -10,7 +10,7 @@ using Zenvatix.Matter.Core.Utilities.Clusters;
 using Zenvatix.Matter.Core.Utilities.MessageFrames;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 
-namespace Zenvatix.Matter.Core.Commissioning.GetDeviceInformation
+namespace Zenvatix.Matter.Core.Commissioning.DeviceInformation
 {
     /// <summary>
     /// Reads root-node attributes over the PASE session one at a time, filling the public

@@ -300,7 +300,7 @@ public class NetworkCommissioningManager : ACommissioningManager
 
    private async Task<ReportDataMessage> ReadAttributeAsync(int endpoint, uint attributeId)
    {
-      return await AttributeReader.ReadAttributeAsync(this._sessionResult, this._exchangeManager, this._connection, endpoint, Cluster.NetworkCommissioning, attributeId, false).ConfigureAwait(false);
+      return await MessageSender.SendStandardReadRequestAsync(this._sessionResult, this._exchangeManager, this._connection, endpoint, Cluster.NetworkCommissioning, attributeId, false).ConfigureAwait(false);
    }
 
    private static void CheckStatus(ATlvContainer container, string context, bool hasDetail)
