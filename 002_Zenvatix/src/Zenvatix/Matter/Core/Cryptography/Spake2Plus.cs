@@ -12,6 +12,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Digests;
 using System.Buffers.Binary;
+using midaLio;
 
 namespace Zenvatix.Matter.Core.Cryptography
 {
@@ -57,7 +58,7 @@ namespace Zenvatix.Matter.Core.Cryptography
             BinaryPrimitives.WriteUInt32LittleEndian(passcodeBytes, passcode);
 
             // Two 40-byte values (w0 and w1), length given in bits
-            byte[] hash = Crypto.Pbkdf(passcodeBytes, salt, iterations, 640);
+            byte[] hash = KeyDerivation.HkdfExpand(passcodeBytes, salt, iterations, 640);
             // The 640-bit PBKDF output is 80 bytes: bytes 0..39 give w0 and bytes 40..79 give w1.
             // Each is read as a positive integer and reduced modulo the curve order N so it is a
             // valid scalar.
@@ -185,8 +186,8 @@ namespace Zenvatix.Matter.Core.Cryptography
                 PadLength(BitConverter.GetBytes(v.GetEncodedLength(false)))
                 .Concat(v.GetEncoded())
                 ).Concat(
-                PadLength(BitConverter.GetBytes(_w0.GetLengthofByteArrayUnsigned()))
-                .Concat(_w0.ToByteArrayUnsigned()))
+                PadLength(BitConverter.GetBytes(32))
+                .Concat(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, _w0)))
                 .ToArray();
 
             return tTInput;

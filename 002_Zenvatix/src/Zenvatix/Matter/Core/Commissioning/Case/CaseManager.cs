@@ -12,6 +12,7 @@ using Zenvatix.Matter.Core.Utilities;
 using Zenvatix.Matter.Core.Utilities.Cryptography;
 using Zenvatix.Matter.Core.Utilities.MessageFrames;
 using System.Security.Cryptography;
+using midaLio;
 
 namespace Zenvatix.Matter.Core.Commissioning.Case
 {
@@ -47,6 +48,7 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
             // Sigma1 must be built and stored before Sigma2 is parsed, because Sigma2 is checked
             // against it.
             MessageFrame response = await SendSigma1();
+            CheckStatus(response, "Sigma1", OpCodes.CaseSigma2);
 
             if (_sigma1 == null) throw new ArgumentNullException(nameof(_sigma1));
             _sigma2 = new Sigma2(response, _sigma1);
@@ -54,6 +56,7 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
             // Sigma3's header acknowledges the Sigma2 counter, piggybacking the ack on the next
             // message.
             MessageFrame successfulAckResponse = await SendSigma3(response.MessageCounter);
+            CheckStatus(successfulAckResponse, "Sigma3", OpCodes.StatusResponse);
 
             // Session 0 is the unsecured session, since keys do not exist yet.
             ushort sessionId = 0;
@@ -102,7 +105,7 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
             if (_exchange == null) throw new ArgumentNullException(nameof(_exchange));
             return await _exchange.SendRequestAsync(
                 sigma1Request,
-                [OpCodes.CaseSigma2]);
+                [OpCodes.CaseSigma2, OpCodes.StatusResponse]);
         }
 
         /// <summary>
@@ -121,12 +124,12 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
             sigma1 = new Sigma1(destinationNodeId, initiatorSessionId, null, null);
 
             var payloadHeader = new PayloadHeader(
-                flags: ExchangeFlags.I,
-                opCode: OpCodes.CaseSigma1,
+                exchangeFlag: ExchangeFlags.I,
+                protocolOpcode: OpCodes.CaseSigma1,
                 exchangeId: _exchangeId,
                 protocolId: 0x00, // Reserved
-                ackCounter: 0x00000000, // Nothing being acked here, as it is not the Initiator
-                vendorId: null);
+                ackedMessageCounter: 0x00000000, // Nothing being acked here, as it is not the Initiator
+                securedExtensions: null);
 
             byte[] payloadHeaderBytes = payloadHeader.ToBytes();
 
@@ -135,12 +138,12 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
             uint messageCounter = _exchange.GetNextMessageCounter();
 
             var packetHeader = new PacketHeader(
-                flags: MessageFlags.S,
+                messageFlags: MessageFlags.S,
                 sessionId: 0x0000,
-                message_counter: messageCounter,
+                messageCounter: messageCounter,
                 sourceNodeId: _sourceNodeId,
-                destinationNodeId: null,
-                destinationGroupId: null);
+                destNodeId: 0,
+                messageExtensions: null);
 
             byte[] packetHeaderBytes = packetHeader.ToBytes();
 
@@ -174,22 +177,22 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
             uint ackCounter = BitConverter.ToUInt32(ackedMessageCounter, 0);
 
             var payloadHeader = new PayloadHeader(
-                flags: (ExchangeFlags)flags,
-                opCode: OpCodes.CaseSigma3,
+                exchangeFlag: (ExchangeFlags)flags,
+                protocolOpcode: OpCodes.CaseSigma3,
                 exchangeId: _exchangeId,
                 protocolId: 0x00, // Reserved
-                ackCounter: ackCounter,
-                vendorId: null);
+                ackedMessageCounter: ackCounter,
+                securedExtensions: null);
 
             byte[] payloadHeaderBytes = payloadHeader.ToBytes();
 
             var packetHeader = new PacketHeader(
-                flags: MessageFlags.S,
+                messageFlags: MessageFlags.S,
                 sessionId: 0x0000,
-                message_counter: _exchange.GetNextMessageCounter(),
+                messageCounter: _exchange.GetNextMessageCounter(),
                 sourceNodeId: _sourceNodeId,
-                destinationNodeId: null,
-                destinationGroupId: null);
+                destNodeId: 0,
+                messageExtensions: null);
 
             byte[] packetHeaderBytes = packetHeader.ToBytes();
 
@@ -197,6 +200,27 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
                 .Concat(payloadHeaderBytes)
                 .Concat(sigma3.GetTlvBytes())
                 .ToArray();
+        }
+
+        /// <summary>
+        /// The responder's answer must be the expected message or a status report of success; a
+        /// refusal, or no answer, ends the handshake.
+        /// </summary>
+        private static void CheckStatus(MessageFrame frame, string step, OpCodes expected)
+        {
+            if (frame == null)
+            {
+                throw new CaseEstablishmentException($"CASE: the responder did not answer {step}.");
+            }
+
+            StatusReport statusReport = frame.Payload.StatusReport;
+            if (frame.Payload.ProtocolOpcode == (byte)expected && (statusReport == null ||
+                (statusReport.GeneralCodeEnum == GeneralCode.Success && statusReport.ProtocolCode == (ushort)SecureChannelStatus.SessionEstablishmentSuccess)))
+            {
+                return;
+            }
+
+            throw new CaseEstablishmentException($"CASE refused by the responder at {step}: {statusReport?.GeneralCodeEnum}, {(SecureChannelStatus?)statusReport?.ProtocolCode}.");
         }
 
         private EncryptionKeys CreateSessionKeys()
@@ -219,7 +243,7 @@ namespace Zenvatix.Matter.Core.Commissioning.Case
 
             // Salt is the operational IPK followed by the 32-byte transcript hash.
             byte[] salt = _sigma1.OperationalIpk.Concat(sigmaHash).ToArray();
-            return Crypto.CreateSessionKeys(_sigma2.SharedSecret, salt, "SessionKeys");
+            return KeyDerivation.DeriveKeys(_sigma2.SharedSecret, salt, "SessionKeys");
         }
     }
 }
