@@ -59,7 +59,7 @@ public partial class StandInDevice
         {
             byte[] noc = TlvConverter.ConvertToByteArray(fields.GetTlvElement(0));
             byte[] key = ((ECPublicKeyParameters)OperationalKeys.Public).Q.GetEncoded(false);
-            ulong status = !ChainsToRoot(noc) ? 2UL : !CertificateKey(noc).SequenceEqual(key) ? 1UL : 0UL; // InvalidNOC, InvalidPublicKey, OK
+            ulong status = !ChainsToRoot(noc) ? 3UL : !CertificateKey(noc).SequenceEqual(key) ? 1UL : 0UL; // InvalidNOC, InvalidPublicKey, OK
             if (status == 0)
             {
                 Noc = noc;

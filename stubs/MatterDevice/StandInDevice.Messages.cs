@@ -24,6 +24,10 @@ public partial class StandInDevice
     private IEnumerable<byte[]> AnswerMatter(byte[] message)
     {
         var frame = new MessageFrame(message);
+        if (BitConverter.ToUInt16(frame.SessionId, 0) == 0)
+        {
+            return AnswerUnsecured(frame);
+        }
         if (!sessions.TryGetValue(BitConverter.ToUInt16(frame.SessionId, 0), out Session session))
         {
             return [];
@@ -33,6 +37,8 @@ public partial class StandInDevice
         {
             case OpCodes.ReadRequestMessage:
                 return [Reply(session, frame, OpCodes.ReportDataMessage, Report(frame.Payload.PayloadStructure))];
+            case OpCodes.InvokeRequestMessage:
+                return [Reply(session, frame, OpCodes.InvokeRequestResponse, Invoke(session, frame.Payload.PayloadStructure))];
             default:
                 return [];
         }

@@ -189,8 +189,8 @@ public partial class StandInDevice
     /// <summary>HMAC, under the operational IPK, of the random, the root key, the fabric id and this node's id.</summary>
     private byte[] DestinationId(byte[] initiatorRandom)
     {
-        return HMACSHA256.HashData(OperationalIpk(),
-            [.. initiatorRandom, .. CertificateKey(TrustedRoot), .. BitConverter.GetBytes(Name(Noc, 6)[21]), .. BitConverter.GetBytes(NodeId)]);
+        byte[] message = [.. initiatorRandom, .. CertificateKey(TrustedRoot), .. BitConverter.GetBytes(Name(Noc, 6)[21]), .. BitConverter.GetBytes(NodeId)];
+        return HMACSHA256.HashData(OperationalIpk(), message);
     }
 
     /// <summary>The group key derived from the IPK that AddNOC gave, salted with the compressed fabric id.</summary>
@@ -235,6 +235,6 @@ public partial class StandInDevice
     {
         var cipher = new Org.BouncyCastle.Crypto.Modes.CcmBlockCipher(new Org.BouncyCastle.Crypto.Engines.AesEngine());
         cipher.Init(encrypt, new AeadParameters(new KeyParameter(key), 128, Encoding.ASCII.GetBytes(nonce), []));
-        return cipher.DoFinal(data);
+        return cipher.ProcessPacket(data, 0, data.Length);
     }
 }

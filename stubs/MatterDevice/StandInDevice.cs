@@ -14,6 +14,7 @@ public partial class StandInDevice : IDisposable
     {
         Peripheral = new DevicePeripheral(this);
         Answer = AnswerMatter;
+        AddOperationalCredentialsCommands();
     }
 
     /// <summary>The device's BLE side, for BtpConnection.</summary>
