@@ -41,6 +41,15 @@ namespace midaLio;
 
 public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifiProvider
 {
+    private enum Page
+    {
+        ProcessorInterfaceSelection,
+        ProcessorTypeSelection,
+        Commissioning,
+        DeviceInformation,
+        Uploading
+    }
+
     private readonly ObservableCollection<NetworkInterface> _networkInterfaces;
 
     private NetworkInterface? _selectedNetworkInterface;
@@ -63,6 +72,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private bool _isCrestronVc4;
     private bool _procIpOk;
     private DeviceInfo2? _selectedProcessor;
+    private ProcessorKind _procType = ProcessorKind.Custom;
     private ICollectionView? _deviceRowsView;
     private DeviceRowFilter _selectedRowFilter;
     private RelayCommand2 _showInterfaceCommand = null!;
@@ -303,7 +313,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     {
         var window = new PasswordWindow { Owner = Application.Current.MainWindow };
         var model = window.DataContext as WifiModel;
-        model!.SetSsid(_wifiCredentials?.Ssid);
+        model!.RaisePropertyChanged(_wifiCredentials?.Ssid);
         window.SetPassword(_wifiCredentials?.Passphrase);
 
         if (!window.ShowDialog().GetValueOrDefault())
@@ -555,7 +565,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         {
             var failedDevice = _commissionedDevice;
             SetCommissionedDevice(null);
-            NotificationService.CompleteWithError(_onboardingProgress!, message, StringCipher.Decode("Izp1ETg="), () => CommissionDevice(failedDevice));
+            NotificationService.UpdateError(_onboardingProgress!, message, StringCipher.Decode("Izp1ETg="), () => CommissionDevice(failedDevice));
             _onboardingProgress = null;
             RaiseAllPageNavigationCanExecute();
             return DiscoveryEventArgs.Failure(message);
@@ -652,7 +662,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         OnPropertyChanged(Md.Oh1Y());
 
         var friendlyName = Md.Oh26() + commissionedDevice.FriendlyName;
-        NotificationService.CompleteBusy(_onboardingProgress, friendlyName, null);
+        NotificationService.UpdateSuccess(_onboardingProgress, friendlyName, null);
         _onboardingProgress = null;
 
         SaveConfigCommand.RaiseCanExecuteChanged();
@@ -756,7 +766,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     private void UpdateCommissioningProgress(CommissioningStep step, string message)
     {
-        if (step is CommissioningStep.Completed or CommissioningStep.Failed)
+        if (step is CommissioningStep.Complete or CommissioningStep.Failed)
         {
             return;
         }
@@ -1032,8 +1042,13 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     public ProcessorKind ProcType
     {
-        get => _selectedProcessor?.Details ?? ProcessorKind.Custom;
-        set => _selectedProcessor!.Details = value;
+        get => _selectedProcessor?.Details ?? _procType;
+        set
+        {
+            // With a typed processor address no processor is picked: keep the detected type here.
+            _procType = value;
+            if (_selectedProcessor != null) _selectedProcessor.Details = value;
+        }
     }
 
     public static void EnsureRemoteDirectory(SftpClient sftp, string remotePath)
@@ -1203,7 +1218,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         try
         {
             sftp.Connect();
-            SftpLayoutDetector.DetectLayout(sftp);
+            ProcType = SftpLayoutDetector.DetectLayout(sftp);
             // First try to find the configuration file to use as a basis
             var configFile = GetConfigFilePath(sftp);
             if (SftpLayoutDetector.PathExists(sftp, configFile))
@@ -1291,12 +1306,12 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
             var otherIds = new List<ushort>();
             otherIds.AddRange(CommissionedDevices.Where(d => !ReferenceEquals(d, device)).Select(d => d.CrestronDeviceId));
-            config.OtherDeviceIds = new ReadOnlyNetworkList<ushort>(otherIds);
+            config.OtherDeviceIds = new ReadOnlyCollection<ushort>(otherIds);
 
             if (!dialog.ShowDialog().GetValueOrDefault()) return;
 
             device.FriendlyName = config.FriendlyName;
-            if (config.TryGetDeviceId(out var deviceId))
+            if (config.TryParseDeviceId(out var deviceId))
             {
                 device.CrestronDeviceId = deviceId;
             }
@@ -1338,7 +1353,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         get => _procMacAddr;
         set
         {
-            _procMacAddr = Localizer.NormalizeMac(value);
+            _procMacAddr = SerialNumberEncoder.NormalizeMacAddress(value);
             OnPropertyChanged(StringCipher.Decode("IS1uAAzf7uoVO3M="));
             NewConfigCommand.RaiseCanExecuteChanged();
             LoadConfigCommand.RaiseCanExecuteChanged();
@@ -1475,16 +1490,16 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         if (o is not DeviceRow row) return false;
         var isMatch = SelectedRowFilter switch
         {
-            DeviceRowFilter.Commissionable => row.Status is DeviceStatus.Discovered or DeviceStatus.BeingCommissioned,
-            DeviceRowFilter.Commissioned => row.Status == DeviceStatus.Commissioned,
+            DeviceRowFilter.Commissionable => row.Status is CommissioningState.Commissionable or CommissioningState.Commissioning,
+            DeviceRowFilter.Commissioned => row.Status == CommissioningState.Commissioned,
             _ => true
         };
         return isMatch;
     }
 
     public int TotalRowCount => DeviceRows.Count;
-    public int CommissionableRowCount => DeviceRows.Count(r => r.Status is DeviceStatus.Discovered or DeviceStatus.BeingCommissioned);
-    public int CommissionedRowCount => DeviceRows.Count(r => r.Status == DeviceStatus.Commissioned);
+    public int CommissionableRowCount => DeviceRows.Count(r => r.Status is CommissioningState.Commissionable or CommissioningState.Commissioning);
+    public int CommissionedRowCount => DeviceRows.Count(r => r.Status == CommissioningState.Commissioned);
     public bool HasNoDevices => DeviceRows.Count == 0;
 
     public void RefreshDeviceRows()
@@ -1766,8 +1781,8 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     public ICommand GoHomeCommand => new RelayCommand(_ =>
     {
-        AppShell.Instance.CurrentMode = ViewMode.Start;
-        AppShell.Instance.CurrentView = AppShell.Instance.StartupVm;
+        DeviceRegistry.Current.CurrentMode = AppMode.Startup;
+        DeviceRegistry.Current.CurrentView = DeviceRegistry.Current.StartupVm;
     }, null);
 
     private void UpdateLicenceState()
@@ -2012,7 +2027,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         _provisioner ??= new IDeviceDiscovery(CommissionFromQrAsync);
 
         var hasPhoneScanner = _phoneScanner != null;
-        _onboardingWindow = new OnboardingWindow(new CommissioningViewModel(_provisioner, GetPhoneScanner, hasPhoneScanner))
+        _onboardingWindow = new OnboardingWindow(new CommissioningViewModel(_provisioner, GetPhoneScanner, hasPhoneScanner ? 1 : 0))
         {
             Owner = Application.Current.MainWindow
         };
@@ -2066,7 +2081,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     private async Task<DiscoveryEventArgs> CommissionQrPayloadAsync(QrCodePayload qrCodePayload, ICommissionCallback? callback)
     {
-        callback?.ReportStatus(CommissionResult.Searching,
+        callback?.OnStatusChanged(CommissionResult.Searching,
             StringCipher.Decode("PTBuCCjQ6osXMHNDNdboixU6dwoi263SHiohECLf48UUOw==") + DescribeTransport(qrCodePayload) + StringCipher.Decode("k9+n"), null);
 
         var device = FindCommissionableMatching(qrCodePayload) ?? await WaitForCommissionableAsync(qrCodePayload);
@@ -2081,15 +2096,15 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
             var message = DescribeMissingDevice(qrCodePayload);
             NotificationService.ShowError(message, null, null, null);
-            callback?.ReportStatus(CommissionResult.Failed, message, null);
+            callback?.OnStatusChanged(CommissionResult.Failed, message, null);
             return DiscoveryEventArgs.Failure(message);
         }
 
-        callback?.ReportStatus(CommissionResult.Commissioning,
+        callback?.OnStatusChanged(CommissionResult.Commissioning,
             StringCipher.Decode("") + (device.DisplayName ?? device.DeviceName) + StringCipher.Decode("k9+n"), null);
 
         var result = await CommissionDiscoveredAsync(device, qrCodePayload.PasscodeString);
-        callback?.ReportStatus(result.IsSuccess() ? CommissionResult.Succeeded : CommissionResult.Failed, result.Message, result.GetDeviceName());
+        callback?.OnStatusChanged(result.IsSuccess() ? CommissionResult.Commissioned : CommissionResult.Failed, result.Message, result.GetDetail());
         return result;
     }
 
@@ -2111,17 +2126,17 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
                 var device = FindCommissionableMatching(qrCodePayload);
                 if (device != null)
                 {
-                    NotificationService.CompleteBusy(progress, StringCipher.Decode(""), null);
+                    NotificationService.UpdateSuccess(progress, StringCipher.Decode(""), null);
                     return device;
                 }
             }
 
-            NotificationService.CompleteWithError(progress, StringCipher.Decode(""), null, null);
+            NotificationService.UpdateError(progress, StringCipher.Decode(""), null, null);
             return null;
         }
         catch (Exception ex)
         {
-            NotificationService.CompleteWithError(progress, StringCipher.Decode(""), null, null);
+            NotificationService.UpdateError(progress, StringCipher.Decode(""), null, null);
             Logger.Error(StringCipher.Decode("PD51FyTM28IUKEwMJdvhhSAtUgAg0A=="), StringCipher.Decode(""), StringCipher.Decode("") + ex.Message, System.Array.Empty<object>());
             return null;
         }
