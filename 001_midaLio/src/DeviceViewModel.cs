@@ -1,3 +1,4 @@
+using midaLio;
 using System.ComponentModel;
 using Core = Zenvatix.Matter.Core.Commissioning;
 
@@ -171,7 +172,7 @@ public sealed class DeviceViewModel : NotifyPropertyChangedBase, IDisposable {
 
   private static string GetDeviceTypeName(ushort deviceType) {
     if (Enum.GetName(typeof(Core.DeviceInformation.DeviceType), deviceType) is { } name) {
-      return TextFormatter.f(name);
+      return Localizer.Translate(name);
     }
     return string.Empty;
   }

@@ -1,3 +1,4 @@
+using midaLio;
 using System.Globalization;
 using System.Windows.Controls;
 

@@ -27,7 +27,7 @@ namespace midaLio
             deviceTypeString = EndpointInfo?.DeviceType != null
                 ? string.Join(
                     StringDecoder.Decode("oA=="),
-                    EndpointInfo.DeviceType.Select(deviceType => TextFormatter.Format(Enum.GetName(typeof(DeviceInformation.DeviceType), deviceType))))
+                    EndpointInfo.DeviceType.Select(deviceType => Localizer.Translate(Enum.GetName(typeof(Zenvatix.Matter.Core.Commissioning.DeviceInformation.DeviceType), deviceType))))
                 : string.Empty;
             RaisePropertyChanged(StringDecoder.Decode(""));
         }

@@ -766,7 +766,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     private void UpdateCommissioningProgress(CommissioningStep step, string message)
     {
-        if (step is CommissioningStep.Complete or CommissioningStep.Failed)
+        if (step is CommissioningStep.Completed or CommissioningStep.Failed)
         {
             return;
         }
@@ -1432,7 +1432,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     {
         lock (_discoveredProcessors)
         {
-            if (_discoveredProcessors.Any(p => p.GetIdentifier() == e.GetProcessor().GetIdentifier()))
+            if (_discoveredProcessors.Any(p => p.GetIdentifier() == e.GetProcessor().GetHostName()))
             {
                 return;
             }
