@@ -28,3 +28,9 @@ global using ProgressController = midaLio.NotificationViewModel;
 global using IDeviceDiscovery = midaLio.PairingRequestQueue;
 global using CommissionedEntry = midaLio.DeviceViewModel2;
 global using DeviceRow = global::DeviceViewModel;
+// The Apple TV page's names for classes that stand under other names.
+global using AppState = midaLio.AppleTvViewModel;
+global using ProcessState = midaLio.AppleTvViewModel;
+global using NumericEntryDialog = midaLio.PasscodeWindow;
+global using PasscodeModel = midaLio.PasscodeViewModel;
+global using WorkOrder = midaLio.DeviceCommand;

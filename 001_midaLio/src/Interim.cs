@@ -1,9 +1,7 @@
-// INTERIM: placeholders until the Matter page, the Apple TV page and the QR onboarding (issue 10) come into the build.
+// INTERIM: placeholders until the Matter page and the QR onboarding (issue 10) come into the build.
 namespace midaLio
 {
     public sealed class MatterViewModel : IDisposable { public void Dispose() { } }
-    public sealed class AppleTvViewModel : IDisposable { public void Dispose() { } }
-
     // The onboarding window and its parts, with the members the Matter page calls.
     public sealed class CommissioningViewModel
     {
