@@ -23,10 +23,14 @@ global using SftpCredentialsDialog = Zenvatix.Apps.ZenvatixCommissioningTool.Vie
 global using MacAddressConfig = global::NetworkSettings;
 global using WifiModel = midaLio.NetworkSelectionViewModel;
 global using g0 = midaLio.NetworkSelectionViewModel;
+global using NotificationService = midaLio.ToastNotifier;
+global using ProgressController = midaLio.NotificationViewModel;
+global using IDeviceDiscovery = midaLio.PairingRequestQueue;
+global using CommissionedEntry = midaLio.DeviceViewModel2;
+global using DeviceRow = global::DeviceViewModel;
 // The Apple TV page's names for classes that stand under other names.
 global using AppState = midaLio.AppleTvViewModel;
 global using ProcessState = midaLio.AppleTvViewModel;
 global using NumericEntryDialog = midaLio.PasscodeWindow;
 global using PasscodeModel = midaLio.PasscodeViewModel;
-global using ProgressController = midaLio.NotificationViewModel;
 global using WorkOrder = midaLio.DeviceCommand;
