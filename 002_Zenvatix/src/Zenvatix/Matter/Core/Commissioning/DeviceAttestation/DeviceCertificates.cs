@@ -29,6 +29,10 @@ namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
             this.sessionId = sessionId;
         }
 
+        /// <summary>The PASE session's exchanges and transport, which the operational credentials go over too.</summary>
+        public ExchangeManager ExchangeManager => exchangeManager;
+        public IConnection Connection => connection;
+
         public X509Certificate2 DAC { get; private set; }
         public X509Certificate2 PAI { get; private set; }
         public byte[] AttestationNonce { get; private set; }

@@ -1,0 +1,42 @@
+using Midalio.Tests.Credentials;
+using Zenvatix.Matter.Core.Commissioning.Case.Status;
+using Zenvatix.Matter.Core.Pase.Connection.Management;
+using Zenvatix.Matter.Core.Utilities;
+using Zenvatix.Matter.Core.Utilities.Clusters;
+using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
+
+namespace Midalio.Tests.Sessions
+{
+    [Collection("Fabric")]
+    public class CaseTests
+    {
+        [Fact]
+        public async Task CaseWithTheNocOpensASessionWhoseKeysReadTheDevice()
+        {
+            DeviceLink.NewFabric();
+            using var link = new DeviceLink();
+            link.Device.Attributes[(0, (uint)Cluster.BasicInformation, 1)] = "Zenvatix";
+            var noc = await link.CommissionAsync();
+
+            CaseResult session = await SessionManager.EstablishCaseSessionAsync(link.Exchanges, link.Connection, link.EndPoint.Address, (ushort)link.EndPoint.Port, noc);
+            var report = await MessageSender.SendStandardReadRequestAsync(session, link.Exchanges, link.Connection, 0, Cluster.BasicInformation, 1, commissioned: true);
+
+            Assert.Equal("Zenvatix", TlvConverter.ConvertToString(report.Data));
+            Assert.Equal(noc.NodeId, session.NodeId);
+        }
+
+        [Fact]
+        public async Task ANodeWhoseNocIsFromAnotherRootIsRefused()
+        {
+            DeviceLink.NewFabric();
+            using var link = new DeviceLink();
+            var noc = await link.CommissionAsync();
+            DeviceLink.NewFabric(); // this tool now stands on a fabric with another root
+
+            var refusal = await Assert.ThrowsAsync<CaseEstablishmentException>(() =>
+                SessionManager.EstablishCaseSessionAsync(link.Exchanges, link.Connection, link.EndPoint.Address, (ushort)link.EndPoint.Port, noc));
+
+            Assert.Contains("NoSharedTrustRoots", refusal.Message);
+        }
+    }
+}
