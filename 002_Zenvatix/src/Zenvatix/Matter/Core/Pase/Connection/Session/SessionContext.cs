@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using Zenvatix.Matter.Core.Pase.Connection.Event;
+using Zenvatix.Matter.Core.Pase.Connection.Events;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
 
 namespace Zenvatix.Matter.Core.Pase.Connection.Session

@@ -8,5 +8,6 @@ public enum SessionType
 {
     Pase,
     Case,
-    Group
+    Group,
+    Unsecured
 }
