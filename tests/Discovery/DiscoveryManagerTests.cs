@@ -5,6 +5,7 @@ using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Discovery;
 using Zenvatix.Matter.Core.Discovery.Clients;
 using Zenvatix.Matter.Core.Discovery.Models;
+using Zenvatix.Matter.Core.Pase.Connection.Management;
 
 namespace Midalio.Tests.Discovery
 {
@@ -64,6 +65,9 @@ namespace Midalio.Tests.Discovery
             Assert.Equal(IPAddress.Loopback, node.IpAddress);
             Assert.Equal(5542, node.Port);
             Assert.True(node.IsCommissioned);
+
+            using var client = new MdnsClient();
+            Assert.Equal(IPAddress.Loopback, await ConnectionManager.GetIpFromMdnsName(client, instance));
         }
     }
 }
