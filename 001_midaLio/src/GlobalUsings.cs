@@ -23,3 +23,10 @@ global using SftpCredentialsDialog = Zenvatix.Apps.ZenvatixCommissioningTool.Vie
 global using MacAddressConfig = global::NetworkSettings;
 global using WifiModel = midaLio.NetworkSelectionViewModel;
 global using g0 = midaLio.NetworkSelectionViewModel;
+// The Apple TV page's names for classes that stand under other names.
+global using AppState = midaLio.AppleTvViewModel;
+global using ProcessState = midaLio.AppleTvViewModel;
+global using NumericEntryDialog = midaLio.PasscodeWindow;
+global using PasscodeModel = midaLio.PasscodeViewModel;
+global using ProgressController = midaLio.NotificationViewModel;
+global using WorkOrder = midaLio.DeviceCommand;
