@@ -829,6 +829,8 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
                     {
                         cluster.ShowOnlyImplemented = value;
                     }
+
+                    deviceEntry.EndpointClustersView.Refresh();
                 }
             }
         }
@@ -1745,7 +1747,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
             .Select(VisualClusterForm)
             .ToList();
 
-        return new EndpointViewModel(endpoint, relevantClusters, device);
+        return new EndpointViewModel(endpoint, relevantClusters, device) { ShowOnlyImplemented = ShowOnlyImplemented };
     }
 
     public bool ShowInterfaceSelectPage => _currentPage == Page.ProcessorInterfaceSelection;
@@ -1867,14 +1869,15 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         using var client = new HttpClient();
         var timestamp = (long)(DateTime.Now.ToUniversalTime() - UnixEpoch).TotalSeconds;
         var signature = ComputeLicenceSignature(macAddress, timestamp);
-        client.DefaultRequestHeaders.Add(StringCipher.Decode(""), StringCipher.Decode("") + signature);
-        client.DefaultRequestHeaders.Add(StringCipher.Decode(""), apiKey);
-        client.DefaultRequestHeaders.Add(StringCipher.Decode("JTZsBjLK7MYB"), timestamp.ToString());
-        client.DefaultRequestHeaders.Add(StringCipher.Decode("MjNoBi/KoOIV"), StringCipher.Decode(""));
         var url = StringCipher.Decode("") + macAddress + StringCipher.Decode("Xix1AjXL/g==");
 
         try
         {
+            // Inside the try: a header the server can't be sent (a blank hidden name) is a failed query too.
+            client.DefaultRequestHeaders.Add(StringCipher.Decode(""), StringCipher.Decode("") + signature);
+            client.DefaultRequestHeaders.Add(StringCipher.Decode(""), apiKey);
+            client.DefaultRequestHeaders.Add(StringCipher.Decode("JTZsBjLK7MYB"), timestamp.ToString());
+            client.DefaultRequestHeaders.Add(StringCipher.Decode("MjNoBi/KoOIV"), StringCipher.Decode(""));
             var response = await client.GetAsync(url);
             var body = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
