@@ -28,6 +28,11 @@ global using ProgressController = midaLio.NotificationViewModel;
 global using IDeviceDiscovery = midaLio.PairingRequestQueue;
 global using CommissionedEntry = midaLio.DeviceViewModel2;
 global using DeviceRow = global::DeviceViewModel;
+// The onboarding window's names for classes that stand under other names.
+global using QrCodeReader = midaLio.QrImageReader;
+global using QrCodeTools = midaLio.QrImageReader;
+global using WlanNetworkScanner = midaLio.WifiScanner;
+global using ServerEntry = midaLio.LicenceEndpoint;
 // The Apple TV page's names for classes that stand under other names.
 global using AppState = midaLio.AppleTvViewModel;
 global using ProcessState = midaLio.AppleTvViewModel;

@@ -27,7 +27,7 @@ namespace midaLio
 				this.parseId = parseId;
 			}
 
-			public void Report(CommissionResult result, string message, string detail = null)
+			public void OnStatusChanged(CommissionResult result, string message, string detail = null)
 			{
 				server.AddLogEntry(parseId, result, message, detail);
 			}
@@ -148,15 +148,15 @@ namespace midaLio
 			{
 				return await HandleQrAsync(request.GetSalt());
 			}
-			if (request.GetUserName() == StringCipher.Decode("NhpV") && subPath == "events")
+			if (request.GetUserName() == StringCipher.Decode("NhpV") && subPath == "/events")
 			{
 				return GetEventsAfter(request.GetIntOrDefault("since", 0));
 			}
-			if (request.GetUserName() == StringCipher.Decode("NhpV") && subPath == "state")
+			if (request.GetUserName() == StringCipher.Decode("NhpV") && subPath == "/state")
 			{
 				return await GetNetworksAsync(request.GetHeaders().ContainsKey(StringCipher.Decode("AzpyACDQ")));
 			}
-			if (request.GetUserName() == StringCipher.Decode("IRBSNw==") && subPath == "wifi")
+			if (request.GetUserName() == StringCipher.Decode("IRBSNw==") && subPath == "/wifi")
 			{
 				return SelectNetwork(request.GetSalt());
 			}
@@ -198,25 +198,25 @@ namespace midaLio
 				return CreateStatusResponse("NotFound", 0, "Not Found");
 			}
 			int parseId = Interlocked.Increment(ref parseCounter);
-			string text = await QrCodeTools.f(image);
+			string text = await QrCodeTools.DecodeQrAsync(image);
 			if (text == null)
 			{
 				AddLogEntry(parseId, CommissionResult.NotRecognised, "Not Found");
 				return CreateStatusResponse("NotRecognised", parseId, StringCipher.Decode("MjB0DyWe48QFf3MGINqt3xk6IQAu2uiFURloDy2e+cMUf2cRINPoh1E3bg8lnv7fGDNtQyDQ6YsQKW4KJZ7qxxAtZE0="));
 			}
 			QrCodePayload result;
-			if (!QrCodeTools.f(text, out result))
+			if (!QrCodeTools.TryParsePayload(text, out result))
 			{
 				AddLogEntry(parseId, CommissionResult.NotMatter, StringCipher.Decode("IzpgB2Hfrfojf2IMJdut3xk+dUMoza3FHishAmHz7N8FOnNDMtv53gF/Ygwl2w=="));
 				return CreateStatusResponse(StringCipher.Decode("HzB1LiDK+c4D"), parseId, "Unsupported");
 			}
 			Logger.Info(StringCipher.Decode("ITduDSTt7sofDGQQMtfixQ=="), StringCipher.Decode("MDxiBjHK3sgQMUAQONDu"), StringCipher.Decode("IjxgDWE=") + parseId + StringCipher.Decode("US1kAiWe") + result);
-			if (result.SupportsBle && !wifi.IsControllerAvailable())
+			if (result.SupportsBle && !wifi.HasCredentials())
 			{
 				return CreateStatusResponse("ControllerUnavailable", parseId, "Controller Unavailable");
 			}
-			AddLogEntry(parseId, CommissionResult.Parsing, StringCipher.Decode("IjxgDS/b6YsQf2UGN9fuzlEoaBcpnunCAjxzCizX48oFMHNDccY=") + result.Discriminator.ToString(StringCipher.Decode("KWw=")));
-			if (!discovery.f(result, new ProvisionReporter(this, parseId)))
+			AddLogEntry(parseId, CommissionResult.Queued, StringCipher.Decode("IjxgDS/b6YsQf2UGN9fuzlEoaBcpnunCAjxzCizX48oFMHNDccY=") + result.Discriminator.ToString(StringCipher.Decode("KWw=")));
+			if (!discovery.TryEnqueue(result, new ProvisionReporter(this, parseId)))
 			{
 				AddLogEntry(parseId, CommissionResult.Failed, "Internal");
 				return CreateStatusResponse(StringCipher.Decode("EypyGg=="), parseId, "Failed");
@@ -256,8 +256,8 @@ namespace midaLio
 
 		private async Task<ApiResponse> GetNetworksAsync(bool refresh)
 		{
-			IReadOnlyList<ServerEntry> networks = ((!refresh) ? WlanNetworkScanner.ScanNetworks() : (await WlanNetworkScanner.ScanNetworksAsync()));
-			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new NetworkPair<string, IEnumerable<NetworkTriple<string, bool, bool>>>(wifi.GetSelectedSsid(), networks.Select((ServerEntry network) => new NetworkTriple<string, bool, bool>(network.GetName(), network.IsSecure(), network.GetAppendSuffix())))));
+			IReadOnlyList<ServerEntry> networks = ((!refresh) ? WlanNetworkScanner.GetCachedNetworks() : (await WlanNetworkScanner.ScanAsync()));
+			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new NetworkPair<string, IEnumerable<NetworkTriple<string, bool, bool>>>(wifi.GetSsid(), networks.Select((ServerEntry network) => new NetworkTriple<string, bool, bool>(network.GetLicenceKey(), network.GetLegacyMode(), network.GetAppendSuffix())))));
 		}
 
 		private ApiResponse SelectNetwork(byte[] body)
@@ -277,14 +277,14 @@ namespace midaLio
 			{
 				return CreateWifiResponse(false, "Invalid Passphrase");
 			}
-			wifi.SelectNetwork(ssid, passphrase);
+			wifi.SetCredentials(ssid, passphrase);
 			Logger.Info(StringCipher.Decode("ITduDSTt7sofDGQQMtfixQ=="), StringCipher.Decode("Ijp1LSTK+sQDNA=="), "ssid=" + ssid + StringCipher.Decode("Vg=="));
 			return CreateWifiResponse(true, "Network " + ssid + StringCipher.Decode("U3E="));
 		}
 
 		private ApiResponse CreateWifiResponse(bool accepted, string message)
 		{
-			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new Envelope<bool, string, string>(accepted, wifi.GetSelectedSsid(), message)));
+			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new Envelope<bool, string, string>(accepted, wifi.GetSsid(), message)));
 		}
 
 		private static WifiCredentials ParseCredentials(byte[] body)

@@ -13,7 +13,7 @@ namespace midaLio {
       this.discovery=discovery;
       this.phoneScannerFactory=phoneScannerFactory;
       this.selectedTab=selectedTab;
-      this.discovery.AddDeviceAddedHandler(new System.EventHandler<DiscoveryEventArgs>(this.OnDeviceAdded));
+      this.discovery.SubscribeResult(new System.EventHandler<DiscoveryEventArgs>(this.OnDeviceAdded));
       }
     public System.Collections.ObjectModel.ObservableCollection<CommissionedItem>Commissioned=>this.commissioned;
     public QrCameraScanner CameraScan {get=>cameraScan;private set {
@@ -75,7 +75,7 @@ namespace midaLio {
       var payloadKey=CommissioningViewModel.GetPayloadKey(payload);
       if (!this.pendingPayloads.Add(payloadKey))
       this.Status=midaLio.StringCipher.Decode("");
-      else if (!this.discovery.TryCommission(payload,new CommissioningViewModel.StatusReporter(this,payloadKey))) {
+      else if (!this.discovery.TryEnqueue(payload,new CommissioningViewModel.StatusReporter(this,payloadKey))) {
         this.pendingPayloads.Remove(payloadKey);
         this.Status=midaLio.StringCipher.Decode("");
         }
@@ -85,10 +85,10 @@ namespace midaLio {
       return payload.Discriminator.ToString(midaLio.StringCipher.Decode("KWw="))+midaLio.StringCipher.Decode("Sw==")+payload.PasscodeString;
       }
     private void OnDeviceAdded(object sender,DiscoveryEventArgs args) {
-      if (!args.IsCommissioned())
+      if (!args.IsSuccess())
       return;
       System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => {
-        this.Commissioned.Insert(0,new CommissionedItem(args.GetDevice()));
+        this.Commissioned.Insert(0,new CommissionedItem(args.GetDetail()));
         this.OnPropertyChanged(midaLio.StringCipher.Decode("OT5yIC7T4MICLGgML9vp"));
         });
       }
@@ -96,115 +96,26 @@ namespace midaLio {
     public void Dispose() {
       if (this.disposed)
       return;
-      this.discovery.RemoveDeviceAddedHandler(new System.EventHandler<DiscoveryEventArgs>(this.OnDeviceAdded));
+      this.discovery.UnsubscribeResult(new System.EventHandler<DiscoveryEventArgs>(this.OnDeviceAdded));
       this.StopCameraScan();
       Zenvatix.Matter.Shared.Logger.Info(midaLio.StringCipher.Decode(""),midaLio.StringCipher.Decode("NTZyEy7N6A=="),midaLio.StringCipher.Decode(""),System.Array.Empty<object>());
       this.disposed=true;
       }
-    private sealed class StatusReporter:midaLio.ICommissionCallback {
+    private sealed class StatusReporter:ICommissionCallback {
       private readonly CommissioningViewModel owner;
       private readonly string payloadKey;
       public StatusReporter(CommissioningViewModel owner,string payloadKey) {
         this.owner=owner;
         this.payloadKey=payloadKey;
         }
-      public void ReportStatus(midaLio.CommissionResult result,string text,string detail=null) {
+      public void OnStatusChanged(CommissionResult result,string text,string detail=null) {
         System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => {
           this.owner.Status=text;
-          if (result==midaLio.CommissionResult.Failed)
+          if (result==CommissionResult.Failed)
           this.owner.pendingPayloads.Remove(this.payloadKey);
           });
         }
       }
     }
-  internal sealed class NodeList:Node,System.Collections.Generic.IEnumerable<Node>,System.Collections.IEnumerable {
-    protected System.Collections.Generic.List<Node> items=new System.Collections.Generic.List<Node>();
-    public NodeList() {
-      }
-    public int GetCount()=>this.items.Count;
-    public Node this[int index] {get=>this.items[index];set=>this.items[index]=value;}
-      public void Add(Node node) {
-      this.items.Add(node);
-      }
-    public System.Collections.Generic.IEnumerator<Node>GetEnumerator()=>new midaLio.ItemEnumerator(this.items);
-    global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator()=>this.GetEnumerator();
-    public override string ToString()=>midaLio.StringCipher.Decode("ew==");
-    public override string Indent(int depth) {
-      var builder=new System.Text.StringBuilder();
-      var index=0;
-      foreach (var node in this.items) {
-        if (node is midaLio.NodeList||node is midaLio.ConfigNode) {
-          builder.AppendFormat(midaLio.StringCipher.Decode(""),new string(' ',depth),index++,node.GetType().Name);
-          builder.Append(node.Indent(depth+2));
-          }
-        else
-        builder.AppendFormat(midaLio.StringCipher.Decode(""),new string(' ',depth),index++,node.GetType().Name,node.ToString());
-        }
-      return builder.ToString();
-      }
-    public override bool Equals(midaLio.Node other) {
-      var list=other as midaLio.NodeList;
-      if (list==null||list.GetCount()!=this.GetCount())
-      return false;
-      for (var i=0;i<this.GetCount();i++) if (!this.items[i].Equals(list[i]))
-      return false;
-      return true;
-      }
-    }
-  public sealed class EndpointViewModel:ObservableBase {
-    private System.Collections.Generic.IEnumerable<ClusterItem> clusters;
-    private readonly System.ComponentModel.ICollectionView clustersView;
-    private Zenvatix.Matter.Core.Commissioning.CommissionedDevice device;
-    private readonly Zenvatix.Matter.Core.Commissioning.EndpointInfo endpointInfo;
-    private readonly string deviceTypeString;
-    private bool showOnlyImplemented=true;
-    public EndpointViewModel(Zenvatix.Matter.Core.Commissioning.EndpointInfo endpointInfo,System.Collections.Generic.IEnumerable<ClusterItem>clusters,Zenvatix.Matter.Core.Commissioning.CommissionedDevice device) {
-      this.endpointInfo=endpointInfo;
-      this.Clusters=clusters;
-      this.clustersView=System.Windows.Data.CollectionViewSource.GetDefaultView((object)this.Clusters);
-      this.ClustersView.Filter=new System.Predicate<object>(this.FilterCluster);
-      this.Device=device;
-      this.deviceTypeString=this.EndpointInfo?.DeviceType!=null?string.Join(midaLio.StringCipher.Decode("ew=="),System.Linq.Enumerable.Select<ushort,string>((System.Collections.Generic.IEnumerable<ushort>)this.EndpointInfo.DeviceType,deviceType=>midaLio.Localizer.Translate(System.Enum.GetName(typeof(Zenvatix.Matter.Core.Commissioning.DeviceInformation.DeviceType),(object)deviceType)))):string.Empty;
-      base.OnPropertyChanged(midaLio.StringCipher.Decode(""));
-      }
-    public int Endpoint=>this.EndpointInfo.EndpointId;
-    public string EndpointName=>this.EndpointInfo.EndpointName;
-    public System.Collections.Generic.IEnumerable<ClusterItem>Clusters {get=>this.clusters;set=>this.clusters=value;}
-    public System.ComponentModel.ICollectionView ClustersView=>this.clustersView;
-    public Zenvatix.Matter.Core.Commissioning.CommissionedDevice Device {get=>this.device;set=>this.device=value;}
-    public System.Collections.ObjectModel.ObservableCollection<ClusterItem>FilteredClusters=>!this.ShowOnlyImplemented?new System.Collections.ObjectModel.ObservableCollection<ClusterItem>(this.Clusters):new System.Collections.ObjectModel.ObservableCollection<ClusterItem>(System.Linq.Enumerable.Where<ClusterItem>(this.Clusters,cluster=>cluster.IsImplemented));
-    public Zenvatix.Matter.Core.Commissioning.EndpointInfo EndpointInfo=>this.endpointInfo;
-    public bool ShowOnlyImplemented {get=>this.showOnlyImplemented;set {
-      if (this.showOnlyImplemented==value)
-      return;
-      this.showOnlyImplemented=value;
-      base.OnPropertyChanged(midaLio.StringCipher.Decode("IjduFA7Q4dI4MnEPJNPoxQU6ZQ=="));
-      base.OnPropertyChanged(midaLio.StringCipher.Decode(""));
-      this.ClustersView.Refresh();
-      }}
-    private bool FilterCluster(object item) {
-      var cluster=item as midaLio.ClusterItem;
-      if (cluster==null)
-      return false;
-      return!this.ShowOnlyImplemented||cluster.IsImplemented;
-      }
-    public string DeviceTypeString=>this.deviceTypeString;
-    public bool HasVisibleClusters=>System.Linq.Enumerable.Any<ClusterItem>((System.Collections.Generic.IEnumerable<ClusterItem>)this.FilteredClusters);
-    }
-  internal static partial class ErrorThrower {
-    internal static void ThrowForCode(midaLio.DataPacket packet) {
-      var code=(ErrorThrower.FailureCode)packet.Data[0];
-      while (code!=ErrorThrower.FailureCode.None) {
-        switch (code) {
-          case ErrorThrower.FailureCode.InvalidHeader: throw new System.ArgumentException(midaLio.StringCipher.Decode(""));
-  case ErrorThrower.FailureCode.InvalidFormat: throw new System.ArgumentException(midaLio.StringCipher.Decode("Nz5oDyTard8ef0AWNdboxQU2YgI1263cGCtpQzXW6IswL3EPJJ7Z/V1/VQsoza3GGDhpF2Hc6IsSPnQQJNqtyQh/dQsknuTFASp1QzHf/tgGMHMHYdzowh84IQov3eLZAzpiF28="));
-  case ErrorThrower.FailureCode.InvalidLength: throw new System.ArgumentException(midaLio.StringCipher.Decode("JTBuQyzf49JROWAKLdvpiwE+aBEo0OqLECt1BizO+dhRN2AVJJ7iyBIqcwYlkq3cEDZ1Ci/Zrc0eLSEXKdutyB4qbxcl0frFUStuQyfX48ICNyEMM57/zhMwbhco0OqLMC9xDySe2f1RKGgPLZ7/zgIwbRUknvnDGCwhCjLN+M5f"));
-  case ErrorThrower.FailureCode.InvalidChecksum: throw new System.ArgumentException(midaLio.StringCipher.Decode(""));
-  case ErrorThrower.FailureCode.UnsupportedVersion: throw new System.ArgumentException(midaLio.StringCipher.Decode("JTBuQyzf49JROWAKLdvpixArdQYszvnYUStuQzHf5NlRKGgXKZ75wxR/QBMx0uiLJQkhFCjK5YsFN2gQYdPsyBk2bwZh1uzdFH9uACLL/84VcyEFIN35xAMmIREkzfnEAzohDCeezNsBM2RDFeit3BgzbUMy0eHdFH9oEDLL6IU="));
-  case ErrorThrower.FailureCode.InvalidValue: throw new System.ArgumentException(midaLio.StringCipher.Decode(""));
-  case ErrorThrower.FailureCode.Unexpected: throw new System.ArgumentException(midaLio.StringCipher.Decode(""));
-          }
-        }
-      }
-    }
+  public sealed record CommissionedItem(string Name);
   }
