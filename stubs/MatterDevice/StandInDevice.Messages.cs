@@ -76,6 +76,7 @@ public partial class StandInDevice
     {
         string text => new TlvUtf8String(text, tag),
         bool flag => new TlvBoolean(flag, tag),
+        Func<TlvTag, ATlvElement> make => make(tag),
         _ => new TlvUnsignedInteger(Convert.ToUInt64(value), tag),
     };
 

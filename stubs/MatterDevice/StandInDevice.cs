@@ -15,6 +15,7 @@ public partial class StandInDevice : IDisposable
         Peripheral = new DevicePeripheral(this);
         Answer = AnswerMatter;
         AddOperationalCredentialsCommands();
+        AddCommissioningCommands();
     }
 
     /// <summary>The device's BLE side, for BtpConnection.</summary>

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Net;
 using Newtonsoft.Json;
+using Zenvatix.Matter.Core.Commissioning.Case.Status;
+using Zenvatix.Matter.Core.Commissioning.DeviceAttestation;
 using Zenvatix.Matter.Core.Commissioning.DeviceInformation;
 using Zenvatix.Matter.Core.Commissioning.Identity;
 
@@ -16,6 +18,15 @@ namespace Zenvatix.Matter.Core.Commissioning
 
         public CommissionedDevice()
         {
+        }
+
+        /// <summary>A device that commissioning has just brought onto the fabric.</summary>
+        public CommissionedDevice(DeviceGeneralInformation general, DeviceCertificates certificates, AttestationVerdict attestation,
+            CaseResult caseResult, IPAddress ipAddress, List<EndpointInfo> endpoints)
+        {
+            Fill(general, caseResult.NodeId, ipAddress, endpoints, caseResult.SharedSecret);
+            ResumptionId = caseResult.ResumptionId;
+            Success = true;
         }
 
         public ulong NodeId { get; set; }
