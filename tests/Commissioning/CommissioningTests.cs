@@ -73,6 +73,12 @@ namespace Midalio.Tests.Commissioning
             Assert.Equal(operational.Address, commissioned.IpAddress);
             Assert.Equal([0, 1], commissioned.EndpointClusters.Select(endpoint => endpoint.EndpointId));
             Assert.Equal(CommissioningStep.Complete, progress.Last().Step);
+
+            // The manager's exchanges outlive the run: the page commissions the next device with it.
+            using var next = new StandInDevice();
+            IPEndPoint nextEndPoint = next.ListenUdp();
+            CommissionedDevice second = await manager.CommissionDeviceAsync(nextEndPoint.Address, (ushort)nextEndPoint.Port, Passcode);
+            Assert.Equal(next.NodeId, second.NodeId);
         }
 
         [Fact]
