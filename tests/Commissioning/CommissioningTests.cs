@@ -71,6 +71,7 @@ namespace Midalio.Tests.Commissioning
             Assert.Equal(device.NodeId, commissioned.NodeId);
             Assert.True(device.Commissioned);
             Assert.Equal(operational.Address, commissioned.IpAddress);
+            Assert.Equal(device.Dac, commissioned.OperationalDevice.AttestationCertificate); // the chain type asked for the DAC
             Assert.Equal([0, 1], commissioned.EndpointClusters.Select(endpoint => endpoint.EndpointId));
             Assert.Equal(CommissioningStep.Complete, progress.Last().Step);
 
@@ -87,6 +88,17 @@ namespace Midalio.Tests.Commissioning
             await Assert.ThrowsAnyAsync<Exception>(() => manager.CommissionOverBleAsync(device.Peripheral, "20202022", new WiFiCredentials("Workshop", "open sesame"), Resolve));
 
             Assert.Equal([CommissioningStep.Connecting, CommissioningStep.SecureSession, CommissioningStep.Failed], progress.Select(p => p.Step));
+            Assert.Null(device.Noc);
+        }
+
+        [Fact]
+        public async Task ADeviceWithoutWiFiIsReportedWithTheNetworksItSupports()
+        {
+            device.Attributes[(0, (uint)Cluster.NetworkCommissioning, 0xFFFC)] = (uint)NetworkCommissioningFeature.ThreadNetworkInterface;
+
+            var unsupported = await Assert.ThrowsAsync<UnsupportedNetworkTypeException>(() => manager.CommissionOverBleAsync(device.Peripheral, Passcode, new WiFiCredentials("Workshop", "open sesame"), Resolve));
+
+            Assert.True(unsupported.SupportsThread);
             Assert.Null(device.Noc);
         }
 

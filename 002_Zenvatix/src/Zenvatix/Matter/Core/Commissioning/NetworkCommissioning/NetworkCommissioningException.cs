@@ -38,7 +38,7 @@ public class NetworkCommissioningException : CommissioningException
 
   if (!string.IsNullOrEmpty(debugText))
   {
-   return message + " DebugText=\"" + debugText;
+   return message + " DebugText=\"" + debugText + "\"";
   }
 
   return message;
