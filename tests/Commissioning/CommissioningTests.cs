@@ -72,6 +72,8 @@ namespace Midalio.Tests.Commissioning
             Assert.True(device.Commissioned);
             Assert.Equal(operational.Address, commissioned.IpAddress);
             Assert.Equal(device.Dac, commissioned.OperationalDevice.AttestationCertificate); // the chain type asked for the DAC
+            var fabricId = (string)RootCertificate.RootCert.SubjectDN.GetValueList(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.3.6.1.4.1.37244.1.5"))[0];
+            Assert.Equal(Convert.ToUInt64(fabricId, 16), commissioned.OperationalDevice.FabricId);
             Assert.Equal([0, 1], commissioned.EndpointClusters.Select(endpoint => endpoint.EndpointId));
             Assert.Equal(CommissioningStep.Complete, progress.Last().Step);
 

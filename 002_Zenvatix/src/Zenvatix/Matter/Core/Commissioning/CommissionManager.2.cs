@@ -164,7 +164,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                 await operationalCredentialsManager.AddTrustedRootAsync().ConfigureAwait(false);
                 var noc = await operationalCredentialsManager.GenerateNocAsync(csr).ConfigureAwait(false);
                 await operationalCredentialsManager.SetNetworkConfigAsync().ConfigureAwait(false);
-                return (noc, BitConverter.ToUInt64(CoreNodeCertificate.FabricIdBytes));
+                return (noc, System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(CoreNodeCertificate.FabricIdBytes));
             }
             finally
             {

@@ -171,7 +171,7 @@ namespace Zenvatix.Matter.Core.Commissioning {
                     port,
                     endpoints,
                     caseResult.NodeId,
-                    BitConverter.ToUInt64(CoreNodeCertificate.FabricIdBytes),
+                    System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(CoreNodeCertificate.FabricIdBytes),
                     caseResult.SharedSecret,
                     false,
                     caseResult.EncryptionKeys.I2rKey,
