@@ -7,7 +7,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+// The app builds this file for Windows; the tests build it for plain net10.0, without the parts
+// that need WPF or the Windows WLAN scan (the set-up page, the connected event, the Wi-Fi list).
+#if WINDOWS
 using System.Windows;
+#endif
 using Newtonsoft.Json;
 using Zenvatix.Matter.Core.Utilities.Onboarding;
 using Zenvatix.Matter.Shared;
@@ -139,11 +143,13 @@ namespace midaLio
 			{
 				return ApiResponse.CreateNotFound();
 			}
+#if WINDOWS
 			if (request.GetUserName() == StringCipher.Decode("NhpV") && subPath.Length == 0)
 			{
 				MarkConnected();
 				return ApiResponse.CreateOk(ResourceText.ReplaceToken(GetSessionPath()));
 			}
+#endif
 			if (request.GetUserName() == StringCipher.Decode("IRBSNw==") && subPath == StringCipher.Decode("XixiAi8="))
 			{
 				return await HandleQrAsync(request.GetSalt());
@@ -152,10 +158,12 @@ namespace midaLio
 			{
 				return GetEventsAfter(request.GetIntOrDefault("since", 0));
 			}
+#if WINDOWS
 			if (request.GetUserName() == StringCipher.Decode("NhpV") && subPath == "/state")
 			{
 				return await GetNetworksAsync(request.GetHeaders().ContainsKey(StringCipher.Decode("AzpyACDQ")));
 			}
+#endif
 			if (request.GetUserName() == StringCipher.Decode("IRBSNw==") && subPath == "/wifi")
 			{
 				return SelectNetwork(request.GetSalt());
@@ -188,7 +196,9 @@ namespace midaLio
 			}
 			SetConnected(true);
 			Logger.Info(StringCipher.Decode("ITduDSTt7sofDGQQMtfixQ=="), "Client connected", "Setup page opened");
+#if WINDOWS
 			Application.Current?.Dispatcher.InvokeAsync(RaiseConnected);
+#endif
 		}
 
 		private async Task<ApiResponse> HandleQrAsync(byte[] image)
@@ -254,11 +264,13 @@ namespace midaLio
 			}
 		}
 
+#if WINDOWS
 		private async Task<ApiResponse> GetNetworksAsync(bool refresh)
 		{
 			IReadOnlyList<ServerEntry> networks = ((!refresh) ? WlanNetworkScanner.GetCachedNetworks() : (await WlanNetworkScanner.ScanAsync()));
 			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new NetworkPair<string, IEnumerable<NetworkTriple<string, bool, bool>>>(wifi.GetSsid(), networks.Select((ServerEntry network) => new NetworkTriple<string, bool, bool>(network.GetLicenceKey(), network.GetLegacyMode(), network.GetAppendSuffix())))));
 		}
+#endif
 
 		private ApiResponse SelectNetwork(byte[] body)
 		{

@@ -108,31 +108,12 @@ namespace midaLio
 
 
 	}
-
-	public enum DeviceStatus
-	{
-		Queued,
-		Searching,
-		Commissioning,
-		Commissioned,
-		Failed,
-		NotRecognised,
-		NotMatter,
-
-
-	}
 }
 
 namespace midaLio
 {
 	public delegate void CommissionedDeviceHandler(Zenvatix.Matter.Core.Commissioning.CommissionedDevice device);
 
-	public interface IDeviceStatusListener 
-	{
-		void OnStatusChanged(DeviceStatus status, string name, string message);
-
-
-	}
 
 	internal struct PathQuad
 	{
