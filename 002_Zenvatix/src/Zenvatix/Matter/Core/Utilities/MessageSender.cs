@@ -15,6 +15,8 @@ using midaLio;
 
 namespace Zenvatix.Matter.Core.Utilities
 {
+    using StringDecoder = midaLio.StringDecoder;
+
     public static class MessageSender
     {
         /// <summary>
