@@ -18,7 +18,7 @@ namespace NetSparkleUpdater
         public event EventHandler CloseApplication;
 
         /// <summary>Reads the appcast and keeps the releases newer than the running version.</summary>
-        public async Task<UpdateInfo> CheckForUpdatesAsync(CancellationToken token = default)
+        private async Task<UpdateInfo> CheckForUpdatesAsync(CancellationToken token = default)
         {
             List<AppCastItem> items;
             try

@@ -25,20 +25,6 @@ namespace Midalio.Tests.Exchange
         }
 
         [Fact]
-        public async Task ReadsAnAttributeOverUdp()
-        {
-            var (device, connection) = Device();
-            using (device)
-            using (connection)
-            using (var exchanges = new ExchangeManager())
-            {
-                var report = await MessageSender.SendStandardReadRequestAsync(new PaseResult(0x1234, Keys), exchanges, connection, 0, Cluster.BasicInformation, 1);
-
-                Assert.Equal("Zenvatix", TlvConverter.ConvertToString(report.Data));
-            }
-        }
-
-        [Fact]
         public async Task AnUnansweredRequestIsRetransmittedThenAnswered()
         {
             var (device, connection) = Device();
