@@ -1,6 +1,7 @@
 // Stand-in for a Matter device (see StandInDevice.cs): the Matter messages it answers. Secured
 // messages are opened with the session's I2R key and answered sealed with its R2I key; the
 // Interaction Model requests are answered by opcode from the attribute table.
+using Org.BouncyCastle.Crypto;
 using Zenvatix.Matter.Core.Connection.Protocol;
 using Zenvatix.Matter.Core.Utilities.Cryptography;
 using Zenvatix.Matter.Core.Utilities.MessageFrames;
@@ -32,7 +33,18 @@ public partial class StandInDevice
         {
             return [];
         }
-        frame.Payload.DecodePayload(Decryption.DecryptPayload(frame, session.Keys.I2rKey, false, null));
+        // Opened as a device opens it: the nonce holds the session's peer node id (0 over PASE, the
+        // initiator's NOC's over CASE), whatever the header carries. What doesn't open is dropped.
+        byte[] sealedPayload = frame.Payload.FullPayloadBytes;
+        byte[] nonce = [(byte)frame.SecurityFlag, .. frame.MessageCounter, .. BitConverter.GetBytes(session.PeerNodeId)];
+        try
+        {
+            frame.Payload.DecodePayload(Ccm(false, session.Keys.I2rKey, nonce, message[..^sealedPayload.Length], sealedPayload));
+        }
+        catch (InvalidCipherTextException)
+        {
+            return [];
+        }
         switch ((OpCodes)frame.Payload.ProtocolOpcode)
         {
             case OpCodes.ReadRequestMessage:

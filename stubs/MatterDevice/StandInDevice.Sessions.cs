@@ -231,10 +231,12 @@ public partial class StandInDevice
 
     private static ECPublicKeyParameters PublicKey(byte[] point) => new ECPublicKeyParameters("EC", Curve.Curve.DecodePoint(point), SecObjectIdentifiers.SecP256r1);
 
-    private static byte[] Ccm(bool encrypt, byte[] key, string nonce, byte[] data)
+    private static byte[] Ccm(bool encrypt, byte[] key, string nonce, byte[] data) => Ccm(encrypt, key, Encoding.ASCII.GetBytes(nonce), [], data);
+
+    private static byte[] Ccm(bool encrypt, byte[] key, byte[] nonce, byte[] additionalData, byte[] data)
     {
         var cipher = new Org.BouncyCastle.Crypto.Modes.CcmBlockCipher(new Org.BouncyCastle.Crypto.Engines.AesEngine());
-        cipher.Init(encrypt, new AeadParameters(new KeyParameter(key), 128, Encoding.ASCII.GetBytes(nonce), []));
+        cipher.Init(encrypt, new AeadParameters(new KeyParameter(key), 128, nonce, additionalData));
         return cipher.ProcessPacket(data, 0, data.Length);
     }
 }

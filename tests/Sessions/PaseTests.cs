@@ -28,7 +28,7 @@ namespace Midalio.Tests.Sessions
         }
 
         [Fact]
-        public async Task AWrongPasscodeIsRefusedAtPake3WithTheDevicesStatus()
+        public async Task AWrongPasscodeIsRefusedByTheToolAtPake2()
         {
             using var device = new StandInDevice { Passcode = 34567890 };
             IPEndPoint endPoint = device.ListenUdp();
@@ -38,8 +38,7 @@ namespace Midalio.Tests.Sessions
 
             var refusal = await Assert.ThrowsAnyAsync<Exception>(() => SessionManager.EstablishPaseSessionAsync(exchanges, connection, endPoint.Address, (ushort)endPoint.Port, "34567891"));
 
-            Assert.Contains("Pake3", refusal.Message);
-            Assert.Contains("InvalidParameter", refusal.Message);
+            Assert.Contains("Pake2", refusal.Message);
         }
     }
 }

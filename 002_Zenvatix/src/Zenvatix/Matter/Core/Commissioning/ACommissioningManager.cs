@@ -1,5 +1,7 @@
 using System;
 using System.Threading.Tasks;
+using Zenvatix.Matter.Core.Commissioning.Case.Status;
+using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Connection.Exchange;
 using Zenvatix.Matter.Core.Connection.Protocol;
 using Zenvatix.Matter.Core.Pase.Connection.Transport;
@@ -33,12 +35,16 @@ namespace Zenvatix.Matter.Core.Commissioning
         /// </summary>
         protected async Task<ATlvContainer> InvokeAsync(Cluster cluster, uint command, TlvStructure fields, string name, byte endpoint = 0, bool expectsResponse = true)
         {
+            // Over CASE the messages carry both operational node ids, as the reads do; over PASE both are 0.
+            bool commissioned = _sessionResult is CaseResult;
+            ulong nodeId = commissioned ? CoreNodeCertificate.CoreNodeId : 0UL;
+            ulong destNodeId = commissioned ? _sessionResult.DestinationNodeId : 0UL;
             Exchange exchange = _exchangeManager.CreateExchange(_connection);
-            byte[] request = MessageBuilder.BuildInvokeRequest(_sessionResult, exchange, cluster, (byte)command, fields, endpoint);
+            byte[] request = MessageBuilder.BuildInvokeRequest(_sessionResult, exchange, cluster, (byte)command, fields, endpoint, nodeId, destNodeId);
             MessageFrame response = await exchange.SendRequestAsync(request).ConfigureAwait(false)
                 ?? throw new TimeoutException($"{name}: the device did not answer.");
 
-            byte[] ack = MessageBuilder.BuildAck(exchange, _sessionResult.SessionId, BitConverter.ToUInt32(response.MessageCounter, 0), 0, 0, _sessionResult.EncryptionKeys.I2rKey);
+            byte[] ack = MessageBuilder.BuildAck(exchange, _sessionResult.SessionId, BitConverter.ToUInt32(response.MessageCounter, 0), nodeId, destNodeId, _sessionResult.EncryptionKeys.I2rKey);
             await exchange.SendRequestAsync(ack, OpCodes.AckNoData).ConfigureAwait(false);
 
             return new InvokeRequestResponse(response, _sessionResult.EncryptionKeys.R2iKey, true, expectsResponse, _sessionResult.DestinationNodeId).GetStructResponse();

@@ -184,7 +184,8 @@ namespace Zenvatix.Matter.Core.Commissioning
                         context.Connection,
                         0,
                         Cluster.Descriptor,
-                        (uint)DescriptorAttributes.ServerList).ConfigureAwait(false);
+                        (uint)DescriptorAttributes.ServerList,
+                        commissioned: true).ConfigureAwait(false);
 
                     var tlvElements = ((Utilities.MessageFrames.ReportDataMessage)deviceServerClustersMessageSender).Data;
 

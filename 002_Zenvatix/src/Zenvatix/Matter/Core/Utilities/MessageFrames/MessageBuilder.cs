@@ -23,9 +23,9 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
             return new ReadRequestMessage(header, result.EncryptionKeys.I2rKey, cluster, attribute, exchange.ExchangeId, (byte)endpoint).GetMessageBytes();
         }
 
-        public static byte[] BuildInvokeRequest(AResult result, Exchange exchange, Cluster cluster, byte commandId, TlvStructure tlvBytes, ushort endpoint = 0)
+        public static byte[] BuildInvokeRequest(AResult result, Exchange exchange, Cluster cluster, byte commandId, TlvStructure tlvBytes, ushort endpoint = 0, ulong sourceNodeId = 0, ulong destinationNodeId = 0)
         {
-            var header = new PacketHeader(SecuredFlags, result.SessionId, exchange.GetNextMessageCounter());
+            var header = new PacketHeader(SecuredFlags, result.SessionId, exchange.GetNextMessageCounter(), destinationNodeId, sourceNodeId);
             return new InvokeRequestMessage(header, result.EncryptionKeys.I2rKey, cluster, commandId, exchange.ExchangeId, tlvBytes, endpoint).GetMessageBytes();
         }
 

@@ -54,8 +54,8 @@ namespace Zenvatix.Matter.Core.Pase.Connection.Management
             (byte[] ke, byte[] cA, byte[] cB) = spake2Plus.ComputeSecretAndVerifiers(tt, pA, pake2.PB);
             if (!spake2Plus.ValidateCbValue(pake2, cB))
             {
-                // The device checks cA in turn and gives its verdict at Pake3.
-                Logger.Warning(nameof(SessionManager), nameof(EstablishPaseSessionAsync), "The device's confirmation cB does not match the passcode.");
+                // A wrong passcode, or a device that doesn't hold it: PASE ends here, before Pake3.
+                throw new Exception("PASE refused at Pake2: the device's confirmation cB does not match the passcode.");
             }
 
             frame = await SendAsync(exchange, ephemeralNodeId, OpCodes.PasePake3, new Pake3(cA).GetTlvBytes(), frame, OpCodes.StatusResponse, "Pake3");
