@@ -347,34 +347,44 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         OnPropertyChanged(StringCipher.Decode("OT5yLSTK+sQDNEIRJNroxQU2YA8y"));
     }
 
-    private Task<OperationalNode?> FindOperationalNodeAsync(ulong nodeId, int port)
+    private async Task<OperationalNode?> FindOperationalNodeAsync(ulong nodeId, int timeoutMs)
     {
         var operationalInstanceName = OperationalIdentity.ExpectedInstanceName(nodeId);
-        List<DiscoveredDevice>? useableOperationalNodes = null;
-
-        Application.Current?.Dispatcher.Invoke(() => useableOperationalNodes = new List<DiscoveredDevice>(Devices));
-
-        if (useableOperationalNodes != null)
+        // The page's discovery keeps filling Devices: look again until the node is there or the time is up.
+        var waited = Stopwatch.StartNew();
+        while (true)
         {
-            foreach (var operationalDevice in useableOperationalNodes)
+            List<DiscoveredDevice>? useableOperationalNodes = null;
+
+            Application.Current?.Dispatcher.Invoke(() => useableOperationalNodes = new List<DiscoveredDevice>(Devices));
+
+            if (useableOperationalNodes != null)
             {
-                if (operationalDevice.IpAddress != null &&
-                    operationalDevice.DeviceInstanceName != null &&
-                    // mDNS instance names are case-insensitive; tolerate provider casing differences.
-                    string.Equals(operationalDevice.DeviceInstanceName, operationalInstanceName, StringComparison.OrdinalIgnoreCase))
+                foreach (var operationalDevice in useableOperationalNodes)
                 {
-                    return Task.FromResult<OperationalNode?>(new OperationalNode
+                    if (operationalDevice.IpAddress != null &&
+                        operationalDevice.DeviceInstanceName != null &&
+                        // mDNS instance names are case-insensitive; tolerate provider casing differences.
+                        string.Equals(operationalDevice.DeviceInstanceName, operationalInstanceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        IpAddress = operationalDevice.IpAddress,
-                        Port = (ushort)operationalDevice.Port,
-                        InstanceName = operationalDevice.DeviceInstanceName
-                    });
+                        return new OperationalNode
+                        {
+                            IpAddress = operationalDevice.IpAddress,
+                            Port = (ushort)operationalDevice.Port,
+                            InstanceName = operationalDevice.DeviceInstanceName
+                        };
+                    }
                 }
             }
+            if (waited.ElapsedMilliseconds >= timeoutMs)
+            {
+                break;
+            }
+            await Task.Delay(1000);
         }
 
         Logger.Info(StringCipher.Decode(""), StringCipher.Decode("IzpyDC3I6OQBOnMCNdfixRAzTwwl28zYCDFi"), operationalInstanceName + Md.Oh1t(), System.Array.Empty<object>());
-        return Task.FromResult<OperationalNode?>(null);
+        return null;
     }
 
     private void ShutdownBluetooth()
@@ -1674,7 +1684,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     private bool OnUploadConfigCanClick(object? _)
     {
-        return ProcIpOk && InputValidator.IsValid(ProcMacAddr);
+        return ProcIpOk && ProcMacOk;
     }
 
     private bool OnConfigCanExecute(object? _)
@@ -1711,10 +1721,13 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     private bool OnNewConfigCanClick(object? _)
     {
-        return InputValidator.IsValid(ProcMacAddr);
+        return ProcMacOk;
     }
 
-    public bool CanCommission => InputValidator.IsValid(ProcMacAddr);
+    public bool CanCommission => ProcMacOk;
+
+    // The processor MAC, checked as the processor-MAC dialog checks it.
+    private bool ProcMacOk => new MacAddressRule().Validate(ProcMacAddr, System.Globalization.CultureInfo.CurrentCulture).IsValid;
 
     private async void OnShowDeviceInformationClicked(object? _)
     {
