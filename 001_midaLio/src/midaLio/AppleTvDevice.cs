@@ -94,6 +94,7 @@ namespace midaLio
                 {
                     key = value;
                     AppState.Current.Save();
+                    AppState.Current.Refresh();
                 }
             }
         }

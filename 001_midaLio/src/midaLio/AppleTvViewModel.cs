@@ -99,6 +99,12 @@ namespace midaLio
 
         public RelayCommand MigrateCommand { get; }
 
+        public RelayCommand GoHomeCommand => new RelayCommand(_ =>
+        {
+            DeviceRegistry.Current.CurrentMode = AppMode.Startup;
+            DeviceRegistry.Current.CurrentView = DeviceRegistry.Current.StartupVm;
+        });
+
         public void Save()
         {
             if (loading)
