@@ -42,9 +42,12 @@ namespace Midalio.Tests.AppleTv
             using var another = new FakeAppleTv.FakeAppleTv("1234");
             var manifest = NewManifest();
             var pairing = Pair(appleTv, "1234", manifest);
+            var anotherPairing = Pair(another, "1234", manifest);
 
-            Assert.Equal(CLinkVerify.VerifyState.Success, Verify(appleTv, manifest, pairing.DeviceId).VerifyingState);
-            Assert.Equal(CLinkVerify.VerifyState.BadIdentifier, Verify(another, manifest, pairing.DeviceId).VerifyingState);
+            Assert.Equal(CLinkVerify.VerifyState.Success, Verify(appleTv, manifest, pairing.DeviceId, pairing.RemotePublicKey).VerifyingState);
+            Assert.Equal(CLinkVerify.VerifyState.BadIdentifier, Verify(another, manifest, pairing.DeviceId, pairing.RemotePublicKey).VerifyingState);
+            // its own identifier, but the key kept is the first Apple TV's: its signature doesn't verify
+            Assert.Equal(CLinkVerify.VerifyState.BadIdentifier, Verify(another, manifest, anotherPairing.DeviceId, pairing.RemotePublicKey).VerifyingState);
         }
 
         private static SystemConfig NewManifest()
@@ -71,9 +74,10 @@ namespace Midalio.Tests.AppleTv
             return pairing;
         }
 
-        private static CLinkVerify Verify(FakeAppleTv.FakeAppleTv appleTv, SystemConfig manifest, string appleTvId)
+        private static CLinkVerify Verify(FakeAppleTv.FakeAppleTv appleTv, SystemConfig manifest, string appleTvId, string appleTvPublicKey)
         {
-            var verifying = new CLinkVerify(manifest.Client.Guid, ByteUtils.StringToByteArray(manifest.Client.PrivateKey), appleTvId);
+            var verifying = new CLinkVerify(manifest.Client.Guid, ByteUtils.StringToByteArray(manifest.Client.PrivateKey), appleTvId,
+                ByteUtils.StringToByteArray(appleTvPublicKey));
             Exchange(appleTv.Port, verifying.BuildNextMessage(), payload =>
             {
                 verifying.ProcessMessage(payload);

@@ -37,6 +37,8 @@ namespace midaLio
                     RaisePropertyChanged(nameof(IpAddressString));
                     RaisePropertyChanged(nameof(Port));
                     RaisePropertyChanged(StringDecoder.Decode("+oxmLg=="));
+                    PairCommand.RaiseCanExecuteChanged();
+                    VerifyCommand.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -80,7 +82,7 @@ namespace midaLio
             }
         }
 
-        private static byte[] receiveBuffer = new byte[2000];
+        private readonly byte[] receiveBuffer = new byte[2000];
 
         private string key;
 
@@ -373,7 +375,7 @@ namespace midaLio
 
         private bool CanUnpair(object parameter) => IsPaired;
 
-        private static TcpClient client;
+        private TcpClient client;
         private bool isBusy;
 
         private CLinkPacket framer;
@@ -387,7 +389,7 @@ namespace midaLio
             VerifyCommand.RaiseCanExecuteChanged();
         }
 
-        private static void CloseClient()
+        private void CloseClient()
         {
             if (client != null)
             {
@@ -421,7 +423,7 @@ namespace midaLio
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
                     await tcpClient.ConnectAsync(new IPEndPoint(IpAddress, Port), cts.Token);
                     client = tcpClient;
-                    client.Client.BeginReceive(receiveBuffer, 0, 2000, SocketFlags.None, OnReceive, null);
+                    client.Client.BeginReceive(receiveBuffer, 0, 2000, SocketFlags.None, OnReceive, client);
                     client.Client.Send(message);
                 }
                 catch (Exception e) when (e is SocketException or OperationCanceledException)
@@ -455,7 +457,8 @@ namespace midaLio
             }
 
             pairingSession = null;
-            verifySession = new CLinkVerify(AppState.Current.Manifest.Client.Guid, Zenvatix.Utility.ByteUtils.StringToByteArray(AppState.Current.Manifest.Client.PrivateKey), AppleTvUniqueIdentifier);
+            verifySession = new CLinkVerify(AppState.Current.Manifest.Client.Guid, Zenvatix.Utility.ByteUtils.StringToByteArray(AppState.Current.Manifest.Client.PrivateKey), AppleTvUniqueIdentifier,
+                Zenvatix.Utility.ByteUtils.StringToByteArray(AppleTvPublicKey));
             return verifySession.BuildNextMessage();
         }
 
@@ -471,7 +474,8 @@ namespace midaLio
 
         private void OnReceive(IAsyncResult result)
         {
-            if (client?.Client == null)
+            // a read of a session closed since (a new one may have started) ends here
+            if (client?.Client == null || result.AsyncState != client)
             {
                 return;
             }
@@ -523,7 +527,7 @@ namespace midaLio
                 {
                     if (client != null && client.Connected)
                     {
-                        client.Client.BeginReceive(receiveBuffer, 0, 2000, SocketFlags.None, OnReceive, null);
+                        client.Client.BeginReceive(receiveBuffer, 0, 2000, SocketFlags.None, OnReceive, client);
                     }
                 }
                 catch (Exception e) when (e is ObjectDisposedException or SocketException)
@@ -672,9 +676,11 @@ namespace midaLio
                             break;
                         case CLinkVerify.VerifyState.BadIdentifier:
                             message = StringDecoder.Decode("");
+                            CloseClient();
                             break;
                         default:
                             message = StringDecoder.Decode("") + verifySession.VerifyingState;
+                            CloseClient();
                             break;
                     }
 

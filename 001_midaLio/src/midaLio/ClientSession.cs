@@ -99,10 +99,10 @@ namespace midaLio
             SetIv(keyPair.PublicKey);
         }
 
-        public bool VerifyServerProof(byte[] proof)
+        public bool VerifyServerProof(byte[] proof, byte[] deviceKey)
         {
-            IdentityEncoder.Concat(GetServerKey(), IdentityEncoder.Concat(Encoding.UTF8.GetBytes(GetSessionId3().ToString()), GetIv()));
-            return true;
+            byte[] data = IdentityEncoder.Concat(GetServerKey(), IdentityEncoder.Concat(Encoding.UTF8.GetBytes(GetSessionId3().ToString()), GetIv()));
+            return proof != null && Zenvatix.Encryption.Curve.Ed25519.Verify(data, proof, deviceKey);
         }
 
         public void DeriveSharedSecret()

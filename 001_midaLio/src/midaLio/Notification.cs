@@ -175,10 +175,10 @@ namespace midaLio
             SetMask(keyPair.PublicKey);
         }
 
-        public bool VerifyToken(byte[] token)
+        public bool VerifyToken(byte[] token, byte[] deviceKey)
         {
-            ByteUtils.Concat(GetSecret(), ByteUtils.Concat(System.Text.Encoding.UTF8.GetBytes(GetId().ToString()), GetMask()));
-            return true;
+            var data = ByteUtils.Concat(GetSecret(), ByteUtils.Concat(System.Text.Encoding.UTF8.GetBytes(GetId().ToString()), GetMask()));
+            return token != null && Zenvatix.Encryption.Curve.Ed25519.Verify(data, token, deviceKey);
         }
 
         public void Seal()

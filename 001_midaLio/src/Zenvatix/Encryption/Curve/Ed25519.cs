@@ -23,5 +23,13 @@ namespace Zenvatix.Encryption.Curve
             signer.BlockUpdate(data, 0, data.Length);
             return signer.GenerateSignature();
         }
+
+        public static bool Verify(byte[] data, byte[] signature, byte[] publicKey)
+        {
+            var signer = new Ed25519Signer();
+            signer.Init(false, new Ed25519PublicKeyParameters(publicKey));
+            signer.BlockUpdate(data, 0, data.Length);
+            return signer.VerifySignature(signature);
+        }
     }
 }

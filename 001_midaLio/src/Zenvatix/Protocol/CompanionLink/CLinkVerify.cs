@@ -27,10 +27,11 @@ namespace Zenvatix.Protocol.CompanionLink
 
         private SecureRemoteProtocolVerifying _srp;
 
-        public CLinkVerify(string clientId, byte[] clientPrivateKey, string appleTvId)
+        public CLinkVerify(string clientId, byte[] clientPrivateKey, string appleTvId, byte[] appleTvPublicKey)
         {
             _srp = new SecureRemoteProtocolVerifying();
             _srp.Initialise(Guid.Parse(clientId), clientPrivateKey, Guid.Parse(appleTvId));
+            _srp.DevicePublicKey = appleTvPublicKey;
             _srp.VerifiyingInitialiseCredentials();
         }
 
@@ -113,10 +114,10 @@ namespace Zenvatix.Protocol.CompanionLink
                     var decData = _srp.Decrypt(encData, ByteUtils.PadLeft(Encoding.UTF8.GetBytes("PV-Msg02"), 12));
                     var decTlv = Tlv8.Decode(decData);
 
-                    // the Apple TV must be the one that was paired
+                    // the Apple TV must be the one that was paired, signing with the key it gave then
                     var idBytes = Tlv8.GetByteArray(decTlv, (int)CLinkPair.TlvKey.Identifier) ?? new byte[0];
                     if (!Guid.TryParse(Encoding.UTF8.GetString(idBytes), out var deviceId) || deviceId != _srp.RemoteDeviceId
-                        || !_srp.VerifyingSignature(Tlv8.GetByteArray(decTlv, (int)CLinkPair.TlvKey.Signature)))
+                        || !_srp.VerifyingSignature(Tlv8.GetByteArray(decTlv, (int)CLinkPair.TlvKey.Signature), idBytes))
                     {
                         VerifyingState = VerifyState.BadIdentifier;
                         return;

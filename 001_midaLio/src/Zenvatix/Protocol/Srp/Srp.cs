@@ -252,6 +252,7 @@ namespace Zenvatix.Protocol.Srp
         public byte[] PairingProof { get; set; }
         public byte[] Salt { get; set; }
         public byte[] DeviceSignature { get; set; }
+        public byte[] DevicePublicKey { get; set; }
 
         private byte[] _verificationPrivateKey { get;  set; }
         public byte[] VerificationPublicKey { get; set; }
@@ -285,9 +286,12 @@ namespace Zenvatix.Protocol.Srp
             VerificationPublicKey = keyPair.PublicKey;
         }
 
-        public bool VerifyingSignature(byte[] deviceSig)
+        public bool VerifyingSignature(byte[] deviceSig, byte[] deviceId)
         {
-            return true;
+            // the device signs its verify public key, its identifier and ours with the key it gave at pair-setup
+            var sigData = Utility.ByteUtils.Concat(RemotePublicKey, Utility.ByteUtils.Concat(deviceId, VerificationPublicKey));
+
+            return deviceSig != null && Encryption.Curve.Ed25519.Verify(sigData, deviceSig, DevicePublicKey);
         }
 
         public void VerifiyingCreateSharedKey()

@@ -40,6 +40,8 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
                     _port = 0;
                     RaisePropertyChanged("IpAddressString");
                     RaisePropertyChanged("Port");
+                    PairCommand.RaiseCanExecuteChanged();
+                    VerifyCommand.RaiseCanExecuteChanged();
 
                     // DO NOT save configs just because text has changed, otherwise we get garbage
                 }
@@ -398,14 +400,14 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
         #region Common network functions
 
         /// <summary>
-        /// The connection and receive buffer are static, so all instances share one session at a
-        /// time. Each Start method closes whatever session was open before.
+        /// Each Apple TV has its own connection and receive buffer. Each Start method closes
+        /// whatever session of this Apple TV was open before.
         /// </summary>
-        private  static TcpClient _atvClient;
-        private static byte[] _atvBuffer = new byte[CLIENT_BUFFER_SIZE];
+        private TcpClient _atvClient;
+        private byte[] _atvBuffer = new byte[CLIENT_BUFFER_SIZE];
         private const int CLIENT_BUFFER_SIZE = 2000;
 
-        private static void CloseClient()
+        private void CloseClient()
         {
             if (_atvClient != null)
             {
@@ -435,12 +437,23 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
             // Connect to Apple TV over network
             var remoteEp = new IPEndPoint(IpAddress, _port);
             _atvClient = new TcpClient();
-            // Connect is synchronous and runs on the calling thread. It throws if the box cannot
-            // be reached.
-            _atvClient.Connect(remoteEp);
+            // Connect is synchronous and runs on the calling thread. If the box cannot be reached
+            // the attempt ends with a message.
+            try
+            {
+                _atvClient.Connect(remoteEp);
+            }
+            catch (SocketException e)
+            {
+                Log.Error(e, "Could not connect to Apple TV");
+                CloseClient();
+                MessageBox.Show("Could not connect to the Apple TV:\n" + e.Message, "Apple TV Connection", MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
+            }
 
             // Set up callbacks to receive data
-            _atvClient.Client.BeginReceive(_atvBuffer, 0, CLIENT_BUFFER_SIZE, SocketFlags.None, OnDataIn, null);
+            _atvClient.Client.BeginReceive(_atvBuffer, 0, CLIENT_BUFFER_SIZE, SocketFlags.None, OnDataIn, _atvClient);
 
             // Begin pairing by starting off pairing procedure
             _atvClient.Client.Send(_pairing.BuildNextMessage());
@@ -462,19 +475,30 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
             CloseClient();
 
             // Verification proves the stored pairing using this client's GUID and private key,
-            // together with the identifier saved from pairing.
+            // together with the identifier and public key saved from pairing.
             _verifying = new CLinkVerify(AtvWizardAccessor.ViewModel.Manifest.Client.GUID,
                                          ByteUtils.StringToByteArray(AtvWizardAccessor.ViewModel.Manifest.Client.PrivateKey),
-                                         AppleTvUniqueIdentifier);
+                                         AppleTvUniqueIdentifier, ByteUtils.StringToByteArray(AppleTvPublicKey));
             _packet = new CLinkPacket { MessageHandler = OnCLinkPacket };
 
             // Connect to Apple TV over network
             var remoteEp = new IPEndPoint(IpAddress, Port);
             _atvClient = new TcpClient();
-            _atvClient.Connect(remoteEp);
+            try
+            {
+                _atvClient.Connect(remoteEp);
+            }
+            catch (SocketException e)
+            {
+                Log.Error(e, "Could not connect to Apple TV");
+                CloseClient();
+                MessageBox.Show("Could not connect to the Apple TV:\n" + e.Message, "Apple TV Connection", MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
+            }
 
             // Set up callbacks to receive data
-            _atvClient.Client.BeginReceive(_atvBuffer, 0, CLIENT_BUFFER_SIZE, SocketFlags.None, OnDataIn, null);
+            _atvClient.Client.BeginReceive(_atvBuffer, 0, CLIENT_BUFFER_SIZE, SocketFlags.None, OnDataIn, _atvClient);
 
             // Begin pairing by starting off verifying procedure
             _atvClient.Client.Send(_verifying.BuildNextMessage());
@@ -495,9 +519,9 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
         private void OnDataIn(IAsyncResult ar)
         {
             // This callback runs on a thread-pool thread. CloseClient may already have closed the
-            // shared client and set it to null, and a new session may since have replaced it.
-            // Returning here stops work on a session that has been cleared.
-            if (_atvClient?.Client == null)
+            // client and set it to null, and a new session may since have replaced it.
+            // Returning here stops work on a session that has been cleared or replaced.
+            if (_atvClient?.Client == null || ar.AsyncState != _atvClient)
             {
                 return; // If we've been cleared, stop trying to process data
             }
@@ -574,7 +598,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
                 {
                     // Restart the next async read here, so we can consume all the data in the buffer.
                     // This is not allowed in the CLink library for reasons that aren't clear to me.
-                    _atvClient.Client.BeginReceive(_atvBuffer, 0, CLIENT_BUFFER_SIZE, SocketFlags.None, OnDataIn, null);
+                    _atvClient.Client.BeginReceive(_atvBuffer, 0, CLIENT_BUFFER_SIZE, SocketFlags.None, OnDataIn, _atvClient);
                 }
             }
         }
@@ -704,10 +728,12 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
 
                         case CLinkVerify.VerifyState.BadIdentifier:
                             errorMsg = "Verfication error. The Apple TV Identifier doesn't match the paired value.";
+                            CloseClient();
                             break;
 
                         default:
                             errorMsg = "Verifying failed:\n" + _verifying.VerifyingState;
+                            CloseClient();
                             break;
                     }
                     break;
