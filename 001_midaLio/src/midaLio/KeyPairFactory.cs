@@ -11,7 +11,7 @@ namespace midaLio
             {
                 f = new byte[32]
             };
-            new RNGCryptoServiceProvider().GetBytes(temp.f);
+            RandomNumberGenerator.Fill(temp.f);
 
             temp.f[0] = (byte)(temp.f[0] & 0xF8);
             temp.f[31] = (byte)(temp.f[31] & 0x7F);

@@ -20,7 +20,7 @@ namespace midaLio
 
             if (array1.Length != array2.Length)
             {
-                throw new ArgumentException(midaLio.StringDecoder.Decode(""));
+                return false;
             }
 
             return SecureBytes.CompareCore(array1, 0, array2, 0, array1.Length) != 0u;
@@ -36,7 +36,7 @@ namespace midaLio
 
             if (array1.Count != array2.Count)
             {
-                throw new ArgumentException(midaLio.StringDecoder.Decode("0s1XNQ+ntKDHlmcuWqyx9cuPNCNUiq/1xJc="));
+                return false;
             }
 
             return SecureBytes.CompareCore(array1.Array, array1.Offset, array2.Array, array2.Offset, array1.Count) != 0u;

@@ -71,10 +71,10 @@ internal static class TextHelper
         {
             throw new Exception("Not a text plist");
         }
-        // The session UUID is stored as an NS.uuidbytes data blob; this reads the item at the
-        // sessionUUID index directly as PlistData.
+        // The session UUID is stored as an archived NSUUID dict whose NS.uuidbytes entry holds the
+        // data blob.
         int sessionIndex = (top["sessionUUID"] as PlistUid)!.Index;
-        return (objects[sessionIndex] as PlistData)!.Data;
+        return ((objects[sessionIndex] as PlistDict)!["NS.uuidbytes"] as PlistData)!.Data;
     }
 
     /// <summary>
