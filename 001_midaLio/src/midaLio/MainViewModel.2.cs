@@ -646,7 +646,9 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         var existingDevice =
             CommissionedDevices.FirstOrDefault(d => d.Device.NodeId == commissionedDevice.NodeId);
 
-        commissionedDevice.CrestronDeviceId = CommissionedDevices.Count > 0
+        commissionedDevice.CrestronDeviceId = existingDevice != null
+            ? existingDevice.Device.CrestronDeviceId
+            : CommissionedDevices.Count > 0
             ? (ushort)(CommissionedDevices.Max(d => d.Device.CrestronDeviceId) + 1)
             : (ushort)1;
 
@@ -1237,7 +1239,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
             {
                 using var fileStream = new MemoryStream();
                 sftp.DownloadFile(configFile, fileStream, null);
-                return JsonConvert.DeserializeObject<ConfigFile>(Encoding.UTF8.GetString(fileStream.GetBuffer()));
+                return JsonConvert.DeserializeObject<ConfigFile>(Encoding.UTF8.GetString(fileStream.ToArray()));
             }
         }
         catch (Exception e)

@@ -62,6 +62,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
         private System.Timers.Timer _deviceDiscoverTimer;
         private const int DISCOVER_DEVICES_PERIOD_SECONDS = 15;
         private DiscoveredDevice? _deviceBeingCommissioned;
+        private DiscoveredDevice? _failedDevice;
         private string _pin = string.Empty;
         private bool _showMainView = true;
         private bool _showOnlyImplemented = true;
@@ -223,7 +224,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
 
         public void OnTryAgain()
         {
-            CommissionDevice(_deviceBeingCommissioned);
+            CommissionDevice(_deviceBeingCommissioned ?? _failedDevice);
         }
 
         public void OnContinueClick()
@@ -395,6 +396,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
                 catch (Exception ex)
                 {
                     Log.Error(ex, "Commissioning failed for device at {IpAddress}:{Port}", _deviceBeingCommissioned?.IpAddress, _deviceBeingCommissioned?.Port);
+                    _failedDevice = _deviceBeingCommissioned;
                     _deviceBeingCommissioned = null;
                     _commissioningResult = CommissioningResultEnum.Failure;
                     RaisePropertyChanged("CommissioningResultColour");
@@ -438,7 +440,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
                 RaisePropertyChanged("CommissioningResultString");
 
                 CommissionedDeviceViewModel? existingDevice = CommissionedDevices.FirstOrDefault(d => d.Device.NodeId == device.NodeId);
-                device.CrestronDeviceId = CommissionedDevices.Count > 0 ? (ushort)(CommissionedDevices.Max(d => d.Device.CrestronDeviceId) + 1) : (ushort)1; 
+                device.CrestronDeviceId = existingDevice != null ? existingDevice.Device.CrestronDeviceId : CommissionedDevices.Count > 0 ? (ushort)(CommissionedDevices.Max(d => d.Device.CrestronDeviceId) + 1) : (ushort)1; 
 
                 if (existingDevice == null)
                 {
@@ -1067,10 +1069,16 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
             return false;
         }
 
+        private ProcessorType _procType = ProcessorType.Custom;
         public ProcessorType ProcType
         {
-            get => _selectedProcessor?.Type ?? ProcessorType.Custom;
-            set => _selectedProcessor.Type = value;
+            get => _selectedProcessor?.Type ?? _procType;
+            set
+            {
+                // With a typed processor address no processor is picked: keep the detected type here.
+                _procType = value;
+                if (_selectedProcessor != null) _selectedProcessor.Type = value;
+            }
         }
 
         public static void CreateDirectoryPath(SftpClient client, string path)
@@ -1231,7 +1239,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
             try
             {
                 sftp.Connect();
-                FileHandler.DetermineProcessorType(sftp);
+                ProcType = FileHandler.DetermineProcessorType(sftp);
 
                 string filePath = SelectOptimalFilePath(sftp);
 
@@ -1240,7 +1248,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
                     // The file exists, we attempt to download it
                     using MemoryStream fileStream = new();
                     sftp.DownloadFile(filePath, fileStream);
-                    return JsonConvert.DeserializeObject<ConfigFile>(Encoding.UTF8.GetString(fileStream.GetBuffer()));                    
+                    return JsonConvert.DeserializeObject<ConfigFile>(Encoding.UTF8.GetString(fileStream.ToArray()));                    
                 }
             }
             catch (Exception ex)
