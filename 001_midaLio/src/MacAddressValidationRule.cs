@@ -13,7 +13,7 @@ public sealed class MacAddressValidationRule : ValidationRule {
     address = address.Replace(StringDecoder.Decode("hw=="), string.Empty);
     address = address.Replace(StringDecoder.Decode("hA=="), string.Empty);
     address = address.Replace(StringDecoder.Decode("ig=="), string.Empty);
-    return address.Length != 12 ? new ValidationResult(false, (object)
+    return address.Length != 12 || !ulong.TryParse(address, NumberStyles.AllowHexSpecifier, cultureInfo, out _) ? new ValidationResult(false, (object)
       StringDecoder.Decode(
         "YJGEYwu64sXBt3dltN+r0eCkEaeA9vdEv+wFoLhGvWi0ioCE53RxjeMKn4Kz4T2WVZWIMPyZfE7/weCtHVmFtltxzvsL+ekvCqWKPbgcFFoLMPTXntmF94f42n6H0kwPQ6QA8SnTPrcipNIWTC+XHvs="))
        : new ValidationResult(true, (object)null);

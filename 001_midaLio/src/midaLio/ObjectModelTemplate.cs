@@ -141,11 +141,13 @@ internal static class BinaryPlistCodec
             case MarkerKind.Real:
                 if (objectLength == 3)
                 {
+                    // Reverse a copy, so the input stays as given
+                    byte[] realBytes = bplistBytes[(int)(offset + 1)..(int)(offset + 9)];
                     if (BitConverter.IsLittleEndian)
                     {
-                        Array.Reverse(bplistBytes, (int)offset + 1, 8);
+                        Array.Reverse(realBytes);
                     }
-                    result = new ValueNode<double>(BitConverter.ToDouble(bplistBytes, (int)offset + 1));
+                    result = new ValueNode<double>(BitConverter.ToDouble(realBytes, 0));
                 }
                 else
                 {
@@ -183,11 +185,12 @@ internal static class BinaryPlistCodec
             case MarkerKind.Date:
                 if (objectLength == 3)
                 {
+                    byte[] dateBytes = bplistBytes[(int)(offset + 1)..(int)(offset + 9)];
                     if (BitConverter.IsLittleEndian)
                     {
-                        Array.Reverse(bplistBytes, (int)offset + 1, 8);
+                        Array.Reverse(dateBytes);
                     }
-                    result = new ValueNode<DateTime>(referenceDate.AddSeconds(BitConverter.ToDouble(bplistBytes, (int)offset + 1)));
+                    result = new ValueNode<DateTime>(referenceDate.AddSeconds(BitConverter.ToDouble(dateBytes, 0)));
                 }
                 break;
             default:
@@ -351,14 +354,16 @@ internal static class BinaryPlistCodec
             if (node is ValueNode<string>)
             {
                 string text = ((ValueNode<string>)node).GetValue();
-                int size = Encoding.ASCII.GetByteCount(text);
+                // Text beyond ASCII is stored as UTF-16BE; either way the length is a count of characters
+                bool isAscii = Encoding.UTF8.GetByteCount(text) == text.Length;
+                int size = text.Length;
                 int lengthMarker = size < 15 ? size : 15;
-                stream.WriteByte((byte)(0x50 + lengthMarker));
+                stream.WriteByte((byte)((isAscii ? 0x50 : 0x60) + lengthMarker));
                 if (size >= 15)
                 {
                     WriteObject(stream, offsetTable, new ValueNode<int>(size), objRefRequiredBytes);
                 }
-                stream.Write(Encoding.ASCII.GetBytes(text));
+                stream.Write(isAscii ? Encoding.ASCII.GetBytes(text) : Encoding.BigEndianUnicode.GetBytes(text));
                 return;
             }
             if (node is ValueNode<int>)

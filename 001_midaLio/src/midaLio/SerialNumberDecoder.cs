@@ -127,9 +127,9 @@ namespace midaLio
                     digits = serial.Substring(index);
                 }
             }
-            if (digits != null)
+            // Letters after the digits, or more than fits 32 bits: no code
+            if (digits != null && uint.TryParse(digits, out number))
             {
-                number = System.Convert.ToUInt32(digits);
                 if (prefix.Length <= 1 || number > 9999999)
                 {
                     code = (number & 134217727) | ((number & 134217728) << 4);

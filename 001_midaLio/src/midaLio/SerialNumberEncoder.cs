@@ -165,9 +165,9 @@ namespace midaLio
                     text3 = serial.Substring(num);
                 }
             }
-            if (text3 != null)
+            // Letters after the digits, or more than fits 32 bits: no code
+            if (text3 != null && uint.TryParse(text3, out uint2))
             {
-                uint2 = Convert.ToUInt32(text3);
                 if (text2.Length <= 1 || uint2 > 9999999U)
                 {
                     uint3 = ((uint2 & 134217727U) | ((uint2 & 134217728U) << 4));
