@@ -37,7 +37,9 @@ namespace midaLio
             {
                 if (this.IsInProgress())
                 {
-                    throw new BtpException(string.Format("Start of new message with a message already in progress, total bytes lost {0}", this.GetBufferedLength()));
+                    int lost = this.GetBufferedLength();
+                    Reset();
+                    throw new BtpException(string.Format("Start of new message with a message already in progress, total bytes lost {0}", lost));
                 }
 
                 if (segment.GetTotalLength() > MaximumMessageLength)

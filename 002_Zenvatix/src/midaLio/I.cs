@@ -323,26 +323,33 @@ internal sealed class I : IDisposable
 	{
 		byte sequence;
 		byte? ack;
-		lock (syncRoot)
+		await sendLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+		try
 		{
-			if (!connected)
+			lock (syncRoot)
 			{
-				return;
+				if (!connected || !pendingAck.HasValue)
+				{
+					return;
+				}
 			}
-			ack = TakePendingAck();
-			if (!ack.HasValue)
+			await windowSlots.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+			lock (syncRoot)
 			{
-				return;
+				ack = TakePendingAck();
+				sequence = nextSendSequence;
+				nextSendSequence = (byte)(nextSendSequence + 1);
 			}
-			sequence = nextSendSequence;
-			nextSendSequence = (byte)(nextSendSequence + 1);
+			BtpFrameHeader packet = new BtpFrameHeader(midaLio.T.Acknowledgement, sequence, ack, 0, null);
+			await peripheral.WriteAsync(packet.ToBytes()).ConfigureAwait(continueOnCapturedContext: false);
+			StopAckTimer();
+			StartAckReceivedTimer(restart: true);
+			Logger.Debug(midaLio.f.lo("ᆸ"), midaLio.f.lo("ᆹ"), string.Format(midaLio.f.lo("ᆺ"), ack.Value));
 		}
-		await windowSlots.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
-		BtpFrameHeader packet = new BtpFrameHeader(midaLio.T.Acknowledgement, sequence, ack, 0, null);
-		await peripheral.WriteAsync(packet.ToBytes()).ConfigureAwait(continueOnCapturedContext: false);
-		StopAckTimer();
-		StartAckReceivedTimer(restart: true);
-		Logger.Debug(midaLio.f.lo("ᆸ"), midaLio.f.lo("ᆹ"), string.Format(midaLio.f.lo("ᆺ"), ack.Value));
+		finally
+		{
+			sendLock.Release();
+		}
 	}
 
 	private void ScheduleStandaloneAck()
