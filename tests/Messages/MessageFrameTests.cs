@@ -34,6 +34,9 @@ namespace Midalio.Tests.Messages
             Assert.Equal((byte)OpCodes.TimedRequest, payload.ProtocolOpcode);
             Assert.Equal(10000u, TlvConverter.ConvertToUint(payload.PayloadStructure.GetTlvElement(0)));
             Assert.Throws<InvalidCipherTextException>(() => Open(message, new byte[16]));
+            var plain = new MessageFrame(new TimedRequestMessage(Header(), Key, 0x55).GetFullBytes()).Payload; // the same, unsealed
+            plain.DecodePayload(plain.FullPayloadBytes);
+            Assert.Equal((byte)OpCodes.TimedRequest, plain.ProtocolOpcode);
         }
 
         [Fact]

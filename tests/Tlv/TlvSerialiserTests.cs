@@ -34,6 +34,7 @@ namespace Midalio.Tests.Tlv
             var list = (TlvList)parsed.GetTlvElement(5);
             Assert.Equal(1.5, TlvConverter.ConvertToDouble(list.GetTlvElement(6)));
             Assert.Equal(ulong.MaxValue, TlvConverter.ConvertToUlong(list.GetTlvElement(7)));
+            Assert.Equal(1.5, TlvConverter.ConvertToDouble(parsed["0b8=5/6"])); // a tag path after its prefix
         }
 
         [Fact]

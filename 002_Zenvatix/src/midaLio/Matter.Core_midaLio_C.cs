@@ -165,7 +165,7 @@ namespace midaLio
             X9ECParameters ecP = ECNamedCurveTable.GetByName(StringDecoder.Decode("sb88OhQ="));
             var pub = new ECPublicKeyParameters(ecP.Curve.DecodePoint(GetPeerPublicKey()), new ECDomainParameters(ecP));
             var value = keyAgree.CalculateAgreement(pub);
-            SetSharedSecret(value.ToByteArrayUnsigned());
+            SetSharedSecret(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, value));
         }
 
 

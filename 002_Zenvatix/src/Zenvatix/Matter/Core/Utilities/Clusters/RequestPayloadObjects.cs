@@ -255,10 +255,10 @@ public enum NetworkCommissioningFeature : uint
 public enum GeneralDiagnosticsClusterCommand : byte
 {
     /// <summary>
-    /// The ids start at 1, and the members after it count up from there: TimeSnapshot is 0x02 and
-    /// PayloadTestResponse is 0x05.
+    /// The ids start at 0, and the members after it count up from there: TimeSnapshot is 0x01 and
+    /// PayloadTestResponse is 0x04.
     /// </summary>
-    TestEventTrigger = 0x01,
+    TestEventTrigger = 0x00,
     TimeSnapshot,
     TimeSnapshotResponse,
     PayloadTestRequest,

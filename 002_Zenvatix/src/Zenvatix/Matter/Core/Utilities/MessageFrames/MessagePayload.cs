@@ -109,7 +109,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
                 cursor += 2;
 
                 var extLength=BitConverter.ToUInt16(mxLength, 0);
-                SecuredExtensions = s.Slice(cursor, extLength).ToArray().Reverse().ToArray();
+                SecuredExtensions = s.Slice(cursor, extLength).ToArray();
                 cursor += extLength;
             }
 

@@ -152,7 +152,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
 			PayloadHeader payloadHeader = new PayloadHeader(
 				ExchangeFlags.I | ExchangeFlags.R, OpCodes.WriteRequestMessage, exchangeId, 1, 0, null);
 
-			return payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray().SecureChannelEncrypt(i2rKey, messageCounter, sessionId, packetHeader.SourceNodeId, packetHeader.DestNodeId, 5);
+			return payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray().SecureChannelEncrypt(i2rKey, messageCounter, sessionId, packetHeader.DestNodeId, packetHeader.SourceNodeId, 5);
 		}
 
 		/// <summary>
