@@ -1,15 +1,12 @@
 // Stand-in for a Matter device (see StandInDevice.cs): its operational credentials. It makes a CSR
-// with its own key pair, keeps the root and the NOC it is given when they check out, and reads Matter
-// TLV certificates, rebuilding the X.509 to-be-signed bytes to check a signature.
-using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Asn1.Sec;
+// with its own key pair, keeps the root and the NOC it is given when they check out (their signatures
+// checked by the core's Certificate.IsSignedBy), and reads Matter TLV certificates.
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
+using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 
 namespace MatterDevice;
@@ -17,8 +14,6 @@ namespace MatterDevice;
 public partial class StandInDevice
 {
     private const uint OperationalCredentials = 0x3E;
-    private static readonly DateTime MatterEpoch = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-    private static readonly Dictionary<ulong, string> DnOids = new() { [17] = "1.3.6.1.4.1.37244.1.1", [20] = "1.3.6.1.4.1.37244.1.4", [21] = "1.3.6.1.4.1.37244.1.5" };
 
     /// <summary>The key that signs the device's attestation (its DAC's key).</summary>
     public AsymmetricCipherKeyPair AttestationKeys { get; } = GenerateKeyPair();
@@ -50,7 +45,7 @@ public partial class StandInDevice
         Commands[(OperationalCredentials, 0x0B)] = (session, fields) =>
         {
             byte[] root = TlvConverter.ConvertToByteArray(fields.GetTlvElement(0));
-            TrustedRoot = SignedBy(root, CertificateKey(root)) ? root : throw new InvalidDataException("The root is not self-signed.");
+            TrustedRoot = Certificate.IsSignedBy(root, CertificateKey(root)) ? root : throw new InvalidDataException("The root is not self-signed.");
             return null;
         };
 
@@ -70,7 +65,7 @@ public partial class StandInDevice
         };
     }
 
-    private bool ChainsToRoot(byte[] certificate) => TrustedRoot != null && SignedBy(certificate, CertificateKey(TrustedRoot));
+    private bool ChainsToRoot(byte[] certificate) => TrustedRoot != null && Certificate.IsSignedBy(certificate, CertificateKey(TrustedRoot));
 
     /// <summary>The certificate's DN attributes (context tag 3 issuer, 6 subject), by their TLV tags.</summary>
     private static Dictionary<ulong, ulong> Name(byte[] certificate, ulong tag)
@@ -80,54 +75,6 @@ public partial class StandInDevice
     }
 
     private static byte[] CertificateKey(byte[] certificate) => Field(certificate, 9);
-
-    /// <summary>
-    /// Rebuilds the X.509 TBSCertificate from the TLV fields and checks the signature (r || s) on it.
-    /// </summary>
-    private static bool SignedBy(byte[] certificate, byte[] issuerKey)
-    {
-        var fields = (ATlvContainer)TlvSerialiser.Deserialise(certificate);
-        X509Name Dn(ulong tag) => new X509Name(
-            Name(certificate, tag).Keys.Select(k => new DerObjectIdentifier(DnOids[k])).ToList(),
-            Name(certificate, tag).Values.Select(v => v.ToString("X16")).ToList());
-        Time At(ulong tag) => new Time(MatterEpoch.AddSeconds(TlvConverter.ConvertToUlong(fields.GetTlvElement(tag))));
-
-        var extensions = new X509ExtensionsGenerator();
-        foreach (ATlvElement extension in ((ATlvContainer)fields.GetTlvElement(10)).Children)
-        {
-            switch (extension.Tag.Identifier)
-            {
-                case 1:
-                    extensions.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(TlvConverter.ConvertToBool(((ATlvContainer)extension).GetTlvElement(1))));
-                    break;
-                case 2:
-                    ulong bits = TlvConverter.ConvertToUlong(extension);
-                    extensions.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(Enumerable.Range(0, 9).Where(i => (bits >> i & 1) == 1).Sum(i => i < 8 ? 0x80 >> i : 0x8000)));
-                    break;
-                case 3:
-                    var purposes = ((ATlvContainer)extension).Children.Select(p => TlvConverter.ConvertToUlong(p) == 1 ? KeyPurposeID.id_kp_serverAuth : KeyPurposeID.id_kp_clientAuth);
-                    extensions.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(purposes.ToArray()));
-                    break;
-                case 4:
-                    extensions.AddExtension(X509Extensions.SubjectKeyIdentifier, false, new SubjectKeyIdentifier(TlvConverter.ConvertToByteArray(extension)));
-                    break;
-                case 5:
-                    extensions.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, new AuthorityKeyIdentifier(TlvConverter.ConvertToByteArray(extension)));
-                    break;
-            }
-        }
-
-        var tbs = new V3TbsCertificateGenerator();
-        tbs.SetSerialNumber(new DerInteger(new Org.BouncyCastle.Math.BigInteger(TlvConverter.ConvertToByteArray(fields.GetTlvElement(1)))));
-        tbs.SetSignature(new AlgorithmIdentifier(X9ObjectIdentifiers.ECDsaWithSha256));
-        tbs.SetIssuer(Dn(3));
-        tbs.SetStartDate(At(4));
-        tbs.SetEndDate(At(5));
-        tbs.SetSubject(Dn(6));
-        tbs.SetSubjectPublicKeyInfo(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(PublicKey(CertificateKey(certificate))));
-        tbs.SetExtensions(extensions.Generate());
-        return Verify(issuerKey, tbs.GenerateTbsCertificate().GetDerEncoded(), Field(certificate, 11));
-    }
 
     /// <summary>ECDSA-SHA256 with the signature as r || s, as Matter carries it.</summary>
     private static byte[] Sign(byte[] data, AsymmetricCipherKeyPair keys)

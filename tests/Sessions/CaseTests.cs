@@ -1,5 +1,13 @@
+using System.Security.Cryptography;
 using Midalio.Tests.Credentials;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Zenvatix.Matter.Core.Commissioning.Case.Status;
+using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Pase.Connection.Management;
 using Zenvatix.Matter.Core.Utilities;
 using Zenvatix.Matter.Core.Utilities.Clusters;
@@ -37,6 +45,25 @@ namespace Midalio.Tests.Sessions
                 SessionManager.EstablishCaseSessionAsync(link.Exchanges, link.Connection, link.EndPoint.Address, (ushort)link.EndPoint.Port, noc));
 
             Assert.Contains("NoSharedTrustRoots", refusal.Message);
+        }
+
+        [Fact]
+        public async Task ANodeAnsweringWithANocFromAnotherRootIsRefused()
+        {
+            DeviceLink.NewFabric();
+            using var link = new DeviceLink();
+            var noc = await link.CommissionAsync();
+
+            // The device keeps this fabric's root, its key, node id and fabric id, but its NOC is
+            // signed by a root key of its own.
+            var otherRoot = new ECKeyPairGenerator();
+            otherRoot.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
+            link.Device.Noc = Certificate.ToMatterTlv(new X509V3CertificateGenerator(noc.X509).Generate(new Asn1SignatureFactory("SHA256WITHECDSA", otherRoot.GenerateKeyPair().Private)));
+
+            var refusal = await Assert.ThrowsAsync<CryptographicException>(() =>
+                SessionManager.EstablishCaseSessionAsync(link.Exchanges, link.Connection, link.EndPoint.Address, (ushort)link.EndPoint.Port, noc));
+
+            Assert.Contains("not issued by this fabric's root", refusal.Message);
         }
     }
 }

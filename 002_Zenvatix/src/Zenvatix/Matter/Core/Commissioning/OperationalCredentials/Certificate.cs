@@ -4,6 +4,7 @@ using System.Linq;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
@@ -17,7 +18,7 @@ namespace Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 
 /// <summary>
 /// A Matter operational certificate: an X.509 certificate with a P-256 key, signed with
-/// ECDSA-SHA256, that goes on the wire in its Matter TLV form. Holds what issuing and encoding need.
+/// ECDSA-SHA256, that goes on the wire in its Matter TLV form. Holds what issuing, encoding and checking need.
 /// </summary>
 public abstract class Certificate
 {
@@ -149,6 +150,62 @@ public abstract class Certificate
             }
         };
         return TlvSerialiser.Serialise(structure);
+    }
+
+    /// <summary>
+    /// Whether the certificate in its Matter TLV form is signed by the key (an uncompressed P-256
+    /// point): the X.509 to-be-signed bytes are rebuilt from the TLV fields, the reverse of ToMatterTlv.
+    /// </summary>
+    public static bool IsSignedBy(byte[] matterTlv, byte[] issuerKey)
+    {
+        var fields = (ATlvContainer)TlvSerialiser.Deserialise(matterTlv);
+        X509Name Name(ulong tag) => MatterName(((ATlvContainer)fields.GetTlvElement(tag)).Children
+            .Select(attribute => (DnTags.Single(dn => dn.Value == attribute.Tag.Identifier).Key, TlvConverter.ConvertToUlong(attribute))).ToArray());
+        Time At(ulong tag) => new Time(MatterEpoch.AddSeconds(TlvConverter.ConvertToUlong(fields.GetTlvElement(tag))));
+        SubjectPublicKeyInfo Key(byte[] point) => new SubjectPublicKeyInfo(new AlgorithmIdentifier(X9ObjectIdentifiers.IdECPublicKey, SecObjectIdentifiers.SecP256r1), point);
+
+        var extensions = new X509ExtensionsGenerator();
+        foreach (ATlvElement extension in ((ATlvContainer)fields.GetTlvElement(10)).Children)
+        {
+            switch (extension.Tag.Identifier)
+            {
+                case 1:
+                    extensions.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(TlvConverter.ConvertToBool(((ATlvContainer)extension).GetTlvElement(1))));
+                    break;
+                case 2:
+                    // Bit i of the TLV value is bit i of the X.509 key usage (digitalSignature first).
+                    ulong bits = TlvConverter.ConvertToUlong(extension);
+                    extensions.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(Enumerable.Range(0, 9).Where(i => (bits >> i & 1) == 1).Sum(i => i < 8 ? 0x80 >> i : 0x8000)));
+                    break;
+                case 3:
+                    var purposes = ((ATlvContainer)extension).Children.Select(p => TlvConverter.ConvertToUlong(p) == 1 ? KeyPurposeID.id_kp_serverAuth : KeyPurposeID.id_kp_clientAuth);
+                    extensions.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(purposes.ToArray()));
+                    break;
+                case 4:
+                    extensions.AddExtension(X509Extensions.SubjectKeyIdentifier, false, new SubjectKeyIdentifier(TlvConverter.ConvertToByteArray(extension)));
+                    break;
+                case 5:
+                    extensions.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, new AuthorityKeyIdentifier(TlvConverter.ConvertToByteArray(extension)));
+                    break;
+            }
+        }
+
+        var tbs = new V3TbsCertificateGenerator();
+        tbs.SetSerialNumber(new DerInteger(new Org.BouncyCastle.Math.BigInteger(TlvConverter.ConvertToByteArray(fields.GetTlvElement(1)))));
+        tbs.SetSignature(new AlgorithmIdentifier(X9ObjectIdentifiers.ECDsaWithSha256));
+        tbs.SetIssuer(Name(3));
+        tbs.SetStartDate(At(4));
+        tbs.SetEndDate(At(5));
+        tbs.SetSubject(Name(6));
+        tbs.SetSubjectPublicKeyInfo(Key(TlvConverter.ConvertToByteArray(fields.GetTlvElement(9))));
+        tbs.SetExtensions(extensions.Generate());
+        byte[] data = tbs.GenerateTbsCertificate().GetDerEncoded();
+
+        // The TLV form keeps the signature as r || s.
+        ISigner signer = SignerUtilities.GetSigner("SHA256withPLAIN-ECDSA");
+        signer.Init(false, PublicKeyFactory.CreateKey(Key(issuerKey)));
+        signer.BlockUpdate(data, 0, data.Length);
+        return signer.VerifySignature(TlvConverter.ConvertToByteArray(fields.GetTlvElement(11)));
     }
 
     private static TlvList ToTlvName(X509Name name, ulong tag)

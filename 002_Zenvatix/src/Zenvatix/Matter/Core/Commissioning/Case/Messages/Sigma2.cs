@@ -9,6 +9,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Utilities;
+using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Utilities.MessageFrames;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 
@@ -111,6 +112,13 @@ internal class Sigma2
         if (!ecdsa.VerifyData(tbsData, signature, HashAlgorithmName.SHA256))
         {
             throw new CryptographicException("The responder's Sigma2 signature does not match its NOC.");
+        }
+
+        // The NOC must be signed by this fabric's root (which issues no ICAC) and name this fabric.
+        if (!Certificate.IsSignedBy(responderNoc, ((ECPublicKeyParameters)RootCertificate.RootCertKeyPair.Public).Q.GetEncoded(false))
+            || TlvConverter.ConvertToUlong(((ATlvContainer)((ATlvContainer)TlvSerialiser.Deserialise(responderNoc)).GetTlvElement(6)).GetTlvElement(21)) != Certificate.ReadId(RootCertificate.RootCert.SubjectDN, Certificate.FabricIdOid))
+        {
+            throw new CryptographicException("The responder's NOC is not issued by this fabric's root for this fabric.");
         }
     }
 }
