@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Zenvatix.Matter.Core.Commissioning.OperationalCredentials;
 using Zenvatix.Matter.Core.Utilities.MessageFrames;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 using Zenvatix.Matter.Shared;
@@ -266,6 +267,12 @@ namespace midaLio
                 {
                     throw new CryptographicException(StringDecoder.Decode(""));
                 }
+            }
+
+            // The peer's NOC must be signed by this fabric's root, not only carry the key it signed with.
+            if (!Certificate.IsSignedBy(_tbsData1, ((ECPublicKeyParameters)RootCertificate.RootCertKeyPair.Public).Q.GetEncoded(false)))
+            {
+                throw new CryptographicException("The peer's NOC is not issued by this fabric's root.");
             }
         }
     }
