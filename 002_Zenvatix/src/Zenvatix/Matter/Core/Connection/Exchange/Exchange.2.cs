@@ -39,7 +39,12 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
         public TimeSpan Timeout
         {
             get { return _timeout; }
-            set { _timeout = value; }
+            set
+            {
+                // The timer runs from construction; the new interval restarts its count.
+                _timeout = value;
+                _responseTimeoutTimer.Interval = value.TotalMilliseconds;
+            }
         }
 
         public Exchange(Pase.Connection.Transport.IConnection connection, ushort exchangeId, ExchangeManager exchangeManager)
@@ -164,7 +169,7 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
         private void HandleTimeout(object? sender, ElapsedEventArgs e)
         {
             if (_isCompleted) return;
-            Logger.Warning("Exchange", "HandleTimeout", string.Format("[{0}] Response timeout after {1} ms", this._exchangeId, 25000));
+            Logger.Warning("Exchange", "HandleTimeout", string.Format("[{0}] Response timeout after {1} ms", this._exchangeId, _timeout.TotalMilliseconds));
             _responseCompletionSource?.TrySetException(new TimeoutException($"Exchange {this._exchangeId} timed out waiting for a response."));
             OnTimeoutOccurred?.Invoke();
             Complete(); // Mark as completed on timeout
@@ -172,7 +177,7 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
         public uint GetNextMessageCounter()
         {
 
-            _exchangeManager.GetNextMessageCounter();
+            MessageCounter = (int)_exchangeManager.GetNextMessageCounter();
             return (uint)MessageCounter++;
         }
         public void ChangeMessageCounter(uint counter)

@@ -132,7 +132,7 @@ public class Exchange : IDisposable {
     private bool CanRetransmit(bool isAckWaiting)
         => isInitiator && !isAckWaiting && ExchangeManager != null && ExchangeManager.RetransmitRequests;
     private void ConfigureTimerForRetransmit(TimeSpan[] retryTimes) {
-        double maxDuration = 25000;
+        double maxDuration = timeout.TotalMilliseconds;
         if (retryTimes.Length > 0) {
             double totalBackoff = retryTimes.Sum(d => d.TotalMilliseconds) + retryTimes[retryTimes.Length - 1].TotalMilliseconds;
             maxDuration = Math.Max(maxDuration, totalBackoff);
@@ -216,7 +216,7 @@ public class Exchange : IDisposable {
     }
 
     public uint GetNextMessageCounter() {
-        ExchangeManager.GetNextMessageCounter();
+        MessageCounter = (int)ExchangeManager.GetNextMessageCounter();
         uint retval = (uint)MessageCounter++;
         return retval;
     }

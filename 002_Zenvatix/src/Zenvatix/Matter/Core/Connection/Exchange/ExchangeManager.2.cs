@@ -76,13 +76,20 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
 
         /// <summary>
         /// Handles an incoming transport frame, filtering retransmitted and duplicate frames and
-        /// dispatching it to the active exchange with the most recently allocated exchange ID.
+        /// dispatching an unsecured frame to the exchange it names, and a secured one (whose exchange
+        /// ID is encrypted) to the active exchange with the most recently allocated exchange ID.
         /// </summary>
         /// <param name="frame">The raw received transport frame bytes.</param>
         /// <returns>True if the frame was handled, false otherwise.</returns>
         public bool HandleIncomingFrame(byte[] frame)
         {
             ushort id = _nextExchangeId;
+            MessageFrameUtil message = new MessageFrameUtil(frame);
+            if (BitConverter.ToUInt16(message.SessionId, 0) == 0)
+            {
+                message.Payload.DecodePayload(message.Payload.FullPayloadBytes);
+                id = BitConverter.ToUInt16(message.Payload.ExchangeId, 0);
+            }
             ulong key = GetMessageKey(frame);
 
             int timestamp;

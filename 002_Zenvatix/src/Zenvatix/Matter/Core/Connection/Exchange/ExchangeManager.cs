@@ -143,6 +143,12 @@ public class ExchangeManager : IDisposable {
         NotePeerActivity();
 
         var exchangeId = ExchangeIdCounter;
+        // An unsecured frame names its exchange; a secured one holds it in its encrypted payload.
+        var message = new MessageFrame(frame);
+        if (BitConverter.ToUInt16(message.SessionId, 0) == 0) {
+            message.Payload.DecodePayload(message.Payload.FullPayloadBytes);
+            exchangeId = BitConverter.ToUInt16(message.Payload.ExchangeId, 0);
+        }
         ulong frameKey = GetFrameKey(frame);
         if (!TryMarkIncomingFrame(frameKey, out int firstSeenTick)) {
             int ageMs = Environment.TickCount - firstSeenTick;
