@@ -68,6 +68,11 @@ namespace Midalio.Tests.Discovery
 
             using var client = new MdnsClient();
             Assert.Equal(IPAddress.Loopback, await ConnectionManager.GetIpFromMdnsName(client, instance));
+
+            // A node that appears after that lookup is found too.
+            var later = OperationalIdentity.ExpectedInstanceName(0x5678);
+            advertiser.Advertise(new ServiceProfile(later, "_matter._tcp", 5543, new[] { IPAddress.Loopback }));
+            Assert.Equal(IPAddress.Loopback, await ConnectionManager.GetIpFromMdnsName(client, later));
         }
     }
 }

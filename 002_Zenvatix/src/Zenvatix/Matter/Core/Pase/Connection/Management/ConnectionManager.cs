@@ -47,11 +47,12 @@ namespace Zenvatix.Matter.Core.Pase.Connection.Management
                 // Smart IPv6 handling based on address type
                 if (targetAddress.AddressFamily == AddressFamily.InterNetworkV6)
                 {
-                    if (targetAddress.IsIPv6LinkLocal)
+                    if (targetAddress.IsIPv6LinkLocal && targetAddress.ScopeId == 0)
                     {
-                        // For link-local: detect and set scope ID for correct routing
+                        // For link-local without a scope: detect and set scope ID for correct routing,
+                        // on a copy, so the caller's address stays as given
                         long scopeId = DetectIPv6LinkLocalScopeId();
-                        targetAddress.ScopeId = scopeId;
+                        targetAddress = new IPAddress(targetAddress.GetAddressBytes(), scopeId);
 
                         Logger.Debug(
                             "ConnectionManager.CreateConnection",
@@ -95,6 +96,12 @@ namespace Zenvatix.Matter.Core.Pase.Connection.Management
             }
 
             DiscoveredDevice? device = _discoveredDevices.FirstOrDefault(device => device.DeviceName == mdnsName);
+            if (device == null)
+            {
+                // A device that appeared since the last browse is not in the cache yet.
+                _discoveredDevices = (await mdnsClient.BrowseAllMatterServicesAsync()).ToList();
+                device = _discoveredDevices.FirstOrDefault(device => device.DeviceName == mdnsName);
+            }
 
             return device?.IpAddress;
         }

@@ -51,9 +51,9 @@ namespace Zenvatix.Matter.Core.Pase.Connection.Management
 
         public override string ToString()
         {
-            return $"Total={TotalSessions}, Active={ActiveSessions}, Secure={SecureSessions}" +
-                   $"{IdleSessions}{NearExpirationSessions}" +
-                   $"{ConfiguredSessionParameters}";
+            return $"Total={TotalSessions}, Active={ActiveSessions}, Secure={SecureSessions}, " +
+                   $"Idle={IdleSessions}, NearExpiration={NearExpirationSessions}, " +
+                   $"Configured={ConfiguredSessionParameters}";
         }
     }
 }
