@@ -68,6 +68,12 @@ namespace Zenvatix.Matter.Ble.Platform.Windows
             // both run discovery.
             if (_open) return;
 
+            // A retry after a failed discovery first releases the service and session it fetched.
+            _session?.Dispose();
+            _session = null;
+            _service?.Dispose();
+            _service = null;
+
             // Hold the GATT session open for the lifetime of the connection.
             GattDeviceService service = await FindMatterServiceAsync(timeoutMs)
                 .ConfigureAwait(false);
@@ -90,7 +96,7 @@ namespace Zenvatix.Matter.Ble.Platform.Windows
 
             // This subscription is made only once all discovery has succeeded. A failed OpenAsync
             // leaves _open false and attaches no handler, though the service and session fetched
-            // so far stay held until TearDown.
+            // so far stay held until TearDown or the next OpenAsync.
             _device!.ConnectionStatusChanged += OnConnectionStatusChanged;
 
             // Without a session the ATT default of 23 is assumed, leaving 20 bytes per write. A
@@ -118,16 +124,25 @@ namespace Zenvatix.Matter.Ble.Platform.Windows
 
             // The handler is attached before the CCCD write so that an indication sent right after
             // the device sees the subscription is not lost. It is detached again if enabling
-            // fails, so a retry does not add a second handler.
+            // fails, times out or throws, so a retry does not add a second handler.
             _indicateCharacteristic.ValueChanged += OnIndicationReceived;
 
-            GattWriteResult result = await WithTimeout(
-                    _indicateCharacteristic
-                        .WriteClientCharacteristicConfigurationDescriptorWithResultAsync(
-                            GattClientCharacteristicConfigurationDescriptorValue.Indicate)
-                        .AsTask(),
-                    timeoutMs, "Enabling indications on C2")
-                .ConfigureAwait(false);
+            GattWriteResult result;
+            try
+            {
+                result = await WithTimeout(
+                        _indicateCharacteristic
+                            .WriteClientCharacteristicConfigurationDescriptorWithResultAsync(
+                                GattClientCharacteristicConfigurationDescriptorValue.Indicate)
+                            .AsTask(),
+                        timeoutMs, "Enabling indications on C2")
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                _indicateCharacteristic.ValueChanged -= OnIndicationReceived;
+                throw;
+            }
 
             if (result.Status != GattCommunicationStatus.Success)
             {

@@ -178,7 +178,8 @@ public partial class CommissionManager : ICommissionManager, IDisposable
         var deviceTypeReport = await MessageSender.SendStandardReadRequestAsync(
             caseResult, exchangeManager, connection, endpoint,
             Cluster.Descriptor, 0u, true);
-        var deviceTypeList = deviceTypeReport.Data as TlvArray;
+        if (!(deviceTypeReport.Data is TlvArray deviceTypeList))
+            return deviceTypes;
         foreach (var dt in deviceTypeList.Children)
         {
             var deviceType = TlvConverter.ConvertToUshort(((TlvStructure)dt).GetTlvElement(0));

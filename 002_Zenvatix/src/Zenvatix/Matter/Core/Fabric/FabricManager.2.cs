@@ -105,7 +105,7 @@ namespace Zenvatix.Matter.Core.Fabric
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(LogFileType.Main, "FabricManager: SetDataDirectory({Param}) failed: {Message}. Using {Dir}", dataDirectory, _dataDirectory, ex.Message);
+                    Logger.Error(LogFileType.Main, "FabricManager: SetDataDirectory({Param}) failed: {Message}. Using {Dir}", dataDirectory, ex.Message, _dataDirectory);
                 }
             }
         }

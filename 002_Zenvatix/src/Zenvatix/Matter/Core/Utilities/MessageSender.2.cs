@@ -35,6 +35,10 @@ namespace Zenvatix.Matter.Core.Utilities
             // Create read request for expressed cluster over an exchange
             var message = MessageBuilder.BuildReadRequest(result, exchange, cluster, attribute, (byte) endpoint, sourceNodeId, destNodeId);
             var response = await exchange.SendRequestAsync(message);
+            if (response == null)
+            {
+                throw new TimeoutException($"No answer to the read of {cluster} attribute {attribute} on endpoint {endpoint} (exchange {exchange.ExchangeId}).");
+            }
 
             // The ack echoes the response's message counter, read in host byte order, and is
             // encrypted with the I2R key. The response itself is decrypted with the R2I key.
