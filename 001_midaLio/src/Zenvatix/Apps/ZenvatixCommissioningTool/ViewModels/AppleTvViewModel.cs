@@ -437,18 +437,8 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
             // Connect to Apple TV over network
             var remoteEp = new IPEndPoint(IpAddress, _port);
             _atvClient = new TcpClient();
-            // Connect is synchronous and runs on the calling thread. If the box cannot be reached
-            // the attempt ends with a message.
-            try
+            if (!TryConnect(remoteEp))
             {
-                _atvClient.Connect(remoteEp);
-            }
-            catch (SocketException e)
-            {
-                Log.Error(e, "Could not connect to Apple TV");
-                CloseClient();
-                MessageBox.Show("Could not connect to the Apple TV:\n" + e.Message, "Apple TV Connection", MessageBoxButton.OK,
-                    MessageBoxImage.Error);
                 return;
             }
 
@@ -457,6 +447,27 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
 
             // Begin pairing by starting off pairing procedure
             _atvClient.Client.Send(_pairing.BuildNextMessage());
+        }
+
+        /// <summary>
+        /// Connect is synchronous and runs on the calling thread. If the box cannot be reached the
+        /// attempt ends with a message.
+        /// </summary>
+        private bool TryConnect(IPEndPoint remoteEp)
+        {
+            try
+            {
+                _atvClient.Connect(remoteEp);
+                return true;
+            }
+            catch (SocketException e)
+            {
+                Log.Error(e, "Could not connect to Apple TV");
+                CloseClient();
+                MessageBox.Show("Could not connect to the Apple TV:\n" + e.Message, "Apple TV Connection", MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return false;
+            }
         }
 
         private void ContinuePairing()
@@ -484,16 +495,8 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
             // Connect to Apple TV over network
             var remoteEp = new IPEndPoint(IpAddress, Port);
             _atvClient = new TcpClient();
-            try
+            if (!TryConnect(remoteEp))
             {
-                _atvClient.Connect(remoteEp);
-            }
-            catch (SocketException e)
-            {
-                Log.Error(e, "Could not connect to Apple TV");
-                CloseClient();
-                MessageBox.Show("Could not connect to the Apple TV:\n" + e.Message, "Apple TV Connection", MessageBoxButton.OK,
-                    MessageBoxImage.Error);
                 return;
             }
 
