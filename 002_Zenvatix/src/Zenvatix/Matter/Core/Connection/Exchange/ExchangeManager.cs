@@ -149,7 +149,7 @@ public class ExchangeManager : IDisposable {
             message.Payload.DecodePayload(message.Payload.FullPayloadBytes);
             exchangeId = BitConverter.ToUInt16(message.Payload.ExchangeId, 0);
         }
-        ulong frameKey = GetFrameKey(frame);
+        ulong frameKey = GetFrameKey(message);
         if (!TryMarkIncomingFrame(frameKey, out int firstSeenTick)) {
             int ageMs = Environment.TickCount - firstSeenTick;
             if (ageMs < 100) {
@@ -179,8 +179,7 @@ public class ExchangeManager : IDisposable {
         PendingAcknowledgements[key] = resendAck;
     }
 
-    private static ulong GetFrameKey(byte[] frame) {
-        var fullFrame = new MessageFrame(frame);
+    private static ulong GetFrameKey(MessageFrame fullFrame) {
         return FrameKeyOf(BitConverter.ToUInt16(fullFrame.SessionId, 0), BitConverter.ToUInt32(fullFrame.MessageCounter, 0));
     }
 
