@@ -1,3 +1,2 @@
 // Names that the files use for classes that stand under another name.
 global using AsyncRetry = midaLio.AsyncRetry;
-global using BtpControlFlags = midaLio.T;

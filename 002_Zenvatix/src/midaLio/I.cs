@@ -340,7 +340,7 @@ internal sealed class I : IDisposable
 				sequence = nextSendSequence;
 				nextSendSequence = (byte)(nextSendSequence + 1);
 			}
-			BtpFrameHeader packet = new BtpFrameHeader(midaLio.T.Acknowledgement, sequence, ack, 0, null);
+			BtpFrameHeader packet = new BtpFrameHeader(BtpControlFlags.Acknowledgement, sequence, ack, 0, null);
 			await peripheral.WriteAsync(packet.ToBytes()).ConfigureAwait(continueOnCapturedContext: false);
 			StopAckTimer();
 			StartAckReceivedTimer(restart: true);

@@ -4,7 +4,7 @@ namespace midaLio;
 /// Bit flags. Bit 0x10 is skipped between Acknowledgement and Management.
 /// </summary>
 [Flags]
-enum T : byte
+enum BtpControlFlags : byte
 {
     None = 0b00000000,
     Beginning = 0b00000001,
