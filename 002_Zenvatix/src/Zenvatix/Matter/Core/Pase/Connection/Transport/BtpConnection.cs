@@ -10,7 +10,7 @@ namespace Zenvatix.Matter.Core.Pase.Connection.Transport;
 
 public class BtpConnection : IConnection, IDisposable
 {
-    private readonly midaLio.I _transport;
+    private readonly midaLio.BtpTransport _transport;
     private readonly BleEndPoint _remoteEndPoint;
     private readonly BleEndPoint _localEndPoint = new BleEndPoint(0UL);
     private ConnectionState _state;
@@ -21,7 +21,7 @@ public class BtpConnection : IConnection, IDisposable
     private EventHandler<ConnectionStateChangedEventArgs>? _connectionStateChanged;
     private EventHandler<ConnectionErrorEventArgs>? _connectionError;
 
-    public bool Connected => _transport.f();
+    public bool Connected => _transport.IsConnected();
 
     public EndPoint RemoteEndPoint => _remoteEndPoint;
 
@@ -29,7 +29,7 @@ public class BtpConnection : IConnection, IDisposable
 
     public int MaxTransmissionUnit => 1280;
 
-    public int FragmentSize => _transport.nr();
+    public int FragmentSize => _transport.GetFragmentSize();
 
     public bool ExpectDisconnect
     {
@@ -47,11 +47,11 @@ public class BtpConnection : IConnection, IDisposable
     {
         get
         {
-            return _transport.nt();
+            return _transport.GetSubscribeBeforeFirstWrite();
         }
         set
         {
-            _transport.f(value);
+            _transport.SetSubscribeBeforeFirstWrite(value);
         }
     }
 
@@ -146,9 +146,9 @@ public class BtpConnection : IConnection, IDisposable
             throw new ArgumentNullException(midaLio.f.lo("P6cReFewpOYurg=="));
         }
         _remoteEndPoint = new BleEndPoint(peripheral.DeviceAddress);
-        _transport = new midaLio.I(peripheral);
-        _transport.f(new EventHandler<BytesEventArgs>(OnTransportDataReceived));
-        _transport.f(new EventHandler<FailureEventArgs>(OnTransportDisconnected));
+        _transport = new midaLio.BtpTransport(peripheral);
+        _transport.AddMessageReceivedHandler(new EventHandler<BytesEventArgs>(OnTransportDataReceived));
+        _transport.AddClosedHandler(new EventHandler<FailureEventArgs>(OnTransportDisconnected));
     }
 
     public async Task OpenAsync(int timeoutMs)
@@ -157,9 +157,9 @@ public class BtpConnection : IConnection, IDisposable
         SetState(ConnectionState.Connecting);
         try
         {
-            await _transport.nx(timeoutMs).ConfigureAwait(continueOnCapturedContext: false);
+            await _transport.OpenAsync(timeoutMs).ConfigureAwait(continueOnCapturedContext: false);
             SetState(ConnectionState.Connected);
-            Logger.Info(midaLio.f.lo("AqMXZUKq7tY7siB+Sbak9zurDH8="), midaLio.f.lo("ALIGf2aruPos"), string.Format(midaLio.f.lo(""), _remoteEndPoint, _transport.nr(), _transport.ns()));
+            Logger.Info(midaLio.f.lo("AqMXZUKq7tY7siB+Sbak9zurDH8="), midaLio.f.lo("ALIGf2aruPos"), string.Format(midaLio.f.lo(""), _remoteEndPoint, _transport.GetFragmentSize(), _transport.GetWindowSize()));
         }
         catch (Exception ex)
         {
@@ -191,7 +191,7 @@ public class BtpConnection : IConnection, IDisposable
         }
         try
         {
-            await _transport.f(data).ConfigureAwait(continueOnCapturedContext: false);
+            await _transport.SendAsync(data).ConfigureAwait(continueOnCapturedContext: false);
         }
         catch (Exception ex)
         {
@@ -209,7 +209,7 @@ public class BtpConnection : IConnection, IDisposable
         SetState(ConnectionState.Disconnecting);
         try
         {
-            await _transport.ob().ConfigureAwait(continueOnCapturedContext: false);
+            await _transport.CloseAsync().ConfigureAwait(continueOnCapturedContext: false);
             SetState(ConnectionState.Disconnected);
         }
         catch (Exception ex)
@@ -276,8 +276,8 @@ public class BtpConnection : IConnection, IDisposable
         if (!_disposed)
         {
             _disposed = true;
-            _transport.R(new EventHandler<BytesEventArgs>(OnTransportDataReceived));
-            _transport.R(new EventHandler<FailureEventArgs>(OnTransportDisconnected));
+            _transport.RemoveMessageReceivedHandler(new EventHandler<BytesEventArgs>(OnTransportDataReceived));
+            _transport.RemoveClosedHandler(new EventHandler<FailureEventArgs>(OnTransportDisconnected));
             _transport.Dispose();
         }
     }

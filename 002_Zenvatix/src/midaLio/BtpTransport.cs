@@ -6,10 +6,8 @@ using Zenvatix.Matter.Core.Ble;
 using Zenvatix.Matter.Core.Pase.Connection.Transport.Btp;
 using Zenvatix.Matter.Shared;
 using Timer = System.Timers.Timer;
-using q = BytesEventArgs;
-using w = FailureEventArgs;
 namespace midaLio;
-internal sealed class I : IDisposable
+internal sealed class BtpTransport : IDisposable
 {
 	private readonly IBlePeripheral peripheral;
 
@@ -45,9 +43,9 @@ internal sealed class I : IDisposable
 
 	private bool disposed;
 
-	private EventHandler<q> messageReceived;
+	private EventHandler<BytesEventArgs> messageReceived;
 
-	private EventHandler<w> closed;
+	private EventHandler<FailureEventArgs> closed;
 
 	private int fragmentSize;
 
@@ -55,64 +53,64 @@ internal sealed class I : IDisposable
 
 	private bool? subscribeBeforeFirstWrite;
 
-	internal I(IBlePeripheral blePeripheral)
+	internal BtpTransport(IBlePeripheral blePeripheral)
 	{
 		peripheral = blePeripheral ?? throw new ArgumentNullException(midaLio.f.lo("ᆘ"));
 	}
 
-	internal void f(EventHandler<q> handler)
+	internal void AddMessageReceivedHandler(EventHandler<BytesEventArgs> handler)
 	{
-		EventHandler<q> eventHandler = this.messageReceived;
-		EventHandler<q> eventHandler2;
+		EventHandler<BytesEventArgs> eventHandler = this.messageReceived;
+		EventHandler<BytesEventArgs> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
-			EventHandler<q> value = (EventHandler<q>)Delegate.Combine(eventHandler2, handler);
+			EventHandler<BytesEventArgs> value = (EventHandler<BytesEventArgs>)Delegate.Combine(eventHandler2, handler);
 			eventHandler = Interlocked.CompareExchange(ref this.messageReceived, value, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
-	internal void R(EventHandler<q> handler)
+	internal void RemoveMessageReceivedHandler(EventHandler<BytesEventArgs> handler)
 	{
-		EventHandler<q> eventHandler = this.messageReceived;
-		EventHandler<q> eventHandler2;
+		EventHandler<BytesEventArgs> eventHandler = this.messageReceived;
+		EventHandler<BytesEventArgs> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
-			EventHandler<q> value = (EventHandler<q>)Delegate.Remove(eventHandler2, handler);
+			EventHandler<BytesEventArgs> value = (EventHandler<BytesEventArgs>)Delegate.Remove(eventHandler2, handler);
 			eventHandler = Interlocked.CompareExchange(ref this.messageReceived, value, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
-	internal void f(EventHandler<w> handler)
+	internal void AddClosedHandler(EventHandler<FailureEventArgs> handler)
 	{
-		EventHandler<w> eventHandler = closed;
-		EventHandler<w> eventHandler2;
+		EventHandler<FailureEventArgs> eventHandler = closed;
+		EventHandler<FailureEventArgs> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
-			EventHandler<w> value = (EventHandler<w>)Delegate.Combine(eventHandler2, handler);
+			EventHandler<FailureEventArgs> value = (EventHandler<FailureEventArgs>)Delegate.Combine(eventHandler2, handler);
 			eventHandler = Interlocked.CompareExchange(ref closed, value, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
-	internal void R(EventHandler<w> handler)
+	internal void RemoveClosedHandler(EventHandler<FailureEventArgs> handler)
 	{
-		EventHandler<w> eventHandler = closed;
-		EventHandler<w> eventHandler2;
+		EventHandler<FailureEventArgs> eventHandler = closed;
+		EventHandler<FailureEventArgs> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
-			EventHandler<w> value = (EventHandler<w>)Delegate.Remove(eventHandler2, handler);
+			EventHandler<FailureEventArgs> value = (EventHandler<FailureEventArgs>)Delegate.Remove(eventHandler2, handler);
 			eventHandler = Interlocked.CompareExchange(ref closed, value, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
-	internal bool f()
+	internal bool IsConnected()
 	{
 		lock (syncRoot)
 		{
@@ -120,7 +118,7 @@ internal sealed class I : IDisposable
 		}
 	}
 
-	internal int nr()
+	internal int GetFragmentSize()
 	{
 		return fragmentSize;
 	}
@@ -130,7 +128,7 @@ internal sealed class I : IDisposable
 		fragmentSize = value;
 	}
 
-	internal byte ns()
+	internal byte GetWindowSize()
 	{
 		return windowSize;
 	}
@@ -140,17 +138,17 @@ internal sealed class I : IDisposable
 		windowSize = value;
 	}
 
-	internal bool? nt()
+	internal bool? GetSubscribeBeforeFirstWrite()
 	{
 		return subscribeBeforeFirstWrite;
 	}
 
-	internal void f(bool? value)
+	internal void SetSubscribeBeforeFirstWrite(bool? value)
 	{
 		subscribeBeforeFirstWrite = value;
 	}
 
-	internal async Task nx(int timeout)
+	internal async Task OpenAsync(int timeout)
 	{
 		ThrowIfDisposed();
 		peripheral.IndicationReceived += OnIndicationReceived;
@@ -159,7 +157,7 @@ internal sealed class I : IDisposable
 		handshakeResponse = new TaskCompletionSource<byte[]>();
 		ushort mtu = (ushort)peripheral.AttributeMtu;
 		byte[] handshakeRequest = BtpFrame.BuildHandshakeRequest(mtu, (byte)6);
-		bool subscribeFirst = this.nt() ?? peripheral.SubscribeBeforeFirstWrite;
+		bool subscribeFirst = this.GetSubscribeBeforeFirstWrite() ?? peripheral.SubscribeBeforeFirstWrite;
 		if (subscribeFirst)
 		{
 			await peripheral.SubscribeAsync(timeout).ConfigureAwait(continueOnCapturedContext: false);
@@ -253,7 +251,7 @@ internal sealed class I : IDisposable
 		}
 		if (message != null)
 		{
-			this.messageReceived?.Invoke(this, new q(message));
+			this.messageReceived?.Invoke(this, new BytesEventArgs(message));
 		}
 		if (ackNow)
 		{
@@ -314,7 +312,7 @@ internal sealed class I : IDisposable
 		if (result.HasValue)
 		{
 			pendingAck = null;
-			receiveWindowRemaining = this.ns();
+			receiveWindowRemaining = this.GetWindowSize();
 		}
 		return result;
 	}
@@ -432,7 +430,7 @@ internal sealed class I : IDisposable
 		{
 			connected = false;
 		}
-		closed?.Invoke(this, new w(new BtpException(midaLio.f.lo("ᆯ") + e.Reason), !e.Expected));
+		closed?.Invoke(this, new FailureEventArgs(new BtpException(midaLio.f.lo("ᆯ") + e.Reason), !e.Expected));
 	}
 
 	private void Fail(Exception error)
@@ -446,24 +444,24 @@ internal sealed class I : IDisposable
 			connected = false;
 		}
 		reassembler.Reset();
-		closed?.Invoke(this, new w(error, true));
+		closed?.Invoke(this, new FailureEventArgs(error, true));
 	}
 
-	internal async Task f(byte[] message)
+	internal async Task SendAsync(byte[] message)
 	{
 		ThrowIfDisposed();
 		if (message == null)
 		{
 			throw new ArgumentNullException(midaLio.f.lo("ᆰ"));
 		}
-		if (!this.f())
+		if (!this.IsConnected())
 		{
 			throw new BtpException(midaLio.f.lo("ᆱ"));
 		}
 		await sendLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
-			BtpSegmenter fragmenter = new BtpSegmenter(message, nr());
+			BtpSegmenter fragmenter = new BtpSegmenter(message, GetFragmentSize());
 			int count = 0;
 			while (fragmenter.HasMore())
 			{
@@ -493,7 +491,7 @@ internal sealed class I : IDisposable
 		}
 	}
 
-	internal async Task ob()
+	internal async Task CloseAsync()
 	{
 		lock (syncRoot)
 		{
@@ -551,7 +549,7 @@ internal sealed class I : IDisposable
 		disposed = true;
 		try
 		{
-			ob().GetAwaiter().GetResult();
+			CloseAsync().GetAwaiter().GetResult();
 		}
 		catch (Exception ex)
 		{
