@@ -56,7 +56,7 @@ internal static class BtpFrame
         return (byte)(buffer[num] & 0x0F);
     }
 
-    internal static BtpHeader ParseHeader(byte[] data)
+    internal static BtpHandshakeResponse ParseHandshakeResponse(byte[] data)
     {
         if (data == null)
             throw new ArgumentNullException(midaLio.StringDecoder.Decode(""));
@@ -76,7 +76,7 @@ internal static class BtpFrame
         if (windowSize == 0x00)
             throw new BtpException(midaLio.StringDecoder.Decode(""));
 
-        return new BtpHeader(opcode, segmentSize, windowSize);
+        return new BtpHandshakeResponse(opcode, segmentSize, windowSize);
     }
 
     internal static bool IsBtpFrame(byte[] data)

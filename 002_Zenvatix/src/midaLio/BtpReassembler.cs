@@ -26,7 +26,7 @@ namespace midaLio
         {
             return this.buffer?.Length is long len ? (int)len : 0;
         }
-        internal byte[] ProcessSegment(BtpFrameHeader segment)
+        internal byte[] ProcessSegment(BtpPacket segment)
         {
             if (segment is null)
             {

@@ -173,7 +173,7 @@ internal sealed class BtpTransport : IDisposable
 		{
 			throw new BtpException(string.Format(midaLio.f.lo("ᆟ"), timeout));
 		}
-		BtpHeader response = BtpFrame.ParseHeader(await task.ConfigureAwait(continueOnCapturedContext: false));
+		BtpHandshakeResponse response = BtpFrame.ParseHandshakeResponse(await task.ConfigureAwait(continueOnCapturedContext: false));
 		int maxPayload = peripheral.AttributeMtu - 3;
 		int negotiatedFragmentSize = Math.Min((int)response.GetSegmentSize(), maxPayload);
 		byte negotiatedWindowSize = Math.Min(response.GetWindowSize(), (byte)6);
@@ -187,7 +187,7 @@ internal sealed class BtpTransport : IDisposable
 			connected = true;
 		}
 		StartAckReceivedTimer(restart: false);
-		Logger.Info(midaLio.f.lo("ᆠ"), midaLio.f.lo("ᆡ"), string.Format(midaLio.f.lo("ᆢ"), response, negotiatedFragmentSize) + string.Format(midaLio.f.lo("ᆤ"), negotiatedFragmentSize - BtpFrameHeader.ComputeHeaderLength(false, false)));
+		Logger.Info(midaLio.f.lo("ᆠ"), midaLio.f.lo("ᆡ"), string.Format(midaLio.f.lo("ᆢ"), response, negotiatedFragmentSize) + string.Format(midaLio.f.lo("ᆤ"), negotiatedFragmentSize - BtpPacket.ComputeHeaderLength(false, false)));
 	}
 
 	private void OnIndicationReceived(object sender, BleDataReceivedEventArgs e)
@@ -217,7 +217,7 @@ internal sealed class BtpTransport : IDisposable
 
 	private void HandlePacket(byte[] data)
 	{
-		BtpFrameHeader packet = BtpFrameHeader.Parse(data);
+		BtpPacket packet = BtpPacket.Parse(data);
 		int released = 0;
 		bool ackNow = false;
 		byte[] message = null;
@@ -338,7 +338,7 @@ internal sealed class BtpTransport : IDisposable
 				sequence = nextSendSequence;
 				nextSendSequence = (byte)(nextSendSequence + 1);
 			}
-			BtpFrameHeader packet = new BtpFrameHeader(BtpControlFlags.Acknowledgement, sequence, ack, 0, null);
+			BtpPacket packet = new BtpPacket(BtpControlFlags.Acknowledgement, sequence, ack, 0, null);
 			await peripheral.WriteAsync(packet.ToBytes()).ConfigureAwait(continueOnCapturedContext: false);
 			StopAckTimer();
 			StartAckReceivedTimer(restart: true);
@@ -474,7 +474,7 @@ internal sealed class BtpTransport : IDisposable
 					nextSendSequence = (byte)(nextSendSequence + 1);
 					ack = TakePendingAck();
 				}
-				BtpFrameHeader packet = fragmenter.NextSegment(sequence, ack);
+				BtpPacket packet = fragmenter.NextSegment(sequence, ack);
 				await peripheral.WriteAsync(packet.ToBytes()).ConfigureAwait(continueOnCapturedContext: false);
 				count++;
 				if (ack.HasValue)

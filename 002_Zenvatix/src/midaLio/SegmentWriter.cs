@@ -26,7 +26,7 @@ namespace midaLio
                 throw new BtpException(string.Format(StringDecoder.Decode(""), data.Length, 1280));
             }
 
-            int headerSize = BtpFrameHeader.ComputeHeaderLength(true, true);
+            int headerSize = BtpPacket.ComputeHeaderLength(true, true);
 
             if (mtu <= headerSize)
             {
@@ -47,7 +47,7 @@ namespace midaLio
             return !_isStarted || _offset < _data.Length;
         }
 
-        internal BtpFrameHeader NextSegment(byte sequenceNumber, byte? acknowledgeNumber)
+        internal BtpPacket NextSegment(byte sequenceNumber, byte? acknowledgeNumber)
         {
             if (!HasMore())
             {
@@ -58,7 +58,7 @@ namespace midaLio
 
             bool beginning = !_isStarted;
 
-            int headerSize = BtpFrameHeader.ComputeHeaderLength(beginning, acknowledgeNumber.HasValue);
+            int headerSize = BtpPacket.ComputeHeaderLength(beginning, acknowledgeNumber.HasValue);
 
             int availableBytes = _mtu - headerSize;
 
@@ -98,7 +98,7 @@ namespace midaLio
                 controlFlags |= BtpControlFlags.Acknowledgement;
             }
 
-            return new BtpFrameHeader(controlFlags,
+            return new BtpPacket(controlFlags,
                          sequenceNumber,
                          acknowledgeNumber,
                          beginning ? (ushort)_data.Length : (ushort)0,

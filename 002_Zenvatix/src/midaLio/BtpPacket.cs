@@ -3,9 +3,9 @@ using Zenvatix.Matter.Core.Pase.Connection.Transport.Btp;
 
 namespace midaLio
 {
-		internal sealed class BtpFrameHeader
+		internal sealed class BtpPacket
 		{
-			internal BtpFrameHeader(BtpControlFlags controlFlags, byte sequenceNumber, byte? ackNumber, ushort totalLength, byte[] payload)
+			internal BtpPacket(BtpControlFlags controlFlags, byte sequenceNumber, byte? ackNumber, ushort totalLength, byte[] payload)
 			{
 				this.controlFlags = controlFlags;
 				this.sequenceNumber = sequenceNumber;
@@ -85,7 +85,7 @@ namespace midaLio
 
 			internal byte[] ToBytes()
 			{
-				byte[] array = new byte[BtpFrameHeader.ComputeHeaderLength(this.IsBeginning(), this.GetAckNumber() != null) + this.GetPayload().Length];
+				byte[] array = new byte[BtpPacket.ComputeHeaderLength(this.IsBeginning(), this.GetAckNumber() != null) + this.GetPayload().Length];
 				int num = 0;
 				byte b = (byte)this.GetControlFlags();
 				if (this.GetAckNumber() != null)
@@ -110,7 +110,7 @@ namespace midaLio
 				return array;
 			}
 
-			internal static BtpFrameHeader Parse(byte[] data)
+			internal static BtpPacket Parse(byte[] data)
 			{
 				if (data == null)
 				{
@@ -152,7 +152,7 @@ namespace midaLio
 				{
 					Array.Copy(data, num, array, 0, num3);
 				}
-				return new BtpFrameHeader((BtpControlFlags)b, b3, b2, num2, array);
+				return new BtpPacket((BtpControlFlags)b, b3, b2, num2, array);
 			}
 
 			public override string ToString()
