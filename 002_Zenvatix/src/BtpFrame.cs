@@ -14,7 +14,7 @@ internal static class BtpFrame
 
         // Management opcode (0x04)
         byte[] nibbles = new byte[4];
-        BtpFrame.SetNibble(nibbles, 0, (byte)4);
+        BtpFrame.SetNibble(nibbles, 0, 4);
         Array.Copy(nibbles, 0, buffer, offset, nibbles.Length);
         offset += nibbles.Length;
 

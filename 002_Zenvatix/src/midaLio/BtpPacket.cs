@@ -71,43 +71,43 @@ namespace midaLio
 
 			internal static int ComputeHeaderLength(bool isBeginning, bool hasAck)
 			{
-				int num = 2;
+				int length = 2;
 				if (hasAck)
 				{
-					num++;
+					length++;
 				}
 				if (isBeginning)
 				{
-					num += 2;
+					length += 2;
 				}
-				return num;
+				return length;
 			}
 
 			internal byte[] ToBytes()
 			{
-				byte[] array = new byte[BtpPacket.ComputeHeaderLength(this.IsBeginning(), this.GetAckNumber() != null) + this.GetPayload().Length];
-				int num = 0;
-				byte b = (byte)this.GetControlFlags();
+				byte[] bytes = new byte[BtpPacket.ComputeHeaderLength(this.IsBeginning(), this.GetAckNumber() != null) + this.GetPayload().Length];
+				int offset = 0;
+				byte flags = (byte)this.GetControlFlags();
 				if (this.GetAckNumber() != null)
 				{
-					b |= 8;
+					flags |= (byte)BtpControlFlags.Acknowledgement;
 				}
-				array[num++] = b;
+				bytes[offset++] = flags;
 				if (this.GetAckNumber() != null)
 				{
-					array[num++] = this.GetAckNumber().Value;
+					bytes[offset++] = this.GetAckNumber().Value;
 				}
-				array[num++] = this.GetSequenceNumber();
+				bytes[offset++] = this.GetSequenceNumber();
 				if (this.IsBeginning())
 				{
-					array[num++] = (byte)this.GetTotalLength();
-					array[num++] = (byte)(this.GetTotalLength() >> 8);
+					bytes[offset++] = (byte)this.GetTotalLength();
+					bytes[offset++] = (byte)(this.GetTotalLength() >> 8);
 				}
 				if (this.GetPayload().Length != 0)
 				{
-					Array.Copy(this.GetPayload(), 0, array, num, this.GetPayload().Length);
+					Array.Copy(this.GetPayload(), 0, bytes, offset, this.GetPayload().Length);
 				}
-				return array;
+				return bytes;
 			}
 
 			internal static BtpPacket Parse(byte[] data)
@@ -120,49 +120,49 @@ namespace midaLio
 				{
 					throw new BtpException(string.Format(StringDecoder.Decode(""), data.Length));
 				}
-				int num = 0;
-				byte b = data[num++];
-				byte? b2 = null;
-				if ((b & 8) == 8)
+				int offset = 0;
+				byte flags = data[offset++];
+				byte? ackNumber = null;
+				if ((flags & (byte)BtpControlFlags.Acknowledgement) == (byte)BtpControlFlags.Acknowledgement)
 				{
-					if (num >= data.Length)
+					if (offset >= data.Length)
 					{
 						throw new BtpException(StringDecoder.Decode(""));
 					}
-					b2 = new byte?(data[num++]);
+					ackNumber = data[offset++];
 				}
-				if (num >= data.Length)
+				if (offset >= data.Length)
 				{
 					throw new BtpException(StringDecoder.Decode(""));
 				}
-				byte b3 = data[num++];
-				ushort num2 = 0;
-				if ((b & 1) == 1)
+				byte sequenceNumber = data[offset++];
+				ushort totalLength = 0;
+				if ((flags & (byte)BtpControlFlags.Beginning) == (byte)BtpControlFlags.Beginning)
 				{
-					if (num + 2 > data.Length)
+					if (offset + 2 > data.Length)
 					{
 						throw new BtpException(StringDecoder.Decode(""));
 					}
-					num2 = (ushort)((int)data[num] | (int)data[num + 1] << 8);
-					num += 2;
+					totalLength = (ushort)(data[offset] | data[offset + 1] << 8);
+					offset += 2;
 				}
-				int num3 = data.Length - num;
-				byte[] array = new byte[num3];
-				if (num3 > 0)
+				int payloadLength = data.Length - offset;
+				byte[] payload = new byte[payloadLength];
+				if (payloadLength > 0)
 				{
-					Array.Copy(data, num, array, 0, num3);
+					Array.Copy(data, offset, payload, 0, payloadLength);
 				}
-				return new BtpPacket((BtpControlFlags)b, b3, b2, num2, array);
+				return new BtpPacket((BtpControlFlags)flags, sequenceNumber, ackNumber, totalLength, payload);
 			}
 
 			public override string ToString()
 			{
-				string text = (this.GetAckNumber() == null) ? StringDecoder.Decode("") : this.GetAckNumber().Value.ToString();
+				string ackText = (this.GetAckNumber() == null) ? StringDecoder.Decode("") : this.GetAckNumber().Value.ToString();
 				return string.Format(StringDecoder.Decode(""), new object[]
 				{
 					this.GetControlFlags(),
 					this.GetSequenceNumber(),
-					text,
+					ackText,
 					this.GetTotalLength(),
 					this.GetPayload().Length
 				});

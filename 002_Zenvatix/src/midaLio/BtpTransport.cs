@@ -156,7 +156,7 @@ internal sealed class BtpTransport : IDisposable
 		await peripheral.OpenAsync(timeout).ConfigureAwait(continueOnCapturedContext: false);
 		handshakeResponse = new TaskCompletionSource<byte[]>();
 		ushort mtu = (ushort)peripheral.AttributeMtu;
-		byte[] handshakeRequest = BtpFrame.BuildHandshakeRequest(mtu, (byte)6);
+		byte[] handshakeRequest = BtpFrame.BuildHandshakeRequest(mtu, 6);
 		bool subscribeFirst = this.GetSubscribeBeforeFirstWrite() ?? peripheral.SubscribeBeforeFirstWrite;
 		if (subscribeFirst)
 		{
@@ -175,13 +175,13 @@ internal sealed class BtpTransport : IDisposable
 		}
 		BtpHandshakeResponse response = BtpFrame.ParseHandshakeResponse(await task.ConfigureAwait(continueOnCapturedContext: false));
 		int maxPayload = peripheral.AttributeMtu - 3;
-		int negotiatedFragmentSize = Math.Min((int)response.GetSegmentSize(), maxPayload);
+		int negotiatedFragmentSize = Math.Min(response.GetSegmentSize(), maxPayload);
 		byte negotiatedWindowSize = Math.Min(response.GetWindowSize(), (byte)6);
 		lock (syncRoot)
 		{
 			SetFragmentSize(negotiatedFragmentSize);
 			SetWindowSize(negotiatedWindowSize);
-			windowSlots = new SemaphoreSlim((int)negotiatedWindowSize, (int)negotiatedWindowSize);
+			windowSlots = new SemaphoreSlim(negotiatedWindowSize, negotiatedWindowSize);
 			receiveWindowRemaining = negotiatedWindowSize;
 			handshakeResponse = null;
 			connected = true;
