@@ -12,9 +12,7 @@ namespace midaLio
             {
                 try
                 {
-                    T returnValue = await function();
-
-                    return returnValue;
+                    return await function();
                 }
                 catch (Exception exception)
                 {

@@ -217,8 +217,7 @@ public class Exchange : IDisposable {
 
     public uint GetNextMessageCounter() {
         MessageCounter = (int)ExchangeManager.GetNextMessageCounter();
-        uint retval = (uint)MessageCounter++;
-        return retval;
+        return (uint)MessageCounter++;
     }
 
     public void ChangeMessageCounter(uint counter) {

@@ -100,10 +100,8 @@ namespace Zenvatix.Matter.Core.Utilities.Serialisation.Tlv
         /// <param name="tag"></param>
         public ATlvElement GetTlvElement(ulong tag)
         {
-            ATlvElement tlvElement = Children
+            return Children
                 .FirstOrDefault(item => item.Tag.Identifier == tag);
-
-            return tlvElement;
         }
 
         /// <summary>
