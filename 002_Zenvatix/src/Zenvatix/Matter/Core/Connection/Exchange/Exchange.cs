@@ -171,7 +171,7 @@ public class Exchange : IDisposable {
     public bool HandleResponse(MessageFrame frame) {
 
         if (Completed) return false;
-        if (frame.Payload.ProtocolOpcode == 0x10) {
+        if (frame.Payload.ProtocolOpcode == (byte)OpCodes.AckNoData) {
             return true;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using Zenvatix.Matter.Core.Connection.Protocol;
 using Zenvatix.Matter.Core.Utilities.Serialisation.Tlv;
 using Zenvatix.Matter.Shared;
 
@@ -116,12 +117,12 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
             //get application payload bytes
             PayloadBytes = s.Slice(cursor).ToArray();
 
-            if (ProtocolOpcode == 64)
+            if (ProtocolOpcode == (byte)OpCodes.StatusResponse)
             {
                 StatusReport = new StatusReport(PayloadBytes);
                 return;
             }
-            if (ProtocolOpcode == 80)
+            if (ProtocolOpcode == (byte)OpCodes.IcdCheckIn)
             {
                 return;
             }
