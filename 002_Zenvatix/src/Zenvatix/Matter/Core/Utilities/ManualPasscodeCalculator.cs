@@ -20,14 +20,14 @@ public class ManualPasscodeCalculator
             throw new ArgumentException("Manual pairing code check digit does not match.", "manualSetupCode");
         }
 
-        bool flag = text.Length == 21;
-        bool flag2 = ((Parse(text, 0, 1) >> 2) & 1) == 1;
-        if (flag2 != flag)
+        bool isLongCode = text.Length == 21;
+        bool hasCustomFlowFlag = ((Parse(text, 0, 1) >> 2) & 1) == 1;
+        if (hasCustomFlowFlag != isLongCode)
         {
-            throw new ArgumentException(flag2 ? "Manual pairing code has custom-flow flag but short length." : "Manual pairing code has standard-flow flag but long length.", "manualSetupCode");
+            throw new ArgumentException(hasCustomFlowFlag ? "Manual pairing code has custom-flow flag but short length." : "Manual pairing code has standard-flow flag but long length.", "manualSetupCode");
         }
 
-        return Parse(text, flag, includeVendor: true);
+        return Parse(text, isLongCode, includeVendor: true);
     }
 
     public static bool TryParse(string manualSetupCode, out ManualPairingCode pairingCode)
@@ -51,11 +51,11 @@ public class ManualPasscodeCalculator
 
     public static string Encode(uint passcode, ushort discriminator)
     {
-        int num = (discriminator >> 8) & 0xF;
-        uint num2 = (uint)(num >>> 2);
-        uint num3 = (uint)((num & 3) << 14) | (passcode & 0x3FFF);
-        uint num4 = passcode >> 14;
-        string text = num2.ToString(StringDecoder.Decode("pQ==") + 1.ToString(), CultureInfo.InvariantCulture) + num3.ToString(StringDecoder.Decode("pQ==") + 5.ToString(), CultureInfo.InvariantCulture) + num4.ToString(StringDecoder.Decode("pQ==") + 4.ToString(), CultureInfo.InvariantCulture);
+        int shortDiscriminator = (discriminator >> 8) & 0xF;
+        uint chunk1 = (uint)(shortDiscriminator >>> 2);
+        uint chunk2 = (uint)((shortDiscriminator & 3) << 14) | (passcode & 0x3FFF);
+        uint chunk3 = passcode >> 14;
+        string text = chunk1.ToString(StringDecoder.Decode("pQ==") + 1.ToString(), CultureInfo.InvariantCulture) + chunk2.ToString(StringDecoder.Decode("pQ==") + 5.ToString(), CultureInfo.InvariantCulture) + chunk3.ToString(StringDecoder.Decode("pQ==") + 4.ToString(), CultureInfo.InvariantCulture);
         return text + CheckDigits.Generate(text).ToString(CultureInfo.InvariantCulture);
     }
 
@@ -72,30 +72,30 @@ public class ManualPasscodeCalculator
 
     private static ManualPairingCode Parse(string digits, bool custom, bool includeVendor)
     {
-        uint num = Parse(digits, 0, 1);
-        uint num2 = Parse(digits, 1, 5);
-        uint num3 = Parse(digits, 6, 4);
-        if (includeVendor && (num2 > 65535 || num3 > 8191))
+        uint chunk1 = Parse(digits, 0, 1);
+        uint chunk2 = Parse(digits, 1, 5);
+        uint chunk3 = Parse(digits, 6, 4);
+        if (includeVendor && (chunk2 > 65535 || chunk3 > 8191))
         {
             throw new ArgumentException(StringDecoder.Decode("rPNgekM1zAuE5nt/AjqDHISyamZFMJhYhuBhelIqzBmT9y5gVy3MF4eyfG5MPolYh/18L0N5mhmN+2ovUjifC4L9amoCOIIcwfZnfEErhRWI/G97TSvC"));
         }
 
-        uint passcode = (num2 & 0x3FFFu) | (num3 << 14);
-        byte discriminatorHigh = (byte)(((num & 3) << 2) | ((num2 >> 14) & 3));
+        uint passcode = (chunk2 & 0x3FFFu) | (chunk3 << 14);
+        byte discriminatorHigh = (byte)(((chunk1 & 3) << 2) | ((chunk2 >> 14) & 3));
         ushort vendorId = 0;
         ushort productId = 0;
         if (custom)
         {
-            int num4 = 10;
-            uint num5 = Parse(digits, num4, 5);
-            uint num6 = Parse(digits, num4 + 5, 5);
-            if (num5 > 65535 || num6 > 65535)
+            int vendorStart = 10;
+            uint vendor = Parse(digits, vendorStart, 5);
+            uint product = Parse(digits, vendorStart + 5, 5);
+            if (vendor > 65535 || product > 65535)
             {
                 throw new ArgumentException("Manual pairing code vendor or product overflow after normalisation.");
             }
 
-            vendorId = (ushort)num5;
-            productId = (ushort)num6;
+            vendorId = (ushort)vendor;
+            productId = (ushort)product;
         }
 
         return new ManualPairingCode(passcode, discriminatorHigh, vendorId, productId, custom);
@@ -127,12 +127,12 @@ public class ManualPasscodeCalculator
 
     private static uint Parse(string digits, int offset, int length)
     {
-        uint num = 0u;
+        uint value = 0u;
         for (int i = 0; i < length; i++)
         {
-            num = num * 10 + (uint)(digits[offset + i] - 48);
+            value = value * 10 + (uint)(digits[offset + i] - 48);
         }
 
-        return num;
+        return value;
     }
 }

@@ -147,9 +147,9 @@ public class Exchange : IDisposable {
         Logger.Debug(Strings.EXCHANGE_MANAGER.TAG, Strings.EXCHANGE_MANAGER.RECV_RESPONSE, string.Format(Strings.EXCHANGE_MANAGER.RECV_RESPONSE_CALL_REQ, ExchangeId));
 
         var frame = new MessageFrame(response);
-        bool isUnsecureFrame = false;
+        bool isSecuredFrame = false;
         if (BitConverter.ToUInt16(frame.SessionId, 0) != 0) {
-            isUnsecureFrame = true;
+            isSecuredFrame = true;
         }
         else {
             frame.Payload.DecodePayload(frame.Payload.FullPayloadBytes);
@@ -160,7 +160,7 @@ public class Exchange : IDisposable {
 
         Logger.Debug(Strings.EXCHANGE_MANAGER.TAG, Strings.EXCHANGE_MANAGER.RECV_RESPONSE, string.Format(Strings.EXCHANGE_MANAGER.NEXT_PROCESS_CALL_REQ, ExchangeId));
 
-        if (expectedOpCodes.Contains(responseOpCode) | isUnsecureFrame) {
+        if (expectedOpCodes.Contains(responseOpCode) | isSecuredFrame) {
             ResponseTaskCompletionSource.TrySetResult(frame);
             return true;
         }

@@ -39,12 +39,12 @@ public class InvokeRequestMessage
 
     private readonly uint _ackedMessageCounter;
 
-    public InvokeRequestMessage(PacketHeader header, byte[] i2rKey, Cluster cluster, byte attribute, ushort exchangeId, ATlvContainer commandFields, ushort endpoint = 0, bool timed = false, ExchangeFlags ack = ExchangeFlags.None, uint ackedMessageCounter = 0)
+    public InvokeRequestMessage(PacketHeader header, byte[] i2rKey, Cluster cluster, byte commandId, ushort exchangeId, ATlvContainer commandFields, ushort endpoint = 0, bool timed = false, ExchangeFlags ack = ExchangeFlags.None, uint ackedMessageCounter = 0)
     {
         _packetHeader = header;
         _key = i2rKey;
         _cluster = cluster;
-        _commandId = attribute;
+        _commandId = commandId;
         _commandFields = commandFields;
         _packetCounter = header.MessageCounter;
         _sessionId = header.SessionId;

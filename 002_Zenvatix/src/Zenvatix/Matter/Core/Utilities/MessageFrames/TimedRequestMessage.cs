@@ -123,9 +123,9 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
 			PayloadHeader payloadHeader = new PayloadHeader(
 				ExchangeFlags.I | ack, OpCodes.TimedRequest, exchangeId, 1, 0, null);
 
-			byte[] encryptedPayload = payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray();
+			byte[] payload = payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray();
 
-			return GetHeaderBytes().Concat(encryptedPayload).ToArray();
+			return GetHeaderBytes().Concat(payload).ToArray();
 		}
 
 		/// <summary>

@@ -9,8 +9,8 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
 
         public WriteResponseMessage(MessageFrame response, byte[] r2iKey, ulong nodeId)
         {
-            byte[] b = Decryption.DecryptPayload(response, r2iKey, true, System.BitConverter.GetBytes(nodeId));
-            response.Payload.DecodePayload(b);
+            byte[] payload = Decryption.DecryptPayload(response, r2iKey, true, System.BitConverter.GetBytes(nodeId));
+            response.Payload.DecodePayload(payload);
             this.SetStatuses(AttributeReport.ReadStatuses(response.Payload.PayloadStructure?.GetTlvElement(0UL) as ATlvContainer));
         }
 
