@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 using System.Timers;
 using Zenvatix.Matter.Shared;
 
-using MessageFrameUtil = Zenvatix.Matter.Core.Utilities.MessageFrames.MessageFrame;
-using OpCodesUtil = Zenvatix.Matter.Core.Connection.Protocol.OpCodes;
+using Zenvatix.Matter.Core.Connection.Protocol;
+using Zenvatix.Matter.Core.Utilities.MessageFrames;
 
 namespace Zenvatix.Matter.Core.Connection.Exchange
 {
@@ -14,13 +14,13 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
         private readonly Pase.Connection.Transport.IConnection _connection;
         private readonly ushort _exchangeId;
         private readonly ExchangeManager _exchangeManager; // To allow self-removal or other manager interactions
-        private TaskCompletionSource<MessageFrameUtil>? _responseCompletionSource;
+        private TaskCompletionSource<MessageFrame>? _responseCompletionSource;
         private TimeSpan _timeout = TimeSpan.FromMilliseconds(25000); // Default timeout
 
         private readonly System.Timers.Timer _responseTimeoutTimer;
         private bool _isCompleted;
         private bool _isDisposed = false;
-        private OpCodesUtil[] expectedResponseOpCode;
+        private OpCodes[] expectedResponseOpCode;
         public event Action? OnTimeoutOccurred;
         public int MaxRetries { get; set; } = 3; // Default max retries
 
@@ -51,16 +51,16 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
         {
             _connection = connection ?? throw new ArgumentNullException(midaLio.f.lo("b+\u001c\n\r?;X\u001e7A%!\u000b}YdB?(\u0002u\u00042d<O"));
             _exchangeId = exchangeId;
-            _responseCompletionSource = new TaskCompletionSource<MessageFrameUtil>();
+            _responseCompletionSource = new TaskCompletionSource<MessageFrame>();
             _exchangeManager = exchangeManager;
             _responseTimeoutTimer = new System.Timers.Timer(_timeout.TotalMilliseconds);
             _responseTimeoutTimer.Elapsed += HandleTimeout;
             _responseTimeoutTimer.AutoReset = false; // Only fire once per start
             _responseTimeoutTimer.Start();
-            expectedResponseOpCode = Array.Empty<OpCodesUtil>(); // Initialize the array
+            expectedResponseOpCode = Array.Empty<OpCodes>(); // Initialize the array
         }
 
-        public async Task<MessageFrameUtil?> SendRequestAsync(byte[] request, params OpCodesUtil[] opCodes)
+        public async Task<MessageFrame?> SendRequestAsync(byte[] request, params OpCodes[] opCodes)
         {
             expectedResponseOpCode = opCodes;
             if (request == null)
@@ -75,18 +75,17 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
 
             try
             {
-                _responseCompletionSource = new TaskCompletionSource<MessageFrameUtil>();
+                _responseCompletionSource = new TaskCompletionSource<MessageFrame>();
                 await _connection.SendAsync(request).ConfigureAwait(false);
 
                 // Close exchange if MessageExchangeProtocolOpcode is Standalone Ack
-                if (opCodes.Contains<OpCodesUtil>(OpCodesUtil.StandaloneAck))
+                if (opCodes.Contains<OpCodes>(OpCodes.StandaloneAck))
                 {
                     _responseCompletionSource.TrySetCanceled();
                     Dispose();
                 }
 
-                MessageFrameUtil? messageFrameUtil = await _responseCompletionSource.Task.ConfigureAwait(false); // Await the placeholder's task
-                return messageFrameUtil;
+                return await _responseCompletionSource.Task.ConfigureAwait(false); // Await the placeholder's task
             }
             catch (OperationCanceledException) // From TaskCompletionSource.SetCanceled() or token cancellation
             {
@@ -104,30 +103,30 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
         public bool HandleResponse(byte[] response)
         {
             Logger.Debug("Exchange", "HandleResponse", $"[{this._exchangeId}] HandleResponse called");
-            MessageFrameUtil MessageFrameUtil = new MessageFrameUtil(response);
+            MessageFrame messageFrame = new MessageFrame(response);
 
-            bool isAck = false;
-            if (BitConverter.ToUInt16(MessageFrameUtil.SessionId, 0) != 0)
+            bool isSecuredFrame = false;
+            if (BitConverter.ToUInt16(messageFrame.SessionId, 0) != 0)
             {
-                isAck = true;
+                isSecuredFrame = true;
             }
             else
             {
-                MessageFrameUtil.Payload.DecodePayload(MessageFrameUtil.Payload.FullPayloadBytes);
+                messageFrame.Payload.DecodePayload(messageFrame.Payload.FullPayloadBytes);
             }
 
-            OpCodesUtil PayloadType = (OpCodesUtil)MessageFrameUtil.Payload.ProtocolOpcode;
+            OpCodes PayloadType = (OpCodes)messageFrame.Payload.ProtocolOpcode;
             if (_isCompleted) return false;
             Logger.Debug("Exchange", "HandleResponse", $"Setting Result from MessageFrameUtil for exchange :{_exchangeId}.At this point we dont do anything, we only send the whole message to response handler");
-            if (expectedResponseOpCode.Contains<OpCodesUtil>(PayloadType) || isAck)
+            if (expectedResponseOpCode.Contains<OpCodes>(PayloadType) || isSecuredFrame)
             {
-                _responseCompletionSource.TrySetResult(MessageFrameUtil);
+                _responseCompletionSource.TrySetResult(messageFrame);
                 return true;
             }
             return false;
         }
 
-        public bool HandleResponse(MessageFrameUtil frame)
+        public bool HandleResponse(MessageFrame frame)
         {
             if (_isCompleted)
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Zenvatix.Matter.Shared;
-using MessageFrameUtil = Zenvatix.Matter.Core.Utilities.MessageFrames.MessageFrame; // For parsing response frames
+using Zenvatix.Matter.Core.Utilities.MessageFrames; // For parsing response frames
 
 namespace Zenvatix.Matter.Core.Connection.Exchange
 {
@@ -84,7 +84,7 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
         public bool HandleIncomingFrame(byte[] frame)
         {
             ushort id = _nextExchangeId;
-            MessageFrameUtil message = new MessageFrameUtil(frame);
+            MessageFrame message = new MessageFrame(frame);
             if (BitConverter.ToUInt16(message.SessionId, 0) == 0)
             {
                 message.Payload.DecodePayload(message.Payload.FullPayloadBytes);
@@ -124,8 +124,8 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
 
         private static ulong GetMessageKey(byte[] frame)
         {
-            MessageFrameUtil messageFrameUtil = new MessageFrameUtil(frame);
-            return GetMessageKey(BitConverter.ToUInt16(messageFrameUtil.SessionId, 0), BitConverter.ToUInt32(messageFrameUtil.MessageCounter, 0));
+            MessageFrame messageFrame = new MessageFrame(frame);
+            return GetMessageKey(BitConverter.ToUInt16(messageFrame.SessionId, 0), BitConverter.ToUInt32(messageFrame.MessageCounter, 0));
         }
 
         private static ulong GetMessageKey(ushort sessionId, uint counter)
@@ -167,7 +167,7 @@ namespace Zenvatix.Matter.Core.Connection.Exchange
             }
         }
 
-        public bool HandleIncomingFrame(MessageFrameUtil frame)
+        public bool HandleIncomingFrame(MessageFrame frame)
         {
             ushort exchangeId = BitConverter.ToUInt16(frame.Payload.ExchangeId, 0);
 
