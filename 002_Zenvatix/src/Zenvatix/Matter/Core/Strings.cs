@@ -35,7 +35,7 @@ namespace Zenvatix.Matter.Core
         internal const string CommissioningComplete = "CommissioningComplete";
         internal const string CommissioningCompleteLog = "Node {0} commissioned on {1} at {2} with {3} endpoint(s)";
         internal const string ConfiguringNetworkOnTheDevice = "Configuring the network on the device: ";
-        internal const string RetreivingOperationalCertificatesFromTheController = "Retrieving operational certificates from the controller: ";
+        internal const string RetrievingOperationalCertificatesFromTheController = "Retrieving operational certificates from the controller: ";
         internal const string LocatingOperationalCertificate = "Locating the operational certificate";
         internal const string OperationalSession = "Operational session";
         internal const string OperationalCertificateLocated = "Operational certificate located";

@@ -87,7 +87,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             bool supportsCaseWithConnection = session.GeneralInformation.SupportsConcurrent;
 
             // Step 4: Location Operational Certificates
-            RaiseProgress(CommissioningStep.OperationalSession, $"{Strings.RetreivingOperationalCertificatesFromTheController}{networkCredentials.Description}");
+            RaiseProgress(CommissioningStep.OperationalSession, $"{Strings.RetrievingOperationalCertificatesFromTheController}{networkCredentials.Description}");
 
             await ApplyNetworkCredentialsAsync(session, networkCommissioningManager, networkCredentials, supportsCaseWithConnection).ConfigureAwait(false);
 
