@@ -45,8 +45,3 @@ public enum StatusCode : int
     TermsAndConditionsChanged = 205,
     MaintenanceRequired = 206
 }
-
-/// <summary>
-/// Receives the raw bytes of a subscription report.
-/// </summary>
-public delegate void SubscribeDataMessageDelegate(byte[] data);
