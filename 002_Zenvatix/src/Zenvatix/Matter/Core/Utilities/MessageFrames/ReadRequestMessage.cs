@@ -74,7 +74,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
 
             return Encryption.EncryptPayload(payloadHeader.ToBytes().Concat(GetTlvBytes()).ToArray(),
                     i2rKey,
-                    messageCounter, sessionId, header.DestNodeId, header.SourceNodeId, (byte)5);
+                    messageCounter, sessionId, header.DestNodeId, header.SourceNodeId, 5);
         }
 
         private byte[] GetHeaderBytes()

@@ -75,7 +75,7 @@ namespace Zenvatix.Matter.Core.Utilities.MessageFrames
         private byte[] BuildEncryptedPayload()
         {
             PayloadHeader payloadHeader = new PayloadHeader(ExchangeFlags.I | ExchangeFlags.R | this.ack, OpCodes.WriteRequestMessage, this.exchangeId, 1, this.ackedMessageCounter, null);
-            return Encryption.EncryptPayload(payloadHeader.ToBytes().Concat(this.GetTlvBytes()).ToArray(), this.i2rKey, this.header.MessageCounter, this.header.SessionId, this.header.DestNodeId, this.header.SourceNodeId, (byte)5);
+            return Encryption.EncryptPayload(payloadHeader.ToBytes().Concat(this.GetTlvBytes()).ToArray(), this.i2rKey, this.header.MessageCounter, this.header.SessionId, this.header.DestNodeId, this.header.SourceNodeId, 5);
         }
 
         private static TlvTag ContextTag(ulong tagNumber)
