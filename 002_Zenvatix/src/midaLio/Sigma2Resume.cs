@@ -13,26 +13,26 @@ namespace midaLio
     using Zenvatix.Matter.Shared;
     #region Types
 
-    internal sealed class PairingHandshake
+    internal sealed class Sigma2Resume
     {
         private ushort responderSessionId;
 
-        private byte[] peerRandom;
+        private byte[] resumptionId;
 
         private byte[] sentMessage;
 
-        private byte[] sessionKey;
-        public PairingHandshake(MessageFrame frame, SessionCredentials credentials, byte[] passcodeSeed)
+        private byte[] resumeKey;
+        public Sigma2Resume(MessageFrame frame, SessionCredentials credentials, byte[] sharedSecret)
         {
-            // Decode the pbkdf response
+            // Decode the Sigma2_Resume message
             this.SetResponderSessionId(TlvConverter.ConvertToUshort(frame.Payload.PayloadStructure.GetTlvElement(3)));
-            this.SetPeerRandom(TlvConverter.ConvertToByteArray(frame.Payload.PayloadStructure.GetTlvElement(1)));
+            this.SetResumptionId(TlvConverter.ConvertToByteArray(frame.Payload.PayloadStructure.GetTlvElement(1)));
 
-            this.DeriveSessionKey(credentials, passcodeSeed);
+            this.DeriveResumeKey(credentials, sharedSecret);
 
-            // verify the received confirm message
-            var cipherText = TlvConverter.ConvertToByteArray(frame.Payload.PayloadStructure.GetTlvElement(2));
-            var isVerified = this.VerifyCipherText(cipherText, passcodeSeed);
+            // verify the received resume MIC
+            var resumeMic = TlvConverter.ConvertToByteArray(frame.Payload.PayloadStructure.GetTlvElement(2));
+            var isVerified = this.VerifyResumeMic(resumeMic, sharedSecret);
             this.BuildStatusReport(isVerified);
         }
 
@@ -45,14 +45,14 @@ namespace midaLio
         {
             responderSessionId = value;
         }
-        public byte[] GetPeerRandom()
+        public byte[] GetResumptionId()
         {
-            return peerRandom;
+            return resumptionId;
         }
 
-        private void SetPeerRandom(byte[] value)
+        private void SetResumptionId(byte[] value)
         {
-            peerRandom = value;
+            resumptionId = value;
         }
         public byte[] GetSentMessage()
         {
@@ -63,18 +63,18 @@ namespace midaLio
         {
             this.sentMessage = value;
         }
-        private void DeriveSessionKey(SessionCredentials credentials, byte[] passcodeSeed)
+        private void DeriveResumeKey(SessionCredentials credentials, byte[] sharedSecret)
         {
             var info = global::System.Text.Encoding.UTF8.GetBytes(StringDecoder.Decode(""));
             var generator = new global::Org.BouncyCastle.Crypto.Generators.HkdfBytesGenerator(
                 new global::Org.BouncyCastle.Crypto.Digests.Sha256Digest());
-            var salt = credentials.GetRandomNonce().Concat(this.GetPeerRandom()).ToArray();
-            generator.Init(new global::Org.BouncyCastle.Crypto.Parameters.HkdfParameters(passcodeSeed, salt, info));
+            var salt = credentials.GetRandomNonce().Concat(this.GetResumptionId()).ToArray();
+            generator.Init(new global::Org.BouncyCastle.Crypto.Parameters.HkdfParameters(sharedSecret, salt, info));
             var key = new byte[16];
             generator.GenerateBytes(key, 0, 16);
-            this.sessionKey = key;
+            this.resumeKey = key;
         }
-        private bool VerifyCipherText(byte[] cipherText, byte[] passcodeSeed)
+        private bool VerifyResumeMic(byte[] resumeMic, byte[] sharedSecret)
         {
             try
             {
@@ -82,10 +82,10 @@ namespace midaLio
                 var associatedText = global::System.Array.Empty<byte>();
 
                 var cipher = new global::Org.BouncyCastle.Crypto.Modes.CcmBlockCipher(new global::Org.BouncyCastle.Crypto.Engines.AesEngine());
-                var parameters = new AeadParameters(new KeyParameter(this.sessionKey), 128, nonce, associatedText);
+                var parameters = new AeadParameters(new KeyParameter(this.resumeKey), 128, nonce, associatedText);
                 cipher.Init(false, parameters);
                 var plainText = new byte[16];
-                var written = cipher.ProcessBytes(cipherText, 0, cipherText.Length, plainText, 0);
+                var written = cipher.ProcessBytes(resumeMic, 0, resumeMic.Length, plainText, 0);
                 cipher.DoFinal(plainText, written);
                 return true;
             }
