@@ -20,11 +20,11 @@ internal sealed class SessionCredentials
     private readonly ushort sessionId;
     private byte[] resumptionId;
     private AsymmetricCipherKeyPair keyPair;
-    private byte[] sessionKey;
-    private byte[] macKey;
-    private byte[] encryptedSecret;
+    private byte[] tlvBytes;
+    private byte[] operationalIpk;
+    private byte[] resumeMic;
     private byte[] hkdfSalt;
-    private byte[] randomNonce;
+    private byte[] initiatorRandom;
     private byte[] destinationId;
     private byte[] fabricIdentifier;
     private readonly byte[] epochKey = new byte[]
@@ -40,7 +40,7 @@ internal sealed class SessionCredentials
         this.resumptionId = resumptionId;
         this.PrepareDestination();
         if (resumptionId != null)
-            this.DeriveEncryptedSecret(sharedSecret);
+            this.DeriveResumeMic(sharedSecret);
 
         this.GenerateEphemeralKeyPair();
         this.BuildTlv(resumptionId != null);
@@ -56,34 +56,34 @@ internal sealed class SessionCredentials
         this.keyPair = value;
     }
 
-    public byte[] GetSessionKey()
+    public byte[] GetTlvBytes()
     {
-        return this.sessionKey;
+        return this.tlvBytes;
     }
 
-    private void SetSessionKey(byte[] value)
+    private void SetTlvBytes(byte[] value)
     {
-        this.sessionKey = value;
+        this.tlvBytes = value;
     }
 
-    public byte[] GetMacKey()
+    public byte[] GetOperationalIpk()
     {
-        return this.macKey;
+        return this.operationalIpk;
     }
 
-    private void SetMacKey(byte[] value)
+    private void SetOperationalIpk(byte[] value)
     {
-        this.macKey = value;
+        this.operationalIpk = value;
     }
 
-    public byte[] GetEncryptedSecret()
+    public byte[] GetResumeMic()
     {
-        return this.encryptedSecret;
+        return this.resumeMic;
     }
 
-    private void SetEncryptedSecret(byte[] value)
+    private void SetResumeMic(byte[] value)
     {
-        this.encryptedSecret = value;
+        this.resumeMic = value;
     }
 
     public byte[] GetHkdfSalt()
@@ -96,14 +96,14 @@ internal sealed class SessionCredentials
         this.hkdfSalt = value;
     }
 
-    public byte[] GetRandomNonce()
+    public byte[] GetInitiatorRandom()
     {
-        return this.randomNonce;
+        return this.initiatorRandom;
     }
 
-    private void SetRandomNonce(byte[] value)
+    private void SetInitiatorRandom(byte[] value)
     {
-        this.randomNonce = value;
+        this.initiatorRandom = value;
     }
 
     public byte[] GetFabricIdentifier()
@@ -123,22 +123,22 @@ internal sealed class SessionCredentials
             rng.GetBytes(data);
 
         HmacDrbg drbg = new HmacDrbg(data);
-        this.SetRandomNonce(drbg.Generate(32, null));
+        this.SetInitiatorRandom(drbg.Generate(32, null));
 
-        ECPublicKeyParameters p = RootCertificate.RootCertKeyPair.Public as ECPublicKeyParameters;
-        var messageBytes = this.GetRandomNonce()
-            .Concat(p.Q.GetEncoded(false))
+        ECPublicKeyParameters rootPublicKey = RootCertificate.RootCertKeyPair.Public as ECPublicKeyParameters;
+        var messageBytes = this.GetInitiatorRandom()
+            .Concat(rootPublicKey.Q.GetEncoded(false))
             .Concat(CoreNodeCertificate.FabricIdBytes.Reverse().ToArray())
             .Concat(BitConverter.GetBytes(this.nodeId))
             .ToArray();
 
-        this.SetMacKey(this.DeriveMacKey());
+        this.SetOperationalIpk(this.DeriveOperationalIpk());
 
-        using (HMACSHA256 hmac = new HMACSHA256(this.GetMacKey()))
+        using (HMACSHA256 hmac = new HMACSHA256(this.GetOperationalIpk()))
             this.destinationId = hmac.ComputeHash(messageBytes);
     }
 
-    private byte[] DeriveMacKey()
+    private byte[] DeriveOperationalIpk()
     {
         byte[] ipk = CoreNodeCertificate.IPK;
         byte[] info = ASCIIEncoding.ASCII.GetBytes(StringDecoder.Decode("puBhelISiQHB5D8hEg=="));
@@ -179,22 +179,22 @@ internal sealed class SessionCredentials
         }
     }
 
-    private void DeriveEncryptedSecret(byte[] sharedSecret)
+    private void DeriveResumeMic(byte[] sharedSecret)
     {
         try
         {
             byte[] info = System.Text.Encoding.UTF8.GetBytes(StringDecoder.Decode(""));
-            this.SetHkdfSalt(this.GetRandomNonce().Concat(this.resumptionId).ToArray());
+            this.SetHkdfSalt(this.GetInitiatorRandom().Concat(this.resumptionId).ToArray());
 
             HkdfBytesGenerator hkdf = new HkdfBytesGenerator(new Sha256Digest());
             hkdf.Init(new HkdfParameters(sharedSecret, this.GetHkdfSalt(), info));
-            byte[] I2RK = new byte[16];
-            hkdf.GenerateBytes(I2RK, 0, 16);
+            byte[] resumeKey = new byte[16];
+            hkdf.GenerateBytes(resumeKey, 0, 16);
 
             var nonce = Array.Empty<byte>();
             var aad = Array.Empty<byte>();
             byte[] ptext = System.Text.Encoding.UTF8.GetBytes(StringDecoder.Decode("pvdgalA4mB2o/Gd7SziYF5PAa3xXNIk1qNE="));
-            this.SetEncryptedSecret(CcmCipher.Encrypt(I2RK, nonce, ptext, aad));
+            this.SetResumeMic(CcmCipher.Encrypt(resumeKey, nonce, ptext, aad));
         }
         catch (Exception ex)
         {
@@ -210,21 +210,21 @@ internal sealed class SessionCredentials
         var nodePublicKey = this.GetKeyPair().Public as ECPublicKeyParameters;
         if (withResumption)
         {
-            var fabricRecord = new TlvStructure();
-            fabricRecord.Children.Add(new TlvOctetString(this.GetRandomNonce(), new TlvTag(TagControl.ContextSpecific, 1)));
-            fabricRecord.Children.Add(new TlvUnsignedInteger(this.sessionId, new TlvTag(TagControl.ContextSpecific, 2)));
-            fabricRecord.Children.Add(new TlvOctetString(this.destinationId, new TlvTag(TagControl.ContextSpecific, 3)));
-            fabricRecord.Children.Add(new TlvOctetString(nodePublicKey.Q.GetEncoded(false), new TlvTag(TagControl.ContextSpecific, 4)));
-            fabricRecord.Children.Add(new TlvOctetString(this.resumptionId, new TlvTag(TagControl.ContextSpecific, 6)));
-            fabricRecord.Children.Add(new TlvOctetString(this.GetEncryptedSecret(), new TlvTag(TagControl.ContextSpecific, 7)));
-            this.SetSessionKey(TlvSerialiser.Serialise(fabricRecord));
+            var resumingSigma1 = new TlvStructure();
+            resumingSigma1.Children.Add(new TlvOctetString(this.GetInitiatorRandom(), new TlvTag(TagControl.ContextSpecific, 1)));
+            resumingSigma1.Children.Add(new TlvUnsignedInteger(this.sessionId, new TlvTag(TagControl.ContextSpecific, 2)));
+            resumingSigma1.Children.Add(new TlvOctetString(this.destinationId, new TlvTag(TagControl.ContextSpecific, 3)));
+            resumingSigma1.Children.Add(new TlvOctetString(nodePublicKey.Q.GetEncoded(false), new TlvTag(TagControl.ContextSpecific, 4)));
+            resumingSigma1.Children.Add(new TlvOctetString(this.resumptionId, new TlvTag(TagControl.ContextSpecific, 6)));
+            resumingSigma1.Children.Add(new TlvOctetString(this.GetResumeMic(), new TlvTag(TagControl.ContextSpecific, 7)));
+            this.SetTlvBytes(TlvSerialiser.Serialise(resumingSigma1));
             return;
         }
-        var fabricDescriptor = new TlvStructure();
-        fabricDescriptor.Children.Add(new TlvOctetString(this.GetRandomNonce(), new TlvTag(TagControl.ContextSpecific, 1)));
-        fabricDescriptor.Children.Add(new TlvUnsignedInteger(this.sessionId, new TlvTag(TagControl.ContextSpecific, 2)));
-        fabricDescriptor.Children.Add(new TlvOctetString(this.destinationId, new TlvTag(TagControl.ContextSpecific, 3)));
-        fabricDescriptor.Children.Add(new TlvOctetString(nodePublicKey.Q.GetEncoded(false), new TlvTag(TagControl.ContextSpecific, 4)));
-        this.SetSessionKey(TlvSerialiser.Serialise(fabricDescriptor));
+        var sigma1 = new TlvStructure();
+        sigma1.Children.Add(new TlvOctetString(this.GetInitiatorRandom(), new TlvTag(TagControl.ContextSpecific, 1)));
+        sigma1.Children.Add(new TlvUnsignedInteger(this.sessionId, new TlvTag(TagControl.ContextSpecific, 2)));
+        sigma1.Children.Add(new TlvOctetString(this.destinationId, new TlvTag(TagControl.ContextSpecific, 3)));
+        sigma1.Children.Add(new TlvOctetString(nodePublicKey.Q.GetEncoded(false), new TlvTag(TagControl.ContextSpecific, 4)));
+        this.SetTlvBytes(TlvSerialiser.Serialise(sigma1));
     }
 }

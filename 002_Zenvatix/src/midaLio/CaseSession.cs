@@ -127,7 +127,7 @@ namespace midaLio
 			byte[] payloadBytes = payloadHeader.ToBytes();
 			uint nextMessageCounter = this.exchange.GetNextMessageCounter();
 			PacketHeader packetHeader = new PacketHeader(MessageFlags.S, 0, nextMessageCounter, 0UL, this.sourceNodeId, null, null);
-			return packetHeader.ToBytes().Concat(payloadBytes).Concat(this.credentials.GetSessionKey()).ToArray<byte>();
+			return packetHeader.ToBytes().Concat(payloadBytes).Concat(this.credentials.GetTlvBytes()).ToArray<byte>();
 		}
 
 		private async Task<MessageFrame> SendSigma3Async(byte[] messageCounter)
@@ -173,9 +173,9 @@ namespace midaLio
 			byte[] result;
 			using (SHA256 sha = SHA256.Create())
 			{
-				result = sha.ComputeHash(this.credentials.GetSessionKey().Concat(this.handshake.GetPayloadBytes()).Concat(this.certificate.ToTlvBytes()).ToArray<byte>());
+				result = sha.ComputeHash(this.credentials.GetTlvBytes().Concat(this.handshake.GetPayloadBytes()).Concat(this.certificate.ToTlvBytes()).ToArray<byte>());
 			}
-			byte[] salt = this.credentials.GetMacKey().Concat(result).ToArray<byte>();
+			byte[] salt = this.credentials.GetOperationalIpk().Concat(result).ToArray<byte>();
 			byte[] array = this.handshake.GetSharedSecret();
 			string text = StringDecoder.Decode("");
 			return KeyDerivation.DeriveKeys(array, salt, text);

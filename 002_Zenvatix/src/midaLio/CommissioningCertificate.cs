@@ -98,11 +98,11 @@ namespace midaLio
             using (var sha = global::System.Security.Cryptography.SHA256.Create())
             {
                 hash = sha.ComputeHash(
-                    credentials.GetSessionKey()
+                    credentials.GetTlvBytes()
                     .Concat(handshake.GetPayloadBytes())
                     .ToArray());
             }
-            var salt = credentials.GetMacKey().Concat(hash).ToArray();
+            var salt = credentials.GetOperationalIpk().Concat(hash).ToArray();
             var generator = new global::Org.BouncyCastle.Crypto.Generators.HkdfBytesGenerator(
                 new global::Org.BouncyCastle.Crypto.Digests.Sha256Digest());
             generator.Init(new global::Org.BouncyCastle.Crypto.Parameters.HkdfParameters(handshake.GetSharedSecret(), salt, info));

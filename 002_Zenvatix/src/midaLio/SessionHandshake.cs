@@ -112,7 +112,7 @@ namespace midaLio
             _X = TlvConverter.ConvertToByteArray(tlvInitiatorCert);
 
             ProcessSigma(cert.GetKeyPair().Private as Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters);
-            Sigma1KeyDerivation(cert.GetSessionKey(), cert.GetMacKey());
+            Sigma1KeyDerivation(cert.GetTlvBytes(), cert.GetOperationalIpk());
             Sigma1Decrypt();
             var receiverPublicKey = cert.GetKeyPair().Public as Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters;
             SendSigma1SigningKeyPair(receiverPublicKey);

@@ -68,7 +68,7 @@ namespace midaLio
             var info = global::System.Text.Encoding.UTF8.GetBytes(StringDecoder.Decode(""));
             var generator = new global::Org.BouncyCastle.Crypto.Generators.HkdfBytesGenerator(
                 new global::Org.BouncyCastle.Crypto.Digests.Sha256Digest());
-            var salt = credentials.GetRandomNonce().Concat(this.GetResumptionId()).ToArray();
+            var salt = credentials.GetInitiatorRandom().Concat(this.GetResumptionId()).ToArray();
             generator.Init(new global::Org.BouncyCastle.Crypto.Parameters.HkdfParameters(sharedSecret, salt, info));
             var key = new byte[16];
             generator.GenerateBytes(key, 0, 16);
