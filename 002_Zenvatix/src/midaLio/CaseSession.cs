@@ -75,7 +75,7 @@ namespace midaLio
 				throw new ArgumentNullException(StringDecoder.Decode(""));
 			}
 			string text = OperationalIdentity.NodeMdnsIdentifier(this.credentials.GetFabricIdentifier(), this.peerNodeId);
-			CaseResult caseResult = new CaseResult(handshake.GetSharedSecret(), handshake.GetAttestationKey(), text, handshake.GetSessionId(), encryptionKeys, this.peerNodeId);
+			CaseResult caseResult = new CaseResult(handshake.GetSharedSecret(), handshake.GetResumptionId(), text, handshake.GetSessionId(), encryptionKeys, this.peerNodeId);
 			return caseResult;
 		}
 

@@ -22,27 +22,27 @@ namespace midaLio
 {
     internal sealed class SessionHandshake
     {
-        private UInt16 _initiatorSessionId
+        private UInt16 _responderSessionId
         {
             get;
             set;
         }
-        private byte[] _X
+        private byte[] _encrypted2
         {
             get;
             set;
         }
-        private byte[] _initiatorRandom
+        private byte[] _responderRandom
         {
             get;
             set;
         }
-        private byte[] _resumptionID
+        private byte[] _responderIcac
         {
             get;
             set;
         }
-        private byte[] _initiatorPubKey
+        private byte[] _responderEphPubKey
         {
             get;
             set;
@@ -52,7 +52,7 @@ namespace midaLio
             get;
             set;
         }
-        private byte[] _S1K
+        private byte[] _sigma2Key
         {
             get;
             set;
@@ -67,17 +67,17 @@ namespace midaLio
             get;
             set;
         }
-        private ATlvContainer _sigma1EncryptedTlv
+        private ATlvContainer _tbeDataTlv
         {
             get;
             set;
         }
-        private ATlvContainer _tbeData1Tlv
+        private ATlvContainer _responderNocTlv
         {
             get;
             set;
         }
-        private byte[] _tbsData1
+        private byte[] _responderNoc
         {
             get;
             set;
@@ -87,52 +87,52 @@ namespace midaLio
             get;
             set;
         }
-        private byte[] _resume1MIC
+        private byte[] _resumptionId
         {
             get;
             set;
         }
 
         /// <summary>
-        /// Sigma1
+        /// Sigma2
         /// </summary>
         /// <param name="payload">the received <see cref="MessageFrame"/></param>
-        /// <param name="cert">the session credentials</param>
-        public SessionHandshake(MessageFrame payload, SessionCredentials cert)
+        /// <param name="credentials">the session credentials</param>
+        public SessionHandshake(MessageFrame payload, SessionCredentials credentials)
         {
             _msg2 = payload.Payload.PayloadBytes;
             var tlvStruct = payload.Payload.PayloadStructure;
-            var tlvInitiatorRandom = tlvStruct.GetTlvElement(1);
-            _initiatorRandom = TlvConverter.ConvertToByteArray(tlvInitiatorRandom);
-            var tlvInitiatorSessionId = tlvStruct.GetTlvElement(2);
-            SetInitiatorSessionId(TlvConverter.ConvertToUshort(tlvInitiatorSessionId));
-            var tlvInitiatorPubKey = tlvStruct.GetTlvElement(3);
-            SetInitiatorPubKey(TlvConverter.ConvertToByteArray(tlvInitiatorPubKey));
-            var tlvInitiatorCert = tlvStruct.GetTlvElement(4);
-            _X = TlvConverter.ConvertToByteArray(tlvInitiatorCert);
+            var tlvResponderRandom = tlvStruct.GetTlvElement(1);
+            _responderRandom = TlvConverter.ConvertToByteArray(tlvResponderRandom);
+            var tlvResponderSessionId = tlvStruct.GetTlvElement(2);
+            SetResponderSessionId(TlvConverter.ConvertToUshort(tlvResponderSessionId));
+            var tlvResponderEphPubKey = tlvStruct.GetTlvElement(3);
+            SetResponderEphPubKey(TlvConverter.ConvertToByteArray(tlvResponderEphPubKey));
+            var tlvEncrypted2 = tlvStruct.GetTlvElement(4);
+            _encrypted2 = TlvConverter.ConvertToByteArray(tlvEncrypted2);
 
-            ProcessSigma(cert.GetKeyPair().Private as Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters);
-            Sigma1KeyDerivation(cert.GetTlvBytes(), cert.GetOperationalIpk());
-            Sigma1Decrypt();
-            var receiverPublicKey = cert.GetKeyPair().Public as Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters;
-            SendSigma1SigningKeyPair(receiverPublicKey);
+            CreateSharedSecret(credentials.GetKeyPair().Private as Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters);
+            CreateSigma2Key(credentials.GetTlvBytes(), credentials.GetOperationalIpk());
+            DecryptTbeData();
+            var initiatorEphPubKey = credentials.GetKeyPair().Public as Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters;
+            VerifyTbsData(initiatorEphPubKey);
         }
 
         public ushort GetSessionId()
         {
-            return _initiatorSessionId;
+            return _responderSessionId;
         }
-        private void SetInitiatorSessionId(ushort initiatorSessionId)
+        private void SetResponderSessionId(ushort responderSessionId)
         {
-            _initiatorSessionId = initiatorSessionId;
+            _responderSessionId = responderSessionId;
         }
         public byte[] GetPeerPublicKey()
         {
-            return _initiatorPubKey;
+            return _responderEphPubKey;
         }
-        private void SetInitiatorPubKey(byte[] initiatorPubKey)
+        private void SetResponderEphPubKey(byte[] responderEphPubKey)
         {
-            _initiatorPubKey = initiatorPubKey;
+            _responderEphPubKey = responderEphPubKey;
         }
         public byte[] GetSharedSecret()
         {
@@ -142,9 +142,9 @@ namespace midaLio
         {
             _sharedSecret = sharedSecret;
         }
-        public byte[] GetAttestationKey()
+        public byte[] GetResumptionId()
         {
-            return _resume1MIC;
+            return _resumptionId;
         }
         public byte[] GetPayloadBytes()
         {
@@ -158,11 +158,11 @@ namespace midaLio
         /// <summary>
         /// Computes the shared secret from the given private key and the peer's public key.
         /// </summary>
-        /// <param name="payload"></param>
-        private void ProcessSigma(ECPrivateKeyParameters payload)
+        /// <param name="privateKey"></param>
+        private void CreateSharedSecret(ECPrivateKeyParameters privateKey)
         {
             IBasicAgreement keyAgree = AgreementUtilities.GetBasicAgreement(StringDecoder.Decode("pNFKRw=="));
-            keyAgree.Init(payload);
+            keyAgree.Init(privateKey);
             X9ECParameters ecP = ECNamedCurveTable.GetByName(StringDecoder.Decode("sb88OhQ="));
             var pub = new ECPublicKeyParameters(ecP.Curve.DecodePoint(GetPeerPublicKey()), new ECDomainParameters(ecP));
             var value = keyAgree.CalculateAgreement(pub);
@@ -170,80 +170,80 @@ namespace midaLio
         }
 
 
-        private void Sigma1KeyDerivation(byte[] msg1, byte[] msg2)
+        private void CreateSigma2Key(byte[] sigma1Bytes, byte[] operationalIpk)
         {
-            byte[] Hash;
+            byte[] sigma1Hash;
             using (SHA256 hash256 = SHA256.Create())
             {
-                Hash = hash256.ComputeHash(msg1);
+                sigma1Hash = hash256.ComputeHash(sigma1Bytes);
             }
             HkdfBytesGenerator hkdfValue;
             byte[] info = Encoding.ASCII.GetBytes(StringDecoder.Decode(""));
-            byte[] salt = msg2
-                                            .Concat(_initiatorRandom)
+            byte[] salt = operationalIpk
+                                            .Concat(_responderRandom)
                                             .Concat(GetPeerPublicKey())
-                                            .Concat(Hash)
+                                            .Concat(sigma1Hash)
                                             .ToArray();
             hkdfValue = new HkdfBytesGenerator(new Sha256Digest());
             hkdfValue.Init(new HkdfParameters(GetSharedSecret(), salt, info));
-            var S1K = new byte[16];
-            hkdfValue.GenerateBytes(S1K, 0, 16);
-            _S1K = S1K;
+            var sigma2Key = new byte[16];
+            hkdfValue.GenerateBytes(sigma2Key, 0, 16);
+            _sigma2Key = sigma2Key;
         }
-        private void Sigma1Decrypt()
+        private void DecryptTbeData()
         {
             byte[] aad = new byte[] { }; // AAD is empty
 
             byte[] nonce = Encoding.ASCII.GetBytes(StringDecoder.Decode(""));
 
-            if (_S1K == null) throw new ArgumentNullException(StringDecoder.Decode("vuFnaE843jOE6w=="));
-            var keyParam = new KeyParameter(_S1K);
+            if (_sigma2Key == null) throw new ArgumentNullException(StringDecoder.Decode("vuFnaE843jOE6w=="));
+            var keyParam = new KeyParameter(_sigma2Key);
             var aadParam = new AeadParameters(keyParam, 128, nonce, aad);
             var aesEngine = new AesEngine();
             var encoder = new CcmBlockCipher(aesEngine);
             encoder.Init(false, aadParam);
 
-            if (_X == null) throw new ArgumentNullException(StringDecoder.Decode(""));
-            var decipheredTlv = new byte[encoder.GetOutputSize(_X.Length)];
-            int len = encoder.ProcessBytes(_X, 0, _X.Length, decipheredTlv, 0);
+            if (_encrypted2 == null) throw new ArgumentNullException(StringDecoder.Decode(""));
+            var decipheredTlv = new byte[encoder.GetOutputSize(_encrypted2.Length)];
+            int len = encoder.ProcessBytes(_encrypted2, 0, _encrypted2.Length, decipheredTlv, 0);
             encoder.DoFinal(decipheredTlv, len);
-            _sigma1EncryptedTlv = TlvSerialiser.Deserialise(decipheredTlv) as ATlvContainer;
-            if (_sigma1EncryptedTlv == null) throw new ArgumentNullException(StringDecoder.Decode("vuZsamY4mBml9219WymYHYU="));
+            _tbeDataTlv = TlvSerialiser.Deserialise(decipheredTlv) as ATlvContainer;
+            if (_tbeDataTlv == null) throw new ArgumentNullException(StringDecoder.Decode("vuZsamY4mBml9219WymYHYU="));
 
-            var tlvSignature = _sigma1EncryptedTlv.GetTlvElement(1);
-            _tbsData1 = TlvConverter.ConvertToByteArray(tlvSignature);
-            if (_tbsData1 == null)
+            var tlvResponderNoc = _tbeDataTlv.GetTlvElement(1);
+            _responderNoc = TlvConverter.ConvertToByteArray(tlvResponderNoc);
+            if (_responderNoc == null)
             {
                 throw new ArgumentNullException(StringDecoder.Decode(""));
             }
-            _tbeData1Tlv = TlvSerialiser.Deserialise(_tbsData1) as ATlvContainer;
+            _responderNocTlv = TlvSerialiser.Deserialise(_responderNoc) as ATlvContainer;
 
-            if (_sigma1EncryptedTlv.TryGetTlvElement(2, out var resumptionID))
+            if (_tbeDataTlv.TryGetTlvElement(2, out var tlvResponderIcac))
             {
-                _resumptionID = TlvConverter.ConvertToByteArray(resumptionID);
+                _responderIcac = TlvConverter.ConvertToByteArray(tlvResponderIcac);
             }
-            var tlvSignature1 = _sigma1EncryptedTlv.GetTlvElement(3);
-            _signature = TlvConverter.ConvertToByteArray(tlvSignature1);
-            var tlvResume1MIC = _sigma1EncryptedTlv.GetTlvElement(4);
-            _resume1MIC = TlvConverter.ConvertToByteArray(tlvResume1MIC);
+            var tlvSignature = _tbeDataTlv.GetTlvElement(3);
+            _signature = TlvConverter.ConvertToByteArray(tlvSignature);
+            var tlvResumptionId = _tbeDataTlv.GetTlvElement(4);
+            _resumptionId = TlvConverter.ConvertToByteArray(tlvResumptionId);
         }
-        private void SendSigma1SigningKeyPair(ECPublicKeyParameters receiverPublicKey)
+        private void VerifyTbsData(ECPublicKeyParameters initiatorEphPubKey)
         {
-            var pub = receiverPublicKey.Q.GetEncoded(false);
-            if (_tbsData1 == null) throw new ArgumentNullException(StringDecoder.Decode(""));
-            var Slot1SignTbs1 = TlvSerialiser.Serialise(new TlvStructure()
+            var pub = initiatorEphPubKey.Q.GetEncoded(false);
+            if (_responderNoc == null) throw new ArgumentNullException(StringDecoder.Decode(""));
+            var tbsData2 = TlvSerialiser.Serialise(new TlvStructure()
             {
                 Children =
                 {
-                    new TlvOctetString(_tbsData1, new TlvTag(TagControl.ContextSpecific, 1ul)),
-                    new TlvOctetString(_initiatorPubKey, new TlvTag(TagControl.ContextSpecific, 3ul)),
+                    new TlvOctetString(_responderNoc, new TlvTag(TagControl.ContextSpecific, 1ul)),
+                    new TlvOctetString(_responderEphPubKey, new TlvTag(TagControl.ContextSpecific, 3ul)),
                     new TlvOctetString(pub, new TlvTag(TagControl.ContextSpecific, 4ul))
                 }
             });
-            var receiverTlv = TlvConverter.ConvertToByteArray(_tbeData1Tlv.GetTlvElement(9));
+            var nocKey = TlvConverter.ConvertToByteArray(_responderNocTlv.GetTlvElement(9));
             X9ECParameters curveCertPublicKey = SecNamedCurves.GetByName(StringDecoder.Decode(""));
             ECDomainParameters domainParams = new ECDomainParameters(curveCertPublicKey);
-            var keyPub = new ECPublicKeyParameters(curveCertPublicKey.Curve.DecodePoint(receiverTlv), domainParams);
+            var keyPub = new ECPublicKeyParameters(curveCertPublicKey.Curve.DecodePoint(nocKey), domainParams);
 
             ECParameters ecParameters = new ECParameters
             {
@@ -258,7 +258,7 @@ namespace midaLio
             if (_signature == null) throw new ArgumentNullException(StringDecoder.Decode(""));
             using (var ecSignVerify = ECDsa.Create(ecParameters))
             {
-                bool signVerificationOutcome = ecSignVerify.VerifyData(Slot1SignTbs1, _signature, HashAlgorithmName.SHA256);
+                bool signVerificationOutcome = ecSignVerify.VerifyData(tbsData2, _signature, HashAlgorithmName.SHA256);
 
                 Logger.Debug(StringDecoder.Decode("rPN6e0crwyuI9WNuEA=="), StringDecoder.Decode(""), 
                     string.Format(StringDecoder.Decode(""), signVerificationOutcome));
@@ -270,7 +270,7 @@ namespace midaLio
             }
 
             // The peer's NOC must be signed by this fabric's root, not only carry the key it signed with.
-            if (!Certificate.IsSignedBy(_tbsData1, ((ECPublicKeyParameters)RootCertificate.RootCertKeyPair.Public).Q.GetEncoded(false)))
+            if (!Certificate.IsSignedBy(_responderNoc, ((ECPublicKeyParameters)RootCertificate.RootCertKeyPair.Public).Q.GetEncoded(false)))
             {
                 throw new CryptographicException("The peer's NOC is not issued by this fabric's root.");
             }
