@@ -17,34 +17,34 @@ namespace midaLio
 				byte[] bytes = Encoding.ASCII.GetBytes(info);
 				HkdfBytesGenerator hkdfBytesGenerator = new HkdfBytesGenerator(new Sha256Digest() as IDigest);
 				hkdfBytesGenerator.Init(new HkdfParameters(secret, salt, bytes) as IDerivationParameters);
-				byte[] array = new byte[48];
-				hkdfBytesGenerator.GenerateBytes(array, 0, 48);
-				return new EncryptionKeys(array);
+				byte[] keys = new byte[48];
+				hkdfBytesGenerator.GenerateBytes(keys, 0, 48);
+				return new EncryptionKeys(keys);
 			}
 
-			internal static byte[] HkdfExpand(byte[] key, byte[] salt, uint iterations, int lengthInBits)
+			internal static byte[] Pbkdf2(byte[] key, byte[] salt, uint iterations, int lengthInBits)
 			{
-				int num = (int)Math.Ceiling((double)lengthInBits / 256.0);
-				byte[] array = new byte[lengthInBits / 8];
-				for (int i = 1; i <= num; i++)
+				int blockCount = (int)Math.Ceiling((double)lengthInBits / 256.0);
+				byte[] output = new byte[lengthInBits / 8];
+				for (int i = 1; i <= blockCount; i++)
 				{
-					byte[] array2 = new byte[4];
-					System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(array2, (uint)i);
-					Span<byte> b = new byte[32];
-					byte[] array3 = salt.Concat(array2).ToArray<byte>();
+					byte[] blockIndex = new byte[4];
+					System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(blockIndex, (uint)i);
+					Span<byte> block = new byte[32];
+					byte[] u = salt.Concat(blockIndex).ToArray<byte>();
 					for (int j = 1; j <= iterations; j++)
 					{
 						using (HMACSHA256 hmacsha = new HMACSHA256(key))
 						{
-							array3 = hmacsha.ComputeHash(array3);
+							u = hmacsha.ComputeHash(u);
 						}
-						b = ByteArrayHelpers.XorInPlace(b, new ReadOnlySpan<byte>(array3));
+						block = ByteArrayHelpers.XorInPlace(block, new ReadOnlySpan<byte>(u));
 					}
-					int num2 = (i - 1) * 32;
-					int num3 = Math.Min(32, array.Length - num2);
-					b.Slice(0, num3).CopyTo(array.AsSpan(num2, num3));
+					int offset = (i - 1) * 32;
+					int length = Math.Min(32, output.Length - offset);
+					block.Slice(0, length).CopyTo(output.AsSpan(offset, length));
 				}
-				return array;
+				return output;
 			}
 		}
 }

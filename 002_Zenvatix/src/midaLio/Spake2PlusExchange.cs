@@ -61,7 +61,7 @@ namespace midaLio
         {
             var passcodeBytes = new byte[4];
             global::System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(passcodeBytes, passcode);
-            var derived = KeyDerivation.HkdfExpand(passcodeBytes, salt, iterations, 40 * 8 * 2);
+            var derived = KeyDerivation.Pbkdf2(passcodeBytes, salt, iterations, 40 * 8 * 2);
             var w0Value = new BigInteger(1, derived.AsSpan(0, 40).ToArray(), true);
             var w1Value = new BigInteger(1, derived.AsSpan(40, 40).ToArray(), true);
             w0 = w0Value.Mod(parameters.N);

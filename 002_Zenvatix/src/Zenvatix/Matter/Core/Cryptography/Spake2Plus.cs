@@ -58,7 +58,7 @@ namespace Zenvatix.Matter.Core.Cryptography
             BinaryPrimitives.WriteUInt32LittleEndian(passcodeBytes, passcode);
 
             // Two 40-byte values (w0 and w1), length given in bits
-            byte[] hash = KeyDerivation.HkdfExpand(passcodeBytes, salt, iterations, 640);
+            byte[] hash = KeyDerivation.Pbkdf2(passcodeBytes, salt, iterations, 640);
             // The 640-bit PBKDF output is 80 bytes: bytes 0..39 give w0 and bytes 40..79 give w1.
             // Each is read as a positive integer and reduced modulo the curve order N so it is a
             // valid scalar.
