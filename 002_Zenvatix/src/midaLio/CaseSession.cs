@@ -35,8 +35,7 @@ namespace midaLio
 			{
 				throw new CaseEstablishmentException(StringDecoder.Decode(""));
 			}
-			CaseResult caseResult = await this.CompleteHandshakeAsync(messageFrame);
-			return caseResult;
+			return await this.CompleteHandshakeAsync(messageFrame);
 		}
 
 		internal Task<CaseResult> BeginSession(Exchange exchange, SessionCredentials credentials, MessageFrame frame, ulong peerNodeId)
@@ -75,8 +74,7 @@ namespace midaLio
 				throw new ArgumentNullException(StringDecoder.Decode(""));
 			}
 			string text = OperationalIdentity.NodeMdnsIdentifier(this.credentials.GetFabricIdentifier(), this.peerNodeId);
-			CaseResult caseResult = new CaseResult(handshake.GetSharedSecret(), handshake.GetResumptionId(), text, handshake.GetSessionId(), encryptionKeys, this.peerNodeId);
-			return caseResult;
+			return new CaseResult(handshake.GetSharedSecret(), handshake.GetResumptionId(), text, handshake.GetSessionId(), encryptionKeys, this.peerNodeId);
 		}
 
 		private static void ValidateStatusReport(MessageFrame frame)

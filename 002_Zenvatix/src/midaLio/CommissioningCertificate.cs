@@ -115,8 +115,7 @@ namespace midaLio
         {
             var additionalData = global::System.Array.Empty<byte>();
             var nonce = global::System.Text.Encoding.ASCII.GetBytes(StringDecoder.Decode(""));
-            var encrypted = Zenvatix.Matter.Core.Utilities.Cryptography.Encryption.EncryptData(key, data, nonce, additionalData);
-            return encrypted;
+            return Zenvatix.Matter.Core.Utilities.Cryptography.Encryption.EncryptData(key, data, nonce, additionalData);
         }
 
         internal byte[] ToTlvBytes()

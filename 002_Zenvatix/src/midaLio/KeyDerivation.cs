@@ -15,8 +15,8 @@ namespace midaLio
 			public static EncryptionKeys DeriveKeys(byte[] secret, byte[] salt, string info)
 			{
 				byte[] bytes = Encoding.ASCII.GetBytes(info);
-				HkdfBytesGenerator hkdfBytesGenerator = new HkdfBytesGenerator(new Sha256Digest() as IDigest);
-				hkdfBytesGenerator.Init(new HkdfParameters(secret, salt, bytes) as IDerivationParameters);
+				HkdfBytesGenerator hkdfBytesGenerator = new HkdfBytesGenerator(new Sha256Digest());
+				hkdfBytesGenerator.Init(new HkdfParameters(secret, salt, bytes));
 				byte[] keys = new byte[48];
 				hkdfBytesGenerator.GenerateBytes(keys, 0, 48);
 				return new EncryptionKeys(keys);

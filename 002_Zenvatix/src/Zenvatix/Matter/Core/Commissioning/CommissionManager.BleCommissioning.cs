@@ -154,8 +154,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             Logger.Info(Strings.CommissionManager, Strings.CommissioningComplete, string.Format(Strings.CommissioningCompleteLog, session.Noc.NodeId, networkCredentials.Description, operationalNode.IpAddress, endpoints.Count));
 
             // Return the commissioned device
-            CommissionedDevice commissionedDevice = new CommissionedDevice(session.GeneralInformation, session.Certificates, session.Attestation, session.CaseResult, operationalNode.IpAddress, endpoints);
-            return commissionedDevice;
+            return new CommissionedDevice(session.GeneralInformation, session.Certificates, session.Attestation, session.CaseResult, operationalNode.IpAddress, endpoints);
         }
             catch (Exception e)
             {

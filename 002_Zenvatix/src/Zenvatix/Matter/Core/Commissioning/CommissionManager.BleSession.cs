@@ -178,7 +178,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             {
                 return await AsyncRetry.RetryAsync<List<EndpointInfo>>(async () =>
                 {
-                    var deviceServerClustersMessageSender = await MessageSender.SendStandardReadRequestAsync(
+                    var serverListReport = await MessageSender.SendStandardReadRequestAsync(
                         context.CaseResult,
                         context.ExchangeManager,
                         context.Connection,
@@ -187,19 +187,18 @@ namespace Zenvatix.Matter.Core.Commissioning
                         (uint)DescriptorAttributes.ServerList,
                         commissioned: true).ConfigureAwait(false);
 
-                    var tlvElements = ((Utilities.MessageFrames.ReportDataMessage)deviceServerClustersMessageSender).Data;
+                    var tlvElements = serverListReport.Data;
 
                     // Decode the TLV array of cluster IDs
                     var tlvArray = (Utilities.Serialisation.Tlv.ATlvContainer)tlvElements;
                     var clusters = tlvArray.Children
-                                     .Select(element => (Cluster)(int)Utilities.Serialisation.Tlv.TlvConverter.ConvertToUint(element))
+                                     .Select(element => (Cluster)Utilities.Serialisation.Tlv.TlvConverter.ConvertToUint(element))
                                      .ToList();
 
                     var deviceServerSideClusterIDsString = clusters
-                        .Select(cluster => string.Format("{0:X4}", (uint)(int)cluster)).ToList();
+                        .Select(cluster => string.Format("{0:X4}", (uint)cluster)).ToList();
 
-                    var endpoints = await CollectEndpointsAsync(context.GeneralInformation, context.CaseResult, context.ExchangeManager, context.Connection).ConfigureAwait(false);
-                    return endpoints;
+                    return await CollectEndpointsAsync(context.GeneralInformation, context.CaseResult, context.ExchangeManager, context.Connection).ConfigureAwait(false);
                 }, "GetSupportDeviceEndpoints", 2, 500).ConfigureAwait(false);
             }
             catch (Exception ex)

@@ -55,7 +55,7 @@ namespace Zenvatix.Matter.Core.Commissioning
 
         {
             var reportDataMessage = await MessageSender.SendStandardReadRequestAsync(context.PaseResult,
-                                            context.ExchangeManager, context.Connection, (int)0,
+                                            context.ExchangeManager, context.Connection, 0,
                                             Cluster.OperationalCredentials,
                                             3, commissioned:false).ConfigureAwait(false);
 

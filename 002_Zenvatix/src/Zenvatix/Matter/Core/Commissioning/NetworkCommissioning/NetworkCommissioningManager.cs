@@ -225,7 +225,7 @@ public class NetworkCommissioningManager : ACommissioningManager
    /// <returns>The maximum number of networks.</returns>
    public async Task<uint> ReadMaxNetworksAsync()
    {
-      var result = await this.ReadAttributeAsync((int)this.Endpoint, 0).ConfigureAwait(false);
+      var result = await this.ReadAttributeAsync(this.Endpoint, 0).ConfigureAwait(false);
       return TlvConverter.ConvertToUint(result.Data);
    }
 
@@ -236,7 +236,7 @@ public class NetworkCommissioningManager : ACommissioningManager
    public async Task<List<string>> ReadConfiguredNetworksAsync()
    {
       List<string> networks = new List<string>();
-      var result = await this.ReadAttributeAsync((int)this.Endpoint, 1).ConfigureAwait(false);
+      var result = await this.ReadAttributeAsync(this.Endpoint, 1).ConfigureAwait(false);
       
       if (result.Data is ATlvContainer container)
       {
@@ -267,8 +267,8 @@ public class NetworkCommissioningManager : ACommissioningManager
    {
       try
       {
-         var connectResult = await this.ReadAttributeAsync((int)this.Endpoint, 5 /* ConnectResult */).ConfigureAwait(false);
-         var failureDetail = await this.ReadAttributeAsync((int)this.Endpoint, 7 /* FailureDetail */).ConfigureAwait(false);
+         var connectResult = await this.ReadAttributeAsync(this.Endpoint, 5 /* ConnectResult */).ConfigureAwait(false);
+         var failureDetail = await this.ReadAttributeAsync(this.Endpoint, 7 /* FailureDetail */).ConfigureAwait(false);
 
          NetworkCommissioningStatus status = (NetworkCommissioningStatus)(byte)TlvConverter.ConvertToUint(connectResult.Data);
          return string.Format(Strings.NetworkCommissioningManagerReadFailureDetailReadFailureDetailStringFormat, status, TlvConverter.ConvertToInt(failureDetail.Data));
