@@ -16,13 +16,13 @@ namespace midaLio
 
     internal sealed class Spake2PlusExchange
     {
-        private global::Org.BouncyCastle.Math.BigInteger Zeta;
+        private global::Org.BouncyCastle.Math.BigInteger W0;
 
-        private global::Org.BouncyCastle.Math.BigInteger Omega;
+        private global::Org.BouncyCastle.Math.BigInteger W1;
 
         private global::Org.BouncyCastle.Math.BigInteger X;
 
-        private global::Org.BouncyCastle.Math.EC.ECPoint N0;
+        private global::Org.BouncyCastle.Math.EC.ECPoint M;
 
         private readonly X9ECParameters curveParameters = global::Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByName(StringDecoder.Decode(""));
 
@@ -45,16 +45,16 @@ namespace midaLio
             {
                 throw new Exception(StringDecoder.Decode(""));
             }
-            DeriveScalars(passcode, iterations, salt, this.curveParameters, out Zeta, out Omega);
+            DeriveScalars(passcode, iterations, salt, this.curveParameters, out W0, out W1);
             var pointBytes = new byte[] { 0x02, 0x88, 0x6e, 0x2f, 0x97, 0xac, 0xe4, 0x6e, 0x55, 0xba, 0x9d, 0xd7, 0x24, 0x25, 0x79, 0xf2, 0x99, 0x3b, 0x64, 0xe1, 0x6e, 0xf3, 0xdc, 0xab, 0x95, 0xaf, 0xd4, 0x97, 0x33, 0x3d, 0x8f, 0xa1, 0x2f };
-            N0 = this.curveParameters.Curve.DecodePoint(pointBytes);
+            M = this.curveParameters.Curve.DecodePoint(pointBytes);
             var randomBytes = new byte[32];
             using (var generator = global::System.Security.Cryptography.RandomNumberGenerator.Create())
             {
                 generator.GetBytes(randomBytes);
             }
             X = new BigInteger(1, randomBytes).Mod(this.curveParameters.N);
-            return this.curveParameters.G.Multiply(X).Add(N0.Multiply(Zeta)).Normalize();
+            return this.curveParameters.G.Multiply(X).Add(M.Multiply(W0)).Normalize();
         }
 
         internal static void DeriveScalars(uint passcode, uint iterations, byte[] salt, X9ECParameters parameters, out BigInteger w0, out BigInteger w1)
@@ -71,7 +71,7 @@ namespace midaLio
         internal byte[] BuildTranscript(PbkdfParamReq request, PbkdfParamResp response, byte[] localShare, byte[] peerShare)
         {
             var mPointBytes = new byte[] { 0x02, 0x88, 0x6e, 0x2f, 0x97, 0xac, 0xe4, 0x6e, 0x55, 0xba, 0x9d, 0xd7, 0x24, 0x25, 0x79, 0xf2, 0x99, 0x3b, 0x64, 0xe1, 0x6e, 0xf3, 0xdc, 0xab, 0x95, 0xaf, 0xd4, 0x97, 0x33, 0x3d, 0x8f, 0xa1, 0x2f };
-            N0 = this.curveParameters.Curve.DecodePoint(mPointBytes);
+            M = this.curveParameters.Curve.DecodePoint(mPointBytes);
             var contextPrefix = new byte[]
             {
                 0x43, 0x48, 0x49, 0x50, 0x20, 0x50, 0x41, 0x4b, 0x45, 0x20, 0x56, 0x31, 0x20, 0x43, 0x6F, 0x6D, 0x6d, 0x69, 0x73, 0x73, 0x69, 0x6F, 0x6e, 0x69, 0x6e, 0x67,
@@ -87,15 +87,15 @@ namespace midaLio
             var peerPoint = parameters.Curve.DecodePoint(peerShare);
             var nPointBytes = new byte[] { 0x03, 0xd8, 0xbb, 0xd6, 0xc6, 0x39, 0xc6, 0x29, 0x37, 0xb0, 0x4d, 0x99, 0x7f, 0x38, 0xc3, 0x77, 0x07, 0x19, 0xc6, 0x29, 0xd7, 0x01, 0x4d, 0x49, 0xa2, 0x4b, 0x4f, 0x98, 0xba, 0xa1, 0x29, 0x2b, 0x49 };
             var nPoint = parameters.Curve.DecodePoint(nPointBytes);
-            var unblindedPeerPoint = peerPoint.Add(nPoint.Multiply(Zeta).Negate());
+            var unblindedPeerPoint = peerPoint.Add(nPoint.Multiply(W0).Negate());
             var z = this.ComputeZ(unblindedPeerPoint, parameters);
             var v = this.ComputeV(unblindedPeerPoint, parameters);
             var contextLength = global::System.BitConverter.GetBytes(contextHash.Length);
-            var w0 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, Zeta);
+            var w0 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, W0);
 
             return this.PadLength(contextLength).Concat(contextHash)
                     .Concat(identityLengths)
-                    .Concat(this.PadLength(global::System.BitConverter.GetBytes(N0.GetEncodedLength(false)))).Concat(N0.GetEncoded())
+                    .Concat(this.PadLength(global::System.BitConverter.GetBytes(M.GetEncodedLength(false)))).Concat(M.GetEncoded())
                     .Concat(this.PadLength(global::System.BitConverter.GetBytes(nPoint.GetEncodedLength(false)))).Concat(nPoint.GetEncoded())
                     .Concat(this.PadLength(global::System.BitConverter.GetBytes(localShare.Length))).Concat(localShare)
                     .Concat(this.PadLength(global::System.BitConverter.GetBytes(peerShare.Length))).Concat(peerShare)
@@ -121,14 +121,14 @@ namespace midaLio
                 transcriptHash = sha.ComputeHash(transcript);
             }
             var firstHalf = transcriptHash.AsSpan(0, 16);
-            var attestationSeed = firstHalf.ToArray();
+            var confirmationSeed = firstHalf.ToArray();
             var secondHalf = transcriptHash.AsSpan(16, 16);
             var encryptionKey = secondHalf.ToArray();
             var salt = global::System.Array.Empty<byte>();
             var info = global::System.Text.Encoding.ASCII.GetBytes(StringDecoder.Decode(""));
             var generator = new HkdfBytesGenerator(
                 new Sha256Digest());
-            generator.Init(new HkdfParameters(attestationSeed, salt, info));
+            generator.Init(new HkdfParameters(confirmationSeed, salt, info));
             var confirmationKeys = new byte[32];
             generator.GenerateBytes(confirmationKeys, 0, 32);
             var localKeySpan = confirmationKeys.AsSpan(0, 16);
@@ -155,7 +155,7 @@ namespace midaLio
 
         private ECPoint ComputeV(ECPoint point, X9ECParameters parameters)
         {
-            return point.Multiply(this.Omega);
+            return point.Multiply(this.W1);
         }
 
         public bool VerifyConfirmation(Pake2 message, byte[] expected)

@@ -68,7 +68,7 @@ namespace Zenvatix.Matter.Core.Cryptography
             _w1 = w1.Mod(_curve.N);
 
             // Precomputed generation constant M
-            byte[] nBytes =
+            byte[] mBytes =
             [
                 0x02, 0x88, 0x6e, 0x2f, 0x97, 0xac, 0xe4, 0x6e,
                 0x55, 0xba, 0x9d, 0xd7, 0x24, 0x25, 0x79, 0xf2,
@@ -77,17 +77,17 @@ namespace Zenvatix.Matter.Core.Cryptography
                 0x2f
             ];
             // CreateTT decodes M again for itself, so it does not rely on this assignment.
-            _m = _curve.Curve.DecodePoint(nBytes);
+            _m = _curve.Curve.DecodePoint(mBytes);
 
             // Generate a random scalar x
-            byte[] randY = new byte[32];
+            byte[] randomBytes = new byte[32];
             using (var rng = RandomNumberGenerator.Create())
             {
-                rng.GetBytes(randY);
+                rng.GetBytes(randomBytes);
             }
             // x is kept in a field because CalculateZ needs the same x later. Calling this again
             // replaces x, w0 and w1, so one instance serves one exchange.
-            _x = new BigInteger(1, randY).Mod(_curve.N);
+            _x = new BigInteger(1, randomBytes).Mod(_curve.N);
 
             // Behaviour for this line defined in: https://www.rfc-editor.org/rfc/rfc9383.html
             // Called 'Shared Value'
@@ -106,7 +106,7 @@ namespace Zenvatix.Matter.Core.Cryptography
         internal byte[] CreateTT(PbkdfParamReq request, PbkdfParamResp response, byte[] pA, byte[] pB)
         {
             // Generate elliptic curve point 'M' used in the SPAKE2+ protocol (RFC 9383)
-            byte[] nBytes =
+            byte[] mBytes =
             [
                 0x02, 0x88, 0x6e, 0x2f, 0x97, 0xac, 0xe4, 0x6e,
                 0x55, 0xba, 0x9d, 0xd7, 0x24, 0x25, 0x79, 0xf2,
@@ -115,7 +115,7 @@ namespace Zenvatix.Matter.Core.Cryptography
                 0x2f
             ];
             // M is decoded from the same bytes as in PakeValuesInitiator.
-            _m = _curve.Curve.DecodePoint(nBytes);
+            _m = _curve.Curve.DecodePoint(mBytes);
 
             // Combines the request response sent in plain-text during commissioning.
             // This prevents manipulation of the plain-text exchange
@@ -137,31 +137,31 @@ namespace Zenvatix.Matter.Core.Cryptography
             byte[] ta = new byte[16];
 
             // This loads the same named curve as _curve.
-            X9ECParameters secp256k1 = ECNamedCurveTable.GetByName("secp256r1");
-            ECPoint pB1 = secp256k1.Curve.DecodePoint(pB);
-            byte[] nBytesForXu =
+            X9ECParameters secp256r1 = ECNamedCurveTable.GetByName("secp256r1");
+            ECPoint pBPoint = secp256r1.Curve.DecodePoint(pB);
+            byte[] nBytes =
             [
                 0x03, 0xd8, 0xbb, 0xd6, 0xc6, 0x39, 0xc6, 0x29, 0x37, 0xb0, 0x4d, 0x99, 0x7f, 0x38, 0xc3, 0x77,
                 0x07, 0x19, 0xc6, 0x29, 0xd7, 0x01, 0x4d, 0x49, 0xa2, 0x4b, 0x4f, 0x98, 0xba, 0xa1, 0x29, 0x2b,
                 0x49
             ];
 
-            // Generate ECPoint XU
-            ECPoint XU = secp256k1.Curve.DecodePoint(nBytesForXu);
+            // Generate ECPoint N
+            ECPoint n = secp256r1.Curve.DecodePoint(nBytes);
 
             // Account for w0
-            ECPoint foo = pB1.Add((XU.Multiply(_w0).Negate()));
+            ECPoint unblindedPB = pBPoint.Add((n.Multiply(_w0).Negate()));
 
-            // Z and V are both taken from pB minus w0·XU. PakeValuesInitiator must run first on
+            // Z and V are both taken from pB minus w0·N. PakeValuesInitiator must run first on
             // this instance, because it sets _x, _w0 and _w1.
-            ECPoint z = CalculateZ(foo, secp256k1);
-            ECPoint v = CalculateV(foo, secp256k1);
+            ECPoint z = CalculateZ(unblindedPB, secp256r1);
+            ECPoint v = CalculateV(unblindedPB, secp256r1);
 
             // Lengths need to be in blocks of 8 bytes
             byte[] hashLength = BitConverter.GetBytes(contextHash.Length);
 
             // Each field except ta is an 8-byte length followed by its bytes. The order is context
-            // hash, ta, M, XU, pA, pB, Z, V, w0. A 32-byte hash gets the prefix 20 00 00 00 00 00
+            // hash, ta, M, N, pA, pB, Z, V, w0. A 32-byte hash gets the prefix 20 00 00 00 00 00
             // 00 00 on a little-endian host.
             byte[] tTInput =
                 PadLength(hashLength)
@@ -171,8 +171,8 @@ namespace Zenvatix.Matter.Core.Cryptography
                 PadLength(BitConverter.GetBytes(_m.GetEncodedLength(false)))
                 .Concat(_m.GetEncoded())
                 ).Concat(
-                PadLength(BitConverter.GetBytes(XU.GetEncodedLength(false)))
-                .Concat(XU.GetEncoded())
+                PadLength(BitConverter.GetBytes(n.GetEncodedLength(false)))
+                .Concat(n.GetEncoded())
                 ).Concat(
                 PadLength(BitConverter.GetBytes(pA.Length))
                 .Concat(pA)
@@ -210,7 +210,7 @@ namespace Zenvatix.Matter.Core.Cryptography
         /// <param name="pA"></param>
         /// <param name="pB"></param>
         /// <returns></returns>
-        internal (byte[] KAE, byte[] cA, byte[] cB) ComputeSecretAndVerifiers(byte[] tT, byte[] pA, byte[] pB)
+        internal (byte[] Ke, byte[] cA, byte[] cB) ComputeSecretAndVerifiers(byte[] tT, byte[] pA, byte[] pB)
         {
             // Create 'transcript hash' (hash of everything said so far)
             byte[] hash;
@@ -224,23 +224,23 @@ namespace Zenvatix.Matter.Core.Cryptography
             Console.WriteLine();
 
             // Split the hash of TT: first half derives the confirmation keys, second half is the shared secret
-            byte[] KE = hash.AsSpan(0, 16).ToArray();
-            byte[] KAE = hash.AsSpan(16, 16).ToArray();
-            byte[] info = Array.Empty<byte>();
-            byte[] infoInput = System.Text.Encoding.ASCII.GetBytes("ConfirmationKeys");
+            byte[] Ka = hash.AsSpan(0, 16).ToArray();
+            byte[] Ke = hash.AsSpan(16, 16).ToArray();
+            byte[] salt = Array.Empty<byte>();
+            byte[] info = System.Text.Encoding.ASCII.GetBytes("ConfirmationKeys");
 
-            // Run KAE and KE through the Hash-Based Key-Derivation Function
+            // Run Ka through the Hash-Based Key-Derivation Function
             // cA and cB establish that both parties know the pin without revealing it
             HkdfBytesGenerator hkdf = new HkdfBytesGenerator(new Sha256Digest());
-            // KE is the input key material. The empty array takes the salt position and
+            // Ka is the input key material. The empty array takes the salt position and
             // "ConfirmationKeys" the info position. 32 bytes are drawn from the output.
-            hkdf.Init(new HkdfParameters(KE, info, infoInput));
-            byte[] hfkInput = new byte[32];
-            hkdf.GenerateBytes(hfkInput, 0, 32);
+            hkdf.Init(new HkdfParameters(Ka, salt, info));
+            byte[] confirmationKeys = new byte[32];
+            hkdf.GenerateBytes(confirmationKeys, 0, 32);
 
             // First half 'I2RConfirmKey', second half 'R2IConfirmKey'
-            byte[] cAKey = hfkInput.AsSpan(0, 16).ToArray();
-            byte[] cBKey = hfkInput.AsSpan(16, 16).ToArray();
+            byte[] cAKey = confirmationKeys.AsSpan(0, 16).ToArray();
+            byte[] cBKey = confirmationKeys.AsSpan(16, 16).ToArray();
 
             // Runs pA and pB through a keyed hashing algorithm (SHA256)
             // MAC is a tag attatched to the data that can be verified after reaching
@@ -261,7 +261,7 @@ namespace Zenvatix.Matter.Core.Cryptography
 
             Console.WriteLine(BitConverter.ToString(cB, 0));
 
-            return (KAE, cA, cB);
+            return (Ke, cA, cB);
         }
 
         // Calculate shared key Z from w0, pB and private X
@@ -279,7 +279,7 @@ namespace Zenvatix.Matter.Core.Cryptography
         /// <returns></returns>
         private ECPoint CalculateV(ECPoint y, X9ECParameters curve)
         {
-            // V = w1·(pB − w0·XU). It is returned without normalising.
+            // V = w1·(pB − w0·N). It is returned without normalising.
             return y.Multiply(_w1);
         }
 
