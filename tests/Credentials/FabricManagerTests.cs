@@ -48,7 +48,7 @@ namespace Midalio.Tests.Credentials
             byte[] csr = await manager.GetCsrAsync();
             await manager.AddTrustedRootAsync();
             NodeOperationalCertificate noc = await manager.GenerateNocAsync(csr);
-            await manager.SetNetworkConfigAsync();
+            await manager.AddNocAsync();
             return noc;
         }
 

@@ -163,7 +163,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                 var csr = await operationalCredentialsManager.GetCsrAsync().ConfigureAwait(false);
                 await operationalCredentialsManager.AddTrustedRootAsync().ConfigureAwait(false);
                 var noc = await operationalCredentialsManager.GenerateNocAsync(csr).ConfigureAwait(false);
-                await operationalCredentialsManager.SetNetworkConfigAsync().ConfigureAwait(false);
+                await operationalCredentialsManager.AddNocAsync().ConfigureAwait(false);
                 return (noc, System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(CoreNodeCertificate.FabricIdBytes));
             }
             finally

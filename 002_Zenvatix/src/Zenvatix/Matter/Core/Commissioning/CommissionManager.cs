@@ -121,7 +121,7 @@ namespace Zenvatix.Matter.Core.Commissioning {
             // Install NOC
             ProgressUpdate?.Invoke(CommissioningStep.InstallNOC, null);
             var operationalCertificate = await operationalCredentialsManager.GenerateNocAsync(csr);
-            await operationalCredentialsManager.SetNetworkConfigAsync();
+            await operationalCredentialsManager.AddNocAsync();
             operationalCredentialsManager.Dispose();
 
             // Phase 2: CASE Session Establishment

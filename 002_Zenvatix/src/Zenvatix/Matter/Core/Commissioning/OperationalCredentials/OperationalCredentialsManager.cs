@@ -62,7 +62,7 @@ public class OperationalCredentialsManager : IDisposable
     /// AddNOC: gives the device its NOC, the fabric's IPK and this tool as its administrator, which
     /// makes it a node of the operational network. Throws unless the NOCResponse status is OK.
     /// </summary>
-    public async Task SetNetworkConfigAsync()
+    public async Task AddNocAsync()
     {
         var response = await InvokeAsync(
             OperationalCredentialsClusterCommand.AddNoc,
