@@ -62,8 +62,8 @@ namespace Zenvatix.Matter.Core.Commissioning
             try
             {
                 // Step 1: BLE PASE Handshake
-                BleSessionResult bleContext = await ProcessBleSessionAsync(session, peripheral, passcode).ConfigureAwait(false);
-                commissioningManager = bleContext.GetGeneralManager();
+                BleSessionResult bleSession = await ProcessBleSessionAsync(session, peripheral, passcode).ConfigureAwait(false);
+                commissioningManager = bleSession.GetGeneralManager();
 
             // Step 1.5: Find the right endpoint
             NetworkCommissioningManager networkCommissioningManager = new NetworkCommissioningManager(session.PaseResult, session.ExchangeManager, session.Connection);
@@ -229,7 +229,7 @@ namespace Zenvatix.Matter.Core.Commissioning
 
         private async Task<DeviceCertificates> ReadAttestationCertificatesAsync()
         {
-            DeviceCertificates deviceCertificates = new DeviceCertificates(paseResult, exchangeManager, transportConnection, devicePort);
+            DeviceCertificates deviceCertificates = new DeviceCertificates(paseResult, exchangeManager, transportConnection, responderSessionId);
             await deviceCertificates.GetDeviceCertificates();
             return deviceCertificates;
         }

@@ -82,7 +82,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             this.RaiseProgress(CommissioningStep.DeviceInformation, "");
             context.GeneralInformation = await this.ReadGeneralInfoAsync(context).ConfigureAwait(false);
 
-            sessionResult.SetNodeId(context.GeneralInformation.CommissionedFabrics);
+            sessionResult.SetFabricCountBefore(context.GeneralInformation.CommissionedFabrics);
 
             this.RaiseProgress(CommissioningStep.DeviceInformation, "Device information received");
 
@@ -110,14 +110,14 @@ namespace Zenvatix.Matter.Core.Commissioning
             context.FabricId = operationalCredentials.FabricId;
 
             // 7. Fabric count after adding the NOC
-            sessionResult.SetFabricIndex(await this.OpenEnhancedCommissioningWindowCommand(context).ConfigureAwait(false));
+            sessionResult.SetFabricCountAfter(await this.ReadCommissionedFabricsAsync(context).ConfigureAwait(false));
 
             // Verify fabric count increased
-            if (sessionResult.GetFabricIndex() <= sessionResult.GetNodeId())
+            if (sessionResult.GetFabricCountAfter() <= sessionResult.GetFabricCountBefore())
             {
                 throw new Exception(string.Format(
                     "Failed to add a commissioned fabric to the device ({0})",
-                    sessionResult.GetFabricIndex()));
+                    sessionResult.GetFabricCountAfter()));
             }
 
             return sessionResult;

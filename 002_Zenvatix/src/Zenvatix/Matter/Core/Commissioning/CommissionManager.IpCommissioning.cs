@@ -57,7 +57,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                     throw new Exception("PASE pairing unexpectedly ended.");
 
                 // Store Responder Session Id
-                devicePort = paseResult.ResponderSessionId;
+                responderSessionId = paseResult.ResponderSessionId;
 
                 // Retrieving Device Information
                 RaiseProgress(CommissioningStep.DeviceInformation);
@@ -218,7 +218,7 @@ namespace Zenvatix.Matter.Core.Commissioning
         /// </summary>
         private async Task<EndpointInfo> ReadEndpointInfoAsync(int endpointId, CaseResult caseResult, ExchangeManager exchanges, IConnection connection)
         {
-            var servers = await SendStandardReadRequestAsync(caseResult, exchanges, connection, endpointId);
+            var servers = await ReadServerListAsync(caseResult, exchanges, connection, endpointId);
             if (servers == null)
                 return null;
 

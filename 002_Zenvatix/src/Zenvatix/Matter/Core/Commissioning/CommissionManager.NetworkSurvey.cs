@@ -30,12 +30,12 @@ namespace Zenvatix.Matter.Core.Commissioning
 
         // READ STANDARD MESSAGE FOR DEVICE INFO
 
-        private async Task<ATlvContainer> SendStandardReadRequestAsync(CaseResult caseResult, ExchangeManager exchangeManager,
-                                            IConnection connection, int sessionId)
+        private async Task<ATlvContainer> ReadServerListAsync(CaseResult caseResult, ExchangeManager exchangeManager,
+                                            IConnection connection, int endpointId)
         {
 
-            var pongMessage = await MessageSender.SendStandardReadRequestAsync(caseResult, exchangeManager, connection, sessionId, Cluster.Descriptor, 1, true);
-            if (!(pongMessage.Data is ATlvContainer root))
+            var report = await MessageSender.SendStandardReadRequestAsync(caseResult, exchangeManager, connection, endpointId, Cluster.Descriptor, 1, true);
+            if (!(report.Data is ATlvContainer root))
                 return null;
 
             if (root.Children.Count == 0)
@@ -43,15 +43,15 @@ namespace Zenvatix.Matter.Core.Commissioning
                 Logger.Warning(StringDecoder.Decode(""),
                     StringDecoder.Decode(""),
                     StringDecoder.Decode(""),
-                    sessionId,
-                    pongMessage.DeserialisedMessageFrame?.Payload.PrintPayloadInfo());
+                    endpointId,
+                    report.DeserialisedMessageFrame?.Payload.PrintPayloadInfo());
             }
 
 
             return root;
         }
 
-        public async Task<uint> OpenEnhancedCommissioningWindowCommand(CommissioningContext context)
+        public async Task<uint> ReadCommissionedFabricsAsync(CommissioningContext context)
 
         {
             var reportDataMessage = await MessageSender.SendStandardReadRequestAsync(context.PaseResult,
@@ -97,8 +97,8 @@ namespace Zenvatix.Matter.Core.Commissioning
         private sealed class BleSessionResult
         {
             private GeneralCommissioningManager GeneralManager;
-            private uint NodeId;
-            private uint FabricIndex;
+            private uint FabricCountBefore;
+            private uint FabricCountAfter;
 
             public GeneralCommissioningManager GetGeneralManager()
             {
@@ -110,24 +110,24 @@ namespace Zenvatix.Matter.Core.Commissioning
                 GeneralManager = generalManager;
             }
 
-            public uint GetNodeId()
+            public uint GetFabricCountBefore()
             {
-                return NodeId;
+                return FabricCountBefore;
             }
 
-            public void SetNodeId(uint nodeId)
+            public void SetFabricCountBefore(uint fabricCountBefore)
             {
-                NodeId = nodeId;
+                FabricCountBefore = fabricCountBefore;
             }
 
-            public uint GetFabricIndex()
+            public uint GetFabricCountAfter()
             {
-                return FabricIndex;
+                return FabricCountAfter;
             }
 
-            public void SetFabricIndex(uint fabricIndex)
+            public void SetFabricCountAfter(uint fabricCountAfter)
             {
-                FabricIndex = fabricIndex;
+                FabricCountAfter = fabricCountAfter;
             }
         }
 

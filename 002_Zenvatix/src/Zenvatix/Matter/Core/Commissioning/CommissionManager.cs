@@ -45,7 +45,7 @@ namespace Zenvatix.Matter.Core.Commissioning {
 
         readonly ExchangeManager exchangeManager;
         IConnection transportConnection;
-        ushort devicePort;
+        ushort responderSessionId;
         PaseResult paseResult;
         CaseResult caseResult;
 
