@@ -92,9 +92,9 @@ namespace Zenvatix.Matter.Core.Commissioning
                 if (currentIds.Contains(endpoint.EndpointId))
                     continue;
                 ushort id = (ushort)endpoint.EndpointId;
-                if (!missingSince.TryGetValue(id, out System.DateTime because))
-                    missingSince[id] = because = now;
-                if (now - because >= grace)
+                if (!missingSince.TryGetValue(id, out System.DateTime missingAt))
+                    missingSince[id] = missingAt = now;
+                if (now - missingAt >= grace)
                 {
                     missingSince.Remove(id);
                     change.Removed.Add(id);

@@ -51,15 +51,15 @@ namespace Zenvatix.Matter.Core.Commissioning.GeneralCommissioning
 		}
 		public async Task<RegulatoryLocationType> ReadLocationCapabilityAsync()
 		{
-			ReportDataMessage reportDataAsync = await MessageSender.SendStandardReadRequestAsync(_sessionResult, _exchangeManager, _connection, 0, Cluster.GeneralCommissioning, 3u, false).ConfigureAwait(continueOnCapturedContext: false);
-			return (RegulatoryLocationType)(byte)TlvConverter.ConvertToUint(reportDataAsync.Data);
+			ReportDataMessage report = await MessageSender.SendStandardReadRequestAsync(_sessionResult, _exchangeManager, _connection, 0, Cluster.GeneralCommissioning, 3u, false).ConfigureAwait(continueOnCapturedContext: false);
+			return (RegulatoryLocationType)(byte)TlvConverter.ConvertToUint(report.Data);
 		}
 		public async Task<RegulatoryLocationType> SetRegulatoryConfigAsync(string countryCode, ulong breadcrumb)
 		{
-			RegulatoryLocationType regulatoryLocationType = await ReadLocationCapabilityAsync().ConfigureAwait(continueOnCapturedContext: false);
-			RegulatoryLocationType regulatoryLocationType2 = ((regulatoryLocationType != RegulatoryLocationType.IndoorOutdoor) ? regulatoryLocationType : RegulatoryLocationType.Indoor);
-			await SetRegulatoryConfigAsync(regulatoryLocationType2, countryCode, breadcrumb).ConfigureAwait(continueOnCapturedContext: false);
-			return regulatoryLocationType2;
+			RegulatoryLocationType capability = await ReadLocationCapabilityAsync().ConfigureAwait(continueOnCapturedContext: false);
+			RegulatoryLocationType location = ((capability != RegulatoryLocationType.IndoorOutdoor) ? capability : RegulatoryLocationType.Indoor);
+			await SetRegulatoryConfigAsync(location, countryCode, breadcrumb).ConfigureAwait(continueOnCapturedContext: false);
+			return location;
 		}
 		public async Task SetRegulatoryConfigAsync(RegulatoryLocationType location, string countryCode, ulong breadcrumb)
 		{
@@ -83,20 +83,20 @@ namespace Zenvatix.Matter.Core.Commissioning.GeneralCommissioning
 		}
 		private static void EnsureSuccess(ATlvContainer response, string commandName)
 		{
-			uint num = TlvConverter.ConvertToUint(response.GetTlvElement(0uL));
-			if (num == 0)
+			uint errorCode = TlvConverter.ConvertToUint(response.GetTlvElement(0uL));
+			if (errorCode == 0)
 			{
 				return;
 			}
-			string text = null;
+			string debugText = null;
 			try
 			{
-				text = TlvConverter.ConvertToString(response.GetTlvElement(1uL));
+				debugText = TlvConverter.ConvertToString(response.GetTlvElement(1uL));
 			}
 			catch (Exception)
 			{
 			}
-			throw new GeneralCommissioningException((GeneralCommissioningError)(byte)num, commandName, text);
+			throw new GeneralCommissioningException((GeneralCommissioningError)(byte)errorCode, commandName, debugText);
 		}
 	}
 }

@@ -76,15 +76,15 @@ namespace Zenvatix.Matter.Core.Utilities.Cryptography
         internal static byte[] EncryptData(byte[] key, byte[] data, byte[] nonce, byte[] additional)
         {
             // Use AES encryption with CCM blockcipher which achieves authenticated encryption
-            var AES = new CcmBlockCipher(new AesEngine());
+            var cipher = new CcmBlockCipher(new AesEngine());
             // The 128-bit tag adds 16 bytes to the output.
             var param = new AeadParameters(new KeyParameter(key), TAG_LENGTH_BITS, nonce, additional);
-            AES.Init(forEncryption: true, param);
+            cipher.Init(forEncryption: true, param);
 
             // The output is the data length plus 16 tag bytes. A 10-byte payload gives 26 bytes.
-            var cipherData = new byte[AES.GetOutputSize(data.Length)];
-            int len = AES.ProcessBytes(data, 0, data.Length, cipherData, 0);
-            AES.DoFinal(cipherData, len);
+            var cipherData = new byte[cipher.GetOutputSize(data.Length)];
+            int len = cipher.ProcessBytes(data, 0, data.Length, cipherData, 0);
+            cipher.DoFinal(cipherData, len);
 
             return cipherData;
         }
