@@ -41,16 +41,16 @@ namespace Zenvatix.Matter.Core.Commissioning.Identity
   /// <summary>
   /// Implements Matter 1.3 CompressedFabricIdentifier KDF:
   /// CompressedFabricIdentifier = HKDF-SHA256(ikm = rootPublicKey(x||y),
-  ///                                          salt = fabricId(8-byte LE),
+  ///                                          salt = fabricId(8-byte BE),
   ///                                          info = "CompressedFabric",
   ///                                          length = 8)
   /// </summary>
-  internal static byte[] DeriveHkdfBytes(byte[] rootPublicKeyXY, byte[] fabricIdLittleEndian)
+  internal static byte[] DeriveHkdfBytes(byte[] rootPublicKeyXY, byte[] fabricIdBigEndian)
   {
     byte[] info = Encoding.ASCII.GetBytes("CompressedFabric");
 
     var gen = new HkdfBytesGenerator(new Sha256Digest());
-    gen.Init(new HkdfParameters(rootPublicKeyXY, fabricIdLittleEndian, info));
+    gen.Init(new HkdfParameters(rootPublicKeyXY, fabricIdBigEndian, info));
 
     var outbuf = new byte[8];
     gen.GenerateBytes(outbuf, 0, 8);
