@@ -208,7 +208,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                         return new OperationalNode
                         {
                             IpAddress = address,
-                            Port = 5540,
+                            Port = Constants.MATTER_PORT,
                             InstanceName = OperationalIdentity.ExpectedInstanceName(context.Noc.NodeId)
                         };
                     }
