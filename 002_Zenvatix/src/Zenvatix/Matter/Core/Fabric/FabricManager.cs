@@ -811,16 +811,16 @@ namespace Zenvatix.Matter.Core.Fabric
         /// </summary>
         /// <param name="cert">The X509 Certificate we want to store.</param>
         /// <param name="keyPair">The certificates key pair we want to store.</param>
-        /// <param name="Path">The file path we will store the certificate and key pair in.</param>
+        /// <param name="path">The file path we will store the certificate and key pair in.</param>
         /// <returns>Void</returns>
-        static void StoreCertWithKey(X509Certificate cert, AsymmetricCipherKeyPair keyPair, string Path)
+        static void StoreCertWithKey(X509Certificate cert, AsymmetricCipherKeyPair keyPair, string path)
         {
 
             // Ensure directory exists
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
 
             // Store certificate and key in PEM format
-            using (var writer = new StreamWriter(Path))
+            using (var writer = new StreamWriter(path))
             {
                 var pemWriter = new PemWriter(writer);
 
