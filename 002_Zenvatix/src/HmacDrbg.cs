@@ -22,18 +22,18 @@ internal sealed class HmacDrbg
         if (providedData == null)
             providedData = Array.Empty<byte>();
 
-        HMACSHA256 h = new HMACSHA256(key);
+        HMACSHA256 hmac = new HMACSHA256(key);
         byte[] data = value.Concat(new byte[] { 0x00 }).Concat(providedData).ToArray();
-        key = h.ComputeHash(data);
-        h = new HMACSHA256(key);
-        this.value = h.ComputeHash(this.value);
+        key = hmac.ComputeHash(data);
+        hmac = new HMACSHA256(key);
+        this.value = hmac.ComputeHash(this.value);
 
         if (providedData != null && providedData.Length > 0)
         {
             data = value.Concat(new byte[] { 0x01 }).Concat(providedData).ToArray();
-            key = h.ComputeHash(data);
-            h = new HMACSHA256(key);
-            this.value = h.ComputeHash(this.value);
+            key = hmac.ComputeHash(data);
+            hmac = new HMACSHA256(key);
+            this.value = hmac.ComputeHash(this.value);
         }
     }
 
@@ -42,12 +42,12 @@ internal sealed class HmacDrbg
         if (additionalInput != null && additionalInput.Length > 0)
             this.Update(additionalInput);
 
-        HMACSHA256 h = new HMACSHA256(key);
+        HMACSHA256 hmac = new HMACSHA256(key);
         byte[] result = new byte[count];
         int offset = 0;
         while (offset < count)
         {
-            this.value = h.ComputeHash(this.value);
+            this.value = hmac.ComputeHash(this.value);
             int length = Math.Min(this.value.Length, count - offset);
             Array.Copy(this.value, 0, result, offset, length);
             offset += length;
