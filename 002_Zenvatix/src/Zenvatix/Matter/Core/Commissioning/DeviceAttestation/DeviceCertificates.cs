@@ -116,9 +116,9 @@ namespace Zenvatix.Matter.Core.Commissioning.DeviceAttestation
                 rng.GetBytes(randomBytes);
             }
 
-            var attestationNonce = new Utilities.Drbg(randomBytes);
+            var drbg = new Utilities.Drbg(randomBytes);
 
-            var nonce = attestationNonce.Generate(32, null);
+            var nonce = drbg.Generate(32, null);
 
             var attestationRequestParams = new TlvStructure(new TlvTag(TagControl.ContextSpecific, 1))
             {
