@@ -98,11 +98,11 @@ namespace midaLio
             using (var sha = global::System.Security.Cryptography.SHA256.Create())
             {
                 hash = sha.ComputeHash(
-                    credentials.GetSessionKey()
+                    credentials.GetTlvBytes()
                     .Concat(handshake.GetPayloadBytes())
                     .ToArray());
             }
-            var salt = credentials.GetMacKey().Concat(hash).ToArray();
+            var salt = credentials.GetOperationalIpk().Concat(hash).ToArray();
             var generator = new global::Org.BouncyCastle.Crypto.Generators.HkdfBytesGenerator(
                 new global::Org.BouncyCastle.Crypto.Digests.Sha256Digest());
             generator.Init(new global::Org.BouncyCastle.Crypto.Parameters.HkdfParameters(handshake.GetSharedSecret(), salt, info));
@@ -115,8 +115,7 @@ namespace midaLio
         {
             var additionalData = global::System.Array.Empty<byte>();
             var nonce = global::System.Text.Encoding.ASCII.GetBytes(StringDecoder.Decode(""));
-            var encrypted = Zenvatix.Matter.Core.Utilities.Cryptography.Encryption.EncryptData(key, data, nonce, additionalData);
-            return encrypted;
+            return Zenvatix.Matter.Core.Utilities.Cryptography.Encryption.EncryptData(key, data, nonce, additionalData);
         }
 
         internal byte[] ToTlvBytes()

@@ -82,7 +82,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             this.RaiseProgress(CommissioningStep.DeviceInformation, "");
             context.GeneralInformation = await this.ReadGeneralInfoAsync(context).ConfigureAwait(false);
 
-            sessionResult.SetNodeId(context.GeneralInformation.CommissionedFabrics);
+            sessionResult.SetFabricCountBefore(context.GeneralInformation.CommissionedFabrics);
 
             this.RaiseProgress(CommissioningStep.DeviceInformation, "Device information received");
 
@@ -110,14 +110,14 @@ namespace Zenvatix.Matter.Core.Commissioning
             context.FabricId = operationalCredentials.FabricId;
 
             // 7. Fabric count after adding the NOC
-            sessionResult.SetFabricIndex(await this.OpenEnhancedCommissioningWindowCommand(context).ConfigureAwait(false));
+            sessionResult.SetFabricCountAfter(await this.ReadCommissionedFabricsAsync(context).ConfigureAwait(false));
 
             // Verify fabric count increased
-            if (sessionResult.GetFabricIndex() <= sessionResult.GetNodeId())
+            if (sessionResult.GetFabricCountAfter() <= sessionResult.GetFabricCountBefore())
             {
                 throw new Exception(string.Format(
                     "Failed to add a commissioned fabric to the device ({0})",
-                    sessionResult.GetFabricIndex()));
+                    sessionResult.GetFabricCountAfter()));
             }
 
             return sessionResult;
@@ -163,7 +163,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                 var csr = await operationalCredentialsManager.GetCsrAsync().ConfigureAwait(false);
                 await operationalCredentialsManager.AddTrustedRootAsync().ConfigureAwait(false);
                 var noc = await operationalCredentialsManager.GenerateNocAsync(csr).ConfigureAwait(false);
-                await operationalCredentialsManager.SetNetworkConfigAsync().ConfigureAwait(false);
+                await operationalCredentialsManager.AddNocAsync().ConfigureAwait(false);
                 return (noc, System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(CoreNodeCertificate.FabricIdBytes));
             }
             finally
@@ -178,7 +178,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             {
                 return await AsyncRetry.RetryAsync<List<EndpointInfo>>(async () =>
                 {
-                    var deviceServerClustersMessageSender = await MessageSender.SendStandardReadRequestAsync(
+                    var serverListReport = await MessageSender.SendStandardReadRequestAsync(
                         context.CaseResult,
                         context.ExchangeManager,
                         context.Connection,
@@ -187,19 +187,18 @@ namespace Zenvatix.Matter.Core.Commissioning
                         (uint)DescriptorAttributes.ServerList,
                         commissioned: true).ConfigureAwait(false);
 
-                    var tlvElements = ((Utilities.MessageFrames.ReportDataMessage)deviceServerClustersMessageSender).Data;
+                    var tlvElements = serverListReport.Data;
 
                     // Decode the TLV array of cluster IDs
                     var tlvArray = (Utilities.Serialisation.Tlv.ATlvContainer)tlvElements;
                     var clusters = tlvArray.Children
-                                     .Select(element => (Cluster)(int)Utilities.Serialisation.Tlv.TlvConverter.ConvertToUint(element))
+                                     .Select(element => (Cluster)Utilities.Serialisation.Tlv.TlvConverter.ConvertToUint(element))
                                      .ToList();
 
                     var deviceServerSideClusterIDsString = clusters
-                        .Select(cluster => string.Format("{0:X4}", (uint)(int)cluster)).ToList();
+                        .Select(cluster => string.Format("{0:X4}", (uint)cluster)).ToList();
 
-                    var endpoints = await CollectEndpointsAsync(context.GeneralInformation, context.CaseResult, context.ExchangeManager, context.Connection).ConfigureAwait(false);
-                    return endpoints;
+                    return await CollectEndpointsAsync(context.GeneralInformation, context.CaseResult, context.ExchangeManager, context.Connection).ConfigureAwait(false);
                 }, "GetSupportDeviceEndpoints", 2, 500).ConfigureAwait(false);
             }
             catch (Exception ex)

@@ -35,8 +35,7 @@ namespace midaLio
 			{
 				throw new CaseEstablishmentException(StringDecoder.Decode(""));
 			}
-			CaseResult caseResult = await this.CompleteHandshakeAsync(messageFrame);
-			return caseResult;
+			return await this.CompleteHandshakeAsync(messageFrame);
 		}
 
 		internal Task<CaseResult> BeginSession(Exchange exchange, SessionCredentials credentials, MessageFrame frame, ulong peerNodeId)
@@ -75,8 +74,7 @@ namespace midaLio
 				throw new ArgumentNullException(StringDecoder.Decode(""));
 			}
 			string text = OperationalIdentity.NodeMdnsIdentifier(this.credentials.GetFabricIdentifier(), this.peerNodeId);
-			CaseResult caseResult = new CaseResult(handshake.GetSharedSecret(), handshake.GetAttestationKey(), text, handshake.GetSessionId(), encryptionKeys, this.peerNodeId);
-			return caseResult;
+			return new CaseResult(handshake.GetSharedSecret(), handshake.GetResumptionId(), text, handshake.GetSessionId(), encryptionKeys, this.peerNodeId);
 		}
 
 		private static void ValidateStatusReport(MessageFrame frame)
@@ -127,7 +125,7 @@ namespace midaLio
 			byte[] payloadBytes = payloadHeader.ToBytes();
 			uint nextMessageCounter = this.exchange.GetNextMessageCounter();
 			PacketHeader packetHeader = new PacketHeader(MessageFlags.S, 0, nextMessageCounter, 0UL, this.sourceNodeId, null, null);
-			return packetHeader.ToBytes().Concat(payloadBytes).Concat(this.credentials.GetSessionKey()).ToArray<byte>();
+			return packetHeader.ToBytes().Concat(payloadBytes).Concat(this.credentials.GetTlvBytes()).ToArray<byte>();
 		}
 
 		private async Task<MessageFrame> SendSigma3Async(byte[] messageCounter)
@@ -173,9 +171,9 @@ namespace midaLio
 			byte[] result;
 			using (SHA256 sha = SHA256.Create())
 			{
-				result = sha.ComputeHash(this.credentials.GetSessionKey().Concat(this.handshake.GetPayloadBytes()).Concat(this.certificate.ToTlvBytes()).ToArray<byte>());
+				result = sha.ComputeHash(this.credentials.GetTlvBytes().Concat(this.handshake.GetPayloadBytes()).Concat(this.certificate.ToTlvBytes()).ToArray<byte>());
 			}
-			byte[] salt = this.credentials.GetMacKey().Concat(result).ToArray<byte>();
+			byte[] salt = this.credentials.GetOperationalIpk().Concat(result).ToArray<byte>();
 			byte[] array = this.handshake.GetSharedSecret();
 			string text = StringDecoder.Decode("");
 			return KeyDerivation.DeriveKeys(array, salt, text);

@@ -62,8 +62,8 @@ namespace Zenvatix.Matter.Core.Commissioning
             try
             {
                 // Step 1: BLE PASE Handshake
-                BleSessionResult bleContext = await ProcessBleSessionAsync(session, peripheral, passcode).ConfigureAwait(false);
-                commissioningManager = bleContext.GetGeneralManager();
+                BleSessionResult bleSession = await ProcessBleSessionAsync(session, peripheral, passcode).ConfigureAwait(false);
+                commissioningManager = bleSession.GetGeneralManager();
 
             // Step 1.5: Find the right endpoint
             NetworkCommissioningManager networkCommissioningManager = new NetworkCommissioningManager(session.PaseResult, session.ExchangeManager, session.Connection);
@@ -154,8 +154,7 @@ namespace Zenvatix.Matter.Core.Commissioning
             Logger.Info(Strings.CommissionManager, Strings.CommissioningComplete, string.Format(Strings.CommissioningCompleteLog, session.Noc.NodeId, networkCredentials.Description, operationalNode.IpAddress, endpoints.Count));
 
             // Return the commissioned device
-            CommissionedDevice commissionedDevice = new CommissionedDevice(session.GeneralInformation, session.Certificates, session.Attestation, session.CaseResult, operationalNode.IpAddress, endpoints);
-            return commissionedDevice;
+            return new CommissionedDevice(session.GeneralInformation, session.Certificates, session.Attestation, session.CaseResult, operationalNode.IpAddress, endpoints);
         }
             catch (Exception e)
             {
@@ -209,7 +208,7 @@ namespace Zenvatix.Matter.Core.Commissioning
                         return new OperationalNode
                         {
                             IpAddress = address,
-                            Port = 5540,
+                            Port = Constants.MATTER_PORT,
                             InstanceName = OperationalIdentity.ExpectedInstanceName(context.Noc.NodeId)
                         };
                     }
@@ -230,7 +229,7 @@ namespace Zenvatix.Matter.Core.Commissioning
 
         private async Task<DeviceCertificates> ReadAttestationCertificatesAsync()
         {
-            DeviceCertificates deviceCertificates = new DeviceCertificates(paseResult, exchangeManager, transportConnection, devicePort);
+            DeviceCertificates deviceCertificates = new DeviceCertificates(paseResult, exchangeManager, transportConnection, responderSessionId);
             await deviceCertificates.GetDeviceCertificates();
             return deviceCertificates;
         }
