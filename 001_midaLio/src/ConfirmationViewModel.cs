@@ -1,7 +1,7 @@
 using midaLio;
 using Core = Zenvatix.Matter.Core.Commissioning;
 
-public sealed class ConfirmationViewModel : NotifyPropertyChangedBase {
+public sealed class ConfirmationViewModel : ObservableBase {
   private Core.CommissionedDevice device;
 
   public ConfirmationViewModel() {}

@@ -2,7 +2,7 @@ using midaLio;
 using System.ComponentModel;
 using Core = Zenvatix.Matter.Core.Commissioning;
 
-public sealed class DeviceViewModel : NotifyPropertyChangedBase, IDisposable {
+public sealed class DeviceViewModel : ObservableBase, IDisposable {
   private readonly Zenvatix.Matter.Core.Discovery.Models.DiscoveredDevice discoveredDevice;
   private readonly DeviceViewModel2 commissionedDevice;
   private bool isBeingCommissioned;

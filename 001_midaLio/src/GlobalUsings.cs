@@ -1,9 +1,4 @@
 // Names that the files use for classes that stand under another name.
-global using DelegateCommand = midaLio.RelayCommand;
-global using RelayCommand2 = midaLio.RelayCommand;
-global using NotifyPropertyChangedBase = midaLio.ObservableBase;
-global using ViewModelBase = midaLio.ObservableBase;
-global using SiteMode = midaLio.AppMode;
 global using FieldScratch = midaLio.IntBlock;
 // The Matter page's names for classes that stand under other names.
 global using CommissionStatusHandler = midaLio.CommissionedDeviceHandler;

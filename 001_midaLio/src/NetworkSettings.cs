@@ -1,5 +1,5 @@
 using midaLio;
-public sealed class NetworkSettings : NotifyPropertyChangedBase {
+public sealed class NetworkSettings : ObservableBase {
   private string newMacAddr;
 
   public NetworkSettings() {}

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 using Zenvatix.Matter.Shared;
 using midaLio;
 
-public sealed class PairingViewModel : NotifyPropertyChangedBase, IDisposable {
+public sealed class PairingViewModel : ObservableBase, IDisposable {
   private readonly V0 pairingSession;
   private readonly DispatcherTimer statusTimer;
   private string status;
@@ -21,8 +21,8 @@ public sealed class PairingViewModel : NotifyPropertyChangedBase, IDisposable {
     this.url = url;
     this.pairingCode = QrCodeImage.CreateQrCode(url);
     this.status = StringDecoder.Decode("/YJ9LhOnp6DMjGZ6A6a18oqTfDUUrCIADA==");
-    this.copyUrlCommand = new DelegateCommand(new Action<object>(CopyUrl), null);
-    this.copyFirewallCommandCommand = new DelegateCommand(new Action<object>(CopyFirewallCommand), null);
+    this.copyUrlCommand = new RelayCommand(new Action<object>(CopyUrl), null);
+    this.copyFirewallCommandCommand = new RelayCommand(new Action<object>(CopyFirewallCommand), null);
     this.pairingSession.f(new EventHandler(OnSessionActivity));
     this.statusTimer = new DispatcherTimer() {
       Interval = TimeSpan.FromSeconds(20.0)

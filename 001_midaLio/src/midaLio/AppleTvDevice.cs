@@ -8,7 +8,7 @@ using Zenvatix.Protocol.CompanionLink;
 
 namespace midaLio
 {
-    public sealed partial class AppleTvDevice : NotifyPropertyChangedBase
+    public sealed partial class AppleTvDevice : ObservableBase
     {
         private static readonly Serilog.ILogger Logger = Serilog.Log.ForContext(StringDecoder.Decode("+YZ3LhOmrg=="), StringDecoder.Decode(""), false);
 

@@ -4,7 +4,7 @@ using System.Data.Common;
 
 namespace midaLio
 {
-    public sealed class CommissionedDeviceViewModel : NotifyPropertyChangedBase
+    public sealed class CommissionedDeviceViewModel : ObservableBase
     {
         private readonly Zenvatix.Matter.Core.Commissioning.CommissionedDevice _device;
         private readonly System.Collections.ObjectModel.ObservableCollection<EndpointViewModel> _endpointClusters = new System.Collections.ObjectModel.ObservableCollection<EndpointViewModel>();

@@ -4,7 +4,7 @@ namespace midaLio
     /// What the SFTP connection prompt asks for: the processor's address and port, and the user name
     /// and password to log in with. Message and Command are the prompt's text and its button.
     /// </summary>
-    public sealed class ConnectionPromptModel : NotifyPropertyChangedBase
+    public sealed class ConnectionPromptModel : ObservableBase
     {
         private string addr;
         private ushort port = 22;

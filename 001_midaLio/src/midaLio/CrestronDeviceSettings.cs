@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace midaLio
 {
-    public sealed class CrestronDeviceSettings : NotifyPropertyChangedBase
+    public sealed class CrestronDeviceSettings : ObservableBase
     {
         private string _friendlyName;
         private string _crestronDeviceIdText;

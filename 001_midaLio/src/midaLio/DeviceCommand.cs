@@ -1,6 +1,6 @@
 namespace midaLio
 {
-    public sealed class DeviceCommand : NotifyPropertyChangedBase
+    public sealed class DeviceCommand : ObservableBase
     {
         private string _message;
         private string _command;

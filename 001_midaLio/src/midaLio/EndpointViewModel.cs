@@ -8,7 +8,7 @@ using Zenvatix.Matter.Core.Commissioning;
 
 namespace midaLio
 {
-    public sealed class EndpointViewModel : NotifyPropertyChangedBase
+    public sealed class EndpointViewModel : ObservableBase
     {
         private IEnumerable<ClusterItem> clusters;
         private readonly ICollectionView clustersView;

@@ -1,6 +1,6 @@
 namespace midaLio
 {
-    public sealed class LoginCommandModel : NotifyPropertyChangedBase
+    public sealed class LoginCommandModel : ObservableBase
     {
         private string username;
         private string password;

@@ -75,19 +75,19 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private ProcessorKind _procType = ProcessorKind.Custom;
     private ICollectionView? _deviceRowsView;
     private DeviceRowFilter _selectedRowFilter;
-    private RelayCommand2 _showInterfaceCommand = null!;
-    private RelayCommand2 _showProcessorCommand = null!;
-    private RelayCommand2 _showUploadCommand = null!;
-    private RelayCommand2 _showCommissioningCommand = null!;
-    private RelayCommand2 _showDeviceInformationCommand = null!;
-    private RelayCommand2 _newConfigCommand = null!;
-    private RelayCommand2 _loadConfigCommand = null!;
-    private RelayCommand2 _uploadConfigCommand = null!;
-    private RelayCommand2 _saveConfigCommand = null!;
-    private RelayCommand2 _extractConfigCommand = null!;
-    private RelayCommand2 _removeDeviceCommand = null!;
-    private RelayCommand2 _editDeviceCommand = null!;
-    private RelayCommand2 _refreshCommand = null!;
+    private RelayCommand _showInterfaceCommand = null!;
+    private RelayCommand _showProcessorCommand = null!;
+    private RelayCommand _showUploadCommand = null!;
+    private RelayCommand _showCommissioningCommand = null!;
+    private RelayCommand _showDeviceInformationCommand = null!;
+    private RelayCommand _newConfigCommand = null!;
+    private RelayCommand _loadConfigCommand = null!;
+    private RelayCommand _uploadConfigCommand = null!;
+    private RelayCommand _saveConfigCommand = null!;
+    private RelayCommand _extractConfigCommand = null!;
+    private RelayCommand _removeDeviceCommand = null!;
+    private RelayCommand _editDeviceCommand = null!;
+    private RelayCommand _refreshCommand = null!;
     private Page _currentPage;
     private int _licenceCount;
     private bool _licenceConnectionFailed;
@@ -138,18 +138,18 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         ProcessorDiscovery.AddProcessorFound(OnProcessorFound);
 
         // Create commands
-        NewConfigCommand = new RelayCommand2(OnNewConfigClicked, OnNewConfigCanClick);
-        LoadConfigCommand = new RelayCommand2(OnLoadConfig);
-        UploadConfigCommand = new RelayCommand2(OnUploadConfigClicked, OnUploadConfigCanClick);
-        SaveConfigCommand = new RelayCommand2(OnSaveConfigClicked, OnConfigCanExecute);
-        ExtractConfigCommand = new RelayCommand2(OnExtractConfigClicked, OnExtractConfigCanClick);
-        ShowInterfaceCommand = new RelayCommand2(OnShowInterfaceClicked, OnShowInterfaceCanClick);
-        ShowProcessorCommand = new RelayCommand2(OnShowProcessorClicked, OnShowWhenNotCommissioningCanClick);
-        ShowCommissioningCommand = new RelayCommand2(OnShowCommissioningClicked, OnNewConfigCanClick);
-        ShowDeviceInformationCommand = new RelayCommand2(OnShowDeviceInformationClicked, OnConfigCanExecute);
-        ShowUploadCommand = new RelayCommand2(OnShowUploadClicked, OnConfigCanExecute);
-        RemoveDeviceCommand = new RelayCommand2(OnRemoveDeviceClicked);
-        EditDeviceCommand = new RelayCommand2(OnEditDeviceClicked);
+        NewConfigCommand = new RelayCommand(OnNewConfigClicked, OnNewConfigCanClick);
+        LoadConfigCommand = new RelayCommand(OnLoadConfig);
+        UploadConfigCommand = new RelayCommand(OnUploadConfigClicked, OnUploadConfigCanClick);
+        SaveConfigCommand = new RelayCommand(OnSaveConfigClicked, OnConfigCanExecute);
+        ExtractConfigCommand = new RelayCommand(OnExtractConfigClicked, OnExtractConfigCanClick);
+        ShowInterfaceCommand = new RelayCommand(OnShowInterfaceClicked, OnShowInterfaceCanClick);
+        ShowProcessorCommand = new RelayCommand(OnShowProcessorClicked, OnShowWhenNotCommissioningCanClick);
+        ShowCommissioningCommand = new RelayCommand(OnShowCommissioningClicked, OnNewConfigCanClick);
+        ShowDeviceInformationCommand = new RelayCommand(OnShowDeviceInformationClicked, OnConfigCanExecute);
+        ShowUploadCommand = new RelayCommand(OnShowUploadClicked, OnConfigCanExecute);
+        RemoveDeviceCommand = new RelayCommand(OnRemoveDeviceClicked);
+        EditDeviceCommand = new RelayCommand(OnEditDeviceClicked);
 
         CommissionedDevices.CollectionChanged += OnCommissionedDevicesOnCollectionChanged;
 
@@ -1597,79 +1597,79 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         OnPropertyChanged(Md.Oh1D());
     }
 
-    public RelayCommand2 ShowInterfaceCommand
+    public RelayCommand ShowInterfaceCommand
     {
         get => _showInterfaceCommand;
         set => _showInterfaceCommand = value;
     }
 
-    public RelayCommand2 ShowProcessorCommand
+    public RelayCommand ShowProcessorCommand
     {
         get => _showProcessorCommand;
         set => _showProcessorCommand = value;
     }
 
-    public RelayCommand2 ShowUploadCommand
+    public RelayCommand ShowUploadCommand
     {
         get => _showUploadCommand;
         set => _showUploadCommand = value;
     }
 
-    public RelayCommand2 ShowCommissioningCommand
+    public RelayCommand ShowCommissioningCommand
     {
         get => _showCommissioningCommand;
         set => _showCommissioningCommand = value;
     }
 
-    public RelayCommand2 ShowDeviceInformationCommand
+    public RelayCommand ShowDeviceInformationCommand
     {
         get => _showDeviceInformationCommand;
         set => _showDeviceInformationCommand = value;
     }
 
-    public RelayCommand2 NewConfigCommand
+    public RelayCommand NewConfigCommand
     {
         get => _newConfigCommand;
         set => _newConfigCommand = value;
     }
 
-    public RelayCommand2 LoadConfigCommand
+    public RelayCommand LoadConfigCommand
     {
         get => _loadConfigCommand;
         set => _loadConfigCommand = value;
     }
 
-    public RelayCommand2 UploadConfigCommand
+    public RelayCommand UploadConfigCommand
     {
         get => _uploadConfigCommand;
         set => _uploadConfigCommand = value;
     }
 
-    public RelayCommand2 SaveConfigCommand
+    public RelayCommand SaveConfigCommand
     {
         get => _saveConfigCommand;
         set => _saveConfigCommand = value;
     }
 
-    public RelayCommand2 ExtractConfigCommand
+    public RelayCommand ExtractConfigCommand
     {
         get => _extractConfigCommand;
         set => _extractConfigCommand = value;
     }
 
-    public RelayCommand2 RemoveDeviceCommand
+    public RelayCommand RemoveDeviceCommand
     {
         get => _removeDeviceCommand;
         set => _removeDeviceCommand = value;
     }
 
-    public RelayCommand2 EditDeviceCommand
+    public RelayCommand EditDeviceCommand
     {
         get => _editDeviceCommand;
         set => _editDeviceCommand = value;
     }
 
-    public RelayCommand2 RefreshCommand
+    public RelayCommand RefreshCommand
     {
         get => _refreshCommand;
         set => _refreshCommand = value;

@@ -3,20 +3,20 @@ using System;
 
 namespace midaLio
 {
-    internal sealed class MainViewModel : NotifyPropertyChangedBase
+    internal sealed class MainViewModel : ObservableBase
     {
         #region COMMMANDS
 
-        public DelegateCommand CheckForUpdatesCommand
+        public RelayCommand CheckForUpdatesCommand
         {
-            get { return new DelegateCommand(_ => ShutdownHelper.R(), null); }
+            get { return new RelayCommand(_ => ShutdownHelper.R(), null); }
         }
 
-        public DelegateCommand ContactSupportCommand
+        public RelayCommand ContactSupportCommand
         {
             get
             {
-                return new DelegateCommand(_ =>
+                return new RelayCommand(_ =>
                 {
                     var psi = new System.Diagnostics.ProcessStartInfo
                     {
@@ -28,11 +28,11 @@ namespace midaLio
             }
         }
 
-        public DelegateCommand SaveLogsCommand
+        public RelayCommand SaveLogsCommand
         {
             get
             {
-                return new DelegateCommand(_ =>
+                return new RelayCommand(_ =>
                 {
                     string appName = StringDecoder.Decode("/49gOxeotOnFjTQZFaSt6dmQfTUUoK7nird7NRY=");
                     string appLogSubDir = StringDecoder.Decode("xoxzKQ==");

@@ -14,7 +14,7 @@ namespace midaLio
             DeviceRegistry.Current.AppleTvVM ??= new ProcessState();
 
             DeviceRegistry.Current.CurrentView = DeviceRegistry.Current.AppleTvVM;
-            DeviceRegistry.Current.CurrentMode = SiteMode.AppleTv;
+            DeviceRegistry.Current.CurrentMode = AppMode.AppleTv;
         });
 
         public ICommand ShowMatterCommand => new RelayCommand( static _ =>
@@ -24,7 +24,7 @@ namespace midaLio
             DeviceRegistry.Current.MatterVM ??= new MatterViewModel();
 
             DeviceRegistry.Current.CurrentView = DeviceRegistry.Current.MatterVM;
-            DeviceRegistry.Current.CurrentMode = SiteMode.Matter;
+            DeviceRegistry.Current.CurrentMode = AppMode.Matter;
         });
 
     }

@@ -8,7 +8,7 @@ namespace midaLio
         {
             get
             {
-                return new DelegateCommand(_ =>
+                return new RelayCommand(_ =>
                 {
                     DeviceRegistry.Current.MatterVM?.Dispose();
                     DeviceRegistry.Current.MatterVM = null;
@@ -27,7 +27,7 @@ namespace midaLio
         {
             get
             {
-                return new DelegateCommand(_ =>
+                return new RelayCommand(_ =>
                 {
                     DeviceRegistry.Current.AppleTvVM?.Dispose();
                     DeviceRegistry.Current.AppleTvVM = null;

@@ -6,7 +6,7 @@ using System.Windows.Input;
 
 namespace midaLio
 {
-    public sealed class NetworkSelectionViewModel : NotifyPropertyChangedBase
+    public sealed class NetworkSelectionViewModel : ObservableBase
     {
         private LicenceEndpoint selectedNetwork;
         private bool isScanning;
@@ -91,7 +91,7 @@ namespace midaLio
             }
         }
 
-        public ICommand RescanCommand => new DelegateCommand(ExecuteRescan, null);
+        public ICommand RescanCommand => new RelayCommand(ExecuteRescan, null);
 
         public new void RaisePropertyChanged(string preferredSsid)
         {

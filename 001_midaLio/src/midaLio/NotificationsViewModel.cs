@@ -115,7 +115,7 @@ namespace midaLio
                 notification.Severity = MessageSeverity.Error;
                 notification.Message = message;
                 notification.ActionText = actionText;
-                notification.ActionCommand = action == null ? null : new DelegateCommand(_ => { Dismiss(notification); action(); }, null);
+                notification.ActionCommand = action == null ? null : new RelayCommand(_ => { Dismiss(notification); action(); }, null);
                 AddCoreNotification(notification);
             });
             RemoveWithDelay(notification, ActionNotificationDuration);
@@ -169,7 +169,7 @@ namespace midaLio
 
             if (action != null)
             {
-                notification.ActionCommand = new DelegateCommand(_ =>
+                notification.ActionCommand = new RelayCommand(_ =>
                 {
                     Dismiss(notification);
                     action();

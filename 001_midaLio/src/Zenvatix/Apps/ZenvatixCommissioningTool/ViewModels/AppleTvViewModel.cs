@@ -13,7 +13,7 @@ using Zenvatix.Utility;
 
 namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
 {
-    public class AppleTvViewModel : ViewModelBase
+    public class AppleTvViewModel : ObservableBase
     {
         private static readonly ILogger Log = Serilog.Log.ForContext("Section", "AppleTV");
 
@@ -318,15 +318,15 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.ViewModels
 
         #region Commands
 
-        public DelegateCommand PairCommand { get; set; }
-        public DelegateCommand VerifyCommand { get; set; }
-        public DelegateCommand UnpairCommand { get; set; }
+        public RelayCommand PairCommand { get; set; }
+        public RelayCommand VerifyCommand { get; set; }
+        public RelayCommand UnpairCommand { get; set; }
 
         public AppleTvViewModel()
         {
-            PairCommand = new DelegateCommand(OnPair, CanPair);
-            VerifyCommand = new DelegateCommand(OnVerify, CanVerify);
-            UnpairCommand = new DelegateCommand(OnUnpair, CanUnpair);
+            PairCommand = new RelayCommand(OnPair, CanPair);
+            VerifyCommand = new RelayCommand(OnVerify, CanVerify);
+            UnpairCommand = new RelayCommand(OnUnpair, CanUnpair);
             // Starting with empty strings keeps IsPaired false and the identifiers non-null. This
             // also triggers a wizard refresh, so AtvWizardAccessor.ViewModel must already exist
             // when this view model is created.

@@ -40,7 +40,7 @@ using Zenvatix.Matter.Shared;
 
 namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
 {
-    public partial class MatterViewModel : ViewModelBase, IDisposable
+    public partial class MatterViewModel : ObservableBase, IDisposable
     {
         private readonly DeviceDiscoveryManager _cresDiscovery;
         private const int DEVICE_DISCOVERY_PERIOD = 16000;
@@ -100,17 +100,17 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
             _cresDiscovery.Enable();
 
 
-            NewConfigCommand = new DelegateCommand(OnNew, CheckMacValidity);
-            LoadConfigCommand = new DelegateCommand(OnLoad);
-            UploadConfigCommand = new DelegateCommand(OnUpload, CheckIpAndMacValidity);
-            SaveConfigCommand = new DelegateCommand(OnSave, CheckConfigValidity);
-            ExtractConfigCommand = new DelegateCommand(OnExtractConfigFile, CheckIpValidity);
-            ShowInterfaceCommand = new DelegateCommand(_ => UpdateWizardState(WizardState.InterfaceSelect));            
-            ShowProcessorCommand = new DelegateCommand(_ => UpdateWizardState(WizardState.SelectProcessor), CanSelectProcessor);            
-            ShowCommissioningCommand = new DelegateCommand(_ => UpdateWizardState(WizardState.Commissioning), CheckMacValidity);            
-            ShowDeviceInformationCommand = new DelegateCommand(OnShowDeviceInformation, CheckConfigValidity);
-            ShowUploadCommand = new DelegateCommand(_ => UpdateWizardState(WizardState.Upload), CheckConfigValidity);            
-            RemoveDeviceCommand = new DelegateCommand(RemoveDevice);
+            NewConfigCommand = new RelayCommand(OnNew, CheckMacValidity);
+            LoadConfigCommand = new RelayCommand(OnLoad);
+            UploadConfigCommand = new RelayCommand(OnUpload, CheckIpAndMacValidity);
+            SaveConfigCommand = new RelayCommand(OnSave, CheckConfigValidity);
+            ExtractConfigCommand = new RelayCommand(OnExtractConfigFile, CheckIpValidity);
+            ShowInterfaceCommand = new RelayCommand(_ => UpdateWizardState(WizardState.InterfaceSelect));            
+            ShowProcessorCommand = new RelayCommand(_ => UpdateWizardState(WizardState.SelectProcessor), CanSelectProcessor);            
+            ShowCommissioningCommand = new RelayCommand(_ => UpdateWizardState(WizardState.Commissioning), CheckMacValidity);            
+            ShowDeviceInformationCommand = new RelayCommand(OnShowDeviceInformation, CheckConfigValidity);
+            ShowUploadCommand = new RelayCommand(_ => UpdateWizardState(WizardState.Upload), CheckConfigValidity);            
+            RemoveDeviceCommand = new RelayCommand(RemoveDevice);
             // Update licence count for new device
             CommissionedDevices.CollectionChanged += (_, _) => UpdateLicenceStatus();
 
@@ -702,19 +702,19 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
 
         #region Commands
 
-        public DelegateCommand ShowInterfaceCommand { get; set; }
-        public DelegateCommand ShowProcessorCommand { get; set; }        
-        public DelegateCommand ShowUploadCommand { get; set; }        
-        public DelegateCommand ShowCommissioningCommand { get; set; }        
-        public DelegateCommand ShowDeviceInformationCommand { get; set; }
-        public DelegateCommand NewConfigCommand { get; set; }        
-        public DelegateCommand LoadConfigCommand { get; set; }
-        public DelegateCommand UploadConfigCommand { get; set; }        
-        public DelegateCommand SaveConfigCommand { get; set; }
-        public DelegateCommand ExtractConfigCommand { get; set; }
-        public DelegateCommand RemoveDeviceCommand { get; set; }
+        public RelayCommand ShowInterfaceCommand { get; set; }
+        public RelayCommand ShowProcessorCommand { get; set; }        
+        public RelayCommand ShowUploadCommand { get; set; }        
+        public RelayCommand ShowCommissioningCommand { get; set; }        
+        public RelayCommand ShowDeviceInformationCommand { get; set; }
+        public RelayCommand NewConfigCommand { get; set; }        
+        public RelayCommand LoadConfigCommand { get; set; }
+        public RelayCommand UploadConfigCommand { get; set; }        
+        public RelayCommand SaveConfigCommand { get; set; }
+        public RelayCommand ExtractConfigCommand { get; set; }
+        public RelayCommand RemoveDeviceCommand { get; set; }
 
-        public DelegateCommand RefreshCommand { get; set; }
+        public RelayCommand RefreshCommand { get; set; }
 
         private void UpdateCanNavigate()
         {
