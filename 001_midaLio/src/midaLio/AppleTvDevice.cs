@@ -341,7 +341,7 @@ namespace midaLio
             AppState.Current.Save();
         }
 
-        private ProgressController progress;
+        private NotificationViewModel progress;
 
         private long lastPairTime;
 
@@ -612,13 +612,13 @@ namespace midaLio
                             string passcode = StringDecoder.Decode("mtMkag==");
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                NumericEntryDialog dialog = new NumericEntryDialog
+                                PasscodeWindow dialog = new PasscodeWindow
                                 {
                                     Owner = Application.Current.MainWindow
                                 };
                                 confirmed = dialog.ShowDialog();
                                 passcode = confirmed == true
-                                    ? ((PasscodeModel)dialog.DataContext).Passcode
+                                    ? ((PasscodeViewModel)dialog.DataContext).Passcode
                                     : passcode;
                             });
 

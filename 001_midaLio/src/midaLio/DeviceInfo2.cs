@@ -14,7 +14,7 @@ public sealed class DeviceInfo2
 		this.processor = processor;
 	}
 
-	public ProcessorKind Details { get; set; }
+	public ControllerType Details { get; set; }
 
 	public IPAddress IpAddress => this.processor.GetIpAddress();
 

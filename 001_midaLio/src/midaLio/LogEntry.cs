@@ -6,7 +6,7 @@ namespace midaLio
     /// </summary>
     internal sealed class LogEntry
     {
-        public LogEntry(int parseId, CommissionResult status, string message, string detail)
+        public LogEntry(int parseId, DeviceStatus status, string message, string detail)
         {
             this.parseId = parseId;
             this.status = status;
@@ -18,7 +18,7 @@ namespace midaLio
 
         public int parseId { get; }
 
-        public CommissionResult status { get; }
+        public DeviceStatus status { get; }
 
         public string message { get; }
 

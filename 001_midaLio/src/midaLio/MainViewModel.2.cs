@@ -20,6 +20,7 @@ using Newtonsoft.Json;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Serilog;
+using Zenvatix.Apps.ZenvatixCommissioningTool.Views;
 using Zenvatix.Matter.Ble;
 using Zenvatix.Matter.Core.Ble;
 using Zenvatix.Matter.Core.Commissioning;
@@ -60,7 +61,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private WiFiCredentials? _wifiCredentials;
     private readonly DiscoveryManager _discoveryManager;
     private readonly Timer _discoveryTimer;
-    private CommissionStatusHandler? _statusHandler;
+    private CommissionedDeviceHandler? _statusHandler;
     private bool _commissioningBusy;
     private NotificationViewModel? _onboardingProgress;
     private DiscoveredDevice? _commissionedDevice;
@@ -72,9 +73,9 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private bool _isCrestronVc4;
     private bool _procIpOk;
     private DeviceInfo2? _selectedProcessor;
-    private ProcessorKind _procType = ProcessorKind.Custom;
+    private ControllerType _procType = ControllerType.Custom;
     private ICollectionView? _deviceRowsView;
-    private DeviceRowFilter _selectedRowFilter;
+    private DeviceFilter _selectedRowFilter;
     private RelayCommand _showInterfaceCommand = null!;
     private RelayCommand _showProcessorCommand = null!;
     private RelayCommand _showUploadCommand = null!;
@@ -92,7 +93,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private int _licenceCount;
     private bool _licenceConnectionFailed;
     private long _lastLicenceRefreshTicks;
-    private IDeviceDiscovery? _provisioner;
+    private PairingRequestQueue? _provisioner;
     private PhoneScanner? _phoneScanner;
     private OnboardingWindow? _onboardingWindow;
 
@@ -312,7 +313,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private bool PromptForNetworkCredentials()
     {
         var window = new PasswordWindow { Owner = Application.Current.MainWindow };
-        var model = window.DataContext as WifiModel;
+        var model = window.DataContext as NetworkSelectionViewModel;
         model!.RaisePropertyChanged(_wifiCredentials?.Ssid);
         window.SetPassword(_wifiCredentials?.Passphrase);
 
@@ -484,26 +485,26 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     public ICommand CommissionCommand => new RelayCommand(OnCommissionClicked, null);
 
-    public void AddStatusHandler(CommissionStatusHandler handler)
+    public void AddStatusHandler(CommissionedDeviceHandler handler)
     {
         var current = _statusHandler;
-        CommissionStatusHandler? previous;
+        CommissionedDeviceHandler? previous;
         do
         {
             previous = current;
-            var combined = (CommissionStatusHandler?)Delegate.Combine(previous, handler);
+            var combined = (CommissionedDeviceHandler?)Delegate.Combine(previous, handler);
             current = Interlocked.CompareExchange(ref _statusHandler, combined, previous);
         } while (current != previous);
     }
 
-    public void RemoveStatusHandler(CommissionStatusHandler handler)
+    public void RemoveStatusHandler(CommissionedDeviceHandler handler)
     {
         var current = _statusHandler;
-        CommissionStatusHandler? previous;
+        CommissionedDeviceHandler? previous;
         do
         {
             previous = current;
-            var reduced = (CommissionStatusHandler?)Delegate.Remove(previous, handler);
+            var reduced = (CommissionedDeviceHandler?)Delegate.Remove(previous, handler);
             current = Interlocked.CompareExchange(ref _statusHandler, reduced, previous);
         } while (current != previous);
     }
@@ -531,11 +532,11 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         Application.Current.Dispatcher.Invoke(PromptPasscodeAndCommission);
     }
 
-    public async Task<DiscoveryEventArgs> CommissionDiscoveredAsync(DiscoveredDevice device, string passcode)
+    public async Task<OperationResult> CommissionDiscoveredAsync(DiscoveredDevice device, string passcode)
     {
         if (!TryBeginCommissioning(device))
         {
-            return DiscoveryEventArgs.Failure(StringCipher.Decode(""));
+            return OperationResult.Failure(StringCipher.Decode(""));
         }
 
         try
@@ -567,28 +568,28 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         }
     }
 
-    private async Task<DiscoveryEventArgs> CommissionSelectedDeviceAsync(string passcode, string deviceName)
+    private async Task<OperationResult> CommissionSelectedDeviceAsync(string passcode, string deviceName)
     {
         CommissionedDevice? commissionedDevice = null;
 
-        DiscoveryEventArgs HandleFailure(string message)
+        OperationResult HandleFailure(string message)
         {
             var failedDevice = _commissionedDevice;
             SetCommissionedDevice(null);
-            NotificationService.UpdateError(_onboardingProgress!, message, StringCipher.Decode("Izp1ETg="), () => CommissionDevice(failedDevice));
+            ToastNotifier.UpdateError(_onboardingProgress!, message, StringCipher.Decode("Izp1ETg="), () => CommissionDevice(failedDevice));
             _onboardingProgress = null;
             RaiseAllPageNavigationCanExecute();
-            return DiscoveryEventArgs.Failure(message);
+            return OperationResult.Failure(message);
         }
 
         if (_commissionedDevice!.IsBluetooth && !EnsureNetworkCredentials())
         {
             SetCommissionedDevice(null);
             RaiseAllPageNavigationCanExecute();
-            return DiscoveryEventArgs.Failure(deviceName + StringCipher.Decode(""));
+            return OperationResult.Failure(deviceName + StringCipher.Decode(""));
         }
 
-        _onboardingProgress = NotificationService.ShowBusy(
+        _onboardingProgress = ToastNotifier.ShowBusy(
             Md.Oh2K() + deviceName + StringCipher.Decode("k9+n"), null, null);
 
         var deviceAddress = _commissionedDevice.IsBluetooth ? null : _commissionedDevice.IpAddress!.ToString();
@@ -674,12 +675,12 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         OnPropertyChanged(Md.Oh1Y());
 
         var friendlyName = Md.Oh26() + commissionedDevice.FriendlyName;
-        NotificationService.UpdateSuccess(_onboardingProgress, friendlyName, null);
+        ToastNotifier.UpdateSuccess(_onboardingProgress, friendlyName, null);
         _onboardingProgress = null;
 
         SaveConfigCommand.RaiseCanExecuteChanged();
 
-        return DiscoveryEventArgs.Success(friendlyName, commissionedDevice.FriendlyName);
+        return OperationResult.Success(friendlyName, commissionedDevice.FriendlyName);
     }
 
     private static string DescribeCommissionFailure(string deviceName, Exception exception)
@@ -929,7 +930,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         UpdateUIFromConfiguration(configFile);
         RaiseAllPageNavigationCanExecute();
         SaveConfigCommand.RaiseCanExecuteChanged();
-        NotificationService.ShowSuccess(StringCipher.Decode("") + Path.GetFileName(_configFilePath), null);
+        ToastNotifier.ShowSuccess(StringCipher.Decode("") + Path.GetFileName(_configFilePath), null);
     }
 
     public ObservableCollection<DeviceViewModel> DevicesInfo
@@ -987,12 +988,12 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         {
             if (ConnectUploadBackupConfigFile(address, model.Port, model.Username, model.Password))
             {
-                NotificationService.ShowSuccess(StringCipher.Decode(""), null);
+                ToastNotifier.ShowSuccess(StringCipher.Decode(""), null);
             }
             else
             {
                 ClassLogger.Error(StringCipher.Decode(""));
-                NotificationService.ShowError(StringCipher.Decode("JTdkQyLR480YOCEFKNLoixIwdA8lnuPEBX9jBmHJ/8IFK2QNYcriiwU3ZEMxzOLIFCxyDDOQ"), null, null, null);
+                ToastNotifier.ShowError(StringCipher.Decode("JTdkQyLR480YOCEFKNLoixIwdA8lnuPEBX9jBmHJ/8IFK2QNYcriiwU3ZEMxzOLIFCxyDDOQ"), null, null, null);
             }
         }
 
@@ -1037,7 +1038,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
                     StringCipher.Decode("JTdkESSe+soCf2BDMcziyR06bEM0zuHEEDtoDSae+cMUf2IML9jkzFE5aA8kkIfQQSI="),
                     sftpEx.Message);
                 ClassLogger.Error(sftpEx, StringCipher.Decode("IS1uAS3b4IsEL20MINrkxRZ/Ygwv2OTMUTloDyQ="));
-                NotificationService.ShowError(message, null, null, null);
+                ToastNotifier.ShowError(message, null, null, null);
             }
             finally
             {
@@ -1048,13 +1049,13 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         {
             var message = string.Format(StringCipher.Decode(""), connectEx.Message);
             ClassLogger.Error(connectEx, StringCipher.Decode(""));
-            NotificationService.ShowError(message, null, null, null);
+            ToastNotifier.ShowError(message, null, null, null);
         }
 
         return false;
     }
 
-    public ProcessorKind ProcType
+    public ControllerType ProcType
     {
         get => _selectedProcessor?.Details ?? _procType;
         set
@@ -1108,9 +1109,9 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     {
         return ProcType switch
         {
-            ProcessorKind.CrestronHome => StringCipher.Decode(""),
-            ProcessorKind.Custom => StringCipher.Decode(""),
-            ProcessorKind.Vc4 => StringCipher.Decode(""),
+            ControllerType.CrestronHome => StringCipher.Decode(""),
+            ControllerType.Custom => StringCipher.Decode(""),
+            ControllerType.Vc4 => StringCipher.Decode(""),
             _ => throw new InvalidOperationException(StringCipher.Decode(""))
         };
     }
@@ -1126,7 +1127,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
         if (ConfigHasThreadDevices)
         {
-            var credsForm = new SftpCredentialsDialog();
+            var credsForm = new CredentialsDialog();
             var credentials = new CredentialsModel
             {
                 Message = StringCipher.Decode("KDB0EWHd4sUXNmZDKNDuxwQ7ZBBh6uXZFD5lQyXb+8ISOnJNYfvj3xQtIQAz2+nOHytoAi3Now=="),
@@ -1173,7 +1174,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
             writer.Write(jsonText);
         }
 
-        NotificationService.ShowSuccess(StringCipher.Decode("") + Path.GetFileName(saveFileDialog.FileName), null);
+        ToastNotifier.ShowSuccess(StringCipher.Decode("") + Path.GetFileName(saveFileDialog.FileName), null);
     }
 
     private void OnExtractConfigClicked(object? _)
@@ -1222,7 +1223,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         {
             FabricManager.SaveConfigFile(configFile, FabricManager.DevicesFilePath);
             UpdateUIFromConfiguration(configFile);
-            NotificationService.ShowSuccess(Md.Oh2O(), null);
+            ToastNotifier.ShowSuccess(Md.Oh2O(), null);
         });
     }
 
@@ -1263,13 +1264,13 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     {
         return ProcType switch
         {
-            ProcessorKind.Vc4 => StringCipher.Decode(""),
-            ProcessorKind.Custom => SftpLayoutDetector.PathExists(sftp, StringCipher.Decode(""))
+            ControllerType.Vc4 => StringCipher.Decode(""),
+            ControllerType.Custom => SftpLayoutDetector.PathExists(sftp, StringCipher.Decode(""))
                 ? StringCipher.Decode("")
                 : SftpLayoutDetector.PathExists(sftp, StringCipher.Decode(""))
                     ? StringCipher.Decode("")
                     : StringCipher.Decode(""),
-            ProcessorKind.CrestronHome => SftpLayoutDetector.PathExists(sftp, StringCipher.Decode(""))
+            ControllerType.CrestronHome => SftpLayoutDetector.PathExists(sftp, StringCipher.Decode(""))
                 ? StringCipher.Decode("")
                 : SftpLayoutDetector.PathExists(sftp, StringCipher.Decode(""))
                     ? StringCipher.Decode("")
@@ -1303,7 +1304,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
             if (success)
             {
-                NotificationService.ShowSuccess(StringCipher.Decode("IzpsDDfb6Ys=") + deviceName, null);
+                ToastNotifier.ShowSuccess(StringCipher.Decode("IzpsDDfb6Ys=") + deviceName, null);
             }
         });
     }
@@ -1314,7 +1315,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         Application.Current.Dispatcher.Invoke(() =>
         {
             var dialog = new PasscodeDialog { Owner = Application.Current.MainWindow };
-            var config = dialog.DataContext as CrestronDeviceConfig;
+            var config = dialog.DataContext as CrestronDeviceSettings;
             config!.FriendlyName = device.FriendlyName;
             config.CrestronDeviceIdText = device.CrestronDeviceId.ToString();
 
@@ -1433,9 +1434,9 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
             _selectedProcessor = value;
             ProcMacAddr = _selectedProcessor!.GetMacAddress();
             ProcIpAddr = _selectedProcessor.IpAddress.ToString();
-            IsCrestronStd = _selectedProcessor.Details == ProcessorKind.Custom;
-            IsCrestronHome = _selectedProcessor.Details == ProcessorKind.CrestronHome;
-            IsCrestronVc4 = _selectedProcessor.Details == ProcessorKind.Vc4;
+            IsCrestronStd = _selectedProcessor.Details == ControllerType.Custom;
+            IsCrestronHome = _selectedProcessor.Details == ControllerType.CrestronHome;
+            IsCrestronVc4 = _selectedProcessor.Details == ControllerType.Vc4;
             OnPropertyChanged(StringCipher.Decode("IjptBiLK6M8hLW4AJM3+xAM="));
         }
     }
@@ -1458,8 +1459,8 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
                     _discoveredProcessors.Add(new DeviceInfo2(e.GetProcessor())
                     {
                         Details = e.GetProcessor().Model.ToLower().Contains(StringCipher.Decode(""))
-                            ? ProcessorKind.Vc4
-                            : ProcessorKind.Custom
+                            ? ControllerType.Vc4
+                            : ControllerType.Custom
                     });
                 });
             }
@@ -1487,7 +1488,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         RefreshDeviceRows();
     }
 
-    public DeviceRowFilter SelectedRowFilter
+    public DeviceFilter SelectedRowFilter
     {
         get => _selectedRowFilter;
         set
@@ -1504,8 +1505,8 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         if (o is not DeviceRow row) return false;
         var isMatch = SelectedRowFilter switch
         {
-            DeviceRowFilter.Commissionable => row.Status is CommissioningState.Commissionable or CommissioningState.Commissioning,
-            DeviceRowFilter.Commissioned => row.Status == CommissioningState.Commissioned,
+            DeviceFilter.Commissionable => row.Status is CommissioningState.Commissionable or CommissioningState.Commissioning,
+            DeviceFilter.Commissioned => row.Status == CommissioningState.Commissioned,
             _ => true
         };
         return isMatch;
@@ -2042,7 +2043,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
             return;
         }
 
-        _provisioner ??= new IDeviceDiscovery(CommissionFromQrAsync);
+        _provisioner ??= new PairingRequestQueue(CommissionFromQrAsync);
 
         var hasPhoneScanner = _phoneScanner != null;
         _onboardingWindow = new OnboardingWindow(new CommissioningViewModel(_provisioner, GetPhoneScanner, hasPhoneScanner ? 1 : 0))
@@ -2090,16 +2091,16 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         _provisioner = null;
     }
 
-    private async Task<DiscoveryEventArgs> CommissionFromQrAsync(QrCodePayload qrCodePayload, ICommissionCallback callback)
+    private async Task<OperationResult> CommissionFromQrAsync(QrCodePayload qrCodePayload, IDeviceStatusListener callback)
     {
         return await Application.Current.Dispatcher
             .InvokeAsync(() => CommissionQrPayloadAsync(qrCodePayload, callback))
             .Task.Unwrap();
     }
 
-    private async Task<DiscoveryEventArgs> CommissionQrPayloadAsync(QrCodePayload qrCodePayload, ICommissionCallback? callback)
+    private async Task<OperationResult> CommissionQrPayloadAsync(QrCodePayload qrCodePayload, IDeviceStatusListener? callback)
     {
-        callback?.OnStatusChanged(CommissionResult.Searching,
+        callback?.OnStatusChanged(DeviceStatus.Searching,
             StringCipher.Decode("PTBuCCjQ6osXMHNDNdboixU6dwoi263SHiohECLf48UUOw==") + DescribeTransport(qrCodePayload) + StringCipher.Decode("k9+n"), null);
 
         var device = FindCommissionableMatching(qrCodePayload) ?? await WaitForCommissionableAsync(qrCodePayload);
@@ -2113,16 +2114,16 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
                 System.Array.Empty<object>());
 
             var message = DescribeMissingDevice(qrCodePayload);
-            NotificationService.ShowError(message, null, null, null);
-            callback?.OnStatusChanged(CommissionResult.Failed, message, null);
-            return DiscoveryEventArgs.Failure(message);
+            ToastNotifier.ShowError(message, null, null, null);
+            callback?.OnStatusChanged(DeviceStatus.Failed, message, null);
+            return OperationResult.Failure(message);
         }
 
-        callback?.OnStatusChanged(CommissionResult.Commissioning,
+        callback?.OnStatusChanged(DeviceStatus.Commissioning,
             StringCipher.Decode("") + (device.DisplayName ?? device.DeviceName) + StringCipher.Decode("k9+n"), null);
 
         var result = await CommissionDiscoveredAsync(device, qrCodePayload.PasscodeString);
-        callback?.OnStatusChanged(result.IsSuccess() ? CommissionResult.Commissioned : CommissionResult.Failed, result.Message, result.GetDetail());
+        callback?.OnStatusChanged(result.IsSuccess() ? DeviceStatus.Commissioned : DeviceStatus.Failed, result.Message, result.GetDetail());
         return result;
     }
 
@@ -2133,7 +2134,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     private async Task<DiscoveredDevice?> WaitForCommissionableAsync(QrCodePayload qrCodePayload)
     {
-        var progress = NotificationService.ShowBusy(
+        var progress = ToastNotifier.ShowBusy(
             StringCipher.Decode("PTBuCCjQ6osXMHNDNdboixU6dwoi263SHiohECLf48UUOw==") + DescribeTransport(qrCodePayload) + StringCipher.Decode("k9+n"), null, null);
 
         try
@@ -2144,17 +2145,17 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
                 var device = FindCommissionableMatching(qrCodePayload);
                 if (device != null)
                 {
-                    NotificationService.UpdateSuccess(progress, StringCipher.Decode(""), null);
+                    ToastNotifier.UpdateSuccess(progress, StringCipher.Decode(""), null);
                     return device;
                 }
             }
 
-            NotificationService.UpdateError(progress, StringCipher.Decode(""), null, null);
+            ToastNotifier.UpdateError(progress, StringCipher.Decode(""), null, null);
             return null;
         }
         catch (Exception ex)
         {
-            NotificationService.UpdateError(progress, StringCipher.Decode(""), null, null);
+            ToastNotifier.UpdateError(progress, StringCipher.Decode(""), null, null);
             Logger.Error(StringCipher.Decode("PD51FyTM28IUKEwMJdvhhSAtUgAg0A=="), StringCipher.Decode(""), StringCipher.Decode("") + ex.Message, System.Array.Empty<object>());
             return null;
         }
@@ -2224,7 +2225,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     {
         if (PromptForNetworkCredentials())
         {
-            NotificationService.ShowSuccess(StringCipher.Decode("") + _wifiCredentials!.Ssid + StringCipher.Decode(""), null);
+            ToastNotifier.ShowSuccess(StringCipher.Decode("") + _wifiCredentials!.Ssid + StringCipher.Decode(""), null);
         }
     }
 
@@ -2245,8 +2246,8 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         try
         {
             RaiseAllPageNavigationCanExecute();
-            var passcodeWindow = new PasscodeWindow2();
-            var options = passcodeWindow.DataContext as PairingOptions;
+            var passcodeWindow = new PasscodeWindow();
+            var options = passcodeWindow.DataContext as PasscodeViewModel;
             passcodeWindow.Owner = Application.Current.MainWindow;
             options!.Passcode = _passCode;
 
@@ -2272,7 +2273,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
                 SetCommissionedDevice(null);
                 _pcString = string.Empty;
                 RaiseAllPageNavigationCanExecute();
-                NotificationService.ShowError(StringCipher.Decode("") + deviceName + StringCipher.Decode(""), null,
+                ToastNotifier.ShowError(StringCipher.Decode("") + deviceName + StringCipher.Decode(""), null,
                     StringCipher.Decode("Izp1ETg="), () => CommissionDevice(device));
                 return;
             }

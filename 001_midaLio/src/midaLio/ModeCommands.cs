@@ -11,7 +11,7 @@ namespace midaLio
         {
             DeviceRegistry.Current.MatterVM?.Dispose();
             DeviceRegistry.Current.MatterVM = null;
-            DeviceRegistry.Current.AppleTvVM ??= new ProcessState();
+            DeviceRegistry.Current.AppleTvVM ??= new AppleTvViewModel();
 
             DeviceRegistry.Current.CurrentView = DeviceRegistry.Current.AppleTvVM;
             DeviceRegistry.Current.CurrentMode = AppMode.AppleTv;

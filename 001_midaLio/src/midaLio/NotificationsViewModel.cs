@@ -23,11 +23,11 @@ namespace midaLio
         private static readonly TimeSpan NotificationRemovalDelay = TimeSpan.FromMilliseconds(250);
         private static readonly TimeSpan BusyTimeout = TimeSpan.FromMinutes(2);
 
-        public static ObservableCollection<ProgressController> Notifications { get; } = new();
+        public static ObservableCollection<NotificationViewModel> Notifications { get; } = new();
 
         public static void ShowInfo(string message, string title)
         {
-            AddCoreNotification(new ProgressController
+            AddCoreNotification(new NotificationViewModel
             {
                 Title = title,
                 Message = message,
@@ -38,7 +38,7 @@ namespace midaLio
 
         public static void ShowSuccess(string message, string title)
         {
-            AddCoreNotification(new ProgressController
+            AddCoreNotification(new NotificationViewModel
             {
                 Title = title,
                 Message = message,
@@ -48,7 +48,7 @@ namespace midaLio
 
         public static void ShowWarning(string message, string title)
         {
-            AddCoreNotification(new ProgressController
+            AddCoreNotification(new NotificationViewModel
             {
                 Title = title,
                 Message = message,
@@ -61,9 +61,9 @@ namespace midaLio
             AddCoreNotification(CreateActionNotification(message, title, actionText, action), ActionNotificationDuration);
         }
 
-        public static ProgressController ShowBusy(string message, string title, string timeoutMessage)
+        public static NotificationViewModel ShowBusy(string message, string title, string timeoutMessage)
         {
-            var notification = new ProgressController
+            var notification = new NotificationViewModel
             {
                 Title = title,
                 Message = message,
@@ -81,7 +81,7 @@ namespace midaLio
             return notification;
         }
 
-        public static void UpdateSuccess(this ProgressController notification, string message, string title)
+        public static void UpdateSuccess(this NotificationViewModel notification, string message, string title)
         {
             if (notification == null)
             {
@@ -102,7 +102,7 @@ namespace midaLio
             RemoveWithDelay(notification, InfoNotificationDuration);
         }
 
-        public static void UpdateError(this ProgressController notification, string message, string actionText, Action action)
+        public static void UpdateError(this NotificationViewModel notification, string message, string actionText, Action action)
         {
             if (notification == null)
             {
@@ -121,7 +121,7 @@ namespace midaLio
             RemoveWithDelay(notification, ActionNotificationDuration);
         }
         
-        private static void AddCoreNotification(ProgressController notification)
+        private static void AddCoreNotification(NotificationViewModel notification)
         {
             if (Notifications.Contains(notification))
             {
@@ -132,7 +132,7 @@ namespace midaLio
             Notifications.Add(notification);
         }
 
-        public static void Dismiss(ProgressController notification)
+        public static void Dismiss(NotificationViewModel notification)
         {
             ExecuteOnUI(() =>
             {
@@ -157,9 +157,9 @@ namespace midaLio
             });
         }
 
-        private static ProgressController CreateActionNotification(string message, string title, string actionText, Action action)
+        private static NotificationViewModel CreateActionNotification(string message, string title, string actionText, Action action)
         {
-            var notification = new ProgressController
+            var notification = new NotificationViewModel
             {
                 Title = title,
                 Message = message,
@@ -179,13 +179,13 @@ namespace midaLio
             return notification;
         }
 
-        private static void AddCoreNotification(ProgressController notification, TimeSpan duration)
+        private static void AddCoreNotification(NotificationViewModel notification, TimeSpan duration)
         {
             ExecuteOnUI(() => Notifications.Add(notification));
             RemoveWithDelay(notification, duration);
         }
 
-        private static void StartBusyWatch(ProgressController notification, string timeoutMessage)
+        private static void StartBusyWatch(NotificationViewModel notification, string timeoutMessage)
         {
             ExecuteOnUI(() =>
             {
@@ -205,7 +205,7 @@ namespace midaLio
             });
         }
 
-        private static void RemoveWithDelay(ProgressController notification, TimeSpan duration)
+        private static void RemoveWithDelay(NotificationViewModel notification, TimeSpan duration)
         {
             ExecuteOnUI(() =>
             {

@@ -46,7 +46,7 @@ namespace midaLio
         }
         private void OnOkClick(object sender, RoutedEventArgs e) // OK handler
         {
-            if (DataContext is g0 context && string.IsNullOrWhiteSpace(context.Ssid))
+            if (DataContext is NetworkSelectionViewModel context && string.IsNullOrWhiteSpace(context.Ssid))
             {
                 // Do nothing: user must change / accept SSID
                 return;

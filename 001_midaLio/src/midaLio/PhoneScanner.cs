@@ -158,7 +158,7 @@ namespace midaLio
 			try
 			{
 				Clipboard.SetText(text);
-				NotificationService.ShowSuccess(StringCipher.Decode("MjBxCiTard8ef3ULJJ7uxxgvYwwgzOk="), null);
+				ToastNotifier.ShowSuccess(StringCipher.Decode("MjBxCiTard8ef3ULJJ7uxxgvYwwgzOk="), null);
 			}
 			catch (Exception ex)
 			{

@@ -20,7 +20,7 @@ namespace midaLio
 {
 	public sealed class ProvisioningServer : IDisposable
 	{
-		private sealed class ProvisionReporter : ICommissionCallback
+		private sealed class ProvisionReporter : IDeviceStatusListener
 		{
 			private readonly ProvisioningServer server;
 			private readonly int parseId;
@@ -31,7 +31,7 @@ namespace midaLio
 				this.parseId = parseId;
 			}
 
-			public void OnStatusChanged(CommissionResult result, string message, string detail = null)
+			public void OnStatusChanged(DeviceStatus result, string message, string detail = null)
 			{
 				server.AddLogEntry(parseId, result, message, detail);
 			}
@@ -48,9 +48,9 @@ namespace midaLio
 
 		private readonly TcpServer server;
 
-		private readonly IDeviceDiscovery discovery;
+		private readonly PairingRequestQueue discovery;
 
-		private readonly IWifiService wifi;
+		private readonly IWifiProvider wifi;
 
 		private readonly object syncRoot = new object();
 
@@ -68,7 +68,7 @@ namespace midaLio
 
 		private bool connected;
 
-		public ProvisioningServer(IDeviceDiscovery discovery, IWifiService wifi)
+		public ProvisioningServer(PairingRequestQueue discovery, IWifiProvider wifi)
 		{
 			this.discovery = discovery;
 			this.wifi = wifi;
@@ -208,16 +208,16 @@ namespace midaLio
 				return CreateStatusResponse("NotFound", 0, "Not Found");
 			}
 			int parseId = Interlocked.Increment(ref parseCounter);
-			string text = await QrCodeTools.DecodeQrAsync(image);
+			string text = await QrImageReader.DecodeQrAsync(image);
 			if (text == null)
 			{
-				AddLogEntry(parseId, CommissionResult.NotRecognised, "Not Found");
+				AddLogEntry(parseId, DeviceStatus.NotRecognised, "Not Found");
 				return CreateStatusResponse("NotRecognised", parseId, StringCipher.Decode("MjB0DyWe48QFf3MGINqt3xk6IQAu2uiFURloDy2e+cMUf2cRINPoh1E3bg8lnv7fGDNtQyDQ6YsQKW4KJZ7qxxAtZE0="));
 			}
 			QrCodePayload result;
-			if (!QrCodeTools.TryParsePayload(text, out result))
+			if (!QrImageReader.TryParsePayload(text, out result))
 			{
-				AddLogEntry(parseId, CommissionResult.NotMatter, StringCipher.Decode("IzpgB2Hfrfojf2IMJdut3xk+dUMoza3FHishAmHz7N8FOnNDMtv53gF/Ygwl2w=="));
+				AddLogEntry(parseId, DeviceStatus.NotMatter, StringCipher.Decode("IzpgB2Hfrfojf2IMJdut3xk+dUMoza3FHishAmHz7N8FOnNDMtv53gF/Ygwl2w=="));
 				return CreateStatusResponse(StringCipher.Decode("HzB1LiDK+c4D"), parseId, "Unsupported");
 			}
 			Logger.Info(StringCipher.Decode("ITduDSTt7sofDGQQMtfixQ=="), StringCipher.Decode("MDxiBjHK3sgQMUAQONDu"), StringCipher.Decode("IjxgDWE=") + parseId + StringCipher.Decode("US1kAiWe") + result);
@@ -225,10 +225,10 @@ namespace midaLio
 			{
 				return CreateStatusResponse("ControllerUnavailable", parseId, "Controller Unavailable");
 			}
-			AddLogEntry(parseId, CommissionResult.Queued, StringCipher.Decode("IjxgDS/b6YsQf2UGN9fuzlEoaBcpnunCAjxzCizX48oFMHNDccY=") + result.Discriminator.ToString(StringCipher.Decode("KWw=")));
+			AddLogEntry(parseId, DeviceStatus.Queued, StringCipher.Decode("IjxgDS/b6YsQf2UGN9fuzlEoaBcpnunCAjxzCizX48oFMHNDccY=") + result.Discriminator.ToString(StringCipher.Decode("KWw=")));
 			if (!discovery.TryEnqueue(result, new ProvisionReporter(this, parseId)))
 			{
-				AddLogEntry(parseId, CommissionResult.Failed, "Internal");
+				AddLogEntry(parseId, DeviceStatus.Failed, "Internal");
 				return CreateStatusResponse(StringCipher.Decode("EypyGg=="), parseId, "Failed");
 			}
 			return CreateStatusResponse(StringCipher.Decode("EDxiBjHK6M8="), parseId, StringCipher.Decode("IjxgDS/b6YVRF2ANJdfjzFE2dUM10a3fGTohByTI5MgUvYHF"));
@@ -250,7 +250,7 @@ namespace midaLio
 			}
 		}
 
-		private void AddLogEntry(int parseId, CommissionResult result, string message, string detail = null)
+		private void AddLogEntry(int parseId, DeviceStatus result, string message, string detail = null)
 		{
 			LogEntry item = new LogEntry(parseId, result, message, detail);
 			lock (syncRoot)
@@ -267,7 +267,7 @@ namespace midaLio
 #if WINDOWS
 		private async Task<ApiResponse> GetNetworksAsync(bool refresh)
 		{
-			IReadOnlyList<ServerEntry> networks = ((!refresh) ? WlanNetworkScanner.GetCachedNetworks() : (await WlanNetworkScanner.ScanAsync()));
+			IReadOnlyList<ServerEntry> networks = ((!refresh) ? WifiScanner.GetCachedNetworks() : (await WifiScanner.ScanAsync()));
 			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new NetworkPair<string, IEnumerable<NetworkTriple<string, bool, bool>>>(wifi.GetSsid(), networks.Select((ServerEntry network) => new NetworkTriple<string, bool, bool>(network.GetLicenceKey(), network.GetLegacyMode(), network.GetAppendSuffix())))));
 		}
 #endif

@@ -44,7 +44,7 @@ public sealed class QrCameraScanner : ObservableBase, IDisposable
 
     public QrCameraScanner()
     {
-        _reader = QrCodeReader.CreateReader();
+        _reader = QrImageReader.CreateReader();
         _status = StringCipher.Decode("IitgETXX48xRK2kGYd3sxhQtYIHBGA==");
     }
 
@@ -216,7 +216,7 @@ public sealed class QrCameraScanner : ObservableBase, IDisposable
                     $"Preview frame {_resolution}, source {bitmap.BitmapPixelFormat}");
             }
 
-            var pixels = QrCodeReader.ToByteArray(converted, width, height);
+            var pixels = QrImageReader.ToByteArray(converted, width, height);
             PushPreviewFrame(pixels, width, height);
 
             var counter = _frameCounter + 1;
@@ -257,13 +257,13 @@ public sealed class QrCameraScanner : ObservableBase, IDisposable
     private void TryDecodeAndPublish(byte[] pixels, int width, int height)
     {
         _framesAttempted++;
-        var text = QrCodeReader.DecodeLuminance(_reader, pixels, width, height);
+        var text = QrImageReader.DecodeLuminance(_reader, pixels, width, height);
         if (text is null)
         {
             return;
         }
 
-        if (!QrCodeReader.TryParsePayload(text, out var payload))
+        if (!QrImageReader.TryParsePayload(text, out var payload))
         {
             // A decoded plain barcode (or any other non-Matter string) is not an error: log it
             // once and keep polling.

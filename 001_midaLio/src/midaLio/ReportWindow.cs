@@ -15,7 +15,7 @@ namespace midaLio {
             ReportState state = new ReportState();
             state.Order = DataContext as WorkOrder;
             state.OrderNumber = state.Order.OrderNumber;
-            ProcessState process = AppState.Current;
+            AppleTvViewModel process = AppState.Current;
             state.PreviousMacAddr = process.ProcMacAddr;
             process.ProcMacAddr = state.Order.MacAddr;
             process.ProcIpAddr = state.Order.IpAddr;
@@ -31,7 +31,7 @@ namespace midaLio {
             public string OrderNumber;
             public string PreviousMacAddr;
             public WorkOrder Order;
-            public ProcessKind PreviousProcType;
+            public ControllerType PreviousProcType;
             public ReportState() { }
 
             internal void ConfirmAndSend() {
@@ -44,11 +44,11 @@ namespace midaLio {
             }
         }
 
-        public static void OpenReportMail(string recipient, string subject, string previousMacAddr, string newMacAddr, ProcessKind previousType, ProcessKind newType, string orderNumber) {
+        public static void OpenReportMail(string recipient, string subject, string previousMacAddr, string newMacAddr, ControllerType previousType, ControllerType newType, string orderNumber) {
             string body = new StringBuilder(StringCipher.Decode("OTYhMDTO/cQDKyE3JN/ghw==")).AppendLine().AppendLine().AppendLine(StringCipher.Decode("OH92DDTS6YsdNmoGYcriiwM6cBYkzfmLEDEhIjHO4c5RC1dDLdfuzh88ZEM1zOzFAjlkEXs="))
                 .AppendLine($"{StringCipher.Decode("")}{previousMacAddr}")
                 .AppendLine($"{StringCipher.Decode("")}{newMacAddr}")
-                .AppendLine(previousType != newType && newType != ProcessKind.Unselected ? $"{StringCipher.Decode("")}{previousType}{StringCipher.Decode("UStuQw==")}{newType}" : string.Empty)
+                .AppendLine(previousType != newType && newType != ControllerType.Unselected ? $"{StringCipher.Decode("")}{previousType}{StringCipher.Decode("UStuQw==")}{newType}" : string.Empty)
                 .AppendLine()
                 .AppendLine(string.IsNullOrEmpty(orderNumber) ? string.Empty : StringCipher.Decode("PCYhDDPa6NlRMXQOI9v/ixgsIQ==") + orderNumber)
                 .AppendLine(StringCipher.Decode(""))

@@ -19,17 +19,17 @@ namespace midaLio
 			return flag;
 		}
 
-		internal static ProcessKind DetectLayout(SftpClient client)
+		internal static ControllerType DetectLayout(SftpClient client)
 		{
 			if (SftpLayoutDetector.PathExists(client, StringCipher.Decode("")))
 			{
-				return ProcessKind.Vc4;
+				return ControllerType.Vc4;
 			}
 			if (SftpLayoutDetector.PathExists(client, StringCipher.Decode("")))
 			{
-				return ProcessKind.CrestronHome;
+				return ControllerType.CrestronHome;
 			}
-			return ProcessKind.Custom;
+			return ControllerType.Custom;
 		}
 	}
 }

@@ -1,6 +1,6 @@
 namespace midaLio {
   public sealed class CommissioningViewModel:ObservableBase,System.IDisposable {
-    private readonly IDeviceDiscovery discovery;
+    private readonly PairingRequestQueue discovery;
     private readonly System.Func<PhoneScanner> phoneScannerFactory;
     private QrCameraScanner cameraScan;
     private PhoneScanner phoneScan;
@@ -9,11 +9,11 @@ namespace midaLio {
     private readonly System.Collections.Generic.HashSet<string> pendingPayloads=new System.Collections.Generic.HashSet<string>();
     private string status=midaLio.StringCipher.Decode("PzB1CyjQ6osCPGANL9vpiwg6dU0=");
     private readonly System.Collections.ObjectModel.ObservableCollection<CommissionedItem> commissioned=new System.Collections.ObjectModel.ObservableCollection<CommissionedItem>();
-    public CommissioningViewModel(IDeviceDiscovery discovery,System.Func<PhoneScanner>phoneScannerFactory,int selectedTab=0) {
+    public CommissioningViewModel(PairingRequestQueue discovery,System.Func<PhoneScanner>phoneScannerFactory,int selectedTab=0) {
       this.discovery=discovery;
       this.phoneScannerFactory=phoneScannerFactory;
       this.selectedTab=selectedTab;
-      this.discovery.SubscribeResult(new System.EventHandler<DiscoveryEventArgs>(this.OnDeviceAdded));
+      this.discovery.SubscribeResult(new System.EventHandler<OperationResult>(this.OnDeviceAdded));
       }
     public System.Collections.ObjectModel.ObservableCollection<CommissionedItem>Commissioned=>this.commissioned;
     public QrCameraScanner CameraScan {get=>cameraScan;private set {
@@ -84,7 +84,7 @@ namespace midaLio {
     private static string GetPayloadKey(Zenvatix.Matter.Core.Utilities.Onboarding.QrCodePayload payload) {
       return payload.Discriminator.ToString(midaLio.StringCipher.Decode("KWw="))+midaLio.StringCipher.Decode("Sw==")+payload.PasscodeString;
       }
-    private void OnDeviceAdded(object sender,DiscoveryEventArgs args) {
+    private void OnDeviceAdded(object sender,OperationResult args) {
       if (!args.IsSuccess())
       return;
       System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => {
@@ -96,22 +96,22 @@ namespace midaLio {
     public void Dispose() {
       if (this.disposed)
       return;
-      this.discovery.UnsubscribeResult(new System.EventHandler<DiscoveryEventArgs>(this.OnDeviceAdded));
+      this.discovery.UnsubscribeResult(new System.EventHandler<OperationResult>(this.OnDeviceAdded));
       this.StopCameraScan();
       Zenvatix.Matter.Shared.Logger.Info(midaLio.StringCipher.Decode(""),midaLio.StringCipher.Decode("NTZyEy7N6A=="),midaLio.StringCipher.Decode(""),System.Array.Empty<object>());
       this.disposed=true;
       }
-    private sealed class StatusReporter:ICommissionCallback {
+    private sealed class StatusReporter:IDeviceStatusListener {
       private readonly CommissioningViewModel owner;
       private readonly string payloadKey;
       public StatusReporter(CommissioningViewModel owner,string payloadKey) {
         this.owner=owner;
         this.payloadKey=payloadKey;
         }
-      public void OnStatusChanged(CommissionResult result,string text,string detail=null) {
+      public void OnStatusChanged(DeviceStatus result,string text,string detail=null) {
         System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => {
           this.owner.Status=text;
-          if (result==CommissionResult.Failed)
+          if (result==DeviceStatus.Failed)
           this.owner.pendingPayloads.Remove(this.payloadKey);
           });
         }

@@ -1,7 +1,7 @@
 /*
  * Declares the shared enums for commissioning, pairing, controller, device status, list filter and
  * message severity, along with listener and writer interfaces and small structs that group
- * FieldScratch values. MessageFormatter fills a composite format string with arguments, and hands
+ * IntBlock values. MessageFormatter fills a composite format string with arguments, and hands
  * back the raw format when there are no arguments or when they don't fit it. DeviceRegistry holds
  * a single static MainViewModel slot that any code can read or assign.
  */
@@ -88,9 +88,9 @@ namespace midaLio
 
 	internal struct PathTriple
 	{
-		public FieldScratch Primary;
-		public FieldScratch Secondary;
-		public FieldScratch Tertiary;
+		public IntBlock Primary;
+		public IntBlock Secondary;
+		public IntBlock Tertiary;
 
 
 	}
@@ -117,10 +117,10 @@ namespace midaLio
 
 	internal struct PathQuad
 	{
-		public FieldScratch Primary;
-		public FieldScratch Secondary;
-		public FieldScratch Tertiary;
-		public FieldScratch Quaternary;
+		public IntBlock Primary;
+		public IntBlock Secondary;
+		public IntBlock Tertiary;
+		public IntBlock Quaternary;
 
 
 	}
@@ -149,10 +149,10 @@ namespace midaLio
 
 	internal struct PathQuadSet
 	{
-		public FieldScratch Primary;
-		public FieldScratch Secondary;
-		public FieldScratch Tertiary;
-		public FieldScratch Quaternary;
+		public IntBlock Primary;
+		public IntBlock Secondary;
+		public IntBlock Tertiary;
+		public IntBlock Quaternary;
 
 
 	}
