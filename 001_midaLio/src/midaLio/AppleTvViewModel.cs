@@ -50,7 +50,7 @@ namespace midaLio
             Save();
 
             FinishStepCommand = new RelayCommand(_ => { Save(); Refresh(); });
-            MigrateCommand = new RelayCommand(_ => new ReportWindow { Owner = Application.Current.MainWindow, DataContext = new WorkOrder { ProcType = ProcType } }.ShowDialog());
+            MigrateCommand = new RelayCommand(_ => new ReportWindow { Owner = Application.Current.MainWindow, DataContext = new DeviceCommand { ProcType = ProcType } }.ShowDialog());
             RefreshLicences();
 
             mdns.NetworkInterfaceDiscovered += (_, _) => mdns.SendQuery(CompanionLinkService, type: DnsType.PTR);

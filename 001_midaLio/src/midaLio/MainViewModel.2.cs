@@ -1128,7 +1128,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         if (ConfigHasThreadDevices)
         {
             var credsForm = new CredentialsDialog();
-            var credentials = new CredentialsModel
+            var credentials = new LoginCommandModel
             {
                 Message = StringCipher.Decode("KDB0EWHd4sUXNmZDKNDuxwQ7ZBBh6uXZFD5lQyXb+8ISOnJNYfvj3xQtIQAz2+nOHytoAi3Now=="),
                 Command = StringCipher.Decode("Ij53Bg==")
@@ -1348,7 +1348,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
             Owner = Application.Current.MainWindow
         };
 
-        var dataContext = migrateForm.DataContext as MacAddressConfig;
+        var dataContext = migrateForm.DataContext as NetworkSettings;
         dataContext!.NewMacAddr = ProcMacAddr;
 
         if (migrateForm.ShowDialog().GetValueOrDefault() && !string.IsNullOrWhiteSpace(dataContext.NewMacAddr))

@@ -13,7 +13,7 @@ namespace midaLio {
 
         private void SendButton_Click(object sender, RoutedEventArgs e) {
             ReportState state = new ReportState();
-            state.Order = DataContext as WorkOrder;
+            state.Order = DataContext as DeviceCommand;
             state.OrderNumber = state.Order.OrderNumber;
             AppleTvViewModel process = AppState.Current;
             state.PreviousMacAddr = process.ProcMacAddr;
@@ -30,7 +30,7 @@ namespace midaLio {
         private sealed class ReportState {
             public string OrderNumber;
             public string PreviousMacAddr;
-            public WorkOrder Order;
+            public DeviceCommand Order;
             public ControllerType PreviousProcType;
             public ReportState() { }
 

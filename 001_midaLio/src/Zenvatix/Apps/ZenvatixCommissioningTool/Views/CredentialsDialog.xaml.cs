@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using midaLio;
 
 namespace Zenvatix.Apps.ZenvatixCommissioningTool.Views
 {
@@ -19,7 +20,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Views
             // PasswordBox.Password cannot be bound, so each change is copied into the view model
             // by hand; with no DataContext the change is ignored.
             if (DataContext != null)
-                ((CredentialsDialogViewModel)DataContext).Password = ((PasswordBox)sender).Password;
+                ((LoginCommandModel)DataContext).Password = ((PasswordBox)sender).Password;
         }
 
         private void OnClick(object sender, RoutedEventArgs e)

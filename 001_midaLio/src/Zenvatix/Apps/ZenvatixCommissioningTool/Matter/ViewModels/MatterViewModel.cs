@@ -1147,7 +1147,7 @@ namespace Zenvatix.Apps.ZenvatixCommissioningTool.Matter.ViewModels
             {
                 // If there are Thread devices, we need to ask for credentials
                 var credDialog = new CredentialsDialog();
-                var dialogVm = new CredentialsDialogViewModel
+                var dialogVm = new LoginCommandModel
                 {
                     Message = "Your config includes Thread devices. Enter credentials.",
                     Command = "Save"
