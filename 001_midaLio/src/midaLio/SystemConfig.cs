@@ -7,14 +7,14 @@ namespace midaLio
 {
 	public sealed class SystemConfig
 	{
-		private Xp client;
+		private DeviceCredentials client;
 
-		private List<ap> devices;
+		private List<LicenceInfo> devices;
 
-		private List<yp> modules;
+		private List<LicenceRequest> modules;
 
 		[JsonProperty("client")]
-		public Xp Client
+		public DeviceCredentials Client
 		{
 			get
 			{
@@ -27,7 +27,7 @@ namespace midaLio
 		}
 
 		[JsonProperty("devices")]
-		public List<ap> Devices
+		public List<LicenceInfo> Devices
 		{
 			get
 			{
@@ -40,7 +40,7 @@ namespace midaLio
 		}
 
 		[JsonProperty("modules")]
-		public List<yp> Modules
+		public List<LicenceRequest> Modules
 		{
 			get
 			{
@@ -54,14 +54,14 @@ namespace midaLio
 
 		public SystemConfig()
 		{
-			this.Client = new Xp();
-			this.Devices = new List<ap>();
-			this.Modules = new List<yp>();
+			this.Client = new DeviceCredentials();
+			this.Devices = new List<LicenceInfo>();
+			this.Modules = new List<LicenceRequest>();
 		}
 
-		internal ap FindDevice(string name)
+		internal LicenceInfo FindDevice(string name)
 		{
-			return this.Devices.Find(new Predicate<ap>(new SystemConfig.NameMatcher
+			return this.Devices.Find(new Predicate<LicenceInfo>(new SystemConfig.NameMatcher
 			{
 				name = name
 			}.Matches));
@@ -71,7 +71,7 @@ namespace midaLio
 		{
 			public string name;
 
-			internal bool Matches(ap device)
+			internal bool Matches(LicenceInfo device)
 			{
 				return device.Name.ToLower() == this.name.ToLower();
 			}
