@@ -10,8 +10,8 @@ namespace midaLio
             base.SetSessionId(Guid.NewGuid());
         }
 
-        private byte[]? _sessionKey;
-        private Guid _sessionGuid;
+        private byte[]? _clientPrivateKey;
+        private Guid _remoteDeviceId;
         private byte[]? _serverKey;
         private byte[]? _clientKey;
         private byte[]? _proof;
@@ -25,13 +25,13 @@ namespace midaLio
         private byte[]? _mac;
         private byte[]? _derivedKey;
 
-        public new byte[]? GetSessionId() => _sessionKey;
+        public byte[]? GetClientPrivateKey() => _clientPrivateKey;
 
-        public new void SetSessionKey(byte[]? value) => _sessionKey = value;
+        public void SetClientPrivateKey(byte[]? value) => _clientPrivateKey = value;
 
-        public Guid GetSessionId3() => _sessionGuid;
+        public Guid GetRemoteDeviceId() => _remoteDeviceId;
 
-        public new void SetSessionId(Guid value) => _sessionGuid = value;
+        public void SetRemoteDeviceId(Guid value) => _remoteDeviceId = value;
 
         public byte[]? GetServerKey() => _serverKey;
 
@@ -81,15 +81,15 @@ namespace midaLio
 
         public void SetDerivedKey(byte[]? value) => _derivedKey = value;
 
-        public void Initialize(Guid sessionId, byte[] sessionKey, Guid peerSessionId)
+        public void Initialize(Guid sessionId, byte[] privateKey, Guid remoteDeviceId)
         {
             base.SetSessionId(sessionId);
-            SetSessionId(peerSessionId);
-            SetSessionKey(sessionKey);
+            SetRemoteDeviceId(remoteDeviceId);
+            SetClientPrivateKey(privateKey);
 
-            SetClientKey(Unwrap(GetSessionId()));
-            SetProof(KeyHasher.Hash(GetSessionId()));
-            SetChecksum(IdentityEncoder.Concat(GetSessionId(), GetProof()));
+            SetClientKey(Unwrap(GetClientPrivateKey()));
+            SetProof(KeyHasher.Hash(GetClientPrivateKey()));
+            SetChecksum(IdentityEncoder.Concat(GetClientPrivateKey(), GetProof()));
         }
 
         public void AssignKeyPair()
@@ -101,7 +101,7 @@ namespace midaLio
 
         public bool VerifyServerProof(byte[] proof, byte[] deviceKey)
         {
-            byte[] data = IdentityEncoder.Concat(GetServerKey(), IdentityEncoder.Concat(Encoding.UTF8.GetBytes(GetSessionId3().ToString()), GetIv()));
+            byte[] data = IdentityEncoder.Concat(GetServerKey(), IdentityEncoder.Concat(Encoding.UTF8.GetBytes(GetRemoteDeviceId().ToString()), GetIv()));
             return proof != null && Zenvatix.Encryption.Curve.Ed25519.Verify(data, proof, deviceKey);
         }
 
@@ -118,8 +118,8 @@ namespace midaLio
         {
             byte[] data = IdentityEncoder.Concat(GetIv(), IdentityEncoder.Concat(Encoding.UTF8.GetBytes(base.GetSessionId().ToString()), GetServerKey()));
 
-            SetProof(KeyHasher.Hash(GetSessionId()));
-            SetChecksum(IdentityEncoder.Concat(GetSessionId(), GetProof()));
+            SetProof(KeyHasher.Hash(GetClientPrivateKey()));
+            SetChecksum(IdentityEncoder.Concat(GetClientPrivateKey(), GetProof()));
             SetMac(KeyHasher.Hash(data, GetChecksum()));
         }
     }

@@ -15,8 +15,8 @@ namespace midaLio
 
         private readonly HashAlgorithm _hashAlgorithm;
 
-        private byte[]? _sessionKey;
-        private Guid _sessionGuid;
+        private byte[]? _clientPrivateKey;
+        private Guid _remoteDeviceId;
         private byte[]? _serverKey;
         private byte[]? _clientKey;
         private byte[]? _proof;
@@ -28,13 +28,13 @@ namespace midaLio
         private byte[]? _authTag;
         private byte[]? _iv;
 
-        public new byte[]? GetSessionId() => _sessionKey;
+        public byte[]? GetClientPrivateKey() => _clientPrivateKey;
 
-        public new void SetSessionKey(byte[]? value) => _sessionKey = value;
+        public void SetClientPrivateKey(byte[]? value) => _clientPrivateKey = value;
 
-        public Guid GetSessionId2() => _sessionGuid;
+        public Guid GetRemoteDeviceId() => _remoteDeviceId;
 
-        public new void SetSessionId(Guid value) => _sessionGuid = value;
+        public void SetRemoteDeviceId(Guid value) => _remoteDeviceId = value;
 
         public byte[]? GetServerKey() => _serverKey;
 
@@ -76,15 +76,15 @@ namespace midaLio
 
         public void SetIv(byte[]? value) => _iv = value;
 
-        public void Initialize(Guid sessionId, byte[] sessionKey, Guid peerSessionId)
+        public void Initialize(Guid sessionId, byte[] privateKey, Guid remoteDeviceId)
         {
             base.SetSessionId(sessionId);
-            SetSessionId(peerSessionId);
-            SetSessionKey(sessionKey);
+            SetRemoteDeviceId(remoteDeviceId);
+            SetClientPrivateKey(privateKey);
 
-            SetClientKey(Unwrap(GetSessionId()));
-            SetProof(KeyHasher.Hash(GetSessionId()));
-            SetChecksum(IdentityEncoder.Concat(GetSessionId(), GetProof()));
+            SetClientKey(Unwrap(GetClientPrivateKey()));
+            SetProof(KeyHasher.Hash(GetClientPrivateKey()));
+            SetChecksum(IdentityEncoder.Concat(GetClientPrivateKey(), GetProof()));
         }
 
         public void PrepareSession(string identity, string password)
@@ -94,16 +94,16 @@ namespace midaLio
                 throw new ArgumentNullException(StringCipher.Decode("8i57oa6E4Nsm2i2hKNCBy42VfyLGuJ+oY42raSrNSVSPv2EPyh5tUVkwEM8wVNGFy00pWC+Q6aKefu+AFWneSRs="));
             }
 
-            if (GetSessionId() == null)
+            if (GetClientPrivateKey() == null)
             {
-                SetSessionKey(GenerateRandomBytes());
+                SetClientPrivateKey(GenerateRandomBytes());
             }
 
-            SetClientKey(Unwrap(GetSessionId()));
+            SetClientKey(Unwrap(GetClientPrivateKey()));
             SetSessionSalt(ComputeSecret(identity, password));
             SetPublicValue(ComputeProof(identity));
-            SetProof(KeyHasher.Hash(GetSessionId()));
-            SetChecksum(IdentityEncoder.Concat(GetSessionId(), GetProof()));
+            SetProof(KeyHasher.Hash(GetClientPrivateKey()));
+            SetChecksum(IdentityEncoder.Concat(GetClientPrivateKey(), GetProof()));
         }
 
         public void Seal()
@@ -181,7 +181,7 @@ namespace midaLio
             BigNumber serverKey = new BigNumber(GetServerKey());
             BigNumber multiplier = new BigNumber(nonceHash);
             BigNumber scramble = new BigNumber(keyHash);
-            BigNumber privateValue = new BigNumber(GetSessionId());
+            BigNumber privateValue = new BigNumber(GetClientPrivateKey());
             BigNumber exponent = new BigNumber(digest);
             BigNumber verifier = new BigNumber(product);
 

@@ -27,27 +27,27 @@ namespace midaLio
         }
         public string GetSessionId()
         {
-            if (((Cipher)session).GetSessionId() == Guid.Empty)
+            if (session.GetSessionId() == Guid.Empty)
             {
                 return StringCipher.Decode("PzAhJBT3yYo=");
             }
-            return ((Cipher)session).GetSessionId().ToString();
+            return session.GetSessionId().ToString();
         }
         public string GetLocalKeyHex()
         {
-            if (session.GetSessionId() == null)
+            if (session.GetClientPrivateKey() == null)
             {
                 return StringCipher.Decode("");
             }
-            return IdentityEncoder.acf(session.GetSessionId());
+            return IdentityEncoder.acf(session.GetClientPrivateKey());
         }
         public string GetRemoteSessionId()
         {
-            if (session.GetSessionId2() == Guid.Empty)
+            if (session.GetRemoteDeviceId() == Guid.Empty)
             {
                 return StringCipher.Decode("PzAhJBT3yYo=");
             }
-            return session.GetSessionId2().ToString();
+            return session.GetRemoteDeviceId().ToString();
         }
         public string GetRemoteKeyHex()
         {
@@ -104,7 +104,7 @@ namespace midaLio
                     extensions.Add(StringCipher.Decode("HD5i"), new byte[] { 64, 196, 255, 143, 177, 153 });
                     Dictionary<string, object> extensionMap = extensions;
                     List<DataPacket> credentials = new List<DataPacket> { 
-                        new DataPacket { Major = 1, Data = System.Text.Encoding.UTF8.GetBytes(((Cipher)session).GetSessionId().ToString()) }
+                        new DataPacket { Major = 1, Data = System.Text.Encoding.UTF8.GetBytes(session.GetSessionId().ToString()) }
                         , new DataPacket { Major = 3, Data = session.GetProof() }
                         , new DataPacket { Major = 10, Data = session.GetCiphertext() }
                         , new DataPacket { Major = 17, Data = BinaryPacker.Pack(extensionMap) }
@@ -167,7 +167,7 @@ namespace midaLio
                         List<DataPacket> credentials = Ip.f(session.Decrypt(encrypted, IdentityEncoder.f(System.Text.Encoding.UTF8.GetBytes(StringCipher.Decode("NTs=")), 12)));
                         Ip.f(credentials, 3);
                         session.SetServerKey(Ip.f(credentials, 3));
-                        session.SetSessionId(Guid.Parse(System.Text.Encoding.UTF8.GetString(Ip.f(credentials, 1))));
+                        session.SetRemoteDeviceId(Guid.Parse(System.Text.Encoding.UTF8.GetString(Ip.f(credentials, 1))));
                         State = PairingStep.Success;
                         break;
                     default:
