@@ -12,7 +12,7 @@ internal sealed class PackedInteger : ByteSequence {
     : base(source, offset, length) {
   }
 
-  public new int GetBytes() {
+  public int GetValue() {
     var result = 0;
     foreach (var b in base.GetBytes()) {
       result <<= 8;
@@ -22,5 +22,5 @@ internal sealed class PackedInteger : ByteSequence {
   }
 
   public override string ToString() =>
-    string.Format(StringDecoder.Decode("8ZgkJyc="), (object)this.GetBytes());
+    string.Format(StringDecoder.Decode("8ZgkJyc="), (object)this.GetValue());
 }
