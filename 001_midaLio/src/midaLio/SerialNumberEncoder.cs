@@ -41,21 +41,21 @@ namespace midaLio
             Regex re = new Regex(StringDecoder.Decode("9odvbgecnOTR1Gk="));
             if (re.Match(upper).Success)
             {
-                string str = EncodeDatedSerial(upper);
-                if (str != null)
+                string datedCode = EncodeDatedSerial(upper);
+                if (datedCode != null)
                 {
-                    return str;
+                    return datedCode;
                 }
             }
-            string str2 = EncodeMnId(upper);
-            if (str2 != null)
+            string mnIdCode = EncodeMnId(upper);
+            if (mnIdCode != null)
             {
-                return str2;
+                return mnIdCode;
             }
-            string str3 = EncodePrefixedSerial(upper);
-            if (str3 != null)
+            string prefixedCode = EncodePrefixedSerial(upper);
+            if (prefixedCode != null)
             {
-                return str3;
+                return prefixedCode;
             }
             return "";
         }
@@ -67,18 +67,18 @@ namespace midaLio
         /// <param name="week">The week number</param>
         private static DateTime FirstDateOfWeek(int year, int week)
         {
-            DateTime dateTime = new DateTime(year, 1, 1);
-            int num = 4 - (int)dateTime.DayOfWeek;
-            DateTime dateTime2 = dateTime.AddDays((double)num);
-            int weekOfYear = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dateTime2, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-            int num2 = week;
+            DateTime firstDay = new DateTime(year, 1, 1);
+            int offset = 4 - (int)firstDay.DayOfWeek;
+            DateTime firstThursday = firstDay.AddDays((double)offset);
+            int weekOfYear = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(firstThursday, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            int weekNumber = week;
             if (weekOfYear <= 1)
             {
-                num2--;
+                weekNumber--;
             }
 
-            DateTime dateTime3 = dateTime2.AddDays((double)(num2 * 7));
-            return dateTime3.AddDays(-3.0);
+            DateTime thursday = firstThursday.AddDays((double)(weekNumber * 7));
+            return thursday.AddDays(-3.0);
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace midaLio
         /// </summary>
         private static string EncodeMnId(string serial)
         {
-            List<string> list = new List<string>{
+            List<string> typeCodes = new List<string>{
                 StringDecoder.Decode("6bFG"),
                 StringDecoder.Decode("6bFX"),
                 StringDecoder.Decode("6bFb"),
@@ -101,9 +101,9 @@ namespace midaLio
                 StringDecoder.Decode("5a5V"),
             };
 
-            foreach (string text in list)
+            foreach (string candidate in typeCodes)
             {
-                if (!serial.Contains(text))
+                if (!serial.Contains(candidate))
                 {
                     continue;
                 }
@@ -111,75 +111,75 @@ namespace midaLio
                 serial = serial.PadLeft(12, '0');
 
                 string year, week;
-                string text2;
-                string ssidSuffix;
+                string typePart;
+                string sequencePart;
                 year = serial.Substring(0, 2);
                 week = serial.Substring(2, 2);
-                text2 = serial.Substring(4, 3);
-                ssidSuffix = serial.Substring(7, 5);
+                typePart = serial.Substring(4, 3);
+                sequencePart = serial.Substring(7, 5);
 
-                DateTime d = SerialNumberEncoder.FirstDateOfWeek(2016, 0);
-                int value = (SerialNumberEncoder.FirstDateOfWeek(2000 + Convert.ToInt32(year), Convert.ToInt32(week)) - d).Days / 7;
-                uint suffix = Convert.ToUInt32(ssidSuffix);
-                uint ssidType = (uint)(2147483648L | value << 20);
-                ssidType |= (uint)(list.IndexOf(text2) << 15) | suffix;
-                return ssidType.ToString(StringDecoder.Decode("8ts="));
+                DateTime baseDate = SerialNumberEncoder.FirstDateOfWeek(2016, 0);
+                int weeks = (SerialNumberEncoder.FirstDateOfWeek(2000 + Convert.ToInt32(year), Convert.ToInt32(week)) - baseDate).Days / 7;
+                uint sequence = Convert.ToUInt32(sequencePart);
+                uint code = (uint)(2147483648L | weeks << 20);
+                code |= (uint)(typeCodes.IndexOf(typePart) << 15) | sequence;
+                return code.ToString(StringDecoder.Decode("8ts="));
             }
             return null;
         }
 
         private static string EncodePrefixedSerial(string serial)
         {
-            int num;
-            string text2;
-            uint uint2;
-            string text3;
-            uint uint3;
-            string text = StringDecoder.Decode("iqJWGT6Mhsfiql4RNoSOz/qyRgkunJbR8rpOcEXo5A==");
-            string text4 = StringDecoder.Decode("iqJWGT6Mhsfyq11wMILkzA==");
-            text2 = string.Empty;
-            text3 = null;
-            uint3 = 0u;
-            for (num = 0; num < serial.Length; num++)
+            int index;
+            string prefix;
+            uint number;
+            string digits;
+            uint code;
+            string allowed = StringDecoder.Decode("iqJWGT6Mhsfiql4RNoSOz/qyRgkunJbR8rpOcEXo5A==");
+            string prefixLetters = StringDecoder.Decode("iqJWGT6Mhsfyq11wMILkzA==");
+            prefix = string.Empty;
+            digits = null;
+            code = 0u;
+            for (index = 0; index < serial.Length; index++)
             {
-                if (text.IndexOf(serial[num]) < 0)
+                if (allowed.IndexOf(serial[index]) < 0)
                 {
                     break;
                 }
             }
-            if (num < serial.Length)
+            if (index < serial.Length)
             {
-                text2 = serial.Substring(0, num).Trim(new char[]
+                prefix = serial.Substring(0, index).Trim(new char[]
                 {
                     ' '
                 });
-                for (num = 0; num < serial.Length; num++)
+                for (index = 0; index < serial.Length; index++)
                 {
-                    if (serial[num] >= '0' && serial[num] <= '9')
+                    if (serial[index] >= '0' && serial[index] <= '9')
                     {
                         break;
                     }
                 }
-                if (num < serial.Length)
+                if (index < serial.Length)
                 {
-                    text3 = serial.Substring(num);
+                    digits = serial.Substring(index);
                 }
             }
             // Letters after the digits, or more than fits 32 bits: no code
-            if (text3 != null && uint.TryParse(text3, out uint2))
+            if (digits != null && uint.TryParse(digits, out number))
             {
-                if (text2.Length <= 1 || uint2 > 9999999U)
+                if (prefix.Length <= 1 || number > 9999999U)
                 {
-                    uint3 = ((uint2 & 134217727U) | ((uint2 & 134217728U) << 4));
-                    if (text2.Length == 1)
+                    code = ((number & 134217727U) | ((number & 134217728U) << 4));
+                    if (prefix.Length == 1)
                     {
-                        uint3 |= (uint)(text4.IndexOf(text2[0]) << 27);
+                        code |= (uint)(prefixLetters.IndexOf(prefix[0]) << 27);
                     }
                 }
             }
-            if (uint3 != 0U)
+            if (code != 0U)
             {
-                return uint3.ToString(StringDecoder.Decode("8ts="));
+                return code.ToString(StringDecoder.Decode("8ts="));
             }
             return null;
         }
@@ -188,22 +188,22 @@ namespace midaLio
         {
             serial = serial.PadLeft(12, '0');
 
-            string text = serial.Substring(0, 2);
-            string text2 = serial.Substring(2, 2);
-            string week = serial.Substring(5, 2);
-            string text5 = serial.Substring(7, 5);
+            string yearPart = serial.Substring(0, 2);
+            string weekPart = serial.Substring(2, 2);
+            string typePart = serial.Substring(5, 2);
+            string sequencePart = serial.Substring(7, 5);
 
-            DateTime d = FirstDateOfWeek(2016, 0);
-            _logger.Debug(StringDecoder.Decode("+YZmMxul4OPFjWI/CLqp78TDZy4bu7SgzoJgP0Dpu7DX"), d);
-            DateTime datum = FirstDateOfWeek(2000 + Convert.ToInt32(text), Convert.ToInt32(text2));
-            _logger.Debug(StringDecoder.Decode("f|}d5\u007fyxliv3r\u007f~1\u0011\u001b\u0004"), datum);
-            int value = (datum - d).Days / 7;
+            DateTime baseDate = FirstDateOfWeek(2016, 0);
+            _logger.Debug(StringDecoder.Decode("+YZmMxul4OPFjWI/CLqp78TDZy4bu7SgzoJgP0Dpu7DX"), baseDate);
+            DateTime weekDate = FirstDateOfWeek(2000 + Convert.ToInt32(yearPart), Convert.ToInt32(weekPart));
+            _logger.Debug(StringDecoder.Decode("f|}d5\u007fyxliv3r\u007f~1\u0011\u001b\u0004"), weekDate);
+            int weeks = (weekDate - baseDate).Days / 7;
 
-            uint num = (uint)(2147483648L | value << 20);
-            uint value2 = Convert.ToUInt32(week);
-            uint value3 = Convert.ToUInt32(text5);
-            num |= (value2 << 15) | value3;
-            return num.ToString(StringDecoder.Decode("8ts="));
+            uint code = (uint)(2147483648L | weeks << 20);
+            uint type = Convert.ToUInt32(typePart);
+            uint sequence = Convert.ToUInt32(sequencePart);
+            code |= (type << 15) | sequence;
+            return code.ToString(StringDecoder.Decode("8ts="));
         }
     }
 }
