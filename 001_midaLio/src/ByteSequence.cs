@@ -7,7 +7,7 @@ internal class ByteSequence : DisplayNode {
 
   public ByteSequence(byte[] source, long offset, int length) {
     this.SetBytes(new byte[length]);
-    Array.Copy((Array)source, offset, (Array)this.GetBytes(), 0L, length);
+    Array.Copy(source, offset, this.GetBytes(), 0L, length);
   }
 
   public byte[] GetBytes() => bytes;
@@ -15,7 +15,7 @@ internal class ByteSequence : DisplayNode {
   public void SetBytes(byte[] value) => bytes = value;
 
   public override string ToString() =>
-    string.Format(StringDecoder.Decode("po3Dnd9gRsL4JuA="), (object)this.GetBytes().Length);
+    string.Format(StringDecoder.Decode("po3Dnd9gRsL4JuA="), this.GetBytes().Length);
 
   public override bool Equals(DisplayNode other) {
     if (other is not ByteSequence sequence || this.GetBytes().Length != sequence.GetBytes().Length) {

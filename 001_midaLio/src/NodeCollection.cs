@@ -29,17 +29,17 @@ internal sealed class NodeCollection : DisplayNode, IEnumerable<DisplayNode> {
       if (node is NodeCollection || node is ConfigNode) {
         builder.AppendFormat(
           StringDecoder.Decode("Tt3birHbrsDX0Nz76+v8yMw1Um7fyHWLz/HY2q9Ckg=="),
-          (object)new string(' ', indent),
-          (object)index++,
-          (object)node.GetType().Name);
+          new string(' ', indent),
+          index++,
+          node.GetType().Name);
         builder.Append(node.ToIndentedString(indent + 2));
       } else {
         builder.AppendFormat(
           StringDecoder.Decode("0dNpeiGy8bry0yYnJ+m7stfDKWRa7ruz18Qe"),
           new string(' ', indent),
-          (object)index++,
-          (object)node.GetType().Name,
-          (object)node.ToString());
+          index++,
+          node.GetType().Name,
+          node.ToString());
       }
     }
     return builder.ToString();

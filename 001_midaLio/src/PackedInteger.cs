@@ -22,5 +22,5 @@ internal sealed class PackedInteger : ByteSequence {
   }
 
   public override string ToString() =>
-    string.Format(StringDecoder.Decode("8ZgkJyc="), (object)this.GetValue());
+    string.Format(StringDecoder.Decode("8ZgkJyc="), this.GetValue());
 }

@@ -32,7 +32,7 @@ internal sealed class Sha512 {
     }
     if (bufferOffset != 0) {
       var toCopy = Math.Min(128 - bufferOffset, count);
-      Buffer.BlockCopy((Array)data, offset, (Array)buffer, bufferOffset, toCopy);
+      Buffer.BlockCopy(data, offset, buffer, bufferOffset, toCopy);
       offset += toCopy;
       count -= toCopy;
       bufferOffset += toCopy;
@@ -54,7 +54,7 @@ internal sealed class Sha512 {
     if (count <= 0) {
       return;
     }
-    Buffer.BlockCopy((Array)data, offset, (Array)buffer, bufferOffset, count);
+    Buffer.BlockCopy(data, offset, buffer, bufferOffset, count);
   }
 
   public void WriteHash(ArraySegment<byte> output) {

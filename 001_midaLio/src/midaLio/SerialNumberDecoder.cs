@@ -63,7 +63,7 @@ namespace midaLio
         {
             DateTime firstDay = new DateTime(year, 1, 1);
             int offset = 4 - (int)firstDay.DayOfWeek;
-            DateTime firstThursday = firstDay.AddDays((double)offset);
+            DateTime firstThursday = firstDay.AddDays(offset);
             // Week 1 by definition must contain at least four days. Thus, if the first of the year falls on a Thursday, then week 1 starts on the previous Monday. 
             // If, however, the first of the year falls on a Friday, then the beginning of week 1 is the following Monday. 
             int firstWeek = CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(firstThursday, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
@@ -72,7 +72,7 @@ namespace midaLio
             {
                 weekNumber--;
             }
-            DateTime thursday = firstThursday.AddDays((double)(weekNumber * 7));
+            DateTime thursday = firstThursday.AddDays(weekNumber * 7);
             return thursday.AddDays(-3d);
         }
 
@@ -115,7 +115,7 @@ namespace midaLio
             string allowed = StringCipher.Decode("UR5DIAX7y+w5FksoDfPD5CEOUzAV69v6KQZbSX6fqQ==");
             string prefixLetters = StringCipher.Decode("MSFHDhT5+9o="); 
             prefix = string.Empty;
-            digits = (string)null;
+            digits = null;
             code = 0;
             for (index = 0; index < serial.Length && allowed.IndexOf(serial[index]) >= 0; ++index) { }
             if (index < serial.Length)

@@ -69,7 +69,7 @@ namespace midaLio
         {
             DateTime firstDay = new DateTime(year, 1, 1);
             int offset = 4 - (int)firstDay.DayOfWeek;
-            DateTime firstThursday = firstDay.AddDays((double)offset);
+            DateTime firstThursday = firstDay.AddDays(offset);
             int weekOfYear = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(firstThursday, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
             int weekNumber = week;
             if (weekOfYear <= 1)
@@ -77,7 +77,7 @@ namespace midaLio
                 weekNumber--;
             }
 
-            DateTime thursday = firstThursday.AddDays((double)(weekNumber * 7));
+            DateTime thursday = firstThursday.AddDays(weekNumber * 7);
             return thursday.AddDays(-3.0);
         }
 
