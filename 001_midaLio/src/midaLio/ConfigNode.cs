@@ -102,9 +102,9 @@ namespace midaLio
             {
                 return false;
             }
-            foreach (string text in this._entries.Keys)
+            foreach (string key in this._entries.Keys)
             {
-                if (!this._entries[text].Equals(dictionary[text]))
+                if (!this._entries[key].Equals(dictionary[key]))
                 {
                     return false;
                 }

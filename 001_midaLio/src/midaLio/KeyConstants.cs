@@ -8,21 +8,21 @@ namespace midaLio
 	{
 		public static byte[] Sign(byte[] message, byte[] key)
 		{
-			byte[] array = new byte[KeyConstants.BlockLength];
+			byte[] signature = new byte[KeyConstants.BlockLength];
 			if (key.Length != KeyConstants.PublicKeyLength)
 			{
 				throw new ArgumentException(StringCipher.Decode("IS1oFSDK6IsaOnhDKM2txR4rIQwnnu7EAy1kADWe4c4fOHUL"));
 			}
-			SessionCipher.EncryptBlock(array, 0, message, 0, message.Length, key, 0);
-			return array;
+			SessionCipher.EncryptBlock(signature, 0, message, 0, message.Length, key, 0);
+			return signature;
 		}
 
 		public static byte[] DerivePublicKey(byte[] seed)
 		{
-			byte[] array = new byte[KeyConstants.SeedLength];
-			byte[] array2 = new byte[KeyConstants.PublicKeyLength];
-			SessionCipher.DecryptBlock(array, 0, array2, 0, seed, 0);
-			return array;
+			byte[] publicKey = new byte[KeyConstants.SeedLength];
+			byte[] keyPair = new byte[KeyConstants.PublicKeyLength];
+			SessionCipher.DecryptBlock(publicKey, 0, keyPair, 0, seed, 0);
+			return publicKey;
 		}
 
 		public static readonly int SeedLength = 32;

@@ -198,9 +198,9 @@ namespace midaLio
             {
                 throw new ArgumentException(StringDecoder.Decode("}s3t_!w8~fm|\u001b2?34?Z~^\u0014|^!s3s}vvl\u0011m_ppf"));
             }
-            byte[] array = new byte[frameLength];
-            Array.Copy(data, array, frameLength);
-            return array;
+            byte[] frame = new byte[frameLength];
+            Array.Copy(data, frame, frameLength);
+            return frame;
         }
         #endregion
     }
