@@ -7,13 +7,13 @@ namespace midaLio
 {
     public static class WifiScanner
     {
-        private static IReadOnlyList<LicenceEndpoint> cachedNetworks = Array.Empty<LicenceEndpoint>();
+        private static IReadOnlyList<WifiNetwork> cachedNetworks = Array.Empty<WifiNetwork>();
 
-        public static IReadOnlyList<LicenceEndpoint> GetCachedNetworks() => cachedNetworks;
+        public static IReadOnlyList<WifiNetwork> GetCachedNetworks() => cachedNetworks;
 
-        public static async Task<IReadOnlyList<LicenceEndpoint>> ScanAsync()
+        public static async Task<IReadOnlyList<WifiNetwork>> ScanAsync()
         {
-            var networks = new List<LicenceEndpoint>();
+            var networks = new List<WifiNetwork>();
             try
             {
                 if (await WiFiAdapter.RequestAccessAsync() != WiFiAccessStatus.Allowed)
@@ -27,15 +27,15 @@ namespace midaLio
                     var connected = await adapter.NetworkAdapter.GetConnectedProfileAsync();
                     foreach (var found in adapter.NetworkReport.AvailableNetworks)
                     {
-                        if (string.IsNullOrEmpty(found.Ssid) || networks.Any(n => n.GetLicenceKey() == found.Ssid))
+                        if (string.IsNullOrEmpty(found.Ssid) || networks.Any(n => n.GetSsid() == found.Ssid))
                         {
                             continue;
                         }
 
-                        var network = new LicenceEndpoint();
-                        network.SetLicenceKey(found.Ssid);
-                        network.SetLegacyMode(found.SecuritySettings.NetworkAuthenticationType != NetworkAuthenticationType.Open80211);
-                        network.SetAppendSuffix(connected?.ProfileName == found.Ssid);
+                        var network = new WifiNetwork();
+                        network.SetSsid(found.Ssid);
+                        network.SetSecured(found.SecuritySettings.NetworkAuthenticationType != NetworkAuthenticationType.Open80211);
+                        network.SetConnected(connected?.ProfileName == found.Ssid);
                         networks.Add(network);
                     }
                 }

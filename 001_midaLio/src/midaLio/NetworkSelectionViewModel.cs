@@ -8,18 +8,18 @@ namespace midaLio
 {
     public sealed class NetworkSelectionViewModel : ObservableBase
     {
-        private LicenceEndpoint selectedNetwork;
+        private WifiNetwork selectedNetwork;
         private bool isScanning;
-        private readonly ObservableCollection<LicenceEndpoint> networks = new ObservableCollection<LicenceEndpoint>();
+        private readonly ObservableCollection<WifiNetwork> networks = new ObservableCollection<WifiNetwork>();
         private string manualSsid = string.Empty;
 
         public NetworkSelectionViewModel()
         {
         }
 
-        public ObservableCollection<LicenceEndpoint> Networks => networks;
+        public ObservableCollection<WifiNetwork> Networks => networks;
 
-        public LicenceEndpoint SelectedNetwork
+        public WifiNetwork SelectedNetwork
         {
             get => selectedNetwork;
             set
@@ -61,7 +61,7 @@ namespace midaLio
             {
                 if (!IsManualEntry)
                 {
-                    return SelectedNetwork?.GetLegacyMode() ?? true;
+                    return SelectedNetwork?.GetSecured() ?? true;
                 }
 
                 return true;
@@ -74,7 +74,7 @@ namespace midaLio
             {
                 if (!IsManualEntry)
                 {
-                    return SelectedNetwork?.GetLicenceKey();
+                    return SelectedNetwork?.GetSsid();
                 }
 
                 return manualSsid?.Trim();
@@ -98,23 +98,23 @@ namespace midaLio
             LoadNetworks(WifiScanner.GetCachedNetworks(), preferredSsid);
         }
 
-        private void LoadNetworks(IReadOnlyList<LicenceEndpoint> scannedNetworks, string preferredSsid)
+        private void LoadNetworks(IReadOnlyList<WifiNetwork> scannedNetworks, string preferredSsid)
         {
             Networks.Clear();
-            foreach (LicenceEndpoint network in scannedNetworks)
+            foreach (WifiNetwork network in scannedNetworks)
             {
                 Networks.Add(network);
             }
 
-            Networks.Add(LicenceEndpoint.GetInstance());
+            Networks.Add(WifiNetwork.GetInstance());
 
             if (string.IsNullOrEmpty(preferredSsid))
             {
-                SelectedNetwork = Networks.FirstOrDefault(network => network.GetAppendSuffix()) ?? Networks[0];
+                SelectedNetwork = Networks.FirstOrDefault(network => network.GetConnected()) ?? Networks[0];
                 return;
             }
 
-            LicenceEndpoint match = Networks.FirstOrDefault(network => string.Equals(network.GetLicenceKey(), preferredSsid, StringComparison.Ordinal));
+            WifiNetwork match = Networks.FirstOrDefault(network => string.Equals(network.GetSsid(), preferredSsid, StringComparison.Ordinal));
             if (match != null)
             {
                 SelectedNetwork = match;
@@ -122,7 +122,7 @@ namespace midaLio
             }
 
             ManualSsid = preferredSsid;
-            SelectedNetwork = LicenceEndpoint.GetInstance();
+            SelectedNetwork = WifiNetwork.GetInstance();
         }
 
         private async void ScanNetworks()
@@ -136,11 +136,11 @@ namespace midaLio
             bool wasManualEntry = IsManualEntry;
             try
             {
-                IReadOnlyList<LicenceEndpoint> scannedNetworks = await WifiScanner.ScanAsync();
+                IReadOnlyList<WifiNetwork> scannedNetworks = await WifiScanner.ScanAsync();
                 LoadNetworks(scannedNetworks, wasManualEntry ? null : Ssid);
                 if (wasManualEntry)
                 {
-                    SelectedNetwork = LicenceEndpoint.GetInstance();
+                    SelectedNetwork = WifiNetwork.GetInstance();
                 }
             }
             finally

@@ -267,8 +267,8 @@ namespace midaLio
 #if WINDOWS
 		private async Task<ApiResponse> GetNetworksAsync(bool refresh)
 		{
-			IReadOnlyList<ServerEntry> networks = ((!refresh) ? WifiScanner.GetCachedNetworks() : (await WifiScanner.ScanAsync()));
-			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new NetworkPair<string, IEnumerable<NetworkTriple<string, bool, bool>>>(wifi.GetSsid(), networks.Select((ServerEntry network) => new NetworkTriple<string, bool, bool>(network.GetLicenceKey(), network.GetLegacyMode(), network.GetAppendSuffix())))));
+			IReadOnlyList<WifiNetwork> networks = ((!refresh) ? WifiScanner.GetCachedNetworks() : (await WifiScanner.ScanAsync()));
+			return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new NetworkPair<string, IEnumerable<NetworkTriple<string, bool, bool>>>(wifi.GetSsid(), networks.Select((WifiNetwork network) => new NetworkTriple<string, bool, bool>(network.GetSsid(), network.GetSecured(), network.GetConnected())))));
 		}
 #endif
 
