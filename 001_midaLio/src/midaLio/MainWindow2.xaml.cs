@@ -1,0 +1,16 @@
+namespace midaLio
+{
+	public sealed partial class MainWindow2 : global::System.Windows.Window
+	{
+		public MainWindow2()
+		{
+			this.InitializeComponent();
+			base.Loaded += new global::System.Windows.RoutedEventHandler(this.OnLoaded);
+		}
+
+		private void OnLoaded(object sender, global::System.Windows.RoutedEventArgs e)
+		{
+			ShutdownHelper.adv();
+		}
+	}
+}
