@@ -13,7 +13,7 @@ namespace midaLio
             string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.Decode("/49gOxeotOnFjTQZFaSt6dmQfTUUoK7nird7NRY="), StringDecoder.Decode("xoxzKQ=="));
             string logName = StringDecoder.Decode("xoxzdw==") + DateTime.Now.ToString(StringDecoder.Decode("05ptIzeEpOQ=")) + StringDecoder.Decode("");
             Log.Logger = new LoggerConfiguration().WriteTo.File(Path.Combine(appDataPath, logName)).CreateLogger();
-            MainWindow = new MainWindow2 { DataContext = new MainViewModel() };
+            MainWindow = new MainWindow { DataContext = new MainViewModel() };
             MainWindow.Show();
         }
 

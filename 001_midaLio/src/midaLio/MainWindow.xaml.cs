@@ -1,8 +1,8 @@
 namespace midaLio
 {
-	public sealed partial class MainWindow2 : global::System.Windows.Window
+	public sealed partial class MainWindow : global::System.Windows.Window
 	{
-		public MainWindow2()
+		public MainWindow()
 		{
 			this.InitializeComponent();
 			base.Loaded += new global::System.Windows.RoutedEventHandler(this.OnLoaded);
