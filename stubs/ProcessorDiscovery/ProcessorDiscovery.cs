@@ -14,10 +14,10 @@ namespace midaLio
 
     public sealed class ProcessorFoundEventArgs : EventArgs
     {
-        private readonly DeviceInfo3 processor;
+        private readonly NetworkDeviceInfo processor;
 
-        public ProcessorFoundEventArgs(DeviceInfo3 processor) => this.processor = processor;
+        public ProcessorFoundEventArgs(NetworkDeviceInfo processor) => this.processor = processor;
 
-        public DeviceInfo3 GetProcessor() => processor;
+        public NetworkDeviceInfo GetProcessor() => processor;
     }
 }

@@ -72,7 +72,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private bool _isCrestronStd;
     private bool _isCrestronVc4;
     private bool _procIpOk;
-    private DeviceInfo2? _selectedProcessor;
+    private DiscoveredProcessor? _selectedProcessor;
     private ControllerType _procType = ControllerType.Custom;
     private ICollectionView? _deviceRowsView;
     private DeviceFilter _selectedRowFilter;
@@ -109,7 +109,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
     private string _configFilePath = string.Empty;
     private readonly HashSet<string> _preAuthorisedAddrs = [];
     private readonly ObservableCollection<DeviceViewModel> _devicesInfo = [];
-    private readonly ObservableCollection<DeviceInfo2> _discoveredProcessors = [];
+    private readonly ObservableCollection<DiscoveredProcessor> _discoveredProcessors = [];
     private readonly ObservableCollection<DeviceRow> _deviceRows = [];
     private List<Cluster> _genericClusters = [];
 
@@ -1426,7 +1426,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
 
     public bool ProcIpOk => _procIpOk;
 
-    public DeviceInfo2? SelectedProcessor
+    public DiscoveredProcessor? SelectedProcessor
     {
         get => _selectedProcessor;
         set
@@ -1441,7 +1441,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
         }
     }
 
-    public ObservableCollection<DeviceInfo2> DiscoveredProcessors => _discoveredProcessors;
+    public ObservableCollection<DiscoveredProcessor> DiscoveredProcessors => _discoveredProcessors;
 
     private void OnProcessorFound(object? sender, ProcessorFoundEventArgs e)
     {
@@ -1456,7 +1456,7 @@ public sealed partial class MatterViewModel : ObservableBase, IDisposable, IWifi
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    _discoveredProcessors.Add(new DeviceInfo2(e.GetProcessor())
+                    _discoveredProcessors.Add(new DiscoveredProcessor(e.GetProcessor())
                     {
                         Details = e.GetProcessor().Model.ToLower().Contains(StringCipher.Decode(""))
                             ? ControllerType.Vc4

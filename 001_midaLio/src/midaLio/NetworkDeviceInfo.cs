@@ -6,7 +6,7 @@ namespace midaLio;
 /// Represents the network details of a device: IP address, host name, hardware address, model, vendor,
 /// description and channel.
 /// </summary>
-public sealed class DeviceInfo3
+public sealed class NetworkDeviceInfo
 {
 	private IPAddress ipAddress;
 
@@ -23,10 +23,10 @@ public sealed class DeviceInfo3
 	private int channel;
 
 	/// <summary>
-	/// Initializes a new instance of the <see cref="DeviceInfo3"/> class, setting the hardware address to a new
+	/// Initializes a new instance of the <see cref="NetworkDeviceInfo"/> class, setting the hardware address to a new
 	/// 6-byte array filled with zeros.
 	/// </summary>
-	public DeviceInfo3()
+	public NetworkDeviceInfo()
 	{
 		this.SetMacAddress(new byte[6]);
 	}
@@ -126,15 +126,15 @@ public sealed class DeviceInfo3
 	}
 
 	/// <summary>
-	/// Determines whether the current <see cref="DeviceInfo3"/> instance has the same IP address as the specified
+	/// Determines whether the current <see cref="NetworkDeviceInfo"/> instance has the same IP address as the specified
 	/// <paramref name="other"/> instance by comparing the first four address bytes.
 	/// </summary>
-	/// <param name="other">The <see cref="DeviceInfo3"/> instance to compare against.</param>
+	/// <param name="other">The <see cref="NetworkDeviceInfo"/> instance to compare against.</param>
 	/// <returns>
 	/// <c>true</c> if the IP addresses match; otherwise, <c>false</c>. Also returns <c>false</c> if either
 	/// <paramref name="other"/> or either IP address is null.
 	/// </returns>
-	public bool IsSameAddressAs(DeviceInfo3 other)
+	public bool IsSameAddressAs(NetworkDeviceInfo other)
 	{
 		if (other != null && other.GetIpAddress() != null && this.GetIpAddress() != null)
 		{

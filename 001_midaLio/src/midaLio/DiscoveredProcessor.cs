@@ -5,11 +5,11 @@ namespace midaLio;
 /// <summary>
 /// A control processor found on the network, with the kind of processor it is taken to be.
 /// </summary>
-public sealed class DeviceInfo2
+public sealed class DiscoveredProcessor
 {
-	private readonly DeviceInfo3 processor;
+	private readonly NetworkDeviceInfo processor;
 
-	public DeviceInfo2(DeviceInfo3 processor)
+	public DiscoveredProcessor(NetworkDeviceInfo processor)
 	{
 		this.processor = processor;
 	}
