@@ -1,18 +1,16 @@
 using System.Text.RegularExpressions;
-
+using System.Windows.Controls;
 namespace midaLio
 {
     internal sealed class InputValidator
     {
-        #region METHODS
         public static bool IsValid(string value)
         {
             if (string.IsNullOrEmpty(value))
             {
                 return false;
             }
-            return Regex.IsMatch(value, StringDecoder.Decode("*<p/^#r{r16o'Vu3=/\td\u007f\u0005wxdz1\\v"), RegexOptions.IgnoreCase);
+            return Regex.IsMatch(value, StringCipher.Decode("LyxyDjz98ZJ7FmIpX/aFieacBcss2ev15YEpL2z4fxsHoTcTOtV+Bx2U/MwBb7khrJmONpj7weTVybCOk9cTiQ=="), RegexOptions.IgnoreCase);
         }
-        #endregion
     }
 }
