@@ -2,15 +2,15 @@ using midaLio;
 using System.ComponentModel;
 using Core = Zenvatix.Matter.Core.Commissioning;
 
-public sealed class DeviceViewModel : ObservableBase, IDisposable {
+public sealed class DeviceRow : ObservableBase, IDisposable {
   private readonly Zenvatix.Matter.Core.Discovery.Models.DiscoveredDevice discoveredDevice;
-  private readonly DeviceViewModel2 commissionedDevice;
+  private readonly CommissionedEntry commissionedDevice;
   private bool isBeingCommissioned;
 
-  public DeviceViewModel(Zenvatix.Matter.Core.Discovery.Models.DiscoveredDevice device) =>
+  public DeviceRow(Zenvatix.Matter.Core.Discovery.Models.DiscoveredDevice device) =>
     discoveredDevice = device ?? throw new ArgumentNullException(StringDecoder.Decode("zA=="));
 
-  public DeviceViewModel(DeviceViewModel2 device) {
+  public DeviceRow(CommissionedEntry device) {
     commissionedDevice = device ?? throw new ArgumentNullException(StringDecoder.Decode("zoZiMxms"));
     commissionedDevice.PropertyChanged += OnDevicePropertyChanged;
   }

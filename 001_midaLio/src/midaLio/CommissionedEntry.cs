@@ -8,7 +8,7 @@ using Zenvatix.Matter.Shared;
 
 namespace midaLio
 {
-	public sealed class DeviceViewModel2 : INotifyPropertyChanged, IDisposable
+	public sealed class CommissionedEntry : INotifyPropertyChanged, IDisposable
 	{
 		private CommissionedDevice device;
 		public DateTime createdAt = DateTime.Now;
@@ -19,7 +19,7 @@ namespace midaLio
 		private bool licenceConnectionFailed;
 		private bool validCrestronDeviceId = true;
 
-		public DeviceViewModel2(CommissionedDevice device, CommissionedDeviceHandler handler)
+		public CommissionedEntry(CommissionedDevice device, CommissionedDeviceHandler handler)
 		{
 			this.device = device;
 			this.AddDeviceChangedHandler(handler);
