@@ -5,7 +5,7 @@ using System.Windows.Controls;
 namespace midaLio
 {
     /// <summary>
-    /// Interaction logic for UpdateWindow.xaml
+    /// Interaction logic for UpdateDialog.xaml
     /// </summary>
     public sealed partial class UpdateDialog : Window, NetSparkleUpdater.Interfaces.ICheckingForUpdates
     {
