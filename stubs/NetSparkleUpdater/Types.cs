@@ -1,5 +1,5 @@
 // Stand-in for the NetSparkle updater's types (package NetSparkleUpdater, which NuGet doesn't serve):
-// only the members that midaLio's update windows and its ShutdownHelper use.
+// only the members that midaLio's update windows and its AppUpdater use.
 namespace NetSparkleUpdater
 {
     /// <summary>One release in the appcast.</summary>

@@ -9,7 +9,7 @@ namespace midaLio
 
         public RelayCommand CheckForUpdatesCommand
         {
-            get { return new RelayCommand(_ => ShutdownHelper.R(), null); }
+            get { return new RelayCommand(_ => AppUpdater.CheckForUpdatesAtUserRequest(), null); }
         }
 
         public RelayCommand ContactSupportCommand

@@ -10,7 +10,7 @@ namespace midaLio
 
 		private void OnLoaded(object sender, global::System.Windows.RoutedEventArgs e)
 		{
-			ShutdownHelper.adv();
+			AppUpdater.CheckForUpdatesQuietly();
 		}
 	}
 }

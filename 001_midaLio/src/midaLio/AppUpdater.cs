@@ -11,19 +11,19 @@ namespace midaLio
     /// The tool's wrapper of the NetSparkle updater: it checks the feed that the UpdateFeedUrl setting
     /// names, makes the update windows, and shuts the tool down once the installer has started.
     /// </summary>
-    internal sealed class ShutdownHelper : IUIFactory
+    internal sealed class AppUpdater : IUIFactory
     {
         private static readonly SparkleUpdater Updater = CreateUpdater();
 
         /// <summary>Check for updates at the user's request.</summary>
-        public static async void R() => await Updater.CheckForUpdatesAtUserRequest();
+        public static async void CheckForUpdatesAtUserRequest() => await Updater.CheckForUpdatesAtUserRequest();
 
         /// <summary>Check for updates quietly, when the main window has loaded.</summary>
-        public static async void adv() => await Updater.CheckForUpdatesQuietly();
+        public static async void CheckForUpdatesQuietly() => await Updater.CheckForUpdatesQuietly();
 
         private static SparkleUpdater CreateUpdater()
         {
-            var updater = new SparkleUpdater(Settings.Default.UpdateFeedUrl, Assembly.GetEntryAssembly().GetName().Version, new ShutdownHelper());
+            var updater = new SparkleUpdater(Settings.Default.UpdateFeedUrl, Assembly.GetEntryAssembly().GetName().Version, new AppUpdater());
             updater.CloseApplication += (_, _) => Application.Current.Shutdown();
             return updater;
         }
