@@ -26,7 +26,7 @@ namespace midaLio
     }
 
     // The JSON answers of ProvisioningServer, in the form of EventBatch.
-    internal sealed class f<T0, T1, T2, T3>(T0 status, T1 parseId, T2 sequence, T3 message)
+    internal sealed class StatusResponse<T0, T1, T2, T3>(T0 status, T1 parseId, T2 sequence, T3 message)
     {
         public T0 status { get; } = status;
 

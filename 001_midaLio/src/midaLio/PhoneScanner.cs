@@ -89,7 +89,7 @@ namespace midaLio
 		{
 			this.server = server;
 			this.url = url;
-			this.pairingCode = QrCodeFactory.f(url);
+			this.pairingCode = QrCodeFactory.CreateImage(url);
 			this.status = StringCipher.Decode("");
 			this.copyUrlCommand = new RelayCommand(new Action<object>(this.CopyUrl), null);
 			this.copyFirewallCommand = new RelayCommand(new Action<object>(this.CopyFirewallCommand), null);

@@ -238,7 +238,7 @@ namespace midaLio
 		{
 			lock (syncRoot)
 			{
-				return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new f<string, int, int, string>(status, parseId, sequence, message)));
+				return ApiResponse.CreateSignedOk(JsonConvert.SerializeObject(new StatusResponse<string, int, int, string>(status, parseId, sequence, message)));
 			}
 		}
 

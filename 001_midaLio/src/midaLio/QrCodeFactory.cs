@@ -10,7 +10,7 @@ namespace midaLio
     /// </summary>
     public static class QrCodeFactory
     {
-        public static ImageSource f(string text)
+        public static ImageSource CreateImage(string text)
         {
             var writer = new BarcodeWriterPixelData
             {
