@@ -388,7 +388,7 @@ namespace Zenvatix.Protocol.CompanionLink
                 case PairState.M4:
                     var proof = Tlv8.GetByteArray(tlv8, (int) TlvKey.Proof);
 
-                    var checkSum = _srp.ComputerServerProofHash();
+                    var checkSum = _srp.ComputeServerProofHash();
 
 
                     if (checkSum.Length == proof.Length)

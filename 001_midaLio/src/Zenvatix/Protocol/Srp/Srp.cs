@@ -217,21 +217,21 @@ namespace Zenvatix.Protocol.Srp
 
         internal byte[] ComputeProof(string userName)
         {
-            byte[] hg = _hashAlgo.ComputeHash(_grp.N);
-            byte[] hN = _hashAlgo.ComputeHash(_grp.g);
-            for (int i = 0; i < hg.Length; i++)
-                hg[i] ^= hN[i];
+            byte[] hN = _hashAlgo.ComputeHash(_grp.N);
+            byte[] hg = _hashAlgo.ComputeHash(_grp.g);
+            for (int i = 0; i < hN.Length; i++)
+                hN[i] ^= hg[i];
 
             var hu = _hashAlgo.ComputeHash(System.Text.UTF8Encoding.UTF8.GetBytes(userName));
 
 
-            var M = Utility.ByteUtils.Concat(hg, Utility.ByteUtils.Concat(hu, Utility.ByteUtils.Concat(Salt, Utility.ByteUtils.Concat(PairingPublicKey,
+            var M = Utility.ByteUtils.Concat(hN, Utility.ByteUtils.Concat(hu, Utility.ByteUtils.Concat(Salt, Utility.ByteUtils.Concat(PairingPublicKey,
                 Utility.ByteUtils.Concat(RemotePublicKey, _sessionKey)))));
 
             return _hashAlgo.ComputeHash(M);
         }
 
-        public byte[] ComputerServerProofHash()
+        public byte[] ComputeServerProofHash()
         {
             var M = Utility.ByteUtils.Concat(PairingPublicKey, Utility.ByteUtils.Concat(PairingProof, _sessionKey));
 
