@@ -96,11 +96,11 @@ namespace midaLio
             stringBuilder.Append(StringDecoder.Decode("\u0000\u0014\u000e\u001e\b"));
             stringBuilder.Append(StringDecoder.Decode("\u0002\u001a\u0012\u0014"));
             stringBuilder.Append(StringDecoder.Decode("p+k="));
-            byte[] array = Utf8NoBom.GetBytes(stringBuilder.ToString());
-            byte[] array2 = new byte[array.Length + GetBody().Length];
-            Buffer.BlockCopy(array, 0, array2, 0, array.Length);
-            Buffer.BlockCopy(GetBody(), 0, array2, array.Length, GetBody().Length);
-            return array2;
+            byte[] header = Utf8NoBom.GetBytes(stringBuilder.ToString());
+            byte[] message = new byte[header.Length + GetBody().Length];
+            Buffer.BlockCopy(header, 0, message, 0, header.Length);
+            Buffer.BlockCopy(GetBody(), 0, message, header.Length, GetBody().Length);
+            return message;
         }
 
         #endregion

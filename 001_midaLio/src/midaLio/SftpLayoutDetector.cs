@@ -7,16 +7,16 @@ namespace midaLio
 	{
 		internal static bool PathExists(SftpClient client, string path)
 		{
-			bool flag;
+			bool exists;
 			try
 			{
-				flag = client.Exists(path);
+				exists = client.Exists(path);
 			}
 			catch (SshException)
 			{
-				flag = false;
+				exists = false;
 			}
-			return flag;
+			return exists;
 		}
 
 		internal static ControllerType DetectLayout(SftpClient client)
